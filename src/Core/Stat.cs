@@ -1,0 +1,10 @@
+namespace VCC.Core
+{
+    /// <summary>
+    /// The four stats a creature has.
+    /// </summary>
+    public enum Stat
+    {
+        Health, Attack, Armor, Speed
+    }
+}
