@@ -142,7 +142,7 @@ namespace VCC
                 return;
             }
 
-            if (Console.IsVisible() || TextInput.IsVisible() || Minimap.InTextInput() || Hud.Typing || Menu.IsVisible())
+            if (Console.IsVisible() || TextInput.IsVisible() || Minimap.InTextInput() || UI.Hud.Typing || Menu.IsVisible())
             {
                 return;
             }
@@ -173,13 +173,13 @@ namespace VCC
                 {
                     // The compendium key acts as a toggle: it closes the panel only when it
                     // already shows the compendium, and otherwise opens it on that page.
-                    if (CollectorPanel.Open && CollectorPanel.Tab == Page.Compendium) CollectorPanel.Close();
-                    else CollectorPanel.Show(Page.Compendium);
+                    if (CollectorPanel.Open && CollectorPanel.Tab == CollectorPanel.CompendiumTabIndex) CollectorPanel.Close();
+                    else CollectorPanel.Show(CollectorPanel.CompendiumTabIndex);
                 }
             }
 
             // Not over our own windows or theirs, which own the same keys.
-            if (Hud.Modal || InventoryGui.IsVisible() || StoreGui.IsVisible()) return;
+            if (UI.Hud.Modal || InventoryGui.IsVisible() || StoreGui.IsVisible()) return;
 
             if (summonRequested) CompanionManager.Toggle();
             if (Hit(VccConfig.CommandKey) || PadBinds.Pressed(VccConfig.PadCommand)) CompanionManager.CycleMode();
@@ -194,7 +194,7 @@ namespace VCC
         {
             try
             {
-                Hud.Draw();
+                UI.Hud.Draw();
             }
             catch (Exception ex)
             {

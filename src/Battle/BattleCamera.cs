@@ -152,7 +152,7 @@ namespace VCC.Battle
         private static void ReadInput()
         {
             // No turning while a menu, the console or a panel has the input.
-            if (Menu.IsVisible() || Console.IsVisible() || CollectorPanel.Open || Hud.WorldPanelOpen) return;
+            if (Menu.IsVisible() || Console.IsVisible() || CollectorPanel.Open || UI.Hud.WorldPanelOpen) return;
             // Unscaled, so turning works whatever the time scale.
             float dt = Time.unscaledDeltaTime;
             var mouse = Mouse.current;
@@ -168,7 +168,7 @@ namespace VCC.Battle
             }
             var kb = Keyboard.current;
             // Keys are ignored while the player is typing.
-            if (kb != null && !Hud.Typing)
+            if (kb != null && !UI.Hud.Typing)
             {
                 // 90 degrees a second of yaw, 60 of pitch.
                 if (kb.aKey.isPressed) _yaw -= 90f * dt;

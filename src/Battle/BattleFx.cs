@@ -15,7 +15,7 @@ namespace VCC.Battle
         /// then seconds.
         /// </summary>
         public static void Send(Kind kind, Character from, Character to,
-            string prefab, string moveKey, float seconds)
+            string prefab, string moveKey, float seconds = 0f)
         {
             ZPackage pkg = new ZPackage();
             pkg.Write((int)kind);

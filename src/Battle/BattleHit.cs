@@ -99,8 +99,9 @@ namespace VCC.Battle
             if (b?.C == null || b.C.IsDead()) { return 0f; }
             // frac is clamped to 0–1. A quarter heal on 200 max health restores 50.
             float amount = b.C.GetMaxHealth() * Mathf.Clamp01(frac);
+            float before = b.C.GetHealth();
             b.C.Heal(amount, true);
-            return amount;
+            return Mathf.Max(0f, b.C.GetHealth() - before);
         }
 
         public static void FixLastHit(Character victim, Character credit)

@@ -40,7 +40,7 @@ namespace VCC.Battle
 
         // Same rule for cursor and keys. auto true during a forced battle.
         // Reason to refuse.
-        public static string CantChallenge(Player p, Character wild, bool auto)
+        public static string CantChallenge(Player p, Character wild, bool auto = false)
         {
             // The first failing check gives the message, so order matters: player state, then the
             // target, then companions, species, claims, distance and hostiles. Null means the
@@ -119,7 +119,7 @@ namespace VCC.Battle
         /// Uses the out companion nearest the stand. Otherwise it summons the first lineup entry
         /// that can be summoned. True only if the battle started.
         /// </summary>
-        public static bool ChallengeChampion(ChampionDef d, Vector3 at, bool rematch)
+        public static bool ChallengeChampion(ChampionDef d, Vector3 at, bool rematch = false)
         {
             Player p = Player.m_localPlayer;
             string why = CantChampion(p, d, rematch);
@@ -248,7 +248,7 @@ namespace VCC.Battle
         }
 
         // True if the battle started. A forced start does not show a message when it cannot run.
-        public static bool Challenge(Character wild, bool auto)
+        public static bool Challenge(Character wild, bool auto = false)
         {
             Player p = Player.m_localPlayer;
             string why = CantChallenge(p, wild, auto);
@@ -338,8 +338,8 @@ namespace VCC.Battle
 
             // Another client has taken ownership of the wild one.
             ZNetView nv = wild.m_nview;
-            // A change of ownership is tolerated while pausing.
-            if (s.Now != BattleSession.Phase.Pausing && nv != null && nv.IsValid() && !nv.IsOwner())
+            // A change of ownership is tolerated while the claim is under way.
+            if (s.Now != BattleSession.Phase.Claim && nv != null && nv.IsValid() && !nv.IsOwner())
             { s.Abort("You lost track of the wild creature.", false); return; }
 
             // 40 is wider than the 30 needed to start, so a battle begun at the edge leaves 10 of

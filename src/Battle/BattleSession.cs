@@ -250,7 +250,7 @@ namespace VCC.Battle
             foreach (string id in CompanionManager.OutIds.Where(r => r != Mine.Entry?.id).ToList())
             {
                 _benched.Add(id);
-                CompanionManager.Recall(id, showFx: true);
+                CompanionManager.Recall(id);
             }
 
             // Get close enough to fight, but keep a stand-off between the two.
@@ -610,7 +610,7 @@ namespace VCC.Battle
             if (move.DotLabel != null && res.Verdict != Verdict.NoEffect && foe.Alive)
             {
                 // Fire burns and poison poisons. Any other type reads as "haunted".
-                string what = move.Type == ElementType.Fire ? "is burning" : move.Type == ElementType.Poison ? "is poisoned" : "is haunted";
+                string what = move.Type == BattleMath.Fire ? "is burning" : move.Type == BattleMath.Poison ? "is poisoned" : "is haunted";
                 Say($"{Capital(Whom(side))} {what}!");
                 yield return Wait(0.6f);
             }
@@ -655,7 +655,7 @@ namespace VCC.Battle
             Say($"{Mine.Name}, come back!");
             yield return Wait(0.55f);
             PutAway(Mine);
-            if (Mine.Entry != null) CompanionManager.Recall(Mine.Entry.id, showFx: true);
+            if (Mine.Entry != null) CompanionManager.Recall(Mine.Entry.id, quiet: true);
             yield return Wait(0.6f);
             PlayerStats.Add(s => s.battleSwitches++);
             yield return SendOut(next);
@@ -669,7 +669,7 @@ namespace VCC.Battle
             if (BattleStage.FindStandOff(Wild.C, null, Player, out Vector3 p)) spot = p;
             else if (_haveSpot) spot = _spot;
 
-            string err = CompanionManager.Summon(e, showFx: true, offset: spot, towards: Wild.C != null ? Wild.C.transform.position : (Vector3?)null);
+            string err = CompanionManager.Summon(e, quiet: true, at: spot, face: Wild.C != null ? Wild.C.transform.position : (Vector3?)null);
             Character c = CompanionManager.Instance(e.id);
             if (err != null || c == null)
             {
@@ -697,7 +697,7 @@ namespace VCC.Battle
             string name = CompanionManager.DisplayName(e);
             Say($"You use a {def.name} on {name}.");
             yield return Wait(0.55f);
-            string err = CareUse.OnEntry(e, def, announce: true);
+            string err = CareUse.OnEntry(e, def, battle: true);
             // Three results: a non-empty string is an error shown as it is, null is success, and
             // an empty string means no effect.
             if (!string.IsNullOrEmpty(err)) Say(err);
@@ -1025,7 +1025,7 @@ namespace VCC.Battle
                 // Benched companions come back only if they can still be summoned. Anything
                 // refused stays put away.
                 if (e != null && CompanionManager.CantSummon(e) == null)
-                    CompanionManager.Summon(e, showFx: true);
+                    CompanionManager.Summon(e);
             }
 
             // Caught counts as a win for the streak, but only Won adds to battlesWon. A draw

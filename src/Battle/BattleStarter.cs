@@ -30,7 +30,7 @@ namespace VCC.Battle
             }
             _next = Time.time + 0.5f;
             Player p = Player.m_localPlayer;
-            if (p == null || p.IsDead() || CompanionManager.OutCount == 0 || Hud.Modal || Mounts.Riding || Compat.TowerDefenseMode)
+            if (p == null || p.IsDead() || CompanionManager.OutCount == 0 || UI.Hud.Modal || Mounts.Riding || Compat.TowerDefenseMode)
             {
                 return;
             }
@@ -88,7 +88,7 @@ namespace VCC.Battle
             if (best != null)
             {
                 // At most one challenge per scan: the nearest candidate.
-                BattleManager.Challenge(best, ally: true);
+                BattleManager.Challenge(best, auto: true);
             }
         }
 

@@ -4,7 +4,7 @@ using UnityEngine;
 using VCC.Battle;
 using VCC.Core;
 using VCC.Data;
-using VCC.Questing;
+using VCC.UI;
 
 namespace VCC.Battle
 {
@@ -335,7 +335,7 @@ namespace VCC.Battle
         {
             if (hold || user != Player.m_localPlayer || Def == null) return false;
             // A Champion cannot be challenged during a battle or while a modal panel is open.
-            if (BattleManager.Active || Hud.Modal) return false;
+            if (BattleManager.Active || UI.Hud.Modal) return false;
             if (!Champions.HasRune(Def))
             {
                 BattleManager.ChallengeChampion(Def, transform.position);

@@ -106,7 +106,7 @@ namespace VCC.Breeding
             // Den checks first, then the picks, then the food last, so the message names the first
             // thing to put right.
             if (den == null || !den.Valid) return "The den is gone.";
-            if (den.Current != BreedingDen.State.Idle) return "This den is in use.";
+            if (den.Current != BreedingDen.State.Empty) return "This den is in use.";
             if (a == null || b == null) return "Pick two creatures.";
             if (a.id == b.id) return "Pick two different creatures.";
             long now = Codec.Now();
@@ -188,7 +188,7 @@ namespace VCC.Breeding
         public static void Reconcile(BreedingDen den)
         {
             // Only the owner reconciles, and an idle den has nothing to abandon.
-            if (den == null || !den.Mine || den.Current == BreedingDen.State.Idle) return;
+            if (den == null || !den.Mine || den.Current == BreedingDen.State.Empty) return;
             if (ParentsAt(den).Count == 2) return;
             foreach (var e in ParentsAt(den)) e.den = null;
             Roster.Save();

@@ -25,7 +25,7 @@ namespace VCC.Breeding
         /// <c>before</c> runs on the copy while it still sits in the inert holder.
         /// </summary>
         public static GameObject Make(GameObject prefab, Transform parent, Vector3 localPos, Quaternion localRot,
-                                      float maxSize, bool sleep, Action<GameObject> before = null, bool toFloor = true)
+                                      float maxSize, bool sleep = false, Action<GameObject> before = null, bool toFloor = true)
         {
             if (prefab == null || parent == null) return null;
             var holder = new GameObject("vcc_copy_holder");

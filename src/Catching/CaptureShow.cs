@@ -59,8 +59,7 @@ namespace VCC.Catching
             GameObject prefab = orb != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(orb.id) : null;
             Transform scaffold = new GameObject("orb").transform;
             scaffold.SetParent(transform, false);
-            GameObject piece = prefab != null ? VCC.Breeding.VisualCopy.Make(prefab, scaffold, Vector3.zero, Quaternion.identity, OrbSize,
-                keepCollider: false, parentBone: null, keepParticles: true) : null;
+            GameObject piece = prefab != null ? VCC.Breeding.VisualCopy.Make(prefab, scaffold, Vector3.zero, Quaternion.identity, OrbSize) : null;
             if (piece != null)
             {
                 // VisualCopy scales around the model's own origin; an orb model can sit

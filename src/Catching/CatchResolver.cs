@@ -394,7 +394,7 @@ namespace VCC.Catching
                 RosterEntry e = Roster.Get(id);
                 // An out id missing from the roster is skipped.
                 if (e == null) continue;
-                Companions.CompanionXp.Grant(e, amount, notifyPlayer: false);
+                Companions.CompanionXp.Grant(e, amount, showNumber: false);
                 Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft,
                     $"{Companions.CompanionManager.DisplayName(e)} +{amount} XP for the catch.");
             }

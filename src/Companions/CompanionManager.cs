@@ -149,7 +149,7 @@ namespace VCC.Companions
             // Not persistent, so a companion that stays in the world across a save/load can't come
             // back as a second copy. The roster entry is what is saved.
             z.Persistent = false;                       // a companion is not saved with the world
-            z.Set(ZdoKeys.Role, (int)MonsterRole.Companion);
+            z.Set(ZdoKeys.Role, Roles.Companion);
             z.Set(ZdoKeys.Owner, p.GetPlayerID());
             z.Set(ZdoKeys.OwnerName, p.GetPlayerName());
             z.Set(ZdoKeys.Rid, e.id);
@@ -197,7 +197,7 @@ namespace VCC.Companions
                 // Routed so every client sees the sparkle. Without the RPC system it plays only
                 // here.
                 if (ZRoutedRpc.instance != null)
-                     ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everyone, "VCC_Sparkle", spot, size);
+                     ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "VCC_Sparkle", spot, size);
                 else Wild.ShinyBurst.Play(spot, size);  // no RPC yet / solo
             }
             if (!quiet)

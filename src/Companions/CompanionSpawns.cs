@@ -23,11 +23,11 @@ namespace VCC.Companions
             var zdo = nview.GetZDO();
             // A creature that already has a role, such as a companion or an earlier adopted spawn,
             // is left as it is. Adoption therefore never overwrites a role or runs twice.
-            if (zdo.GetInt(ZdoKeys.Role, (int)CRole.None) != (int)CRole.None) return;
+            if (zdo.GetInt(ZdoKeys.Role, Roles.Wild) != Roles.Wild) return;
 
             // Not saved with the world.
             zdo.Persistent = false;
-            zdo.Set(ZdoKeys.Role, (int)CRole.Spawned, false);
+            zdo.Set(ZdoKeys.Role, Roles.Summon, false);
             zdo.Set(ZdoKeys.Owner, parentZdo.GetLong(ZdoKeys.Owner, 0L));
 
             // Tamed: the game's own rules keep it passive towards you.

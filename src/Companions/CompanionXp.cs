@@ -89,7 +89,7 @@ namespace VCC.Companions
 
         // --- The heart, applied locally ------------------------------------
         // Adds XP, saves the entry and reacts to level-ups (toast, tips, growing up, newly learned moves).
-        public static void Grant(RosterEntry e, long xp, bool kill)
+        public static void Grant(RosterEntry e, long xp, bool kill = false, bool showNumber = true)
         {
             if (e == null || xp <= 0) return;
             int level = e.lvl;
@@ -103,7 +103,7 @@ namespace VCC.Companions
             // XP.
             Roster.Save();
 
-            CompanionHud.OnXp(e.id, xp);
+            if (showNumber) CompanionHud.OnXp(e.id, xp);
             // Totals are updated even when no level was gained.
             PlayerStats.Add(s =>
             {

@@ -4,6 +4,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using VCC.Core;
 using VCC.Data;
+using VCC.UI;
 
 namespace VCC.Companions
 {

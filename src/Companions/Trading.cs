@@ -365,7 +365,7 @@ namespace VCC.Companions
         {
             if (e == null) return;
 
-            TradeLedger.Receive r = TradeLedger.OnDeliver(_file.log, t, alreadyHave: Roster.Get(e.id) != null);
+            TradeLedger.Receive r = TradeLedger.OnDeliver(_file.log, t, alreadyInParty: Roster.Get(e.id) != null);
             if (r == TradeLedger.Receive.Add)
             {
                 long now = Codec.Now();

@@ -716,8 +716,8 @@ namespace VCC.Core
     {
         public string greet = "Well met, traveller.";
         public string challenge = "Show me what your creatures can do!";
-        public string win = "Well fought. You've earned this.";
-        public string lose = "Come back when you're stronger.";
+        public string win = "Come back when you're stronger.";
+        public string lose = "Well fought. You've earned this.";
         public string rematch = "Back for more? Let's see if you've grown.";
         public string wares = "Take a look. Spirit essence will do.";
     }

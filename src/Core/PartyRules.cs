@@ -18,6 +18,8 @@ namespace VCC.Core
             return words.All(w => present.Any(f => f.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0));
         }
 
+        public static bool Matches(string query, params string[] fields) => Matches(query, (IEnumerable<string>)fields);
+
         // Why a companion can't be released, or null if it can.
         public static string CantRelease(bool locked, bool isOut, bool atDen, bool trading)
         {

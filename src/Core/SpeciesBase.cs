@@ -107,15 +107,15 @@ namespace VCC.Core
         /// counts both.
         /// </summary>
         public static bool IsCompanion(ZDO zdo)
-            => zdo != null && zdo.GetInt(ZdoKeys.Role, (int)Role.Wild) == (int)Role.Companion;
+            => zdo != null && zdo.GetInt(ZdoKeys.Role, Roles.Wild) == Roles.Companion;
         // A promoted companion; its stats grow as a companion's do.
         public static bool IsChampion(ZDO zdo)
-            => zdo != null && zdo.GetInt(ZdoKeys.Role, (int)Role.Wild) == (int)Role.Champion;
+            => zdo != null && zdo.GetInt(ZdoKeys.Role, Roles.Wild) == Roles.Champion;
         /// <summary>
         /// Only IsWild and IsShiny exclude foreign ZDOs; the role checks above do not.
         /// </summary>
         public static bool IsWild(ZDO zdo)
-            => zdo != null && zdo.GetInt(ZdoKeys.Role, (int)Role.Wild) == (int)Role.Wild && !Compat.Foreign(zdo);
+            => zdo != null && zdo.GetInt(ZdoKeys.Role, Roles.Wild) == Roles.Wild && !Compat.Foreign(zdo);
         public static bool IsShiny(ZDO zdo)
             => zdo != null && zdo.GetBool(ZdoKeys.Shiny, false) && !Compat.Foreign(zdo);
 

@@ -715,8 +715,8 @@ namespace VCC.Dev
             if (sub == "end")
             {
                 if (s == null) { VccLog.Reply("battle: none"); return; }
-                // Not a defeat.
-                s.Abort("The battle was called off.", defeat: false);
+                // A draw, not a defeat; the battle ends on its own next step.
+                s.Abort("The battle was called off.", immediate: false);
                 VccLog.Reply("battle: ended");
                 return;
             }

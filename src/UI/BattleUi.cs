@@ -9,7 +9,6 @@ using VCC.Care;
 using VCC.Companions;
 using VCC.Core;
 using VCC.Data;
-using VCC.Story;
 
 namespace VCC.UI;
 
@@ -485,7 +484,7 @@ public static class BattleUi
         {
             int n = s.CountItem(o.id);
             if (n <= 0) continue;
-            float chance = CatchResolver.ChanceFor(s.Wild.C, o, null);
+            float chance = CatchResolver.ChanceFor(s.Wild.C, o);
             OrbDef orb = o;
             string infinite = VccConfig.InfiniteOrbs.Value ? "\nInfinite orbs is on: it isn't used up." : "";
             rows.Add(($"{o.name} ({n})  <color=#9ad0ff>{chance:0%}</color>",
@@ -531,7 +530,7 @@ public static class BattleUi
             rows.Add(($"{CompanionManager.DisplayName(e)}  {(fainted ? "<color=#ff8a7a>fainted</color>" : $"{hp:0%}")}",
                 ok ? $"Use the {def.name} on {CompanionManager.DisplayName(e)}."
                    : (def.IsRevive ? "It hasn't fainted." : fainted ? "It has fainted: it needs a Revival Draught." : "Already at full health."),
-                () => Do(s, BattleAction.Of(def.IsRevive ? ActionKind.Revive : ActionKind.UseItem, _careIndex, e.id)), ok));
+                () => Do(s, BattleAction.Of(def.IsRevive ? ActionKind.Revive : ActionKind.Salve, _careIndex, e.id)), ok));
         }
         Grid(r, rows, "Nobody to use it on.");
     }

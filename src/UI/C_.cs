@@ -12,6 +12,7 @@ using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
+using VCC.Battle;
 using VCC.Breeding;
 using VCC.Core;
 using VCC.Data;

@@ -230,7 +230,7 @@ namespace VCC.UI
 
             // This is an invisible button over the whole card, so a click or a pad selection
             // anywhere on it selects the species.
-            if (GUI.Button(r, GUIContent.none, GUIStyle.none) || PadNav.Item(r, tick: true)) _selected = s.Key;
+            if (GUI.Button(r, GUIContent.none, GUIStyle.none) || PadNav.Item(r)) _selected = s.Key;
         }
 
         /// <summary>Three star pips, earned rarities lit.</summary>

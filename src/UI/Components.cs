@@ -518,10 +518,10 @@ namespace VCC.UI
             if (_custom != null)
             {
                 // Anchor the custom frame at the mouse, flipping up when it would run off the bottom edge.
-                var m = Event.current.mousePosition;
-                float cw = Mathf.Clamp(m.x + 18, 8, Hud.W - _customSize.x - 8);
-                float ch = m.y + 22;
-                if (ch + _customSize.y > Hud.H - 8) ch = m.y - _customSize.y - 12;
+                var mp = Event.current.mousePosition;
+                float cw = Mathf.Clamp(mp.x + 18, 8, Hud.W - _customSize.x - 8);
+                float ch = mp.y + 22;
+                if (ch + _customSize.y > Hud.H - 8) ch = mp.y - _customSize.y - 12;
                 var cr = new Rect(cw, Mathf.Clamp(ch, 8, Hud.H - _customSize.y - 8), _customSize.x, _customSize.y);
                 // Lower GUI.depth draws on top, so -1000 puts the frame above other controls.
                 int cPrev = GUI.depth; GUI.depth = -1000;

@@ -276,7 +276,7 @@ namespace VCC.UI
                 bool on = chi < 0 ? _resultsOpen : (!searching || !_resultsOpen) && chi == _chapter;
                 string label = chi < 0 ? $"Results ({_matches.Count})" : _chapters[chi].Title;
                 // Clicking the entry already shown does nothing, so the page scroll is kept.
-                if (Tip.Toggle(new Rect(bx, bt + i * btn, inner.width, btn - 4), on, label) && !on)
+                if (Tip.Toggle(new Rect(bx, bt + i * btn, inner.width, btn - 4), on, label, null, Styles.Button) && !on)
                 {
                     if (chi < 0) _resultsOpen = true; else { _chapter = chi; _resultsOpen = false; }
                     _scroll = Vector2.zero;
@@ -551,7 +551,7 @@ namespace VCC.UI
             }
 
             c.Append(H("Rarity"));
-            c.Append($"As in vanilla: <color={Text.RarityColor(Rarity.Common)}>Common</color> (no star), <color={Text.RarityColor(Rarity.Uncommon)}>Uncommon</color> (1 star), <color={Text.RarityColor(Rarity.Rare)}>Rare</color> (2 stars). ");
+            c.Append($"As in vanilla: <color={Text.RarityColor(0)}>Common</color> (no star), <color={Text.RarityColor(1)}>Uncommon</color> (1 star), <color={Text.RarityColor(2)}>Rare</color> (2 stars). ");
             c.Append($"Starred creatures are stronger and harder to catch.");
             if (Changed(VccConfig.StarChanceMultiplier.Value)) c.Append($" On this world they spawn x{VccConfig.StarChanceMultiplier.Value:0.#} as often as in vanilla.");
             c.Append("\n");
@@ -708,8 +708,8 @@ namespace VCC.UI
             c.Clear();
             c.Append("A beaten companion doesn't die: it <b>faints</b> and goes back to your Party.\n");
             // The config holds seconds, which Words() turns into text.
-            c.Append($"• A fainted creature can't come out again for {VccConfig.FaintCooldownSeconds.Value.Words()}.\n");
-            c.Append($"• Creatures in your Party heal on their own: from nothing to full in {VccConfig.RosterHealSeconds.Value.Words()}.\n");
+            c.Append($"• A fainted creature can't come out again for {Text.Words(VccConfig.FaintCooldownSeconds.Value)}.\n");
+            c.Append($"• Creatures in your Party heal on their own: from nothing to full in {Text.Words(VccConfig.RosterHealSeconds.Value)}.\n");
             if (VccConfig.BedHealsCompanions.Value) c.Append("• A night's sleep in a bed heals your whole Party and wakes the fainted.\n");
 
             c.Append(H("Mending Salves heal"));
@@ -794,7 +794,7 @@ namespace VCC.UI
                 c.Append($"• Beating their creatures teaches yours {VccConfig.ChampionXp.Value:0.#}x the XP of a wild one.\n");
                 // The config is in minutes; Words() takes seconds, hence the factor of 60.
                 if (VccConfig.ChampionRematches.Value)
-                    c.Append($"• Rematches: every {(VccConfig.ChampionRematchMinutes.Value * 60f).Words()}. Their team grows stronger each time you win, and a win pays {Tables.Champions.rematch.reward} spirit essence.\n");
+                    c.Append($"• Rematches: every {Text.Words(VccConfig.ChampionRematchMinutes.Value * 60f)}. Their team grows stronger each time you win, and a win pays {Tables.Champions.rematch.reward} spirit essence.\n");
                 c.Append(H("The champions"));
                 foreach (var champ in champions)
                     c.Append($"• <b>{champ.name}</b>, {champ.title}" + (Data.Champions.HasRune(champ) ? $" <color=#9fe08f>({Data.Champions.RuneName(champ)} earned)</color>" : "") + "\n");
@@ -810,7 +810,7 @@ namespace VCC.UI
             c.Append($"3. <b>Bring their food</b> in your inventory (see below).\n");
             c.Append("4. <b>Use the den</b>, pick the two parents and press Breed. The food is eaten and the pair settle on the straw.\n");
             // Minutes times 60 gives seconds for Words().
-            c.Append($"5. <b>Wait {(VccConfig.BreedingMinutes.Value * 60f).Words()}</b> of game time. You don't have to stay; a night's sleep skips ahead.\n");
+            c.Append($"5. <b>Wait {Text.Words(VccConfig.BreedingMinutes.Value * 60f)}</b> of game time. You don't have to stay; a night's sleep skips ahead.\n");
             c.Append("6. <b>Use the den again</b> and press Collect. The young joins your Party and the parents come home.\n");
             c.Append("Changed your mind? Use the den and press Take them home: no egg, and the food is lost.\n");
             c.Append(H("The young"));

@@ -162,7 +162,7 @@ namespace VCC.UI
           string now2 = Abilities.NextReady();
           if (now2 != null)
           {
-            Ability a = Abilities.ForEntry(Roster.Get(now2));
+            ActiveDef a = Abilities.ForEntry(Roster.Get(now2));
             Add(abKey, VccConfig.PadAbility, "Ability", a?.name);
           }
           else

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using VCC.Core;
-using VCC.Creatures;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;

@@ -77,7 +77,7 @@ public static class Widgets
     }
 
     /// <summary>One settings row: the name, a word about it beneath, and room on the right for the control.</summary>
-    public static Rect Row(ref float y, float x, float w, string label, string desc, float controlW, string tip = null)
+    public static Rect Row(ref float y, float x, float w, string label, string desc, float controlW = 200f, string tip = null)
         => Row(ref y, x, w, label, desc, controlW, tip, out _);
 
     public static Rect Row(ref float y, float x, float w, string label, string desc, float controlW, string tip, out Rect row)

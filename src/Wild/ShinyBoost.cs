@@ -15,7 +15,7 @@ namespace VCC.Wild
     {
         public static float MultiplierFor(string speciesKey, Vector3 pos)
         {
-            StatsFile s = PlayerStats.Now;
+            Data.StatsFile s = PlayerStats.Now;
             // A combo only counts toward a spawn of the species it was built on; no stats file
             // means no combo.
             int combo = s != null && s.comboSpecies == speciesKey ? s.combo : 0;
@@ -61,7 +61,7 @@ namespace VCC.Wild
         {
             // The old species and count are read before the update so a broken combo can still be
             // named.
-            StatsFile before = PlayerStats.Now;
+            Data.StatsFile before = PlayerStats.Now;
             if (before == null) return;
             string kept = before.comboSpecies;
             int broke = before.combo;

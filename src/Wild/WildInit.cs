@@ -74,7 +74,7 @@ public static class WildInit
     /// A negative stars value, a level of 0 or less, or a null shiny each leave that value
     /// unchanged, but health always ends full.
     /// </summary>
-    public static void Force(Character c, int level, int stars, bool? shiny)
+    public static void Force(Character c, int level = 0, int stars = -1, bool? shiny = null)
     {
         var view = c.m_nview;
         if (view == null || !view.IsValid())

@@ -1,0 +1,342 @@
+// Stand-in for the game's building pieces and placed things (Piece, PieceTable, WearNTear, PrivateArea, Fireplace, OfferingBowl, Pickable, Container, CraftingStation, IDestructible), written from this project's callers.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum DestructibleType
+{
+    None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7
+}
+
+/// <summary>Something that takes hits.</summary>
+public interface IDestructible
+{
+    DestructibleType GetDestructibleType();
+    void Damage(HitData hit);
+}
+
+/// <summary>A buildable piece: its name, category and the resources it takes.</summary>
+public class Piece : MonoBehaviour
+{
+    public enum PieceCategory
+    {
+        Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6,
+        Meads = 7, Max = 8, All = 100
+    }
+
+    public enum ComfortGroup
+    {
+        None, Fire, Bed, Banner, Chair, Table, Carpet
+    }
+
+    /// <summary>One resource a piece or recipe takes.</summary>
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_extraAmountOnlyOneIngredient;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
+
+    public static readonly List<Piece> s_allPieces = new List<Piece>();
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public PieceCategory m_category;
+    public ComfortGroup m_comfortGroup;
+    public int m_comfort;
+    public bool m_groundPiece;
+    public bool m_groundOnly;
+    public bool m_canBeRemoved = true;
+    public CraftingStation m_craftingStation;
+    public Requirement[] m_resources = new Requirement[0];
+    public EffectList m_placeEffect = new EffectList();
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        s_allPieces.Add(this);
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    /// <summary>The player who built it (0 for the world's own).</summary>
+    public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong("creator", 0L) : 0L;
+
+    public void SetCreator(long uid)
+    {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set("creator", uid);
+        }
+    }
+
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
+}
+
+/// <summary>The pieces a building tool offers.</summary>
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
+    public bool m_useCategories = true;
+}
+
+/// <summary>The health of a built piece; broken at zero.</summary>
+public class WearNTear : MonoBehaviour, IDestructible
+{
+    public float m_health = 100f;
+    public HitData.DamageModifiers m_damages;
+    public EffectList m_destroyedEffect = new EffectList();
+    public EffectList m_hitEffect = new EffectList();
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Default;
+
+    public void Damage(HitData hit)
+    {
+        hit.ApplyResistance(m_damages, out _);
+        float health = GetHealth() - hit.GetTotalDamage();
+        m_hitEffect?.Create(hit.m_point, Quaternion.identity);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_health, health);
+        }
+        else
+        {
+            m_health = health;
+        }
+        if (health <= 0f)
+        {
+            Remove();
+        }
+    }
+
+    public void Remove()
+    {
+        m_destroyedEffect?.Create(transform.position, transform.rotation);
+        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid())
+        {
+            ZNetScene.instance.Destroy(gameObject);
+        }
+        else
+        {
+            Destroy(gameObject);
+        }
+    }
+}
+
+/// <summary>A ward: inside its radius only its builder and the permitted may act.</summary>
+public class PrivateArea : MonoBehaviour
+{
+    public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
+
+    public string m_name = "Guard stone";
+    public float m_radius = 10f;
+    public ZNetView m_nview;
+    public Piece m_piece;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        m_allAreas.Add(this);
+    }
+
+    public void OnDestroy()
+    {
+        m_allAreas.Remove(this);
+    }
+
+    public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("enabled", false);
+
+    public bool IsPermitted(long playerID)
+    {
+        if (m_piece != null && m_piece.GetCreator() == playerID)
+        {
+            return true;
+        }
+        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("permitted_" + playerID, false);
+    }
+
+    public bool IsInside(Vector3 point, float radius)
+    {
+        Vector3 d = point - transform.position;
+        d.y = 0f;
+        return d.magnitude < m_radius + radius;
+    }
+
+    /// <summary>Whether the local player may act at <paramref name="point"/>: false inside another's enabled ward.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        Player p = Player.m_localPlayer;
+        long id = p != null ? p.GetPlayerID() : 0L;
+        foreach (PrivateArea area in m_allAreas)
+        {
+            if (area != null && area.IsEnabled() && area.IsInside(point, radius) && !area.IsPermitted(id))
+            {
+                if (flash && p != null)
+                {
+                    p.Message(MessageHud.MessageType.Center, "Private area");
+                }
+                return false;
+            }
+        }
+        return true;
+    }
+}
+
+/// <summary>A fire: fuel and the burning look.</summary>
+public class Fireplace : MonoBehaviour
+{
+    public string m_name = "Fire";
+    public float m_startFuel = 3f;
+    public float m_maxFuel = 10f;
+    public float m_secPerFuel = 3f;
+    public bool m_infiniteFuel;
+    public GameObject m_enabledObject;
+    public GameObject m_enabledObjectLow;
+    public GameObject m_enabledObjectHigh;
+    public GameObject m_fullObject;
+    public GameObject m_halfObject;
+    public GameObject m_emptyObject;
+    public ItemDrop m_fuelItem;
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : m_startFuel;
+
+    public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
+}
+
+/// <summary>An altar where an offering summons a boss.</summary>
+public class OfferingBowl : MonoBehaviour
+{
+    public string m_name = "Altar";
+    public string m_useItemText = "";
+    public ItemDrop m_bossItem;
+    public int m_bossItems = 1;
+    public GameObject m_bossPrefab;
+    public float m_spawnBossMaxDistance = 40f;
+    public EffectList m_fuelAddedEffects = new EffectList();
+    public EffectList m_spawnBossStartEffects = new EffectList();
+}
+
+/// <summary>Something growing that a player picks into their inventory.</summary>
+public class Pickable : MonoBehaviour, Interactable, Hoverable
+{
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+    public string m_overrideName = "";
+    public float m_respawnTimeMinutes;
+    public EffectList m_pickEffector = new EffectList();
+    public bool m_picked;
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        if (repeat || m_picked || character == null || m_itemPrefab == null)
+        {
+            return false;
+        }
+        if (!character.GetInventory().AddItem(m_itemPrefab, m_amount))
+        {
+            return false;
+        }
+        m_picked = true;
+        m_pickEffector?.Create(transform.position, Quaternion.identity);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    public string GetHoverText() => GetHoverName();
+
+    public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName
+        : m_itemPrefab != null && m_itemPrefab.GetComponent<ItemDrop>() != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "";
+}
+
+/// <summary>A chest: an inventory placed in the world.</summary>
+public class Container : MonoBehaviour
+{
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+    public Inventory m_inventory;
+
+    public void Awake()
+    {
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+    }
+
+    public Inventory GetInventory() => m_inventory;
+}
+
+/// <summary>A crafting station (workbench, forge...): recipes and pieces that need it work within its range.</summary>
+public class CraftingStation : MonoBehaviour
+{
+    public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
+
+    public string m_name = "";
+    public Sprite m_icon;
+    public float m_discoverRange = 4f;
+    public float m_rangeBuild = 10f;
+    public bool m_craftRequireRoof = true;
+    public bool m_craftRequireFire = true;
+    public bool m_showBasicRecipies;
+    public float m_useDistance = 2f;
+
+    public void Awake()
+    {
+        m_allStations.Add(this);
+    }
+
+    public void OnDestroy()
+    {
+        m_allStations.Remove(this);
+    }
+
+    public int GetLevel() => 1;
+
+    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
+
+    /// <summary>The nearest station with this name whose build range covers <paramref name="point"/>.</summary>
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
+    {
+        CraftingStation best = null;
+        float bestDist = float.MaxValue;
+        foreach (CraftingStation s in m_allStations)
+        {
+            if (s == null || s.m_name != name)
+            {
+                continue;
+            }
+            float d = Vector3.Distance(s.transform.position, point);
+            if (d < s.m_rangeBuild && d < bestDist)
+            {
+                bestDist = d;
+                best = s;
+            }
+        }
+        return best;
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game's on-screen message display, written from this project's callers.
+using UnityEngine;
+
+/// <summary>Shows messages; here each one is printed to standard output.</summary>
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType
+    {
+        TopLeft = 1,
+        Center = 2,
+    }
+
+    public static MessageHud instance;
+
+    void Awake()
+    {
+        instance = this;
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    {
+        if (string.IsNullOrEmpty(text)) return;
+        if (Localization.instance != null) text = Localization.instance.Localize(text);
+        System.Console.WriteLine("[Message " + type + "] " + text + (amount > 1 ? " x" + amount : ""));
+    }
+}

@@ -1,0 +1,90 @@
+// Stand-in for the game's scene of networked prefabs and instances, written from this project's callers.
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>Every prefab by name hash, and the live instance of each ZDO.</summary>
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    void Awake()
+    {
+        instance = this;
+        foreach (GameObject p in m_prefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+        foreach (GameObject p in m_nonNetViewPrefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    /// <summary>Adds a prefab to the scene (the host's world building does this).</summary>
+    public void AddPrefab(GameObject prefab)
+    {
+        if (prefab.GetComponent<ZNetView>() != null) m_prefabs.Add(prefab);
+        else m_nonNetViewPrefabs.Add(prefab);
+        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public GameObject GetPrefab(string name) => string.IsNullOrEmpty(name) ? null : GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var go) && go != null ? go : null;
+
+    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
+
+    public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
+
+    public void RemoveInstance(ZDO zdo, ZNetView nview)
+    {
+        if (m_instances.TryGetValue(zdo, out var v) && ReferenceEquals(v, nview)) m_instances.Remove(zdo);
+    }
+
+    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
+
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
+        return v != null ? v.gameObject : null;
+    }
+
+    /// <summary>Makes the instance of an existing ZDO from its prefab.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.m_useInitZDO = zdo;
+        try
+        {
+            return Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        }
+        finally
+        {
+            ZNetView.m_useInitZDO = null;
+        }
+    }
+
+    /// <summary>Removes the object; its ZDO goes too when this peer owns it.</summary>
+    public void Destroy(GameObject go)
+    {
+        if (go == null) return;
+        ZNetView nview = go.GetComponent<ZNetView>();
+        if (nview != null && nview.GetZDO() != null)
+        {
+            ZDO zdo = nview.GetZDO();
+            nview.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+        }
+        Object.Destroy(go);
+    }
+
+    public bool IsAreaReady(Vector3 point) => true;
+}

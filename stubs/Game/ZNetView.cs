@@ -1,0 +1,116 @@
+// Stand-in for the game's network view component, written from this project's callers.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>
+/// Ties a GameObject to its ZDO: on Awake it takes the ZDO the scene hands it (or makes a new one
+/// owned by this peer) unless m_forceDisableInit is set; RPCs go to the ZDO's owner.
+/// </summary>
+public class ZNetView : MonoBehaviour
+{
+    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+
+    /// <summary>While set, views wake without a ZDO (local copies, previews).</summary>
+    public static bool m_forceDisableInit;
+    /// <summary>The ZDO the next waking view takes instead of a new one (set by ZNetScene).</summary>
+    public static ZDO m_useInitZDO;
+
+    public bool m_persistent;
+    public bool m_distant;
+    public ObjectType m_type;
+    public bool m_syncInitialScale;
+
+    public ZDO m_zdo;
+    Dictionary<int, RoutedMethodBase> m_functions;
+    int m_functionsFor;
+
+    /// <summary>This view's own handlers (a copied view starts with none).</summary>
+    Dictionary<int, RoutedMethodBase> Functions
+    {
+        get
+        {
+            if (m_functions == null || m_functionsFor != GetInstanceID())
+            {
+                m_functions = new Dictionary<int, RoutedMethodBase>();
+                m_functionsFor = GetInstanceID();
+            }
+            return m_functions;
+        }
+    }
+
+    void Awake()
+    {
+        m_zdo = null;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        if (m_useInitZDO != null)
+        {
+            m_zdo = m_useInitZDO;
+            m_useInitZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+            m_zdo.Persistent = m_persistent;
+            m_zdo.Distant = m_distant;
+            m_zdo.SetRotation(transform.rotation);
+        }
+        if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
+    }
+
+    void OnDestroy()
+    {
+        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
+    }
+
+    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
+
+    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
+    public ZDO GetZDO() => m_zdo;
+    public void ResetZDO() => m_zdo = null;
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
+
+    public void ClaimOwnership()
+    {
+        if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
+
+    public void SetPersistent(bool persistent)
+    {
+        m_persistent = persistent;
+        if (IsValid()) m_zdo.Persistent = persistent;
+    }
+
+    public void Destroy()
+    {
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else UnityEngine.Object.Destroy(gameObject);
+    }
+
+    // ---- RPCs on this object ----
+    public void Register(string name, Action<long> f) => Functions[name.GetStableHashCode()] = new RoutedMethod(f);
+    public void Register<T>(string name, Action<long, T> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
+    public void Register<T, U>(string name, Action<long, T, U> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
+    public void Unregister(string name) => Functions.Remove(name.GetStableHashCode());
+
+    /// <summary>Calls the method on the owner's copy of this object.</summary>
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (!IsValid()) return;
+        InvokeRPC(m_zdo.GetOwner(), method, parameters);
+    }
+
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        if (!IsValid() || ZRoutedRpc.instance == null) return;
+        ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
+    }
+
+    public void HandleRoutedRPC(ZRoutedRpc.RoutedRPCData data)
+    {
+        if (Functions.TryGetValue(data.m_methodHash, out var f)) f.Invoke(data.m_senderPeerID, data.m_parameters);
+    }
+}

@@ -1,0 +1,272 @@
+// The host's part: the small world it builds from the stand-ins (the game's scene and content), written from this project's callers.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Biome = Heightmap.Biome;
+using ItemType = ItemDrop.ItemData.ItemType;
+using Object = UnityEngine.Object;
+
+namespace VccHost
+{
+    /// <summary>The game's scene objects and prefabs: creatures, items, pieces, effects, locations, the spawn system.</summary>
+    static class Content
+    {
+        public static GameObject PlayerPrefab;
+        static Transform s_prefabs;
+        static Sprite s_icon;
+
+        // The game's singletons, each on its own object in the scene (ZNet first: it opens the network).
+        static readonly string[] Scene =
+        {
+            "ZNet", "ZNetScene", "ObjectDB", "ZoneSystem", "Console", "Chat", "Hud", "MessageHud", "EnemyHud", "Menu",
+            "TextInput", "InventoryGui", "StoreGui", "Minimap", "Tutorial", "GameCamera", "ZInputTicker",
+        };
+
+        // Wild creatures: prefab, the band they spawn in (by order in bands.json), base health, attack items.
+        static readonly (string prefab, int band, float hp, string[] items)[] Wild =
+        {
+            ("Boar", 0, 10f, new[] { "boar_base_attack" }),
+            ("Neck", 0, 5f, new string[0]),
+            ("Greydwarf", 1, 40f, new[] { "Greydwarf_throw" }),
+            ("Greyling", 1, 20f, new string[0]),
+            ("Lox", 2, 1000f, new string[0]),
+        };
+
+        static readonly string[] Materials =
+        {
+            "Wood", "Resin", "LeatherScraps", "Amber", "Crystal", "Dandelion", "Feathers", "Ruby", "AmberPearl",
+            "SilverNecklace", "Barley", "Wisp", "SaddleLox",
+        };
+
+        static readonly string[] Effects =
+        {
+            "vfx_lootspawn", "fx_StaffShield_Hit", "fx_creature_tamed", "fx_guardstone_permitted_removed", "fx_guardstone_activate",
+            "fx_guardstone_permitted_add", "vfx_Potion_health_medium", "sfx_bombdynamite_drop", "sfx_build_hammer_crystal",
+            "sfx_chest_close", "sfx_staff_elder_burst", "sfx_WishbonePing_closer",
+        };
+
+        public static void Build(Assembly vcc)
+        {
+            foreach (string name in Scene)
+            {
+                Type t = typeof(Game).Assembly.GetType(name);
+                if (t != null) new GameObject("_" + name).AddComponent(t);
+            }
+            var root = new GameObject("_Prefabs");
+            root.SetActive(false);
+            s_prefabs = root.transform;
+            s_icon = Sprite.Create(new Texture2D(32, 32), new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
+
+            // One biome ring per band, from the origin out.
+            JArray bands = (JArray)JObject.Parse(Embedded(vcc, "bands.json"))["biomes"];
+            Biome[] biomes = bands.Select(b => Enum.Parse<Biome>((string)b["biome"], true)).ToArray();
+            Heightmap.s_biomeRings = biomes.ToList();
+
+            Items();
+            Pieces();
+            foreach (string fx in Effects) Register(Prefab(fx, false));
+
+            var spawns = new List<SpawnSystem.SpawnData>();
+            foreach (var w in Wild)
+            {
+                GameObject go = Creature(w.prefab, w.hp, w.items);
+                Biome biome = biomes[Math.Min(w.band, biomes.Length - 1)];
+                spawns.Add(new SpawnSystem.SpawnData { m_name = w.prefab, m_prefab = go, m_biome = biome, m_maxSpawned = 2, m_spawnInterval = 30f, m_spawnChance = 50f, m_maxLevel = 3 });
+            }
+            Creature("Eikthyr", 500f).GetComponent<Character>().m_boss = true;
+            Grows(Creature("Boar_piggy", 5f), "Boar");
+            Grows(Creature("Lox_Calf", 200f), "Lox");
+            Creature("Dverger", 100f).AddComponent<VisEquipment>();
+            ZNetScene.instance.GetPrefab("Boar").AddComponent<Tameable>();
+            Saddle(ZNetScene.instance.GetPrefab("Lox"));
+
+            PlayerPrefab = Prefab("Player");
+            PlayerPrefab.AddComponent<Rigidbody>();
+            PlayerPrefab.AddComponent<CapsuleCollider>();
+            PlayerPrefab.AddComponent<Player>().m_name = Word("$player", "Human");
+            PlayerPrefab.AddComponent<PlayerController>();
+            PlayerPrefab.AddComponent<VisEquipment>();
+            Register(PlayerPrefab);
+
+            GameObject ctrl = Prefab("_ZoneCtrl");
+            SpawnSystem spawner = ctrl.AddComponent<SpawnSystem>();
+            SpawnSystemList list = ctrl.AddComponent<SpawnSystemList>();
+            list.m_spawners = spawns;
+            spawner.m_spawnLists.Add(list);
+            ZoneSystem.instance.m_zoneCtrlPrefab = ctrl;
+
+            // Locations: the start at the origin, each champion's altar in its biome.
+            ZoneSystem.instance.RegisterLocation(Prefab("StartTemple", false), biomes[0], true, 1, true);
+            string[] altars = { "Eikthyrnir", "GDKing", "GoblinKing" };
+            for (int i = 0; i < altars.Length; i++) ZoneSystem.instance.RegisterLocation(Prefab(altars[i], false), biomes[Math.Min(i, biomes.Length - 1)]);
+        }
+
+        /// <summary>Jotunn's signal that the game's prefabs exist.</summary>
+        public static void RaiseVanillaPrefabsAvailable() => Jotunn.Managers.PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
+
+        static string Embedded(Assembly asm, string file)
+        {
+            using var s = asm.GetManifestResourceStream("VCC.data." + file);
+            using var r = new StreamReader(s);
+            return r.ReadToEnd();
+        }
+
+        static void Items()
+        {
+            foreach (string m in Materials) Item(m, ItemType.Material, 50);
+            Item("Raspberry", ItemType.Consumable, 50);
+            Item("MeadHealthMinor", ItemType.Consumable, 10);
+            Item("TrinketBronzeHealth", ItemType.Trinket);
+            Item("ArrowWood", ItemType.Ammo, 100);
+            Item("Wishbone", ItemType.Utility);
+            foreach (string h in new[] { "Hair1", "Hair2", "Beard1" }) Item(h, ItemType.Customization);
+            Item("ArmorLeatherChest", ItemType.Chest).m_armor = 4f;
+            Item("ArmorLeatherLegs", ItemType.Legs).m_armor = 4f;
+            Item("HelmetLeather", ItemType.Helmet).m_armor = 2f;
+            Item("ShieldWood", ItemType.Shield);
+            Item("Club", ItemType.OneHandedWeapon).m_damages.m_blunt = 12f;
+
+            ItemDrop.ItemData.SharedData bomb = Item("BombOoze", ItemType.OneHandedWeapon, 20);
+            bomb.m_attack.m_attackType = Attack.AttackType.Projectile;
+            bomb.m_attack.m_attackProjectile = Projectile("bombooze_projectile");
+            bomb.m_damages.m_poison = 20f;
+
+            ItemDrop.ItemData.SharedData bite = Item("boar_base_attack", ItemType.OneHandedWeapon);
+            bite.m_attack.m_attackType = Attack.AttackType.Horizontal;
+            bite.m_attack.m_attackAnimation = "attack";
+            bite.m_damages.m_slash = 8f;
+            ItemDrop.ItemData.SharedData throwing = Item("Greydwarf_throw", ItemType.OneHandedWeapon);
+            throwing.m_attack.m_attackType = Attack.AttackType.Projectile;
+            throwing.m_attack.m_attackAnimation = "throw";
+            throwing.m_attack.m_attackProjectile = Projectile("Greydwarf_throw_projectile");
+            throwing.m_damages.m_blunt = 10f;
+        }
+
+        static void Pieces()
+        {
+            Piece("rug_straw", "Straw rug");
+            GameObject fire = Piece("fire_pit", "Campfire");
+            Child(fire, "fire", Vector3.zero).AddComponent<Fireplace>();
+            Piece("piece_workbench", "Workbench").AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            GameObject table = Prefab("_HammerPieceTable", false);
+            table.AddComponent<PieceTable>().m_pieces = new List<GameObject> { ZNetScene.instance.GetPrefab("rug_straw"), fire, ZNetScene.instance.GetPrefab("piece_workbench") };
+            Register(table);
+        }
+
+        static GameObject Piece(string name, string shown)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<BoxCollider>();
+            go.AddComponent<Piece>().m_name = Word("$piece_" + name, shown);
+            go.AddComponent<WearNTear>();
+            return Register(go);
+        }
+
+        static ItemDrop.ItemData.SharedData Item(string name, ItemType type, int stack = 1)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<BoxCollider>();
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
+            sh.m_name = Word("$item_" + name.ToLowerInvariant(), Shown(name));
+            sh.m_description = sh.m_name + "_description";
+            sh.m_itemType = type;
+            sh.m_maxStackSize = stack;
+            sh.m_icons = new[] { s_icon };
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            Register(go);
+            return sh;
+        }
+
+        static GameObject Projectile(string name)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<global::Projectile>();
+            return Register(go);
+        }
+
+        static GameObject Creature(string name, float hp, params string[] items)
+        {
+            GameObject go = Prefab(name);
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<CapsuleCollider>();
+            GameObject visual = Child(go, "Visual", Vector3.zero);
+            visual.AddComponent<Animator>();
+            Humanoid h = go.AddComponent<Humanoid>();
+            h.m_name = Word("$enemy_" + name.ToLowerInvariant(), Shown(name));
+            h.m_health = hp;
+            h.m_faction = name == "Dverger" ? Character.Faction.Dverger : Character.Faction.ForestMonsters;
+            h.m_visual = visual;
+            h.m_defaultItems = items.Select(i => ObjectDB.instance.GetItemPrefab(i)).ToArray();
+            go.AddComponent<MonsterAI>();
+            return Register(go);
+        }
+
+        static void Grows(GameObject young, string adult)
+        {
+            young.AddComponent<Growup>().m_grownPrefab = ZNetScene.instance.GetPrefab(adult);
+        }
+
+        // The lox's saddle: an inactive child with its Sadle, attach point and look, over a spine bone.
+        static void Saddle(GameObject lox)
+        {
+            lox.GetComponent<CapsuleCollider>().height = 3f;
+            Child(lox.transform.Find("Visual").gameObject, "Spine1", new Vector3(0f, 2f, 0f));
+            GameObject saddle = Child(lox, "saddle", Vector3.zero);
+            saddle.SetActive(false);
+            Sadle s = saddle.AddComponent<Sadle>();
+            s.m_attachPoint = Child(saddle, "attach", new Vector3(0f, 2.2f, 0f)).transform;
+            s.m_attachAnimation = "attach_lox";
+            lox.AddComponent<Tameable>().m_saddle = s;
+            GameObject look = Child(saddle, "saddle_mesh", new Vector3(0f, 2f, 0f));
+            look.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "saddle" };
+            look.AddComponent<MeshRenderer>();
+        }
+
+        static GameObject Prefab(string name, bool net = true)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_prefabs, false);
+            if (net) go.AddComponent<ZNetView>();
+            return go;
+        }
+
+        static GameObject Child(GameObject parent, string name, Vector3 at)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = at;
+            return go;
+        }
+
+        static GameObject Register(GameObject go)
+        {
+            ZNetScene.instance.AddPrefab(go);
+            return go;
+        }
+
+        static string Word(string token, string text)
+        {
+            Localization.instance.AddWord(token, text);
+            return token;
+        }
+
+        // "LeatherScraps" and "Boar_piggy" read "Leather scraps" and "Boar piggy".
+        static string Shown(string name)
+        {
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in name.Replace('_', ' '))
+            {
+                if (char.IsUpper(c) && sb.Length > 0 && sb[sb.Length - 1] != ' ') sb.Append(' ').Append(char.ToLowerInvariant(c));
+                else sb.Append(c);
+            }
+            return sb.ToString();
+        }
+    }
+}

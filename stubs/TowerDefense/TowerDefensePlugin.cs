@@ -1,0 +1,21 @@
+// Stand-in for the Tower Defense plug-in that Core/Compat.cs looks for, written from this project's callers.
+using BepInEx;
+
+namespace VTD
+{
+    /// <summary>The other plug-in; the host adds it to a GameObject only when started with it.</summary>
+    [BepInPlugin(Guid, "TowerDefense", "1.0.0")]
+    public class TowerDefensePlugin : BaseUnityPlugin
+    {
+        public const string Guid = "com.noxious.valheimtowerdefense";
+    }
+}
+
+namespace VTD.Mode
+{
+    /// <summary>The other plug-in's mode switch, read by reflection; the host switches it.</summary>
+    public static class ModeController
+    {
+        public static bool Active { get; set; }
+    }
+}
