@@ -55,7 +55,7 @@ public class BaseAI : MonoBehaviour
     /// <summary>The owner runs the AI while the character lives.</summary>
     public virtual void Update()
     {
-        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        if (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner()))
         {
             return;
         }
@@ -193,8 +193,6 @@ public class BaseAI : MonoBehaviour
             m_nview.GetZDO().Set("DespawnInDay", despawn);
         }
     }
-
-    public bool DespawnInDay() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("DespawnInDay", false);
 
     public void SetEventCreature(bool eventCreature)
     {

@@ -109,7 +109,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     /// <summary>Each frame the owner runs the status effects, checks for death and settles the stagger.</summary>
     public virtual void Update()
     {
-        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        if (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner()))
         {
             return;
         }
@@ -132,17 +132,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
-
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character c in s_characters)
-        {
-            if (Vector3.Distance(c.transform.position, point) < radius)
-            {
-                characters.Add(c);
-            }
-        }
-    }
 
     // ---- identity ----
 

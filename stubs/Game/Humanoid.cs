@@ -321,20 +321,30 @@ public class Humanoid : Character
         return true;
     }
 
-    /// <summary>Drops one stack of an item on the ground before this character.</summary>
-    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    /// <summary>Uses an item from the inventory: eats a consumable, equips (or takes off) anything else.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
-        if (item == null || amount <= 0)
+        inventory ??= m_inventory;
+        if (item == null || !inventory.ContainsItem(item))
         {
-            return false;
+            return;
+        }
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
+        {
+            if (this is Player player)
+            {
+                player.ConsumeItem(inventory, item);
+            }
+            return;
         }
         if (IsItemEquiped(item))
         {
-            UnequipItem(item, false);
+            UnequipItem(item);
         }
-        inventory.RemoveItem(item, amount);
-        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
-        return true;
+        else
+        {
+            EquipItem(item);
+        }
     }
 
     public virtual bool IsSitting() => false;

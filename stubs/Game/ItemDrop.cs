@@ -85,6 +85,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
             public EffectList m_trailStartEffect = new EffectList();
+
+            internal object MemberwiseCopy() => MemberwiseClone();
         }
 
         public int m_stack = 1;
@@ -102,11 +104,28 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [NonSerialized]
         public GameObject m_dropPrefab;
 
+        /// <summary>The ItemDrop whose serialized copy this is (see <see cref="ItemDrop.m_itemData"/>).</summary>
+        [NonSerialized]
+        internal ItemDrop m_holder;
+
         /// <summary>A copy of the stack (the shared definition stays shared).</summary>
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
             copy.m_customData = new Dictionary<string, string>(m_customData);
+            copy.m_holder = null;
+            return copy;
+        }
+
+        /// <summary>A copy with its own shared definition and attacks, as the engine's copy of a serialized object makes.</summary>
+        internal ItemData DeepClone()
+        {
+            ItemData copy = Clone();
+            SharedData shared = (SharedData)m_shared.MemberwiseCopy();
+            shared.m_icons = (Sprite[])m_shared.m_icons?.Clone();
+            shared.m_attack = m_shared.m_attack?.Clone();
+            shared.m_secondaryAttack = m_shared.m_secondaryAttack?.Clone();
+            copy.m_shared = shared;
             return copy;
         }
 
@@ -186,7 +205,35 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             : m_shared.m_description;
     }
 
-    public ItemData m_itemData = new ItemData();
+    ItemData m_itemDataField = new ItemData();
+
+    /// <summary>
+    /// The item's data. A copied ItemDrop (a cloned prefab) gets its own copy on first use, shared
+    /// definition included, as the engine's copy of serialized fields gives it.
+    /// </summary>
+    public ItemData m_itemData
+    {
+        get
+        {
+            if (m_itemDataField != null && m_itemDataField.m_holder != this)
+            {
+                if (m_itemDataField.m_holder != null)
+                {
+                    m_itemDataField = m_itemDataField.DeepClone();
+                }
+                m_itemDataField.m_holder = this;
+            }
+            return m_itemDataField;
+        }
+        set
+        {
+            m_itemDataField = value;
+            if (value != null)
+            {
+                value.m_holder = this;
+            }
+        }
+    }
     public bool m_autoPickup = true;
     public bool m_autoDestroy = true;
     public ZNetView m_nview;
@@ -197,7 +244,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        m_itemData = m_itemData.Clone();
         if (m_itemData.m_dropPrefab == null)
         {
             m_itemData.m_dropPrefab = FindPrefab(gameObject);

@@ -17,9 +17,6 @@ public class Localization
 
     public void AddWord(string key, string text) => m_translations[key.TrimStart('$')] = text;
 
-    public bool TryTranslate(string word, out string translated)
-        => m_translations.TryGetValue(word.TrimStart('$'), out translated);
-
     public string Translate(string word)
     {
         word = word.TrimStart('$');

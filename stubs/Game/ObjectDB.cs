@@ -54,20 +54,6 @@ public class ObjectDB : MonoBehaviour
         return m_itemByHash.TryGetValue(hash, out GameObject go) && go != null ? go : null;
     }
 
-    /// <summary>The item prefab whose item data has this shared name.</summary>
-    public GameObject GetItemBySharedName(string sharedName)
-    {
-        foreach (GameObject go in m_items)
-        {
-            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-            if (drop != null && drop.m_itemData.m_shared.m_name == sharedName)
-            {
-                return go;
-            }
-        }
-        return null;
-    }
-
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_StatusEffects)
@@ -75,18 +61,6 @@ public class ObjectDB : MonoBehaviour
             if (se != null && se.NameHash() == nameHash)
             {
                 return se;
-            }
-        }
-        return null;
-    }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe r in m_recipes)
-        {
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return r;
             }
         }
         return null;
@@ -103,21 +77,4 @@ public class Recipe : ScriptableObject
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-
-    /// <summary>Whether the player holds everything the recipe takes.</summary>
-    public bool CanCraft(Player player)
-    {
-        if (!m_enabled || player == null)
-        {
-            return false;
-        }
-        foreach (Piece.Requirement req in m_resources)
-        {
-            if (req.m_resItem != null && player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
-            {
-                return false;
-            }
-        }
-        return true;
-    }
 }

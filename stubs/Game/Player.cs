@@ -418,7 +418,102 @@ public class Player : Humanoid
             }
         }
         m_hoveringCreature = best;
-        m_hovering = best != null ? best.gameObject : null;
+        m_hovering = FindHoverObject(eye);
+    }
+
+    /// <summary>The nearest thing with something to name or use (a Hoverable or Interactable) in reach along the look direction.</summary>
+    GameObject FindHoverObject(Vector3 eye)
+    {
+        GameObject best = null;
+        float bestDist = float.MaxValue;
+        foreach (MonoBehaviour mb in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            if (!(mb is Hoverable) && !(mb is Interactable) || mb.gameObject == gameObject || !mb.isActiveAndEnabled)
+            {
+                continue;
+            }
+            Character c = mb.GetComponentInParent<Character>();
+            Vector3 point = c != null ? c.GetCenterPoint() : mb.transform.position;
+            float radius = c != null ? c.GetRadius() : 0.75f;
+            Vector3 to = point - eye;
+            float along = Vector3.Dot(to, m_lookDir);
+            if (along <= 0f || along > m_maxInteractDistance + radius)
+            {
+                continue;
+            }
+            Vector3 flat = to;
+            flat.y = 0f;
+            Vector3 look = m_lookDir;
+            look.y = 0f;
+            if (Vector3.Cross(look.normalized, flat).magnitude > radius + 0.5f)
+            {
+                continue;
+            }
+            if (along < bestDist)
+            {
+                bestDist = along;
+                best = mb.gameObject;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>Uses what the player looks at: the first Interactable on it or above it.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || IsDead())
+        {
+            return false;
+        }
+        foreach (MonoBehaviour mb in go.GetComponentsInParent<MonoBehaviour>(false))
+        {
+            if (mb is Interactable interactable && mb.isActiveAndEnabled)
+            {
+                return interactable.Interact(this, hold, alt);
+            }
+        }
+        return false;
+    }
+
+    /// <summary>Builds a piece: needs its station in range, access and the resources, which it takes.</summary>
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
+    {
+        if (piece == null)
+        {
+            return false;
+        }
+        if (piece.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, pos) == null)
+        {
+            Message(MessageHud.MessageType.Center, "Requires " + piece.m_craftingStation.m_name);
+            return false;
+        }
+        if (!PrivateArea.CheckAccess(pos, 0f, true, false))
+        {
+            return false;
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
+            {
+                Message(MessageHud.MessageType.Center, "Missing requirements");
+                return false;
+            }
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem != null)
+            {
+                m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            }
+        }
+        GameObject go = Object.Instantiate(piece.gameObject, pos, rot);
+        Piece placed = go.GetComponent<Piece>();
+        if (placed != null)
+        {
+            placed.SetCreator(GetPlayerID());
+            placed.m_placeEffect?.Create(pos, rot, go.transform);
+        }
+        return true;
     }
 
     // ---- doodads (saddles) ----

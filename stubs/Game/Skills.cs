@@ -123,21 +123,6 @@ public class Skills : MonoBehaviour
 
     public float GetSkillFactor(SkillType skillType) => Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
 
-    public List<Skill> GetSkillList() => new List<Skill>(m_skillData.Values);
-
-    public void CheatRaiseSkill(string name, float value)
-    {
-        foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
-        {
-            if (string.Equals(t.ToString(), name, StringComparison.OrdinalIgnoreCase))
-            {
-                Skill s = GetSkill(t);
-                s.m_level = Mathf.Clamp(s.m_level + value, 0f, 100f);
-                return;
-            }
-        }
-    }
-
     /// <summary>Writes the levels to a package.</summary>
     public void Save(ZPackage pkg)
     {

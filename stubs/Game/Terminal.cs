@@ -19,10 +19,6 @@ public class Terminal : MonoBehaviour
         public Terminal Context;
         public string FullLine;
 
-        public ConsoleEventArgs()
-        {
-        }
-
         public ConsoleEventArgs(string line, Terminal context)
         {
             Context = context;

@@ -14,8 +14,6 @@ public class ZDO
     public Quaternion m_rotation = Quaternion.identity;
     public long m_owner;
     public bool Persistent;
-    public bool Distant;
-    public uint DataRevision;
     public bool m_destroyed;
 
     public readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
@@ -23,8 +21,6 @@ public class ZDO
     public readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     public readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     public readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    public readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
-    public readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
     public readonly Dictionary<int, ZDOID> m_ids = new Dictionary<int, ZDOID>();
 
     public ZDO() { }
@@ -39,14 +35,8 @@ public class ZDO
 
     // ---- owner ----
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid)
-    {
-        if (m_owner == uid) return;
-        m_owner = uid;
-        DataRevision++;
-    }
+    public void SetOwner(long uid) => m_owner = uid;
 
     // ---- prefab and placement ----
     public int GetPrefab() => m_prefab;
@@ -57,15 +47,13 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     // ---- setters by hash ----
-    public void Set(int hash, int value, bool okForNotOwner = false) { m_ints[hash] = value; DataRevision++; }
-    public void Set(int hash, long value) { m_longs[hash] = value; DataRevision++; }
-    public void Set(int hash, float value) { m_floats[hash] = value; DataRevision++; }
-    public void Set(int hash, bool value) { m_ints[hash] = value ? 1 : 0; DataRevision++; }
-    public void Set(int hash, string value) { m_strings[hash] = value ?? ""; DataRevision++; }
-    public void Set(int hash, Vector3 value) { m_vec3[hash] = value; DataRevision++; }
-    public void Set(int hash, Quaternion value) { m_quats[hash] = value; DataRevision++; }
-    public void Set(int hash, byte[] value) { m_bytes[hash] = value; DataRevision++; }
-    public void Set(int hash, ZDOID value) { m_ids[hash] = value; DataRevision++; }
+    public void Set(int hash, int value, bool okForNotOwner = false) => m_ints[hash] = value;
+    public void Set(int hash, long value) => m_longs[hash] = value;
+    public void Set(int hash, float value) => m_floats[hash] = value;
+    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
+    public void Set(int hash, string value) => m_strings[hash] = value ?? "";
+    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
+    public void Set(int hash, ZDOID value) => m_ids[hash] = value;
 
     // ---- setters by name ----
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
@@ -74,8 +62,6 @@ public class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
 
     // ---- getters by hash ----
@@ -85,8 +71,6 @@ public class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out var v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out var v) ? v : defaultValue;
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out var v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out var v) ? v : defaultValue;
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_bytes.TryGetValue(hash, out var v) ? v : defaultValue;
     public ZDOID GetZDOID(int hash) => m_ids.TryGetValue(hash, out var v) ? v : ZDOID.None;
 
     // ---- getters by name ----
@@ -96,14 +80,7 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-
-    // ---- removal ----
-    public bool RemoveInt(int hash) => m_ints.Remove(hash);
-    public bool RemoveLong(int hash) => m_longs.Remove(hash);
-    public bool RemoveFloat(int hash) => m_floats.Remove(hash);
 
     public override string ToString() => "ZDO " + m_uid;
 }

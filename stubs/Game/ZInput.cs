@@ -174,8 +174,6 @@ public class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetButtonUp(string name) => Def(name)?.m_up ?? false;
 
-    public static void ResetButtonStatus(string name) => Def(name)?.ResetState();
-
     /// <summary>The display name of the first keyboard or mouse control bound to the button (a pad's while the pad is in use).</summary>
     public static string GetBoundKeyString(string name)
     {

@@ -71,14 +71,10 @@ public class ZNet : MonoBehaviour
     }
 
     public List<PlayerInfo> GetPlayerList() => m_players;
-    public int GetNrOfPlayers() => m_players.Count;
 
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public double GetTimeSeconds() => m_netTime;
-    public void SetNetTime(double time) => m_netTime = time;
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_dedicated;
     public string GetWorldName() => m_worldName;
-    public static long GetUID() => ZDOMan.GetSessionID();
 }

@@ -36,8 +36,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var go) && go != null ? go : null;
 
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-
     public void AddInstance(ZDO zdo, ZNetView nview) => m_instances[zdo] = nview;
 
     public void RemoveInstance(ZDO zdo, ZNetView nview)
@@ -45,30 +43,12 @@ public class ZNetScene : MonoBehaviour
         if (m_instances.TryGetValue(zdo, out var v) && ReferenceEquals(v, nview)) m_instances.Remove(zdo);
     }
 
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out var v) && v != null ? v : null;
 
     public GameObject FindInstance(ZDOID id)
     {
         ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id));
         return v != null ? v.gameObject : null;
-    }
-
-    /// <summary>Makes the instance of an existing ZDO from its prefab.</summary>
-    public GameObject CreateObject(ZDO zdo)
-    {
-        GameObject prefab = GetPrefab(zdo.GetPrefab());
-        if (prefab == null) return null;
-        ZNetView.m_useInitZDO = zdo;
-        try
-        {
-            return Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
-        }
-        finally
-        {
-            ZNetView.m_useInitZDO = null;
-        }
     }
 
     /// <summary>Removes the object; its ZDO goes too when this peer owns it.</summary>
@@ -85,6 +65,4 @@ public class ZNetScene : MonoBehaviour
         }
         Object.Destroy(go);
     }
-
-    public bool IsAreaReady(Vector3 point) => true;
 }

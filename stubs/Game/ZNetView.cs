@@ -13,11 +13,8 @@ public class ZNetView : MonoBehaviour
 
     /// <summary>While set, views wake without a ZDO (local copies, previews).</summary>
     public static bool m_forceDisableInit;
-    /// <summary>The ZDO the next waking view takes instead of a new one (set by ZNetScene).</summary>
-    public static ZDO m_useInitZDO;
 
     public bool m_persistent;
-    public bool m_distant;
     public ObjectType m_type;
     public bool m_syncInitialScale;
 
@@ -43,18 +40,9 @@ public class ZNetView : MonoBehaviour
     {
         m_zdo = null;
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        if (m_useInitZDO != null)
-        {
-            m_zdo = m_useInitZDO;
-            m_useInitZDO = null;
-        }
-        else
-        {
-            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-            m_zdo.Persistent = m_persistent;
-            m_zdo.Distant = m_distant;
-            m_zdo.SetRotation(transform.rotation);
-        }
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        m_zdo.Persistent = m_persistent;
+        m_zdo.SetRotation(transform.rotation);
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
@@ -69,17 +57,10 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public void ResetZDO() => m_zdo = null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
 
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (IsValid()) m_zdo.Persistent = persistent;
     }
 
     public void Destroy()
@@ -94,7 +75,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T, U>(string name, Action<long, T, U> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-    public void Unregister(string name) => Functions.Remove(name.GetStableHashCode());
 
     /// <summary>Calls the method on the owner's copy of this object.</summary>
     public void InvokeRPC(string method, params object[] parameters)

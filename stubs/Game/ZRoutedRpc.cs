@@ -37,8 +37,6 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     /// <summary>Calls the method on the server peer.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
         => InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);

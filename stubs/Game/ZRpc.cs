@@ -20,7 +20,6 @@ public static class ZRpc
             case int v: pkg.Write(v); return;
             case uint v: pkg.Write(v); return;
             case long v: pkg.Write(v); return;
-            case ulong v: pkg.Write(v); return;
             case float v: pkg.Write(v); return;
             case double v: pkg.Write(v); return;
             case bool v: pkg.Write(v); return;
@@ -54,7 +53,6 @@ public static class ZRpc
         if (t == typeof(int)) return pkg.ReadInt();
         if (t == typeof(uint)) return pkg.ReadUInt();
         if (t == typeof(long)) return pkg.ReadLong();
-        if (t == typeof(ulong)) return pkg.ReadULong();
         if (t == typeof(float)) return pkg.ReadSingle();
         if (t == typeof(double)) return pkg.ReadDouble();
         if (t == typeof(bool)) return pkg.ReadBool();

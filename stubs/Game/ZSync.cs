@@ -48,9 +48,4 @@ public class ZSyncAnimation : MonoBehaviour
     {
         if (m_animator != null) m_animator.SetInteger(name, value);
     }
-
-    public void SetSpeed(float speed)
-    {
-        if (m_animator != null) m_animator.speed = speed;
-    }
 }

@@ -8,32 +8,23 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Biome = Heightmap.Biome;
 using ItemType = ItemDrop.ItemData.ItemType;
-using Object = UnityEngine.Object;
 
 namespace VccHost
 {
     /// <summary>The game's scene objects and prefabs: creatures, items, pieces, effects, locations, the spawn system.</summary>
     static class Content
     {
-        public static GameObject PlayerPrefab;
         static Transform s_prefabs;
         static Sprite s_icon;
 
-        // The game's singletons, each on its own object in the scene (ZNet first: it opens the network).
-        static readonly string[] Scene =
+        // Wild creatures: prefab, the band they spawn in (by order in bands.json), base health, faction, attack items.
+        static readonly (string prefab, int band, float hp, Character.Faction faction, string[] items)[] Wild =
         {
-            "ZNet", "ZNetScene", "ObjectDB", "ZoneSystem", "Console", "Chat", "Hud", "MessageHud", "EnemyHud", "Menu",
-            "TextInput", "InventoryGui", "StoreGui", "Minimap", "Tutorial", "GameCamera", "ZInputTicker",
-        };
-
-        // Wild creatures: prefab, the band they spawn in (by order in bands.json), base health, attack items.
-        static readonly (string prefab, int band, float hp, string[] items)[] Wild =
-        {
-            ("Boar", 0, 10f, new[] { "boar_base_attack" }),
-            ("Neck", 0, 5f, new string[0]),
-            ("Greydwarf", 1, 40f, new[] { "Greydwarf_throw" }),
-            ("Greyling", 1, 20f, new string[0]),
-            ("Lox", 2, 1000f, new string[0]),
+            ("Boar", 0, 10f, Character.Faction.AnimalsVeg, new[] { "boar_base_attack" }),
+            ("Neck", 0, 5f, Character.Faction.AnimalsVeg, new string[0]),
+            ("Greydwarf", 1, 40f, Character.Faction.ForestMonsters, new[] { "Greydwarf_throw" }),
+            ("Greyling", 1, 20f, Character.Faction.ForestMonsters, new string[0]),
+            ("Lox", 2, 1000f, Character.Faction.PlainsMonsters, new string[0]),
         };
 
         static readonly string[] Materials =
@@ -51,11 +42,8 @@ namespace VccHost
 
         public static void Build(Assembly vcc)
         {
-            foreach (string name in Scene)
-            {
-                Type t = typeof(Game).Assembly.GetType(name);
-                if (t != null) new GameObject("_" + name).AddComponent(t);
-            }
+            Game.CreateScene();
+            if (ObjectDB.instance == null) new GameObject("_ObjectDB").AddComponent<ObjectDB>();
             var root = new GameObject("_Prefabs");
             root.SetActive(false);
             s_prefabs = root.transform;
@@ -73,24 +61,24 @@ namespace VccHost
             var spawns = new List<SpawnSystem.SpawnData>();
             foreach (var w in Wild)
             {
-                GameObject go = Creature(w.prefab, w.hp, w.items);
+                GameObject go = Creature(w.prefab, w.hp, w.faction, w.items);
                 Biome biome = biomes[Math.Min(w.band, biomes.Length - 1)];
                 spawns.Add(new SpawnSystem.SpawnData { m_name = w.prefab, m_prefab = go, m_biome = biome, m_maxSpawned = 2, m_spawnInterval = 30f, m_spawnChance = 50f, m_maxLevel = 3 });
             }
-            Creature("Eikthyr", 500f).GetComponent<Character>().m_boss = true;
-            Grows(Creature("Boar_piggy", 5f), "Boar");
-            Grows(Creature("Lox_Calf", 200f), "Lox");
-            Creature("Dverger", 100f).AddComponent<VisEquipment>();
+            Creature("Eikthyr", 500f, Character.Faction.Boss).GetComponent<Character>().m_boss = true;
+            Grows(Creature("Boar_piggy", 5f, Character.Faction.AnimalsVeg), "Boar");
+            Grows(Creature("Lox_Calf", 200f, Character.Faction.PlainsMonsters), "Lox");
+            Creature("Dverger", 100f, Character.Faction.Dverger).AddComponent<VisEquipment>();
             ZNetScene.instance.GetPrefab("Boar").AddComponent<Tameable>();
             Saddle(ZNetScene.instance.GetPrefab("Lox"));
 
-            PlayerPrefab = Prefab("Player");
-            PlayerPrefab.AddComponent<Rigidbody>();
-            PlayerPrefab.AddComponent<CapsuleCollider>();
-            PlayerPrefab.AddComponent<Player>().m_name = Word("$player", "Human");
-            PlayerPrefab.AddComponent<PlayerController>();
-            PlayerPrefab.AddComponent<VisEquipment>();
-            Register(PlayerPrefab);
+            GameObject player = Prefab("Player");
+            player.AddComponent<Rigidbody>();
+            player.AddComponent<CapsuleCollider>();
+            player.AddComponent<Player>().m_name = Word("$player", "Human");
+            player.AddComponent<PlayerController>();
+            player.AddComponent<VisEquipment>();
+            Register(player);
 
             GameObject ctrl = Prefab("_ZoneCtrl");
             SpawnSystem spawner = ctrl.AddComponent<SpawnSystem>();
@@ -104,9 +92,6 @@ namespace VccHost
             string[] altars = { "Eikthyrnir", "GDKing", "GoblinKing" };
             for (int i = 0; i < altars.Length; i++) ZoneSystem.instance.RegisterLocation(Prefab(altars[i], false), biomes[Math.Min(i, biomes.Length - 1)]);
         }
-
-        /// <summary>Jotunn's signal that the game's prefabs exist.</summary>
-        public static void RaiseVanillaPrefabsAvailable() => Jotunn.Managers.PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
 
         static string Embedded(Assembly asm, string file)
         {
@@ -191,7 +176,7 @@ namespace VccHost
             return Register(go);
         }
 
-        static GameObject Creature(string name, float hp, params string[] items)
+        static GameObject Creature(string name, float hp, Character.Faction faction, params string[] items)
         {
             GameObject go = Prefab(name);
             go.AddComponent<Rigidbody>();
@@ -201,7 +186,7 @@ namespace VccHost
             Humanoid h = go.AddComponent<Humanoid>();
             h.m_name = Word("$enemy_" + name.ToLowerInvariant(), Shown(name));
             h.m_health = hp;
-            h.m_faction = name == "Dverger" ? Character.Faction.Dverger : Character.Faction.ForestMonsters;
+            h.m_faction = faction;
             h.m_visual = visual;
             h.m_defaultItems = items.Select(i => ObjectDB.instance.GetItemPrefab(i)).ToArray();
             go.AddComponent<MonsterAI>();

@@ -43,10 +43,10 @@ namespace VccHost
             Assembly vcc = Assembly.Load("VCC");
             Content.Build(vcc);
             LoadPlugins(vcc);
-            Content.RaiseVanillaPrefabsAvailable();
+            Jotunn.Managers.PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
 
             var profile = new PlayerProfile(Path.Combine(DataDir, "characters", "player.fch"));
-            if (!profile.Load()) profile.m_playerID = new System.Random().NextInt64(1L, long.MaxValue);
+            profile.Load();
             var game = new GameObject("_Game").AddComponent<Game>();
             game.m_playerProfile = profile;
             Frames(1);
@@ -54,9 +54,7 @@ namespace VccHost
             ZoneSystem.instance.PlaceLocations();
             ZoneSystem.instance.SpawnLocations();
             Vector3 at = profile.m_logoutPoint != Vector3.zero ? profile.m_logoutPoint : new Vector3(0f, 0f, 4f);
-            var player = Object.Instantiate(Content.PlayerPrefab, at, Quaternion.identity).GetComponent<Player>();
-            Player.m_localPlayer = player;
-            profile.LoadPlayerData(player);
+            game.SpawnPlayer(at);
             Frames(1);
             System.Console.WriteLine($"[Host] World ready; data folder {DataDir}");
         }
@@ -68,7 +66,7 @@ namespace VccHost
             {
                 var meta = t.GetCustomAttribute<BepInPlugin>();
                 if (meta == null) continue;
-                Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = asm.Location };
+                Chainloader.PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta };
                 var go = new GameObject(meta.Name);
                 Object.DontDestroyOnLoad(go);
                 go.AddComponent(t);
@@ -114,12 +112,19 @@ namespace VccHost
                     break;
                 case "/key":
                     if (arg.Length == 1 && char.IsDigit(arg[0])) arg = "Digit" + arg;
-                    EngineLoop.Press(Enum.Parse<Key>(arg, true));
+                    if (!Enum.TryParse(arg, true, out Key key))
+                    {
+                        System.Console.WriteLine("[Host] no key named '" + arg + "'");
+                        break;
+                    }
+                    EngineLoop.Press(key);
                     Frames(2);
                     break;
                 case "/click":
-                    if (!EngineLoop.Screen.Any(d => d.Text == arg)) System.Console.WriteLine("[Host] nothing drawn reads '" + arg + "'");
-                    EngineLoop.Click(arg);
+                    // The exact text, else the first drawn text that starts with it ("Party" for "Party (0)").
+                    DrawnText hit = EngineLoop.Screen.FirstOrDefault(d => d.Text == arg) ?? EngineLoop.Screen.FirstOrDefault(d => d.Text.StartsWith(arg));
+                    if (hit == null) System.Console.WriteLine("[Host] nothing drawn reads '" + arg + "'");
+                    EngineLoop.Click(hit?.Text ?? arg);
                     Frames(2);
                     break;
                 case "/screen":

@@ -2,24 +2,27 @@
 //
 // Host-facing API (static class UnityEngine.EngineLoop):
 //   Step              seconds of game time per frame (default 0.05); Time.fixedDeltaTime is the physics step.
-//   Frame()           runs one frame: input, pending Starts, Update, coroutines, Invokes, FixedUpdate once per
-//                     fixed step due (+ WaitForFixedUpdate), LateUpdate, OnGUI, end-of-frame coroutines, due Destroys.
+//   Frame()           runs one frame: input, pending Starts, Update, coroutines, FixedUpdate once per
+//                     fixed step due (+ WaitForFixedUpdate), LateUpdate, OnGUI, due Destroys.
 //                     OnGUI gets a KeyDown pass when a key was pressed, MouseDown+MouseUp passes when a click is
 //                     pending, then the Repaint pass whose texts become Screen.
 //   Run(seconds)      runs frames until that much unscaled time has passed.
 //   Screen            texts drawn during the last frame's Repaint pass (DrawnText: Text without rich-text tags,
-//                     screen Rect, Kind = Label/Button/Toggle:on/Toggle:off/Box/TextField/Style/...).
-//   Click(text)       pending click for the next frame: the mouse moves to that text's rect on the last Screen,
-//                     and the first Button/Toggle drawn with that text answers true (the click is consumed).
-//   MousePosition     the GUI mouse position (screen pixels, y down).
+//                     screen Rect, Kind = Label/Button/Toggle:on/Toggle:off/Box/Style).
+//   Click(text)       pending click for the next frame: the mouse moves to that text's rect on the last Screen;
+//                     the first Button/Toggle drawn with that text answers true, or when none has it, the first
+//                     one whose rect holds the mouse (invisible buttons over labels). ClickAnswered tells.
+//   MousePosition     the GUI mouse position (screen pixels, y down); set it to hover.
+//   Scroll(notches)   turns the mouse wheel over the scroll view under the mouse next frame.
 //   Press(key)        a key down for one frame (wasPressedThisFrame, isPressed), released the frame after.
 //   Hold(key)/Release(key)  keep a key down / let it go.
 //   TypeText(text)    raises Keyboard.onTextInput for each character during the next frame.
 //   PlugGamepad()/UnplugGamepad()  Gamepad.current appears / goes back to null.
 //   PressButton(name)/HoldButton/ReleaseButton  gamepad buttons by control name ("buttonSouth", "leftShoulder",
 //                     "rightTrigger", "start", "select", "leftStickPress", "dpad/up", ...); SetStick(name, v).
-//   Application.QuitRequested tells the host that the game asked to quit; Resources.Register(path, asset) makes
-//   an asset loadable; SpriteAtlas.Add(sprite) fills an atlas.
+//   Also for the host: SpriteAtlas.Add(sprite) fills an atlas; Physics.GroundCollider is what ground hits
+//   report (a "Ground" TerrainCollider on the terrain layer unless set); RuntimeAnimatorController.m_parameters
+//   lists what Animator.parameters returns.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +42,7 @@ namespace UnityEngine
         public static List<DrawnText> Screen { get; private set; } = new List<DrawnText>();
         public static Vector2 MousePosition = new Vector2(-1000f, -1000f);
 
-        internal static float s_time, s_unscaledTime, s_fixedTime, s_realtime, s_deltaTime, s_unscaledDelta;
+        internal static float s_time, s_unscaledTime, s_fixedTime, s_deltaTime, s_unscaledDelta;
         internal static int s_frame;
         internal static bool s_inFixed;
         internal static string s_pendingClick;
@@ -48,21 +51,19 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
-        sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public float At; public float Repeat; }
-        static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
-
-        /// <summary>Extra per-frame hooks: input system update before scripts.</summary>
-        internal static event Action BeforeFrame;
-        internal static event Action AfterFrame;
 
         public static void Click(string text)
         {
             s_pendingClick = text;
             ClickAnswered = false;
         }
+        /// <summary>Turns the mouse wheel over the scroll view under the mouse next frame (positive scrolls down).</summary>
+        public static void Scroll(float notches) => s_scroll = notches;
+        static float s_scroll;
+
         /// <summary>True when a control answered the last click.</summary>
         public static bool ClickAnswered { get; internal set; }
-        internal static bool s_clickNamed;
+        internal static bool s_clickNamed, s_clickPlaced;
 
         static EngineLoop()
         {
@@ -151,10 +152,8 @@ namespace UnityEngine
             s_unscaledDelta = Step;
             s_time += s_deltaTime;
             s_unscaledTime += Step;
-            s_realtime += Step;
             InputState.Apply();
             GuiKeyDown = s_guiKeys.Count > 0 ? ToKeyCode(s_guiKeys.Dequeue()) : KeyCode.None;
-            BeforeFrame?.Invoke();
 
             var list = Behaviours();
             foreach (var mb in list)
@@ -166,8 +165,7 @@ namespace UnityEngine
                 }
             }
             Send(list, "Update");
-            RunCoroutines(c => !c.m_waitFixed && !c.m_waitEndOfFrame);
-            RunInvokes();
+            RunCoroutines(c => !c.m_waitFixed);
             // FixedUpdate runs once per fixed step that fits into the time that passed.
             float fdt = Math.Max(1e-4f, Time.fixedDeltaTime);
             int steps = 0;
@@ -188,8 +186,6 @@ namespace UnityEngine
             }
             Send(Behaviours(), "LateUpdate");
             RunGui();
-            RunCoroutines(c => c.m_waitEndOfFrame);
-            AfterFrame?.Invoke();
             RunDestroys();
         }
 
@@ -219,9 +215,15 @@ namespace UnityEngine
                     string want = s_pendingClick.Trim();
                     var target = Screen.FirstOrDefault(d => d.Text.Trim() == want);
                     if (target != null) MousePosition = target.Rect.center;
+                    s_clickPlaced = target != null;
                     s_clickNamed = false;
                     Pass(top, new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = MousePosition });
                     Pass(top, new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = MousePosition });
+                }
+                if (s_scroll != 0f)
+                {
+                    Pass(top, new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, s_scroll * 3f), mousePosition = MousePosition });
+                    s_scroll = 0f;
                 }
                 (Mouse.current?.position)?.Set(new Vector2(MousePosition.x, UnityEngine.Screen.height - MousePosition.y));
                 drawn.Clear();
@@ -308,11 +310,6 @@ namespace UnityEngine
             s_coroutines.Remove(c);
         }
 
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var c in s_coroutines.Where(c => c.m_owner == (object)owner && c.m_root == routine).ToList()) Stop(c);
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var c in s_coroutines.Where(c => ReferenceEquals(c.m_owner, owner)).ToList()) Stop(c);
@@ -329,7 +326,7 @@ namespace UnityEngine
                     continue;
                 }
                 if (!phase(c)) continue;
-                if (c.m_waitFrame >= s_frame && !c.m_waitFixed && !c.m_waitEndOfFrame) continue;
+                if (c.m_waitFrame >= s_frame && !c.m_waitFixed) continue;
                 if (c.m_waitUntil >= 0f && s_time < c.m_waitUntil - 1e-6f) continue;
                 if (c.m_waitFor != null && !c.m_waitFor.m_done) continue;
                 Advance(c);
@@ -340,7 +337,6 @@ namespace UnityEngine
         {
             c.m_waitUntil = -1f;
             c.m_waitFixed = false;
-            c.m_waitEndOfFrame = false;
             c.m_waitFor = null;
             c.m_waitFrame = s_frame;
             while (!c.m_done)
@@ -379,9 +375,6 @@ namespace UnityEngine
                     case WaitForFixedUpdate _:
                         c.m_waitFixed = true;
                         return;
-                    case WaitForEndOfFrame _:
-                        c.m_waitEndOfFrame = true;
-                        return;
                     case Coroutine other:
                         if (!other.m_done) { c.m_waitFor = other; return; }
                         continue;
@@ -391,27 +384,6 @@ namespace UnityEngine
                     default:
                         return;
                 }
-            }
-        }
-
-        // ---- Invoke ----
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float repeat)
-            => s_invokes.Add(new InvokeEntry { Owner = owner, Method = method, At = s_time + time, Repeat = repeat });
-
-        internal static void CancelInvokes(MonoBehaviour owner, string method)
-            => s_invokes.RemoveAll(i => ReferenceEquals(i.Owner, owner) && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_invokes.Any(i => ReferenceEquals(i.Owner, owner) && (method == null || i.Method == method));
-
-        static void RunInvokes()
-        {
-            foreach (var i in s_invokes.ToList())
-            {
-                if (i.Owner.m_destroyed) { s_invokes.Remove(i); continue; }
-                if (i.At > s_time + 1e-6f || !s_invokes.Contains(i)) continue;
-                if (i.Repeat > 0f) i.At += i.Repeat; else s_invokes.Remove(i);
-                if (i.Owner.gameObject.activeInHierarchy) Messages.Call(i.Owner, i.Method);
             }
         }
     }

@@ -14,8 +14,6 @@ namespace UnityEngine
         internal bool m_started;
         internal bool m_enableSent;
 
-        public bool useGUILayout { get; set; } = true;
-
         internal override Component CloneComponent(GameObject owner)
         {
             var c = (MonoBehaviour)base.CloneComponent(owner);
@@ -64,7 +62,6 @@ namespace UnityEngine
         internal void Destroyed()
         {
             EngineLoop.StopCoroutines(this);
-            EngineLoop.CancelInvokes(this, null);
             if (m_awoken) Messages.Call(this, "OnDestroy");
         }
 
@@ -78,23 +75,6 @@ namespace UnityEngine
             }
             return EngineLoop.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = Messages.Find(GetType(), methodName, 0);
-            return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-        public void StopCoroutine(Coroutine routine) => EngineLoop.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => EngineLoop.Stop(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
-
-        public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
-        public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Finds and calls message methods (any visibility) the way the engine does.</summary>
@@ -128,13 +108,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void SendArg(MonoBehaviour target, string name, object arg)
-        {
-            var m = Find(target.GetType(), name, 1) ?? Find(target.GetType(), name, 0);
-            if (m == null) return;
-            Invoke(target, m, m.GetParameters().Length == 1 ? new[] { arg } : null);
-        }
-
         internal static object Invoke(Object target, MethodInfo m, object[] args)
         {
             try
@@ -163,9 +136,7 @@ namespace UnityEngine
         internal bool m_done;
         internal int m_waitFrame;
         internal float m_waitUntil = -1f;
-        internal float m_waitUntilReal = -1f;
         internal bool m_waitFixed;
-        internal bool m_waitEndOfFrame;
         internal Coroutine m_waitFor;
     }
 
@@ -175,60 +146,7 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_Seconds = seconds; }
     }
 
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float m_until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_until < 0f) m_until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < m_until) return true;
-                m_until = -1f;
-                return false;
-            }
-        }
-    }
-
     public sealed class WaitForFixedUpdate : YieldInstruction
     {
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    /// <summary>A yield value the coroutine waits on while keepWaiting is true.</summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
-    /// <summary>An asynchronous operation; here always finished.</summary>
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
     }
 }

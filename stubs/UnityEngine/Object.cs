@@ -1,13 +1,10 @@
 // Stand-in for the engine's Object base class, written from this project's callers.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
@@ -18,7 +15,6 @@ namespace UnityEngine
         internal static readonly HashSet<Object> s_live = new HashSet<Object>();
         internal int m_id;
         internal bool m_destroyed;
-        internal bool m_dontDestroy;
         string m_name = "";
 
         public Object()
@@ -28,7 +24,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => m_id;
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && !Alive(this));
@@ -58,9 +53,9 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             obj.DestroyNow();
         }
+        /// <summary>There is one scene and it never unloads, so this keeps nothing special.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
-            if (Alive(target)) target.m_dontDestroy = true;
         }
 
         /// <summary>Destroys the object now (components and children first for a GameObject).</summary>
@@ -77,15 +72,12 @@ namespace UnityEngine
             => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (T)Instantiate((Object)original, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)Instantiate((Object)original, position, rotation, parent);
 
         public static Object Instantiate(Object original)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             return CloneAny(original, null, null, null, false);
         }
-        public static Object Instantiate(Object original, Transform parent) => Instantiate(original, parent, false);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -95,11 +87,6 @@ namespace UnityEngine
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             return CloneAny(original, null, position, rotation, true);
-        }
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            return CloneAny(original, parent, position, rotation, true);
         }
 
         static Object CloneAny(Object original, Transform parent, Vector3? pos, Quaternion? rot, bool worldStays)
@@ -111,7 +98,7 @@ namespace UnityEngine
                 copy.name = original.name + "(Clone)";
                 if (copy is ScriptableObject)
                 {
-                    Cloning.Remap(copy, new System.Collections.Generic.Dictionary<Object, Object>());
+                    Cloning.Remap(copy, new Dictionary<Object, Object>());
                     Messages.Call(copy, "Awake");
                     Messages.Call(copy, "OnEnable");
                 }
@@ -135,18 +122,12 @@ namespace UnityEngine
         internal static int NextId() => s_nextId++;
 
         // ---- finding ----
-        internal static IEnumerable<Object> LiveObjects() => s_live.ToList();
-
         static bool Reachable(Object o, bool includeInactive)
         {
             if (o.m_destroyed) return false;
             if (includeInactive) return true;
             if (o is GameObject g) return g.activeInHierarchy;
-            if (o is Component c)
-            {
-                if (c.m_gameObject == null || !c.m_gameObject.activeInHierarchy) return false;
-                if (c is Behaviour b && !b.enabled) return false;
-            }
+            if (o is Component c) return c.m_gameObject != null && c.m_gameObject.activeInHierarchy;
             return true;
         }
 
@@ -157,22 +138,8 @@ namespace UnityEngine
             var list = s_live.OfType<T>().Where(o => Reachable(o, findObjectsInactive == FindObjectsInactive.Include));
             return list.OrderBy(o => o.m_id).ToArray();
         }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => FindObjectsByType(type, FindObjectsInactive.Exclude, sortMode);
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => s_live.Where(o => type.IsInstanceOfType(o) && Reachable(o, findObjectsInactive == FindObjectsInactive.Include)).OrderBy(o => o.m_id).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-            => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.InstanceID);
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindFirstObjectByType<T>(findObjectsInactive);
     }
 }

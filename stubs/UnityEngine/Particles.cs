@@ -8,19 +8,11 @@ namespace UnityEngine
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
     public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, Donut = 17, Rectangle = 18 }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
-        public Material trailMaterial { get; set; }
-        public Mesh mesh { get; set; }
-        public float lengthScale { get; set; } = 2f;
-        public float velocityScale { get; set; }
-        public float sortingFudge { get; set; }
     }
 
     /// <summary>Particle settings kept as values; Play and Stop track the playing state.</summary>
@@ -31,28 +23,13 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-            public AnimationCurve curveMin { get; set; }
             public AnimationCurve curveMax { get; set; }
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
-            public float Evaluate(float time) => Evaluate(time, 1f);
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constantMax;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    case ParticleSystemCurveMode.Curve: return (curveMax?.Evaluate(time) ?? 0f) * curveMultiplier;
-                    default: return Mathf.Lerp(curveMin?.Evaluate(time) ?? 0f, curveMax?.Evaluate(time) ?? 0f, lerpFactor) * curveMultiplier;
-                }
-            }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -70,17 +47,6 @@ namespace UnityEngine
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
-            public Color Evaluate(float time) => Evaluate(time, 1f);
-            public Color Evaluate(float time, float lerpFactor)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemGradientMode.Color: return colorMax;
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(colorMin, colorMax, lerpFactor);
-                    case ParticleSystemGradientMode.TwoGradients: return Color.Lerp(gradientMin?.Evaluate(time) ?? Color.white, gradientMax?.Evaluate(time) ?? Color.white, lerpFactor);
-                    default: return gradientMax?.Evaluate(mode == ParticleSystemGradientMode.RandomColor ? lerpFactor : time) ?? Color.white;
-                }
-            }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
@@ -90,30 +56,21 @@ namespace UnityEngine
             public float time { get; set; }
             public MinMaxCurve count { get; set; }
             public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
             public float probability { get; set; }
             public Burst(float _time, short _count) : this() { time = _time; count = _count; cycleCount = 1; probability = 1f; }
-            public Burst(float _time, float _count) : this() { time = _time; count = _count; cycleCount = 1; probability = 1f; }
-            public Burst(float _time, short _minCount, short _maxCount) : this() { time = _time; count = new MinMaxCurve(_minCount, _maxCount); cycleCount = 1; probability = 1f; }
         }
 
         // ---- values (fields so Instantiate copies them) ----
         internal float m_duration = 5f;
         internal bool m_loop = true;
-        internal bool m_playOnAwake = true;
         internal int m_maxParticles = 1000;
-        internal MinMaxCurve m_startLifetime = 5f, m_startSpeed = 5f, m_startSize = 1f, m_startRotation = 0f, m_startDelay = 0f, m_gravityModifier = 0f;
+        internal MinMaxCurve m_startLifetime = 5f, m_startSpeed = 5f, m_startSize = 1f, m_startRotation = 0f, m_gravityModifier = 0f;
         internal MinMaxGradient m_startColor = Color.white;
         internal ParticleSystemSimulationSpace m_simulationSpace;
-        internal ParticleSystemScalingMode m_scalingMode = ParticleSystemScalingMode.Local;
-        internal float m_simulationSpeed = 1f;
-        internal bool m_emissionEnabled = true;
-        internal MinMaxCurve m_rateOverTime = 10f, m_rateOverDistance = 0f;
+        internal MinMaxCurve m_rateOverTime = 10f;
         internal Burst[] m_bursts = new Burst[0];
-        internal bool m_shapeEnabled = true;
         internal ParticleSystemShapeType m_shapeType = ParticleSystemShapeType.Cone;
-        internal float m_radius = 1f, m_angle = 25f;
-        internal Vector3 m_shapeScale = Vector3.one, m_shapePosition;
+        internal float m_radius = 1f;
         internal bool m_limitEnabled;
         internal MinMaxCurve m_limit = 1f;
         internal float m_dampen;
@@ -134,12 +91,6 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => m_playing && (m_loop || Time.time < m_playStart + m_duration + m_startLifetime.constantMax);
-        public bool isEmitting => isPlaying;
-        public bool isStopped => !isPlaying;
-        public bool isPaused => false;
-        public int particleCount => 0;
-        public float time => m_playing ? Time.time - m_playStart : 0f;
         public void Play() => Play(true);
         public void Play(bool withChildren)
         {
@@ -147,22 +98,11 @@ namespace UnityEngine
             m_playStart = Time.time;
             if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>()) if (c != this) c.Play(false);
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             m_playing = false;
             if (withChildren) foreach (var c in GetComponentsInChildren<ParticleSystem>(true)) if (c != this) c.Stop(false, stopBehavior);
         }
-        public void Pause() { }
-        public void Pause(bool withChildren) { }
-        public void Clear() { }
-        public void Clear(bool withChildren) { }
-        public void Emit(int count) { }
-        public void Simulate(float t) { }
-        public void Simulate(float t, bool withChildren, bool restart) { }
-        public bool IsAlive() => isPlaying;
-        public bool IsAlive(bool withChildren) => isPlaying;
 
         public struct MainModule
         {
@@ -170,46 +110,30 @@ namespace UnityEngine
             internal MainModule(ParticleSystem ps) { m_ps = ps; }
             public float duration { get => m_ps.m_duration; set => m_ps.m_duration = value; }
             public bool loop { get => m_ps.m_loop; set => m_ps.m_loop = value; }
-            public bool playOnAwake { get => m_ps.m_playOnAwake; set => m_ps.m_playOnAwake = value; }
             public int maxParticles { get => m_ps.m_maxParticles; set => m_ps.m_maxParticles = value; }
             public MinMaxCurve startLifetime { get => m_ps.m_startLifetime; set => m_ps.m_startLifetime = value; }
             public MinMaxCurve startSpeed { get => m_ps.m_startSpeed; set => m_ps.m_startSpeed = value; }
             public MinMaxCurve startSize { get => m_ps.m_startSize; set => m_ps.m_startSize = value; }
             public MinMaxCurve startRotation { get => m_ps.m_startRotation; set => m_ps.m_startRotation = value; }
-            public MinMaxCurve startDelay { get => m_ps.m_startDelay; set => m_ps.m_startDelay = value; }
             public MinMaxCurve gravityModifier { get => m_ps.m_gravityModifier; set => m_ps.m_gravityModifier = value; }
             public MinMaxGradient startColor { get => m_ps.m_startColor; set => m_ps.m_startColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => m_ps.m_simulationSpace; set => m_ps.m_simulationSpace = value; }
-            public ParticleSystemScalingMode scalingMode { get => m_ps.m_scalingMode; set => m_ps.m_scalingMode = value; }
-            public float simulationSpeed { get => m_ps.m_simulationSpeed; set => m_ps.m_simulationSpeed = value; }
-            public float startLifetimeMultiplier { get => m_ps.m_startLifetime.constantMax; set { var c = m_ps.m_startLifetime; c.constantMax = value; m_ps.m_startLifetime = c; } }
-            public float startSizeMultiplier { get => m_ps.m_startSize.constantMax; set { var c = m_ps.m_startSize; c.constantMax = value; m_ps.m_startSize = c; } }
-            public float startSpeedMultiplier { get => m_ps.m_startSpeed.constantMax; set { var c = m_ps.m_startSpeed; c.constantMax = value; m_ps.m_startSpeed = c; } }
         }
 
         public struct EmissionModule
         {
             readonly ParticleSystem m_ps;
             internal EmissionModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.m_emissionEnabled; set => m_ps.m_emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => m_ps.m_rateOverTime; set => m_ps.m_rateOverTime = value; }
-            public float rateOverTimeMultiplier { get => m_ps.m_rateOverTime.constantMax; set { var c = m_ps.m_rateOverTime; c.constantMax = value; m_ps.m_rateOverTime = c; } }
-            public MinMaxCurve rateOverDistance { get => m_ps.m_rateOverDistance; set => m_ps.m_rateOverDistance = value; }
-            public int burstCount { get => m_ps.m_bursts.Length; set => Array.Resize(ref m_ps.m_bursts, value); }
             public void SetBursts(Burst[] bursts) => m_ps.m_bursts = (Burst[])bursts.Clone();
-            public int GetBursts(Burst[] bursts) { Array.Copy(m_ps.m_bursts, bursts, Math.Min(bursts.Length, m_ps.m_bursts.Length)); return m_ps.m_bursts.Length; }
         }
 
         public struct ShapeModule
         {
             readonly ParticleSystem m_ps;
             internal ShapeModule(ParticleSystem ps) { m_ps = ps; }
-            public bool enabled { get => m_ps.m_shapeEnabled; set => m_ps.m_shapeEnabled = value; }
             public ParticleSystemShapeType shapeType { get => m_ps.m_shapeType; set => m_ps.m_shapeType = value; }
             public float radius { get => m_ps.m_radius; set => m_ps.m_radius = value; }
-            public float angle { get => m_ps.m_angle; set => m_ps.m_angle = value; }
-            public Vector3 scale { get => m_ps.m_shapeScale; set => m_ps.m_shapeScale = value; }
-            public Vector3 position { get => m_ps.m_shapePosition; set => m_ps.m_shapePosition = value; }
         }
 
         public struct LimitVelocityOverLifetimeModule

@@ -1,0 +1,16 @@
+using Xunit;
+
+namespace VCC.Tests.Boot
+{
+    /// <summary>The start: the host boots the world and the plug-in and runs console lines through it.</summary>
+    public class StartTests
+    {
+        [Fact]
+        public void ConsoleLinesReachTheCommandOnceBooted()
+        {
+            string reply = Play.Run("vcc version", "vcc validate");
+            Assert.Contains("ValheimCreatureCollector 1.0.0", reply);
+            Assert.Contains("validate: OK", reply);
+        }
+    }
+}
