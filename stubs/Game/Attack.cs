@@ -39,6 +39,7 @@ public class Attack
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
     public Character m_target;
+    public ItemDrop.ItemData m_ammoItem;
     public bool m_done;
 
     public Attack Clone() => (Attack)MemberwiseClone();
@@ -54,6 +55,17 @@ public class Attack
         m_weapon = weapon;
         m_target = target;
         m_done = false;
+        if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
+        {
+            // The worn ammo if it fits the weapon, else the first that does in the inventory.
+            m_ammoItem = character.m_ammoItem != null && character.m_ammoItem.m_shared.m_ammoType == weapon.m_shared.m_ammoType
+                && character.GetInventory().ContainsItem(character.m_ammoItem) ? character.m_ammoItem
+                : character.GetInventory().GetAllItems().Find(i => i.m_shared.m_ammoType == weapon.m_shared.m_ammoType && i != weapon);
+            if (m_ammoItem == null)
+            {
+                return false;
+            }
+        }
         if (character.m_zanim != null && !string.IsNullOrEmpty(m_attackAnimation))
         {
             character.m_zanim.SetTrigger(m_attackAnimation);
@@ -119,6 +131,10 @@ public class Attack
     {
         HitData hit = new HitData();
         hit.m_damage = m_weapon.GetDamage();
+        if (m_ammoItem != null)
+        {
+            hit.m_damage.Add(m_ammoItem.GetDamage());
+        }
         hit.m_damage.Modify(m_damageMultiplier);
         hit.m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier;
         hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
@@ -131,8 +147,9 @@ public class Attack
         hit.m_itemWorldLevel = (byte)m_weapon.m_worldLevel;
         hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
         hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
-        StatusEffect se = m_weapon.m_shared.m_attackStatusEffect;
-        if (se != null && UnityEngine.Random.Range(0f, 1f) < m_weapon.m_shared.m_attackStatusEffectChance)
+        ItemDrop.ItemData.SharedData carrier = m_ammoItem != null && m_ammoItem.m_shared.m_attackStatusEffect != null ? m_ammoItem.m_shared : m_weapon.m_shared;
+        StatusEffect se = carrier.m_attackStatusEffect;
+        if (se != null && UnityEngine.Random.Range(0f, 1f) < carrier.m_attackStatusEffectChance)
         {
             hit.m_statusEffectHash = se.NameHash();
         }
@@ -144,9 +161,20 @@ public class Attack
 
     void FireProjectile()
     {
-        if (m_attackProjectile == null)
+        // Shot ammo flies as its own projectile, and one of it is used up.
+        GameObject projectilePrefab = m_ammoItem != null && m_ammoItem.m_shared.m_attack.m_attackProjectile != null
+            ? m_ammoItem.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if (projectilePrefab == null)
         {
             return;
+        }
+        if (m_ammoItem != null)
+        {
+            if (m_ammoItem.m_stack <= 1 && m_character.IsItemEquiped(m_ammoItem))
+            {
+                m_character.UnequipItem(m_ammoItem, false);
+            }
+            m_character.GetInventory().RemoveOneItem(m_ammoItem);
         }
         Vector3 origin = m_character.GetEyePoint() + m_character.transform.forward * 0.5f;
         Vector3 dir = m_character.GetLookDir();
@@ -156,14 +184,14 @@ public class Attack
         }
         for (int i = 0; i < Mathf.Max(1, m_projectiles); i++)
         {
-            GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, origin, Quaternion.LookRotation(dir));
+            GameObject go = UnityEngine.Object.Instantiate(projectilePrefab, origin, Quaternion.LookRotation(dir));
             Projectile projectile = go.GetComponent<Projectile>();
             if (projectile != null)
             {
                 // Aimed a little up so gravity brings it down on the target.
                 float flight = m_target != null ? Vector3.Distance(m_target.GetCenterPoint(), origin) / Mathf.Max(0.1f, m_projectileVel) : 0f;
                 Vector3 velocity = dir * m_projectileVel + Vector3.up * (Mathf.Max(0f, projectile.m_gravity) * flight * 0.5f);
-                projectile.Setup(m_character, velocity, m_attackHitNoise, CreateHitData(), m_weapon, null);
+                projectile.Setup(m_character, velocity, m_attackHitNoise, CreateHitData(), m_weapon, m_ammoItem);
             }
         }
         if (m_character.IsPlayer())

@@ -414,15 +414,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
-        if (m_isDead)
-        {
-            return;
-        }
         m_isDead = true;
         m_deathEffects?.Create(transform.position, transform.rotation, transform);
         if (m_boss && ZRoutedRpc.instance != null)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RPC_RegisterKill", m_name);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RegisterKill", m_name);
         }
         GetComponent<CharacterDrop>()?.OnDeath();
         if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid())

@@ -23,6 +23,8 @@ public class Game : MonoBehaviour
     void Awake()
     {
         instance = this;
+        // The nameplates belong to the game scene, which loads after the plug-ins.
+        if (EnemyHud.instance == null) new GameObject("_EnemyHud").AddComponent<EnemyHud>();
     }
 
     void OnDestroy()
@@ -69,7 +71,6 @@ public class Game : MonoBehaviour
         main.AddComponent<Tutorial>();
         var gui = new GameObject("_GameGui");
         gui.AddComponent<Hud>();
-        gui.AddComponent<EnemyHud>();
         gui.AddComponent<MessageHud>();
         gui.AddComponent<Minimap>();
         gui.AddComponent<Chat>();

@@ -329,6 +329,15 @@ public class Humanoid : Character
         {
             return;
         }
+        // From the hotbar, the item is offered first to what the crosshair names (a saddle to a creature).
+        GameObject hover = !fromInventoryGui && this is Player user ? user.GetHoverObject() : null;
+        foreach (MonoBehaviour mb in hover != null ? hover.GetComponentsInParent<MonoBehaviour>(false) : new MonoBehaviour[0])
+        {
+            if (mb is Interactable target && mb.isActiveAndEnabled && target.UseItem(this, item))
+            {
+                return;
+            }
+        }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             if (this is Player player)

@@ -57,6 +57,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxAdrenaline;
             public StatusEffect m_fullAdrenalineSE;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
+            public string m_ammoType = "";
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;

@@ -96,6 +96,15 @@ public class Player : Humanoid
         {
             UpdateHover();
         }
+        // The attack inputs that SetControls stored start the attack.
+        if (m_attack && CanMove())
+        {
+            StartAttack(m_hoveringCreature, false);
+        }
+        else if (m_secondaryAttack && CanMove())
+        {
+            StartAttack(m_hoveringCreature, true);
+        }
     }
 
     public static List<Player> GetAllPlayers() => s_players;
@@ -193,7 +202,8 @@ public class Player : Humanoid
 
     public void OnSkillLevelup(Skills.SkillType skill, float level)
     {
-        Message(MessageHud.MessageType.TopLeft, "Skill improved " + skill + " (" + (int)level + ")");
+        string name = Localization.instance.m_translations.TryGetValue("skill_" + skill.ToString().ToLowerInvariant(), out string word) ? word : skill.ToString();
+        Message(MessageHud.MessageType.TopLeft, "Skill improved " + name + " (" + (int)level + ")");
     }
 
     // ---- stamina ----
@@ -342,7 +352,7 @@ public class Player : Humanoid
         return !open && !m_isDead;
     }
 
-    /// <summary>The controls of one frame; attack starts an attack, a doodad controller gets the steering.</summary>
+    /// <summary>The controls of one frame: the attack inputs are kept for Update, a doodad controller gets the steering.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -367,14 +377,6 @@ public class Player : Humanoid
             {
                 Jump();
             }
-        }
-        if (m_attack && CanMove())
-        {
-            StartAttack(m_hoveringCreature, false);
-        }
-        else if (m_secondaryAttack && CanMove())
-        {
-            StartAttack(m_hoveringCreature, true);
         }
     }
 

@@ -68,6 +68,29 @@ public class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context?.AddString("Dev commands: " + m_cheat);
         });
+        new ConsoleCommand("spawn", "spawn [name] [amount] [level]: puts things on the ground in front of you", args =>
+        {
+            Player p = Player.m_localPlayer;
+            GameObject prefab = args.Length > 1 && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(args[1]) : null;
+            if (p == null || prefab == null)
+            {
+                args.Context?.AddString("Missing object " + (args.Length > 1 ? args[1] : ""));
+                return;
+            }
+            int left = args.Length > 2 && int.TryParse(args[2], out int a) ? Mathf.Max(1, a) : 1;
+            Vector3 at = p.transform.position + p.transform.forward * 2f;
+            at.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(at) : at.y;
+            while (left > 0)
+            {
+                GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+                ItemDrop drop = go.GetComponent<ItemDrop>();
+                int n = drop != null ? Mathf.Min(left, Mathf.Max(1, drop.m_itemData.m_shared.m_maxStackSize)) : 1;
+                drop?.SetStack(n);
+                if (args.Length > 3 && int.TryParse(args[3], out int level)) go.GetComponent<Character>()?.SetLevel(level);
+                left -= n;
+            }
+            args.Context?.AddString("Spawning object " + args[1]);
+        }, true);
         new ConsoleCommand("help", "shows the commands", args =>
         {
             foreach (ConsoleCommand c in commands.Values.OrderBy(c => c.Command))
@@ -135,6 +158,12 @@ public class Console : Terminal
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
+
+    // F5 shows and hides the console window.
+    void Update()
+    {
+        if (ZInput.GetKeyDown(KeyCode.F5, false)) m_visible = !m_visible;
+    }
 
     public void Print(string text) => AddString(text);
 }

@@ -30,7 +30,7 @@ namespace VccHost
         static readonly string[] Materials =
         {
             "Wood", "Resin", "LeatherScraps", "Amber", "Crystal", "Dandelion", "Feathers", "Ruby", "AmberPearl",
-            "SilverNecklace", "Barley", "Wisp", "SaddleLox",
+            "SilverNecklace", "Barley", "Wisp", "SaddleLox", "ChickenEgg",
         };
 
         static readonly string[] Effects =
@@ -57,6 +57,7 @@ namespace VccHost
             Items();
             Pieces();
             foreach (string fx in Effects) Register(Prefab(fx, false));
+            Word("$hud_rename", "Rename");
 
             var spawns = new List<SpawnSystem.SpawnData>();
             foreach (var w in Wild)
@@ -65,17 +66,29 @@ namespace VccHost
                 Biome biome = biomes[Math.Min(w.band, biomes.Length - 1)];
                 spawns.Add(new SpawnSystem.SpawnData { m_name = w.prefab, m_prefab = go, m_biome = biome, m_maxSpawned = 2, m_spawnInterval = 30f, m_spawnChance = 50f, m_maxLevel = 3 });
             }
-            Creature("Eikthyr", 500f, Character.Faction.Boss).GetComponent<Character>().m_boss = true;
+            Character eikthyr = Creature("Eikthyr", 500f, Character.Faction.Boss).GetComponent<Character>();
+            eikthyr.m_boss = true;
+            GameObject ragdoll = Prefab("Eikthyr_ragdoll", false);
+            ragdoll.AddComponent<Ragdoll>();
+            eikthyr.m_deathEffects.m_effectPrefabs = new[]
+            {
+                new EffectList.EffectData { m_prefab = Register(Prefab("vfx_eikthyr_death", false)) },
+                new EffectList.EffectData { m_prefab = Register(ragdoll) },
+            };
             Grows(Creature("Boar_piggy", 5f, Character.Faction.AnimalsVeg), "Boar");
             Grows(Creature("Lox_Calf", 200f, Character.Faction.PlainsMonsters), "Lox");
             Creature("Dverger", 100f, Character.Faction.Dverger).AddComponent<VisEquipment>();
             ZNetScene.instance.GetPrefab("Boar").AddComponent<Tameable>();
+            ZNetScene.instance.GetPrefab("Boar").AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("LeatherScraps"), m_amountMax = 2 });
             Saddle(ZNetScene.instance.GetPrefab("Lox"));
 
             GameObject player = Prefab("Player");
-            player.AddComponent<Rigidbody>();
+            player.layer = LayerMask.NameToLayer("character");
+            player.AddComponent<Rigidbody>().mass = 50f;
             player.AddComponent<CapsuleCollider>();
-            player.AddComponent<Player>().m_name = Word("$player", "Human");
+            Player body = player.AddComponent<Player>();
+            body.m_name = Word("$player", "Human");
+            body.m_unarmedWeapon = ObjectDB.instance.GetItemPrefab("PlayerUnarmed").GetComponent<ItemDrop>();
             player.AddComponent<PlayerController>();
             player.AddComponent<VisEquipment>();
             Register(player);
@@ -90,7 +103,13 @@ namespace VccHost
             // Locations: the start at the origin, each champion's altar in its biome.
             ZoneSystem.instance.RegisterLocation(Prefab("StartTemple", false), biomes[0], true, 1, true);
             string[] altars = { "Eikthyrnir", "GDKing", "GoblinKing" };
-            for (int i = 0; i < altars.Length; i++) ZoneSystem.instance.RegisterLocation(Prefab(altars[i], false), biomes[Math.Min(i, biomes.Length - 1)]);
+            for (int i = 0; i < altars.Length; i++)
+            {
+                // A boss altar: its offering bowl at the middle.
+                GameObject altar = Prefab(altars[i], false);
+                Child(altar, "offeraltar", Vector3.zero).AddComponent<OfferingBowl>();
+                ZoneSystem.instance.RegisterLocation(altar, biomes[Math.Min(i, biomes.Length - 1)]);
+            }
         }
 
         static string Embedded(Assembly asm, string file)
@@ -106,7 +125,15 @@ namespace VccHost
             Item("Raspberry", ItemType.Consumable, 50);
             Item("MeadHealthMinor", ItemType.Consumable, 10);
             Item("TrinketBronzeHealth", ItemType.Trinket);
-            Item("ArrowWood", ItemType.Ammo, 100);
+            ItemDrop.ItemData.SharedData arrow = Item("ArrowWood", ItemType.Ammo, 100);
+            arrow.m_ammoType = "$ammo_arrows";
+            arrow.m_damages.m_pierce = 22f;
+            arrow.m_attack.m_attackProjectile = Projectile("arrow_wood_projectile");
+            ItemDrop.ItemData.SharedData bow = Item("Bow", ItemType.Bow);
+            bow.m_ammoType = "$ammo_arrows";
+            bow.m_skillType = Skills.SkillType.Bows;
+            bow.m_attack.m_attackType = Attack.AttackType.Projectile;
+            bow.m_attack.m_projectileVel = 30f;
             Item("Wishbone", ItemType.Utility);
             foreach (string h in new[] { "Hair1", "Hair2", "Beard1" }) Item(h, ItemType.Customization);
             Item("ArmorLeatherChest", ItemType.Chest).m_armor = 4f;
@@ -114,10 +141,15 @@ namespace VccHost
             Item("HelmetLeather", ItemType.Helmet).m_armor = 2f;
             Item("ShieldWood", ItemType.Shield);
             Item("Club", ItemType.OneHandedWeapon).m_damages.m_blunt = 12f;
+            ItemDrop.ItemData.SharedData fists = Item("PlayerUnarmed", ItemType.OneHandedWeapon);
+            fists.m_attack.m_attackType = Attack.AttackType.Horizontal;
+            fists.m_damages.m_blunt = 6f;
+            fists.m_skillType = Skills.SkillType.Unarmed;
 
             ItemDrop.ItemData.SharedData bomb = Item("BombOoze", ItemType.OneHandedWeapon, 20);
             bomb.m_attack.m_attackType = Attack.AttackType.Projectile;
             bomb.m_attack.m_attackProjectile = Projectile("bombooze_projectile");
+            bomb.m_attack.m_consumeItem = true;
             bomb.m_damages.m_poison = 20f;
 
             ItemDrop.ItemData.SharedData bite = Item("boar_base_attack", ItemType.OneHandedWeapon);
@@ -156,6 +188,7 @@ namespace VccHost
             GameObject go = Prefab(name);
             go.AddComponent<Rigidbody>();
             go.AddComponent<BoxCollider>();
+            Child(go, "model", Vector3.zero).AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             ItemDrop drop = go.AddComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData sh = drop.m_itemData.m_shared;
             sh.m_name = Word("$item_" + name.ToLowerInvariant(), Shown(name));
@@ -179,10 +212,12 @@ namespace VccHost
         static GameObject Creature(string name, float hp, Character.Faction faction, params string[] items)
         {
             GameObject go = Prefab(name);
-            go.AddComponent<Rigidbody>();
+            go.layer = LayerMask.NameToLayer("character");
+            go.AddComponent<Rigidbody>().mass = 50f;
             go.AddComponent<CapsuleCollider>();
             GameObject visual = Child(go, "Visual", Vector3.zero);
             visual.AddComponent<Animator>();
+            Child(visual, "body", Vector3.zero).AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             Humanoid h = go.AddComponent<Humanoid>();
             h.m_name = Word("$enemy_" + name.ToLowerInvariant(), Shown(name));
             h.m_health = hp;

@@ -31,7 +31,7 @@ namespace VccHost
         /// Builds the world, loads every plug-in of VCC.dll, raises OnVanillaPrefabsAvailable, runs
         /// Game.Start, spawns the locations and the local player (loading the saved character).
         /// </summary>
-        public static void Boot(string dataDir)
+        public static void Boot(string dataDir, bool towerDefense = false)
         {
             if (s_out != null) throw new InvalidOperationException("The world boots once per process.");
             s_out = new Tee(System.Console.Out);
@@ -42,6 +42,13 @@ namespace VccHost
 
             Assembly vcc = Assembly.Load("VCC");
             Content.Build(vcc);
+            if (towerDefense)
+            {
+                // The other plug-in, listed under the GUID that Compat looks for.
+                var td = new GameObject("TowerDefense");
+                Object.DontDestroyOnLoad(td);
+                Chainloader.PluginInfos[VCC.Core.Compat.TowerDefenseGuid] = td.AddComponent<VTD.TowerDefensePlugin>().Info;
+            }
             LoadPlugins(vcc);
             Jotunn.Managers.PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
 
@@ -121,17 +128,165 @@ namespace VccHost
                     Frames(2);
                     break;
                 case "/click":
+                    // "@X,Y": a click at that screen point (a picture with no text, such as a lock).
+                    string[] point = arg.StartsWith("@") ? arg.Substring(1).Split(',') : null;
+                    if (point != null && point.Length == 2 && float.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float cx)
+                        && float.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float cy))
+                    {
+                        EngineLoop.MousePosition = new Vector2(cx, cy);
+                        EngineLoop.Click("");
+                        Frames(2);
+                        break;
+                    }
                     // The exact text, else the first drawn text that starts with it ("Party" for "Party (0)").
                     DrawnText hit = EngineLoop.Screen.FirstOrDefault(d => d.Text == arg) ?? EngineLoop.Screen.FirstOrDefault(d => d.Text.StartsWith(arg));
                     if (hit == null) System.Console.WriteLine("[Host] nothing drawn reads '" + arg + "'");
                     EngineLoop.Click(hit?.Text ?? arg);
                     Frames(2);
                     break;
+                case "/type":
+                    // The game's own text box takes the line as typed and entered; otherwise the keyboard's text stream gets it.
+                    if (TextInput.IsVisible()) TextInput.instance.Submit(arg);
+                    else EngineLoop.TypeText(arg);
+                    Frames(2);
+                    break;
+                case "/pad":
+                    // A gamepad is plugged in.
+                    EngineLoop.PlugGamepad();
+                    Frames(1);
+                    break;
+                case "/button":
+                {
+                    // Pad controls pressed together ("leftTrigger+buttonNorth"): for one frame, or held N seconds ("rightStick/down 1").
+                    string[] bw = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    string[] names = bw.Length > 0 ? bw[0].Split('+') : new string[0];
+                    float hold = bw.Length > 1 ? float.Parse(bw[1], CultureInfo.InvariantCulture) : 0f;
+                    if (names.Length == 0 || !names.All(n => hold > 0f ? EngineLoop.HoldButton(n) : EngineLoop.PressButton(n)))
+                        System.Console.WriteLine("[Host] no pad button '" + arg + "' (plug one in with /pad)");
+                    if (hold > 0f)
+                    {
+                        EngineLoop.Run(hold);
+                        foreach (string n in names) EngineLoop.ReleaseButton(n);
+                    }
+                    Frames(2);
+                    break;
+                }
                 case "/screen":
                     foreach (DrawnText d in EngineLoop.Screen)
                     {
                         System.Console.WriteLine(FormattableString.Invariant($"  {d.Kind} ({d.Rect.x:0},{d.Rect.y:0},{d.Rect.width:0},{d.Rect.height:0}) {d.Text}"));
                     }
+                    // The HUD's own texts and pictures (nameplates and what hangs on them), by their place in the hierarchy.
+                    foreach (var g in Object.FindObjectsByType<UnityEngine.UI.Graphic>(FindObjectsSortMode.InstanceID))
+                    {
+                        string shown = g is TMPro.TMP_Text t ? System.Text.RegularExpressions.Regex.Replace(t.text, "<[^<>]*>", "")
+                            : g is UnityEngine.UI.Image i && i.sprite != null ? "[" + i.sprite.name + "]" : "";
+                        if (g.enabled && shown.Length > 0) System.Console.WriteLine("  Hud (" + HudPath(g.transform) + ") " + shown);
+                    }
+                    break;
+                case "/equip":
+                    Equip(arg);
+                    break;
+                case "/build":
+                {
+                    // The hammer: its piece table's piece of that name, placed on the ground two metres ahead.
+                    Player me = Player.m_localPlayer;
+                    PieceTable table = ZNetScene.instance.GetPrefab("_HammerPieceTable")?.GetComponent<PieceTable>();
+                    Piece piece = table?.m_pieces.FirstOrDefault(g => g != null && g.name == arg)?.GetComponent<Piece>();
+                    if (me == null || piece == null)
+                    {
+                        System.Console.WriteLine("[Host] the hammer has no piece '" + arg + "'");
+                        break;
+                    }
+                    Vector3 at = me.transform.position + me.transform.forward * 2f;
+                    at.y = ZoneSystem.instance.GetGroundHeight(at);
+                    System.Console.WriteLine(me.PlacePiece(piece, at, me.transform.rotation) ? "[Host] built " + arg : "[Host] can't build " + arg + " here");
+                    Frames(1);
+                    break;
+                }
+                case "/look":
+                    Look(arg);
+                    break;
+                case "/attack":
+                {
+                    // The attack button: the wielded weapon's attack at what the crosshair names.
+                    Player me = Player.m_localPlayer;
+                    if (me == null || !me.StartAttack(me.GetHoverCreature(), arg == "alt"))
+                    {
+                        System.Console.WriteLine("[Host] no attack started");
+                    }
+                    Frames(1);
+                    break;
+                }
+                case "/use":
+                {
+                    // The use key on what the crosshair names.
+                    Player me = Player.m_localPlayer;
+                    if (arg.Length > 0 && arg != "alt")
+                    {
+                        // "/use ITEM": the hotbar's use of an inventory item (Humanoid.UseItem), offered to what the crosshair names first.
+                        ItemDrop.ItemData held = me?.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                        if (held == null) System.Console.WriteLine("[Host] no '" + arg + "' in the inventory");
+                        else me.UseItem(null, held, false);
+                        Frames(1);
+                        break;
+                    }
+                    if (me != null && me.GetDoodadController() != null)
+                    {
+                        // Riding or steering: the use key lets go of it.
+                        me.StopDoodadControl();
+                        Frames(1);
+                        break;
+                    }
+                    GameObject at = me?.GetHoverObject();
+                    if (at == null) System.Console.WriteLine("[Host] nothing to use here");
+                    else if (!me.Interact(at, false, arg == "alt")) System.Console.WriteLine("[Host] " + Utils.GetPrefabName(at) + " did nothing");
+                    Frames(1);
+                    break;
+                }
+                case "/consume":
+                {
+                    // The hotbar's use of a consumable: Player.ConsumeItem with the inventory's item.
+                    Player me = Player.m_localPlayer;
+                    ItemDrop.ItemData item = me?.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == arg);
+                    if (item == null) System.Console.WriteLine("[Host] no '" + arg + "' in the inventory");
+                    else if (!me.ConsumeItem(me.GetInventory(), item)) System.Console.WriteLine("[Host] not used");
+                    Frames(1);
+                    break;
+                }
+                case "/sleep":
+                    // A bed: lie down, the night passes, wake up.
+                    Player.m_localPlayer?.SetSleeping(true);
+                    Frames(1);
+                    Player.m_localPlayer?.SetSleeping(false);
+                    Frames(1);
+                    break;
+                case "/goto":
+                {
+                    // A distant teleport (a portal) to X Z on the ground.
+                    string[] xz = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Player me = Player.m_localPlayer;
+                    if (xz.Length < 2 || me == null) break;
+                    var to = new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), 0f, float.Parse(xz[1], CultureInfo.InvariantCulture));
+                    if (!me.TeleportTo(to, me.transform.rotation, true)) System.Console.WriteLine("[Host] can't teleport now");
+                    Frames(1);
+                    break;
+                }
+                case "/die":
+                {
+                    // A killing blow on the player, through the game's damage path.
+                    Player me = Player.m_localPlayer;
+                    var blow = new HitData();
+                    blow.m_damage.m_damage = me != null ? me.GetMaxHealth() * 10f : 0f;
+                    me?.Damage(blow);
+                    Frames(1);
+                    break;
+                }
+                case "/td":
+                    // The other plug-in's own switch into and out of its mode.
+                    VTD.Mode.ModeController.Active = arg == "on";
+                    System.Console.WriteLine("[Host] Tower Defense mode " + (VTD.Mode.ModeController.Active ? "on" : "off"));
+                    Frames(1);
                     break;
                 case "/save":
                     Game.instance.SavePlayerProfile(false);
@@ -146,6 +301,57 @@ namespace VccHost
                     System.Console.WriteLine("[Host] unknown line: " + w[0]);
                     break;
             }
+        }
+
+        static string HudPath(Transform t) => t.parent == null || t.parent.parent == null ? t.name : HudPath(t.parent) + "/" + t.name;
+
+        // Equips (or takes off) the inventory item with this prefab id (or shown name), as the inventory's use does.
+        static void Equip(string id)
+        {
+            Player me = Player.m_localPlayer;
+            ItemDrop.ItemData item = me?.GetInventory().GetAllItems().FirstOrDefault(i => (i.m_dropPrefab != null && i.m_dropPrefab.name == id)
+                || Localization.instance.Localize(i.m_shared.m_name) == id);
+            if (item == null)
+            {
+                System.Console.WriteLine("[Host] no '" + id + "' in the inventory");
+                return;
+            }
+            // As the inventory's use does: a worn item comes off.
+            string did = me.IsItemEquiped(item) ? "took off " : me.EquipItem(item) ? "equipped " : "can't equip ";
+            if (did == "took off ") me.UnequipItem(item);
+            System.Console.WriteLine("[Host] " + did + Localization.instance.Localize(item.m_shared.m_name));
+            Frames(1);
+        }
+
+        // Turns the player to face the nearest living character (else the nearest other world object) with this
+        // prefab or shown name; the crosshair then names it, as the game's hover does.
+        static void Look(string name)
+        {
+            Player me = Player.m_localPlayer;
+            Character target = Character.GetAllCharacters()
+                .Where(c => c != null && c != me && !c.IsDead()
+                    && (Utils.GetPrefabName(c.gameObject) == name || Localization.instance.Localize(c.m_name) == name))
+                .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).FirstOrDefault();
+            GameObject thing = target != null ? target.gameObject : Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                .Select(v => v.gameObject)
+                .Where(g => g != me.gameObject && (Utils.GetPrefabName(g) == name
+                    || g.GetComponents<MonoBehaviour>().OfType<Hoverable>().Any(h => Localization.instance.Localize(h.GetHoverName()) == name)))
+                .OrderBy(g => Vector3.Distance(g.transform.position, me.transform.position)).FirstOrDefault();
+            if (thing == null)
+            {
+                System.Console.WriteLine("[Host] no '" + name + "' around");
+                return;
+            }
+            me.SetLookDir((target != null ? target.GetCenterPoint() : thing.transform.position) - me.GetEyePoint());
+            Frames(1);
+            Character aimed = me.GetHoverCreature();
+            GameObject hover = me.GetHoverObject();
+            string shown = target != null ? (aimed != null ? Localization.instance.Localize(aimed.m_name) : "nothing")
+                : hover != null ? Utils.GetPrefabName(hover) : "nothing";
+            System.Console.WriteLine(FormattableString.Invariant($"[Host] looking at {shown} ({Vector3.Distance(thing.transform.position, me.transform.position):0.0} m)"));
+            // The crosshair's text: the hover text of what the player looks at.
+            Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+            if (hoverable != null) System.Console.WriteLine("[Hover] " + hoverable.GetHoverText().Replace("\n", " | "));
         }
 
         /// <summary>Standard output, also kept so RunLine can return what a line printed.</summary>

@@ -328,6 +328,7 @@ namespace Jotunn.Managers
                     m_description = skillConfig.Description ?? "",
                     m_increseStep = skillConfig.IncreaseStep,
                 };
+                Localization.instance.AddWord("skill_" + (int)type, skillConfig.Name ?? skillConfig.Identifier);
             }
             if (!_patched)
             {

@@ -3,11 +3,10 @@ using BepInEx;
 
 namespace VTD
 {
-    /// <summary>The other plug-in; the host adds it to a GameObject only when started with it.</summary>
-    [BepInPlugin(Guid, "TowerDefense", "1.0.0")]
+    /// <summary>The other plug-in; the host adds it to a GameObject only when started with it, and lists it under the GUID Compat looks for.</summary>
+    [BepInPlugin("standin.towerdefense", "TowerDefense", "1.0.0")]
     public class TowerDefensePlugin : BaseUnityPlugin
     {
-        public const string Guid = "com.noxious.valheimtowerdefense";
     }
 }
 

@@ -12,6 +12,7 @@
 //   Click(text)       pending click for the next frame: the mouse moves to that text's rect on the last Screen;
 //                     the first Button/Toggle drawn with that text answers true, or when none has it, the first
 //                     one whose rect holds the mouse (invisible buttons over labels). ClickAnswered tells.
+//                     Click("") clicks where MousePosition is.
 //   MousePosition     the GUI mouse position (screen pixels, y down); set it to hover.
 //   Scroll(notches)   turns the mouse wheel over the scroll view under the mouse next frame.
 //   Press(key)        a key down for one frame (wasPressedThisFrame, isPressed), released the frame after.
@@ -147,6 +148,8 @@ namespace UnityEngine
         /// <summary>Runs one frame.</summary>
         public static void Frame()
         {
+            // Destroys asked for between frames (the host's lines) end with the frame those lines stand in for.
+            RunDestroys();
             s_frame++;
             s_deltaTime = Step * Time.timeScale;
             s_unscaledDelta = Step;
@@ -215,7 +218,7 @@ namespace UnityEngine
                     string want = s_pendingClick.Trim();
                     var target = Screen.FirstOrDefault(d => d.Text.Trim() == want);
                     if (target != null) MousePosition = target.Rect.center;
-                    s_clickPlaced = target != null;
+                    s_clickPlaced = target != null || want.Length == 0;
                     s_clickNamed = false;
                     Pass(top, new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = MousePosition });
                     Pass(top, new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = MousePosition });

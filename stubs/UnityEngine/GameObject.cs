@@ -151,8 +151,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)InParent(typeof(T), includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive) => InParent(typeof(T), includeInactive).Cast<T>().ToArray();
 
-        // ---- messages ----
-
         // ---- finding ----
         public static GameObject Find(string name)
         {
@@ -178,10 +176,9 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             var all = Subtree().ToList();
-            bool wasActive = activeInHierarchy;
             foreach (var g in all)
             {
-                foreach (var c in g.m_components)
+                foreach (var c in g.m_components.ToList())
                 {
                     if (c is MonoBehaviour mb && g.activeInHierarchy) mb.Deactivated();
                 }
@@ -196,7 +193,7 @@ namespace UnityEngine
             m_transform.m_parent?.m_children.Remove(m_transform);
             foreach (var g in all)
             {
-                foreach (var c in g.m_components) c.MarkDestroyed();
+                foreach (var c in g.m_components.ToList()) c.MarkDestroyed();
                 g.MarkDestroyedGo();
             }
         }

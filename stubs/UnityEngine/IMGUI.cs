@@ -352,6 +352,9 @@ namespace UnityEngine
                 scrollPosition.y = Mathf.Clamp(scrollPosition.y + e.delta.y * 20f, 0f, Math.Max(0f, viewRect.height - position.height));
                 e.Use();
             }
+            // The scrollbars hold the position inside the content, as the engine's do.
+            scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0f, Math.Max(0f, viewRect.width - position.width));
+            scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0f, Math.Max(0f, viewRect.height - position.height));
             PushClip(position, scrollPosition);
             return scrollPosition;
         }

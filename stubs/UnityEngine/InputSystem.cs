@@ -201,18 +201,22 @@ namespace UnityEngine.InputSystem
         internal static readonly List<ButtonControl> s_press = new List<ButtonControl>();
         internal static readonly List<ButtonControl> s_release = new List<ButtonControl>();
         internal static readonly List<ButtonControl> s_autoRelease = new List<ButtonControl>();
+        static readonly List<ButtonControl> s_releaseNext = new List<ButtonControl>();
         internal static readonly Queue<char> s_text = new Queue<char>();
 
         /// <summary>Applies queued presses and releases at the start of a frame.</summary>
         internal static void Apply()
         {
             int f = Time.frameCount;
-            foreach (var b in s_autoRelease) b.SetDown(false, f);
-            s_autoRelease.Clear();
+            // A one-frame press goes up the frame after it went down.
+            foreach (var b in s_releaseNext) b.SetDown(false, f);
+            s_releaseNext.Clear();
             foreach (var b in s_release) b.SetDown(false, f);
             s_release.Clear();
             foreach (var b in s_press) b.SetDown(true, f);
             s_press.Clear();
+            s_releaseNext.AddRange(s_autoRelease);
+            s_autoRelease.Clear();
             var kb = Keyboard.current;
             while (s_text.Count > 0)
             {

@@ -1,6 +1,4 @@
-// Stand-in for the engine's RectTransform and Canvas (values only), written from this project's callers.
-using System;
-
+// Stand-in for the engine's RectTransform and CanvasRenderer (values only), written from this project's callers.
 namespace UnityEngine
 {
     public class RectTransform : Transform
@@ -14,6 +12,5 @@ namespace UnityEngine
 
     public class CanvasRenderer : Component
     {
-        float alpha = 1f;
     }
 }

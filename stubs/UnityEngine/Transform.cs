@@ -23,10 +23,9 @@ namespace UnityEngine
             return t;
         }
 
-        public bool hasChanged { get; set; }
-        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => m_localScale; set { m_localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Vector3 position
         {
