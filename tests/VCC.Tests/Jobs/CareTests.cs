@@ -15,12 +15,16 @@ namespace VCC.Tests.Jobs
         internal static RosterEntry CatchOne(string spawn = "Boar 2")
         {
             Play.Run("vcc battle end", "vcc ui close", "vcc roster clear", "/wait 1");
-            // No wild ones around: what earlier tests left near the player is taken away (champions stay).
+            // No wild ones or loot around: what earlier tests left near the player is taken away (champions stay).
             Vector3 here = Player.m_localPlayer.transform.position;
             foreach (Character other in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.m_tamed && c.GetComponent<VCC.Battle.ChampionNpc>() == null
                 && Vector3.Distance(c.transform.position, here) < 60f).ToList())
             {
                 ZNetScene.instance.Destroy(other.gameObject);
+            }
+            foreach (ItemDrop loot in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.transform.parent == null && Vector3.Distance(d.transform.position, here) < 60f))
+            {
+                ZNetScene.instance.Destroy(loot.gameObject);
             }
             Inventory inv = Player.m_localPlayer.GetInventory();
             foreach (var i in inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith("VCC_")).ToList())

@@ -139,8 +139,7 @@ namespace VCC.Tests.Jobs
             Assert.Contains("seat: no saddled companion out", Play.Run("vcc seat"));
             LoxOut();
             Play.Run("vcc saddle");
-            string dbg = Play.Run("vcc seat");
-            Assert.True(dbg.Contains("seat: Lox \"seat\": [0.00, 2.20, 0.00]"), dbg + " scale " + Player.m_localPlayer.transform.position + CompanionManager.Instance(CompanionManager.OutIds.First()).transform.localScale + " " + CompanionManager.Instance(CompanionManager.OutIds.First()).transform.rotation.eulerAngles);
+            Assert.Matches(@"seat: Lox ""seat"": \[-?0\.00, 2\.20, -?0\.00\]", Play.Run("vcc seat"));
             Assert.Contains("2.50, 0.30]", Play.Run("vcc seat 0 2.5 0.3"));
             Assert.Contains("saddlelook: no saddle shown", Play.Run("vcc saddlelook 1.3"));
             Play.Run("vcc seat 0 2.2 0");
