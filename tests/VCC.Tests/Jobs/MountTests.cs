@@ -24,6 +24,11 @@ namespace VCC.Tests.Jobs
         static Character Face(RosterEntry e)
         {
             Character c = CompanionManager.Instance(e.id);
+            // It follows its owner: give it a moment to come within reach.
+            for (int i = 0; i < 20 && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) > 4f; i++)
+            {
+                Play.Run("/wait 0.25");
+            }
             Player.m_localPlayer.SetLookDir(c.GetCenterPoint() - Player.m_localPlayer.GetEyePoint());
             Play.Run("/wait 0.05");
             GameObject h = Player.m_localPlayer.GetHoverObject();

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -295,7 +294,9 @@ namespace VCC.Tests.Jobs
             }
             finally
             {
+                // Switched back on, he tells what the player carries now rather than in another test.
                 Fresh();
+                Play.Run("/wait 1.1");
             }
         }
 
