@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using BepInEx.Configuration;
 using UnityEngine;
 using VCC.Battle;
 using VCC.Catching;
@@ -18,33 +16,10 @@ namespace VCC.Tests.Jobs
     /// <summary>Turn-based battles against wild creatures, played as the player does.</summary>
     public class BattleTests : IDisposable
     {
-        readonly Vector3 m_start;
-        readonly List<(ConfigEntryBase Entry, object Was)> m_settings = new List<(ConfigEntryBase, object)>();
-
         // Every setting at its default, and the world's own spawns out of these battles: each test brings its own creatures.
-        public BattleTests()
-        {
-            Play.Boot();
-            m_start = Player.m_localPlayer.transform.position;
-            foreach (FieldInfo f in typeof(VccConfig).GetFields(BindingFlags.Public | BindingFlags.Static))
-            {
-                if (f.GetValue(null) is ConfigEntryBase entry)
-                {
-                    m_settings.Add((entry, entry.BoxedValue));
-                    entry.BoxedValue = entry.DefaultValue;
-                }
-            }
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = false;
-        }
+        public BattleTests() => Play.Fresh();
 
-        public void Dispose()
-        {
-            if (BattleManager.Active) Play.Run("vcc battle end", "/wait 3");
-            foreach (var (entry, was) in m_settings) entry.BoxedValue = was;
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = true;
-            // Walks back to where the test began.
-            Player.m_localPlayer.transform.position = m_start;
-        }
+        public void Dispose() => Play.Fresh();
 
         /// <summary>No battle, no wild creature near, an empty Party, then one caught creature per prefab, the first one out.</summary>
         static RosterEntry[] Fresh(params string[] catches)

@@ -1,5 +1,5 @@
+using System;
 using System.Linq;
-using UnityEngine;
 using VCC.Care;
 using VCC.Companions;
 using VCC.Core;
@@ -9,23 +9,17 @@ using Xunit;
 namespace VCC.Tests.Jobs
 {
     /// <summary>Care items (salves, revival draughts) and spirit essence, used as the player does.</summary>
-    public class CareTests
+    public class CareTests : IDisposable
     {
-        /// <summary>A fresh Party of one caught creature, selected, and bags without the plug-in's items.</summary>
+        // Each test starts from, and leaves, the world as Play.Fresh sets it.
+        public CareTests() => Play.Fresh();
+
+        public void Dispose() => Play.Fresh();
+
+        /// <summary>A Party of just this one caught creature, selected, and bags without the plug-in's items.</summary>
         internal static RosterEntry CatchOne(string spawn = "Boar 2")
         {
-            Play.Run("vcc battle end", "vcc ui close", "vcc roster clear", "/wait 1");
-            // No wild ones or loot around: what earlier tests left near the player is taken away (champions stay).
-            Vector3 here = Player.m_localPlayer.transform.position;
-            foreach (Character other in Character.GetAllCharacters().Where(c => !c.IsPlayer() && !c.m_tamed && c.GetComponent<VCC.Battle.ChampionNpc>() == null
-                && Vector3.Distance(c.transform.position, here) < 60f).ToList())
-            {
-                ZNetScene.instance.Destroy(other.gameObject);
-            }
-            foreach (ItemDrop loot in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.transform.parent == null && Vector3.Distance(d.transform.position, here) < 60f))
-            {
-                ZNetScene.instance.Destroy(loot.gameObject);
-            }
+            Play.Run("vcc roster clear");
             Inventory inv = Player.m_localPlayer.GetInventory();
             foreach (var i in inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith("VCC_")).ToList())
             {

@@ -9,8 +9,12 @@ using Xunit;
 namespace VCC.Tests.Jobs
 {
     /// <summary>Catching creatures with thrown orbs, the refusals, and the catching items, played as the player does.</summary>
-    public class CatchingTests
+    public class CatchingTests : System.IDisposable
     {
+        public CatchingTests() => Play.Fresh();
+
+        public void Dispose() => Play.Fresh();
+
         static readonly CatchRoll Caught = new CatchRoll { Chance = 1f, Shakes = 3, Success = true };
         static readonly CatchRoll BrokeFree = new CatchRoll { Chance = 0f, Shakes = 3, Success = false };
 

@@ -25,6 +25,7 @@ namespace VCC.Tests.Jobs
             VCC.UI.WaresPanel.Close();
             Play.Run("vcc ui close", "vcc roster clear", "/goto 0 4", "/wait 2.1");
             Clear();
+            Play.Fresh();
         }
 
         // No creature about (the world's own spawns included) but the companions, and nothing lying on the ground.
@@ -45,7 +46,7 @@ namespace VCC.Tests.Jobs
         /// <summary>Champions on, at their altars, no battle running, and fresh champions (who greet again).</summary>
         static void Fresh()
         {
-            Play.Boot();
+            Play.Fresh();
             Until(() => !Player.m_localPlayer.IsDead() && !Player.m_localPlayer.IsTeleporting());
             // Whole, with nothing lingering from earlier tests.
             Player me = Player.m_localPlayer;

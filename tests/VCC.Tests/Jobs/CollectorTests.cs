@@ -10,12 +10,14 @@ using Xunit;
 namespace VCC.Tests.Jobs
 {
     /// <summary>The Collector window (Party, Compendium, Champions, Stats) and the HUD, driven as the player does.</summary>
-    public class CollectorTests
+    public class CollectorTests : System.IDisposable
     {
+        public void Dispose() => Play.Fresh();
+
         /// <summary>Closed window, no battle, an empty Party and team, no search or picks, no wild creature near.</summary>
         internal static void Fresh()
         {
-            Play.Boot();
+            Play.Fresh();
             if (Player.m_localPlayer.IsDead()) Play.Run("/wait 3");
             if (BattleManager.Active) Play.Run("vcc battle end", "/wait 3");
             Play.Run("vcc ui party", "vcc ui search", "vcc ui pick", "vcc ui close", "vcc ui scale 1", "vcc roster clear");

@@ -14,23 +14,11 @@ namespace VCC.Tests.Jobs
     {
         static Player Me => Player.m_localPlayer;
 
-        readonly Vector3 m_start;
+        // No wild newcomers during a test: they would be fought, hovered or caught instead.
+        public CompanionTests() => Play.Fresh();
 
-        public CompanionTests()
-        {
-            Play.Boot();
-            m_start = Me.transform.position;
-            // No wild newcomers during a test: they would be fought, hovered or caught instead.
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = false;
-        }
-
-        // Leaves the world as the next test may expect it: nobody out, no battle, no window, back where it started.
-        public void Dispose()
-        {
-            Fresh();
-            Play.Run(FormattableString.Invariant($"/goto {m_start.x} {m_start.z}"), "/wait 0.6");
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = true;
-        }
+        // Leaves the world as the next test may expect it: nobody out, no battle, no window, back at the start.
+        public void Dispose() => Play.Fresh();
 
         // An empty Party, no battle, nobody out, the defaults these rules read.
         static void Fresh()

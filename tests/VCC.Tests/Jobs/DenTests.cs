@@ -15,13 +15,9 @@ namespace VCC.Tests.Jobs
         static Player Me => Player.m_localPlayer;
         static Inventory Bag => Me.GetInventory();
 
-        readonly Vector3 m_start;
-
         public DenTests()
         {
-            Play.Boot();
-            m_start = Me.transform.position;
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = false;
+            Play.Fresh();
             // A spot of its own, with no station, den or creature left near it.
             Play.Run("vcc ui close", "vcc battle end", "/goto -90 -70", "/wait 0.5");
             Clean();
@@ -32,8 +28,7 @@ namespace VCC.Tests.Jobs
         {
             Play.Run("vcc ui close", "vcc roster clear");
             Clean();
-            Play.Run(FormattableString.Invariant($"/goto {m_start.x} {m_start.z}"), "/wait 0.5");
-            foreach (SpawnSystem s in SpawnSystem.m_instances) s.enabled = true;
+            Play.Fresh();
         }
 
         // Every den, the stations, creatures and loot near the player go; the bags lose what the den deals in.

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using UnityEngine;
 using VCC.Companions;
@@ -8,15 +9,20 @@ using Xunit;
 namespace VCC.Tests.Jobs
 {
     /// <summary>Saddles and riding companions, as the player does it.</summary>
-    public class MountTests
+    public class MountTests : IDisposable
     {
         const string Saddle = "VCC_SaddleHeavy";
+
+        // Each test starts from, and leaves, the world as Play.Fresh sets it.
+        public MountTests() => Play.Fresh();
+
+        public void Dispose() => Play.Fresh();
 
         // A Lox caught and out, with the player looking at it.
         static (RosterEntry e, Character c) LoxOut()
         {
             RosterEntry e = CareTests.CatchOne("Lox 3");
-            Play.Run("vcc summon", "/wait 1");
+            Play.Run("vcc summon");
             return (e, Face(e));
         }
 
@@ -25,10 +31,7 @@ namespace VCC.Tests.Jobs
         {
             Character c = CompanionManager.Instance(e.id);
             // It follows its owner: give it a moment to come within reach.
-            for (int i = 0; i < 20 && Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) > 4f; i++)
-            {
-                Play.Run("/wait 0.25");
-            }
+            Play.Until(() => Vector3.Distance(c.transform.position, Player.m_localPlayer.transform.position) <= 4f, 5f);
             Player.m_localPlayer.SetLookDir(c.GetCenterPoint() - Player.m_localPlayer.GetEyePoint());
             Play.Run("/wait 0.05");
             GameObject h = Player.m_localPlayer.GetHoverObject();
@@ -75,7 +78,7 @@ namespace VCC.Tests.Jobs
         public void SaddleRefusals()
         {
             RosterEntry boar = CareTests.CatchOne();
-            Play.Run("vcc summon", "/wait 1");
+            Play.Run("vcc summon");
             Face(boar);
             GiveSaddle();
             Assert.Contains("A Boar is too small to ride.", Play.Run("/use " + Saddle));

@@ -313,8 +313,7 @@ namespace VCC.Tests.Jobs
         [Fact]
         public void TheTradeButtonSaysWhyItCantGo()
         {
-            if (VCC.Battle.BattleManager.Active) Play.Run("vcc battle end", "/wait 3");
-            Play.Run("vcc ui close", "vcc recall", "vcc roster clear");
+            Play.Fresh();
             RosterEntry boar = Roster.Add("Boar", 2, 1, 0, false, "Meadows");
             string Why() => Play.Run("vcc ui close", "/key J", "/click Party", "/click Trade", "/screen");
             try

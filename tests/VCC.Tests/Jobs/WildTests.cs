@@ -12,8 +12,12 @@ using Xunit;
 namespace VCC.Tests.Jobs
 {
     /// <summary>Wild creatures: their rolled stats in a fight, shinies, the shiny boost, the world's spawn settings, nameplates, despawn and hurt.</summary>
-    public class WildTests
+    public class WildTests : System.IDisposable
     {
+        public WildTests() => Play.Fresh();
+
+        public void Dispose() => Play.Fresh();
+
         static Player Me => Player.m_localPlayer;
 
         // The creature of this prefab that woke last (the one just spawned).
@@ -185,6 +189,7 @@ namespace VCC.Tests.Jobs
             var all = new List<Character>();
             try
             {
+                Play.Spawns(true);
                 // x1: each meadow entry a turn every 30 s at 50%, at most 2 near; x10: every 4 s (the update), 100%, 20.
                 VccConfig.SpawnRateMultiplier.Value = 10f;
                 VccConfig.StarChanceMultiplier.Value = 10f;
@@ -205,6 +210,7 @@ namespace VCC.Tests.Jobs
             }
             finally
             {
+                Play.Spawns(false);
                 VccConfig.SpawnRateMultiplier.Value = 1f;
                 VccConfig.StarChanceMultiplier.Value = 1f;
                 foreach (Character c in all.Where(c => c != null)) ZNetScene.instance.Destroy(c.gameObject);
