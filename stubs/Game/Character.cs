@@ -353,6 +353,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             hit.ApplyArmor(GetBodyArmor());
         }
+        // Fire and poison burn and poison over time instead of landing at once.
+        AddDamageOverTime("Burning", ref hit.m_damage.m_fire, attacker);
+        AddDamageOverTime("Poison", ref hit.m_damage.m_poison, attacker);
         ApplyDamage(hit, true, true, significant);
         if (hit.m_statusEffectHash != 0)
         {
@@ -363,6 +366,26 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             }
         }
         CheckDeath();
+    }
+
+    void AddDamageOverTime(string name, ref float damage, Character attacker)
+    {
+        if (damage <= 0f)
+        {
+            return;
+        }
+        if (!(m_seman.GetStatusEffect(name.GetStableHashCode()) is SE_Burning se))
+        {
+            SE_Burning template = ScriptableObject.CreateInstance<SE_Burning>();
+            template.name = name;
+            template.m_name = name;
+            template.m_poison = name == "Poison";
+            template.m_ttl = template.m_poison ? 10f : 5f;
+            se = m_seman.AddStatusEffect(template) as SE_Burning;
+        }
+        se?.SetAttacker(attacker);
+        se?.AddDamage(damage);
+        damage = 0f;
     }
 
     /// <summary>Takes the hit's damage off the health, records the hit and builds up stagger.</summary>

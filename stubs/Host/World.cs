@@ -144,6 +144,11 @@ namespace VccHost
                     EngineLoop.Click(hit?.Text ?? arg);
                     Frames(2);
                     break;
+                case "/scroll":
+                    // The mouse wheel, N notches (positive: toward the player, down a list, the camera out).
+                    EngineLoop.Scroll(float.Parse(arg.Length > 0 ? arg : "1", CultureInfo.InvariantCulture));
+                    Frames(2);
+                    break;
                 case "/type":
                     // The game's own text box takes the line as typed and entered; otherwise the keyboard's text stream gets it.
                     if (TextInput.IsVisible()) TextInput.instance.Submit(arg);

@@ -14,7 +14,8 @@
 //                     one whose rect holds the mouse (invisible buttons over labels). ClickAnswered tells.
 //                     Click("") clicks where MousePosition is.
 //   MousePosition     the GUI mouse position (screen pixels, y down); set it to hover.
-//   Scroll(notches)   turns the mouse wheel over the scroll view under the mouse next frame.
+//   Scroll(notches)   turns the mouse wheel next frame: the GUI's ScrollWheel event over the view under the mouse,
+//                     and Mouse.scroll (120 a notch, up is positive) for that one frame.
 //   Press(key)        a key down for one frame (wasPressedThisFrame, isPressed), released the frame after.
 //   Hold(key)/Release(key)  keep a key down / let it go.
 //   TypeText(text)    raises Keyboard.onTextInput for each character during the next frame.
@@ -156,6 +157,8 @@ namespace UnityEngine
             s_time += s_deltaTime;
             s_unscaledTime += Step;
             InputState.Apply();
+            // The wheel reads for the one frame it turns in; a notch down (positive) is -120.
+            Mouse.current?.scroll.Set(new Vector2(0f, -s_scroll * 120f));
             GuiKeyDown = s_guiKeys.Count > 0 ? ToKeyCode(s_guiKeys.Dequeue()) : KeyCode.None;
 
             var list = Behaviours();

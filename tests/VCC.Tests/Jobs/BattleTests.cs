@@ -374,6 +374,50 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void APoisonMoveHurtsOverTheFollowingTurns()
+        {
+            // No creature here carries poison: the Boar's bite is made a venomous one for this test.
+            string file = System.IO.Path.Combine(VccLog.DataDir, "moves.json");
+            System.IO.File.WriteAllText(file, "{\"items\":{\"boar_base_attack\":{\"name\":\"Venom Fang\",\"type\":\"Poison\"}},\"species\":{\"Boar\":{\"fallback\":{\"name\":\"Headbutt\"}}}}");
+            ItemDrop.ItemData.SharedData fang = ObjectDB.instance.GetItemPrefab("boar_base_attack").GetComponent<ItemDrop>().m_itemData.m_shared;
+            HitData.DamageTypes bite = fang.m_damages;
+            fang.m_damages = new HitData.DamageTypes { m_poison = 8f };
+            try
+            {
+                Play.Run("vcc reload");
+                VccConfig.BattleMaxHit.Value = 0.1f;
+                Fresh("Boar");
+                Character neck = Challenge("Neck");
+                Slow(neck);
+                BattleSession s = BattleManager.Current;
+                string fight = Play.Run("/key 1", "/screen");
+                Assert.Contains("2  Venom Fang", fight);
+                Assert.Contains("Poisons", fight);
+                Play.Run("/key 2");
+                Assert.True(Until(() => s.Turn == 2 && s.WaitingForPlayer, 10f));
+                Assert.Contains("Boar used Venom Fang!\nThe wild Neck is poisoned!", Log());
+                Assert.Contains("The wild Neck is hurt by its poison!", s.Log);
+                Assert.Contains("Poisoned", Play.Run("/screen"));
+                // The poison bites only as the turns go by, not while the player thinks.
+                float hp = neck.GetHealth();
+                Assert.True(hp < neck.GetMaxHealth());
+                Play.Run("/wait 3");
+                Assert.Equal(hp, neck.GetHealth());
+
+                Play.Run("/key 1", "/key 1");
+                Assert.True(Until(() => s.Turn == 3 && s.WaitingForPlayer, 10f));
+                Assert.Equal(2, s.Log.Count(l => l == "The wild Neck is hurt by its poison!"));
+                Assert.True(neck.GetHealth() < hp);
+            }
+            finally
+            {
+                fang.m_damages = bite;
+                System.IO.File.Delete(file);
+                Play.Run("vcc reload");
+            }
+        }
+
+        [Fact]
         public void EffectivenessEffectsAndTheClockFollowTheTurns()
         {
             RosterEntry neck = Fresh("Neck")[0];

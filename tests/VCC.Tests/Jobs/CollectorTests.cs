@@ -128,6 +128,17 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void WhileOpenTheWheelDoesNotZoomTheCamera()
+        {
+            Fresh();
+            Play.Run("vcc cam 4", "/key J", "/scroll -1");
+            Assert.Equal(4f, GameCamera.instance.m_distance);
+            Play.Run("/key Escape", "/scroll -1");
+            Assert.Equal(3f, GameCamera.instance.m_distance, 3);
+            Play.Run("vcc cam 4");
+        }
+
+        [Fact]
         public void UiScaleIsHeldToWhatTheScreenAllows()
         {
             Fresh();

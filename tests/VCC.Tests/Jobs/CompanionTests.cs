@@ -186,10 +186,11 @@ namespace VCC.Tests.Jobs
             Play.Run(GoBy(45f), "/wait 1");
             Assert.True(Vector3.Distance(c.transform.position, Me.transform.position) > 30f, Where(c, ai));
             Assert.Contains("<b>Do nothing</b>", Play.Run("/key K", "/wait 0.5"));
-            Assert.Contains("<b>Defend</b>", Play.Run("/key K", "/wait 3"));
+            Assert.Contains("<b>Defend</b>", Play.Run("/key K", "/wait 0.5"));
             Assert.Same(Me.gameObject, ai.GetFollowTarget());
-            Assert.True(Vector3.Distance(c.transform.position, Me.transform.position) < 10f, Where(c, ai));
-            Play.Run(GoBy(45f), "/wait 0.4");
+            Assert.True(Play.Until(() => Vector3.Distance(c.transform.position, Me.transform.position) < 10f, 10f), Where(c, ai));
+            // 55 m: past the 40 m leash wherever it stood, short of the 60 m that a teleport brings it along.
+            Play.Run(GoBy(55f), "/wait 0.4");
             Assert.True(Vector3.Distance(c.transform.position, Me.transform.position) < 8f, Where(c, ai));
             Assert.Contains("No companion is out.", Play.Run("/key H", "/wait 0.5", "/key K"));
         }
