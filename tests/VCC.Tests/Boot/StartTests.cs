@@ -9,7 +9,7 @@ namespace VCC.Tests.Boot
         public void ConsoleLinesReachTheCommandOnceBooted()
         {
             string reply = Play.Run("vcc version", "vcc validate");
-            Assert.Contains("ValheimCreatureCollector 1.0.0", reply);
+            Assert.Contains(Plugin.PluginName + " " + Plugin.PluginVersion, reply);
             Assert.Contains("validate: OK", reply);
         }
     }

@@ -75,6 +75,28 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void ABetterSaddleReplacesTheOldOneWhichComesBack()
+        {
+            RosterEntry e = CareTests.CatchOne("Neck 1");
+            Play.Run("vcc summon");
+            Character c = Face(e);
+            Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("VCC_SaddleLight"), 1);
+            GiveSaddle();
+            Assert.Contains("Neck is saddled: Use it to ride.", Play.Run("/use VCC_SaddleLight", "/wait 1"));
+            Assert.Equal(1, e.saddle);
+            VccMount m = c.GetComponent<VccMount>();
+            Assert.Equal("VCC_Seat", m.Sadle.name);
+            Assert.Equal("Spine1", m.Sadle.m_attachPoint.parent.name);
+            Assert.Contains("parts", m.LookInfo());
+            Assert.Equal(0, CareTests.Have("VCC_SaddleLight"));
+
+            Play.Run("/use " + Saddle, "/wait 1");
+            Assert.Equal(3, e.saddle);
+            Assert.Equal(0, CareTests.Have(Saddle));
+            Assert.Equal(1, CareTests.Have("VCC_SaddleLight"));
+        }
+
+        [Fact]
         public void SaddleRefusals()
         {
             RosterEntry boar = CareTests.CatchOne();
