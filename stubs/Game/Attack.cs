@@ -20,12 +20,10 @@ public class Attack
     public bool m_loopingAttack;
     public bool m_consumeItem;
     public bool m_attackKillsSelf;
-    public float m_attackStamina = 20f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
     public float m_attackRange = 1.5f;
-    public float m_attackHeight = 0.6f;
     public float m_attackAngle = 90f;
     public float m_attackHitNoise = 30f;
     public GameObject m_attackProjectile;
@@ -34,7 +32,6 @@ public class Attack
     public GameObject m_spawnOnTrigger;
     public GameObject m_spawnOnHit;
     public float m_spawnOnHitChance;
-    public bool m_toggleFlying;
 
     public Humanoid m_character;
     public ItemDrop.ItemData m_weapon;
@@ -75,8 +72,6 @@ public class Attack
     }
 
     public bool IsDone() => m_done;
-
-    public void Stop() => m_done = true;
 
     /// <summary>The moment the attack lands: spawns, throws or hits, then consumes the item if it is spent.</summary>
     public void OnAttackTrigger()

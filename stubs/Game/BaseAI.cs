@@ -12,10 +12,7 @@ public class BaseAI : MonoBehaviour
     public float m_hearRange = 20f;
     public bool m_afraidOfFire;
     public bool m_avoidFire;
-    public bool m_avoidWater = true;
-    public float m_randomMoveRange = 4f;
     public EffectList m_alertedEffects = new EffectList();
-    public EffectList m_idleSound = new EffectList();
 
     public ZNetView m_nview;
     public Character m_character;
@@ -49,8 +46,6 @@ public class BaseAI : MonoBehaviour
     {
         s_instances.Remove(this);
     }
-
-    public static List<BaseAI> GetAllInstances() => s_instances;
 
     /// <summary>The owner runs the AI while the character lives.</summary>
     public virtual void Update()
@@ -268,13 +263,11 @@ public class BaseAI : MonoBehaviour
 /// <summary>The AI of monsters: finds targets, chases and attacks them, sleeps, follows a tamer.</summary>
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
     public bool m_fleeIfNotAlerted;
     public float m_fleeIfLowHealth;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
-    public float m_maxChaseDistance;
     public float m_minAttackInterval;
     public bool m_sleeping;
     public float m_wakeupRange = 5f;
@@ -451,8 +444,6 @@ public class MonsterAI : BaseAI
     }
 
     public GameObject GetFollowTarget() => m_follow;
-
-    public Character GetTargetCreature() => m_targetCreature;
 
     /// <summary>Tames the creature: tamed, calm, no target.</summary>
     public void MakeTame()

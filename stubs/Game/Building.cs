@@ -11,7 +11,6 @@ public enum DestructibleType
 /// <summary>Something that takes hits.</summary>
 public interface IDestructible
 {
-    DestructibleType GetDestructibleType();
     void Damage(HitData hit);
 }
 
@@ -35,24 +34,15 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
-    public PieceCategory m_category;
-    public ComfortGroup m_comfortGroup;
-    public int m_comfort;
-    public bool m_groundPiece;
-    public bool m_groundOnly;
-    public bool m_canBeRemoved = true;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public EffectList m_placeEffect = new EffectList();
@@ -80,15 +70,12 @@ public class Piece : MonoBehaviour
         }
     }
 
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 }
 
 /// <summary>The pieces a building tool offers.</summary>
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
-    public bool m_useCategories = true;
 }
 
 /// <summary>The health of a built piece; broken at zero.</summary>
@@ -147,7 +134,6 @@ public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
 
-    public string m_name = "Guard stone";
     public float m_radius = 10f;
     public ZNetView m_nview;
     public Piece m_piece;
@@ -205,10 +191,7 @@ public class PrivateArea : MonoBehaviour
 /// <summary>A fire: fuel and the burning look.</summary>
 public class Fireplace : MonoBehaviour
 {
-    public string m_name = "Fire";
     public float m_startFuel = 3f;
-    public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
@@ -216,7 +199,6 @@ public class Fireplace : MonoBehaviour
     public GameObject m_fullObject;
     public GameObject m_halfObject;
     public GameObject m_emptyObject;
-    public ItemDrop m_fuelItem;
     public ZNetView m_nview;
 
     public void Awake()
@@ -226,20 +208,11 @@ public class Fireplace : MonoBehaviour
 
     public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : m_startFuel;
 
-    public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
 }
 
 /// <summary>An altar where an offering summons a boss.</summary>
 public class OfferingBowl : MonoBehaviour
 {
-    public string m_name = "Altar";
-    public string m_useItemText = "";
-    public ItemDrop m_bossItem;
-    public int m_bossItems = 1;
-    public GameObject m_bossPrefab;
-    public float m_spawnBossMaxDistance = 40f;
-    public EffectList m_fuelAddedEffects = new EffectList();
-    public EffectList m_spawnBossStartEffects = new EffectList();
 }
 
 /// <summary>Something growing that a player picks into their inventory.</summary>
@@ -248,7 +221,6 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public string m_overrideName = "";
-    public float m_respawnTimeMinutes;
     public EffectList m_pickEffector = new EffectList();
     public bool m_picked;
 
@@ -288,7 +260,6 @@ public class Container : MonoBehaviour
         m_inventory = new Inventory(m_name, null, m_width, m_height);
     }
 
-    public Inventory GetInventory() => m_inventory;
 }
 
 /// <summary>A crafting station (workbench, forge...): recipes and pieces that need it work within its range.</summary>
@@ -297,12 +268,7 @@ public class CraftingStation : MonoBehaviour
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
 
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public bool m_showBasicRecipies;
     public float m_useDistance = 2f;
 
     public void Awake()
@@ -314,10 +280,6 @@ public class CraftingStation : MonoBehaviour
     {
         m_allStations.Remove(this);
     }
-
-    public int GetLevel() => 1;
-
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
 
     /// <summary>The nearest station with this name whose build range covers <paramref name="point"/>.</summary>
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)

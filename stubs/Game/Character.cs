@@ -21,31 +21,24 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_flying;
     public bool m_tamed;
     public bool m_isDead;
     /// <summary>The prefab's base health (one level's worth).</summary>
     public float m_health = 10f;
-    public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
     public float m_runSpeed = 20f;
     public float m_swimSpeed = 2f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_jumpForce = 10f;
     public float m_staggerDamageFactor;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_tauntEffects = new EffectList();
     public GameObject m_visual;
     public Transform m_eye;
-    public Transform m_head;
 
     public ZNetView m_nview;
     public Rigidbody m_body;
@@ -59,7 +52,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 m_currentVel = Vector3.zero;
     public Vector3 m_pushForce = Vector3.zero;
     public bool m_run;
-    public bool m_walk;
     public bool m_onGround = true;
     public float m_staggerDamage;
     public float m_staggerTimer;
@@ -140,8 +132,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsBoss() => m_boss;
 
     public Faction GetFaction() => m_faction;
-
-    public string GetGroup() => m_group;
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
@@ -533,10 +523,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public Vector3 GetLookDir() => m_lookDir;
 
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-
-    public void SetRun(bool run) => m_run = run;
-
     public bool IsFlying() => m_flying;
 
     public bool IsOnGround() => m_flying ? false : m_onGround;
@@ -564,8 +550,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     /// <summary>The ship this character stands on, set by the ship it boards.</summary>
     public Ship GetStandingOnShip() => m_standingOnShip;
-
-    public virtual bool IsEncumbered() => false;
 
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
 }

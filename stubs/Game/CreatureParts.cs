@@ -7,9 +7,6 @@ using UnityEngine;
 /// <summary>Makes a creature tameable: fed and calm long enough, it becomes tamed.</summary>
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f;
-    public float m_fedDuration = 30f;
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public EffectList m_tamedEffect = new EffectList();
     public Sadle m_saddle;
     public Character m_character;
@@ -21,40 +18,11 @@ public class Tameable : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
     }
 
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
-
-    public void Tame()
-    {
-        if (m_character == null || m_character.IsTamed())
-        {
-            return;
-        }
-        MonsterAI ai = GetComponent<MonsterAI>();
-        if (ai != null)
-        {
-            ai.MakeTame();
-        }
-        else
-        {
-            m_character.SetTamed(true);
-        }
-        m_tamedEffect?.Create(transform.position, transform.rotation);
-    }
-
-    public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
 }
 
 /// <summary>Tamed creatures near each other make offspring over time.</summary>
 public class Procreation : MonoBehaviour
 {
-    public float m_updateInterval = 10f;
-    public float m_totalCheckRange = 10f;
-    public int m_maxCreatures = 4;
-    public float m_partnerCheckRange = 3f;
-    public float m_pregnancyChance = 0.5f;
-    public float m_pregnancyDuration = 10f;
-    public GameObject m_offspring;
-    public EffectList m_birthEffects = new EffectList();
 }
 
 /// <summary>A young creature that grows into its adult form after a while.</summary>
@@ -113,9 +81,7 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -211,8 +177,6 @@ public class CharacterDrop : MonoBehaviour
 /// <summary>The body a dead creature leaves for a while.</summary>
 public class Ragdoll : MonoBehaviour
 {
-    public float m_ttl = 8f;
-    public EffectList m_removeEffect = new EffectList();
 }
 
 /// <summary>What a humanoid visibly wears and holds, kept as item hashes.</summary>
@@ -290,13 +254,7 @@ public class CharacterAnimEvent : MonoBehaviour
 public class NpcTalk : MonoBehaviour
 {
     public string m_name = "";
-    public float m_maxRange = 15f;
-    public List<string> m_randomTalk = new List<string>();
 
-    public void Say(string text)
-    {
-        System.Console.WriteLine("[" + m_name + "] " + text);
-    }
 }
 
 /// <summary>Removes a character after a set time.</summary>

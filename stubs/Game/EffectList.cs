@@ -14,27 +14,12 @@ public class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_follow;
         public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
         public bool m_randomRotation;
         public bool m_scale;
-        public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects()
-    {
-        foreach (EffectData e in m_effectPrefabs ?? new EffectData[0])
-        {
-            if (e != null && e.m_enabled && e.m_prefab != null)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
 
     /// <summary>Spawns every enabled effect at the point; attached ones go under <paramref name="baseParent"/>.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)

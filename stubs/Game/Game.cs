@@ -40,13 +40,6 @@ public class Game : MonoBehaviour
         m_started = true;
     }
 
-    /// <summary>Tells every peer that a boss of this name token was killed.</summary>
-    public void RegisterKill(string enemyName)
-    {
-        if (ZRoutedRpc.instance != null) ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "RegisterKill", enemyName);
-        else RPC_RegisterKill(0L, enemyName);
-    }
-
     /// <summary>Counts a boss kill in the character's profile.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RegisterKill(long sender, string enemyName)

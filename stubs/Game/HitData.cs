@@ -52,8 +52,6 @@ public class HitData
 
         public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
 
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
         public DamageTypes Clone() => this;
 
         /// <summary>Scales every type by <paramref name="multiplier"/>.</summary>
@@ -184,24 +182,6 @@ public class HitData
             }
         }
 
-        public DamageModifier GetModifier(DamageType type)
-        {
-            switch (type)
-            {
-                case DamageType.Blunt: return m_blunt;
-                case DamageType.Slash: return m_slash;
-                case DamageType.Pierce: return m_pierce;
-                case DamageType.Chop: return m_chop;
-                case DamageType.Pickaxe: return m_pickaxe;
-                case DamageType.Fire: return m_fire;
-                case DamageType.Frost: return m_frost;
-                case DamageType.Lightning: return m_lightning;
-                case DamageType.Poison: return m_poison;
-                case DamageType.Spirit: return m_spirit;
-                default: return DamageModifier.Normal;
-            }
-        }
-
         /// <summary>Sets the listed types; a stronger resistance or weakness wins over a weaker one.</summary>
         public void Apply(List<DamageModPair> modifiers)
         {
@@ -245,7 +225,6 @@ public class HitData
     public bool m_dodgeable = true;
     public bool m_blockable = true;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
@@ -255,24 +234,16 @@ public class HitData
     public int m_statusEffectHash;
     public ZDOID m_attacker;
     public Skills.SkillType m_skill;
-    public float m_skillRaiseAmount = 1f;
     public float m_skillLevel;
     public short m_itemLevel;
     public byte m_itemWorldLevel;
     public HitType m_hitType;
-    public float m_healthReturn;
-    public float m_radius;
 
     /// <summary>The attacker as a character, null when it is gone or was never set.</summary>
     Character m_attackerCharacter;
 
     public HitData()
     {
-    }
-
-    public HitData(float damage)
-    {
-        m_damage.m_damage = damage;
     }
 
     public HitData Clone() => (HitData)MemberwiseClone();
@@ -297,19 +268,11 @@ public class HitData
         return go != null ? go.GetComponent<Character>() : null;
     }
 
-    public bool HaveAttacker() => GetAttacker() != null;
-
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
 
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
 
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
         => m_damage.ApplyResistance(modifiers, out significantModifier);
 
-    public void ApplyModifier(float multiplier)
-    {
-        m_damage.Modify(multiplier);
-    }
 }

@@ -91,6 +91,4 @@ public class GuiBar : MonoBehaviour
     public Color m_color = Color.white;
 
     public void SetValue(float value) => m_value = Mathf.Clamp01(value);
-    public float GetValue() => m_value;
-    public void SetColor(Color color) => m_color = color;
 }

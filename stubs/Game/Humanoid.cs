@@ -11,14 +11,11 @@ public class Humanoid : Character
     [Serializable]
     public class ItemSet
     {
-        public string m_name = "";
         public GameObject[] m_items = new GameObject[0];
     }
 
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
-    public GameObject[] m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
@@ -112,11 +109,7 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData RightItem => m_rightItem;
 
-    public ItemDrop.ItemData LeftItem => m_leftItem;
-
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -356,5 +349,4 @@ public class Humanoid : Character
         }
     }
 
-    public virtual bool IsSitting() => false;
 }

@@ -21,31 +21,11 @@ public class Inventory
         m_height = h;
     }
 
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
-    public string GetName() => m_name;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-
-    public int NrOfItems() => m_inventory.Count;
 
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            w += item.GetWeight();
-        }
-        return w;
-    }
-
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => GetItem(name) != null;
 
     public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
     {
@@ -280,12 +260,6 @@ public class Inventory
     }
 
     public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
-    }
 
     void Changed() => m_onChanged?.Invoke();
 

@@ -35,17 +35,14 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_armor;
             public float m_armorPerLevel;
             public string m_setName = "";
-            public int m_setSize;
             public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
@@ -72,20 +69,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public float m_aiAttackRange = 2f;
-            public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackMaxAngle = 5f;
             public bool m_aiPrioritized;
             public AiTarget m_aiTargetType;
             public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
 
             internal object MemberwiseCopy() => MemberwiseClone();
         }
@@ -170,9 +159,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             }
         }
 
-        public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Bow;
-
         public Sprite GetIcon()
         {
             if (m_shared.m_icons == null || m_shared.m_icons.Length == 0)
@@ -186,10 +172,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public float GetWeight() => m_shared.m_weight * m_stack;
 
-        public int GetValue() => m_shared.m_value * m_stack;
-
-        public float GetMaxDurability() => m_shared.m_maxDurability;
-
         /// <summary>The weapon's damage at its quality.</summary>
         public HitData.DamageTypes GetDamage()
         {
@@ -201,9 +183,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damage;
         }
 
-        public string GetTooltip() => Localization.instance != null
-            ? Localization.instance.Localize(m_shared.m_description)
-            : m_shared.m_description;
     }
 
     ItemData m_itemDataField = new ItemData();
@@ -235,8 +214,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             }
         }
     }
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     public float m_spawnTime;
 

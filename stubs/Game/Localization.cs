@@ -30,10 +30,4 @@ public class Localization
         return s_token.Replace(text, m => Translate(m.Groups[1].Value));
     }
 
-    /// <summary>Localizes, then puts each word in for $1, $2, ...</summary>
-    public string Localize(string text, params string[] words)
-    {
-        for (int i = 0; i < words.Length; i++) text = text.Replace("$" + (i + 1), Localize(words[i]));
-        return Localize(text);
-    }
 }

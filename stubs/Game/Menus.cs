@@ -113,11 +113,6 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_visible;
 
-    public void Show()
-    {
-        m_visible = true;
-    }
-
     public void Hide()
     {
         m_visible = false;

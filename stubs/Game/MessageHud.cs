@@ -22,10 +22,4 @@ public class MessageHud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
-    {
-        if (string.IsNullOrEmpty(text)) return;
-        if (Localization.instance != null) text = Localization.instance.Localize(text);
-        System.Console.WriteLine("[Message " + type + "] " + text + (amount > 1 ? " x" + amount : ""));
-    }
 }

@@ -8,8 +8,6 @@ public interface IDoodadController
 {
     void OnUseStop(Player player);
     void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
-    Component GetControlledComponent();
-    Vector3 GetPosition();
     bool IsValid();
 }
 
@@ -109,18 +107,6 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
-    public static Player GetPlayer(long playerID)
-    {
-        foreach (Player p in s_players)
-        {
-            if (p.GetPlayerID() == playerID)
-            {
-                return p;
-            }
-        }
-        return null;
-    }
-
     public override bool IsPlayer() => true;
 
     // ---- identity ----
@@ -208,14 +194,6 @@ public class Player : Humanoid
 
     // ---- stamina ----
 
-    public float GetStamina() => m_stamina;
-
-    public float GetMaxStamina() => m_maxStamina;
-
-    public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
-
-    public void AddStamina(float v) => m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
-
     // ---- items ----
 
     /// <summary>Eats or uses an item: its consume effect starts and one is taken from the inventory.</summary>
@@ -242,8 +220,6 @@ public class Player : Humanoid
         inventory.RemoveOneItem(item);
         return true;
     }
-
-    public bool CanConsumeItem(ItemDrop.ItemData item) => item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
 
     // ---- movement, teleport, sleep, death ----
 
@@ -290,8 +266,6 @@ public class Player : Humanoid
             Message(MessageHud.MessageType.Center, "Good morning");
         }
     }
-
-    public bool IsSleeping() => m_sleeping;
 
     /// <summary>The player's death: a message, then a respawn at the start after a short while.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -9,7 +9,6 @@ public class Projectile : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public float m_aoe;
     public float m_attackForce = 10f;
-    public float m_backstabBonus = 4f;
     public string m_statusEffect = "";
     public float m_gravity;
     public float m_rayRadius;
@@ -299,7 +298,6 @@ public class SpawnAbility : MonoBehaviour
     public float m_spawnRadius = 3f;
     public bool m_setMaxInstances;
     public int m_maxSpawned = 3;
-    public bool m_copySkill;
     public bool m_alertSpawnedCreature = true;
     public EffectList m_spawnEffects = new EffectList();
 

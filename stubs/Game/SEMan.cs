@@ -66,8 +66,6 @@ public class SEMan
         return clone;
     }
 
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool RemoveStatusEffect(int nameHash, bool quiet = false)
     {
@@ -100,8 +98,6 @@ public class SEMan
     }
 
     public bool HaveStatusEffect(int nameHash) => m_statusEffectsHashSet.Contains(nameHash);
-
-    public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
 
     public StatusEffect GetStatusEffect(int nameHash)
     {
@@ -184,51 +180,11 @@ public class SEMan
         }
     }
 
-    public void ModifyMaxCarryWeight(float baseLimit, ref float limit)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyMaxCarryWeight(baseLimit, ref limit);
-        }
-    }
-
-    public void ModifyHealthRegen(ref float regenMultiplier)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyHealthRegen(ref regenMultiplier);
-        }
-    }
-
-    public void ModifyStaminaRegen(ref float staminaRegen)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyStaminaRegen(ref staminaRegen);
-        }
-    }
-
     public void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         foreach (StatusEffect se in m_statusEffects)
         {
             se.ModifySkillLevel(skill, ref level);
-        }
-    }
-
-    public void ModifyNoise(float baseNoise, ref float noise)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyNoise(baseNoise, ref noise);
-        }
-    }
-
-    public void ModifyFallDamage(float baseDamage, ref float damage)
-    {
-        foreach (StatusEffect se in m_statusEffects)
-        {
-            se.ModifyFallDamage(baseDamage, ref damage);
         }
     }
 

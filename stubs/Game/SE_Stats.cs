@@ -27,7 +27,6 @@ public class SE_Stats : StatusEffect
     public Skills.SkillType m_skillLevel2 = Skills.SkillType.None;
     public float m_skillLevelModifier2;
     public Skills.SkillType m_modifyAttackSkill = Skills.SkillType.None;
-    public float m_healthOverTime;
     public float m_healthPerTick;
     public float m_tickInterval = 1f;
     float m_tickTimer;
@@ -169,5 +168,4 @@ public class SE_Shield : StatusEffect
         }
     }
 
-    public float GetAbsorbedDamage() => m_damage;
 }

@@ -15,7 +15,6 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public float m_swimStaminaDrain = 10f;
     public float m_staminaRegen = 10f;
     public float m_staminaRegenHungry = 10f;
-    public EffectList m_drownEffects = new EffectList();
     public Sprite m_mountIcon;
 
     public Character m_character;

@@ -56,7 +56,6 @@ public class Skills : MonoBehaviour
 
         public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
 
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();

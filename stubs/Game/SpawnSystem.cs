@@ -19,23 +19,19 @@ public class SpawnSystem : MonoBehaviour
         public bool m_enabled = true;
         public GameObject m_prefab;
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_maxSpawned = 1;
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
-        public float m_spawnDistance = 10f;
         public float m_spawnRadiusMin;
         public float m_spawnRadiusMax;
         public int m_groupSizeMin = 1;
         public int m_groupSizeMax = 1;
         public float m_groupRadius = 3f;
-        public bool m_huntPlayer;
         public float m_groundOffset = 0.5f;
         public int m_minLevel = 1;
         public int m_maxLevel = 1;
         public float m_overrideLevelupChance = -1f;
 
-        public SpawnData Clone() => (SpawnData)MemberwiseClone();
     }
 
     /// <summary>Distance round the player within which spawned instances count against m_maxSpawned.</summary>

@@ -6,11 +6,8 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public Sprite m_icon;
     public string m_tooltip = "";
-    public string m_startMessage = "";
-    public string m_stopMessage = "";
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
     public EffectList m_stopEffects = new EffectList();
@@ -68,10 +65,6 @@ public class StatusEffect : ScriptableObject
         m_time = 0f;
     }
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
-    public float GetDuration() => m_time;
-
     public virtual void Stop()
     {
         if (m_character != null && m_stopEffects != null)
@@ -85,8 +78,6 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual string GetTooltipString() => m_tooltip;
-
-    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(m_ttl - m_time).ToString() : "";
 
     public virtual bool CanAdd(Character character) => true;
 

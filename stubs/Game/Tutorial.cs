@@ -12,7 +12,6 @@ public class Tutorial : MonoBehaviour
         public string m_topic = "";
         public string m_label = "";
         public string m_text = "";
-        public bool m_isMunin;
     }
 
     public static Tutorial instance;
@@ -29,7 +28,6 @@ public class Tutorial : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public TutorialText Find(string name) => m_texts.Find(t => t.m_name == name);
 }
 
 /// <summary>The raven that reads tutorials out.</summary>

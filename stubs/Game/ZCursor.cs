@@ -17,5 +17,4 @@ public static class ZCursor
     }
 
     public static void Show() => Cursor.visible = true;
-    public static void Hide() => Cursor.visible = false;
 }

@@ -72,7 +72,6 @@ public class ZInput
     }
 
     public static ZInput m_instance;
-    public static ZInput instance => m_instance;
 
     /// <summary>Sprite names of each pad control (key) in each glyph set (xbox, ps5, switch2).</summary>
     public static Dictionary<string, Dictionary<string, string>> s_gamepadSpriteMap = BuildSpriteMap();

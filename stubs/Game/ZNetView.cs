@@ -15,8 +15,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent;
-    public ObjectType m_type;
-    public bool m_syncInitialScale;
 
     public ZDO m_zdo;
     Dictionary<int, RoutedMethodBase> m_functions;
@@ -63,18 +61,9 @@ public class ZNetView : MonoBehaviour
         if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
 
-    public void Destroy()
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else UnityEngine.Object.Destroy(gameObject);
-    }
-
     // ---- RPCs on this object ----
-    public void Register(string name, Action<long> f) => Functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
-    public void Register<T, U>(string name, Action<long, T, U> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => Functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
 
     /// <summary>Calls the method on the owner's copy of this object.</summary>
     public void InvokeRPC(string method, params object[] parameters)

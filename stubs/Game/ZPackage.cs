@@ -22,11 +22,6 @@ public class ZPackage
         Load(data);
     }
 
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String)) Load(Convert.FromBase64String(base64String));
-    }
-
     public void Load(byte[] data)
     {
         Clear();
@@ -55,8 +50,6 @@ public class ZPackage
         m_writer.Flush();
         return m_stream.ToArray();
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     // ---- write ----
     public void Write(ZPackage pkg)

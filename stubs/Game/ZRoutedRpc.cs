@@ -31,15 +31,8 @@ public class ZRoutedRpc
 
     public long GetServerPeerID() => ZNet.instance != null && !ZNet.instance.IsServer() && m_peers.Count > 0 ? m_peers[0] : m_id;
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V>(f);
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U, V, B>(f);
-
-    /// <summary>Calls the method on the server peer.</summary>
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(GetServerPeerID(), ZDOID.None, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
         => InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);

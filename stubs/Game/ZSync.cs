@@ -34,18 +34,4 @@ public class ZSyncAnimation : MonoBehaviour
         if (m_animator != null) m_animator.SetTrigger(name);
     }
 
-    public void SetBool(string name, bool value)
-    {
-        if (m_animator != null) m_animator.SetBool(name, value);
-    }
-
-    public void SetFloat(string name, float value)
-    {
-        if (m_animator != null) m_animator.SetFloat(name, value);
-    }
-
-    public void SetInt(string name, int value)
-    {
-        if (m_animator != null) m_animator.SetInteger(name, value);
-    }
 }

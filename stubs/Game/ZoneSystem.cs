@@ -19,11 +19,9 @@ public class ZoneSystem : MonoBehaviour
         public GameObject m_prefab;
         public int m_hash;
         public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
         public int m_quantity = 1;
         public bool m_unique;
         public bool m_centerFirst;
-        public float m_exteriorRadius = 10f;
     }
 
     /// <summary>One placed location.</summary>
@@ -39,7 +37,6 @@ public class ZoneSystem : MonoBehaviour
     public float m_waterLevel = -10f;
     public int m_solidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
     public int m_blockRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece");
-    public int m_terrainRayMask = LayerMask.GetMask("terrain");
     public GameObject m_zoneCtrlPrefab;
     /// <summary>Whether Update puts the zone control (the spawn system) into the world.</summary>
     public bool m_spawnZoneCtrl = true;
@@ -72,8 +69,6 @@ public class ZoneSystem : MonoBehaviour
         height = Heightmap.GetHeight(p);
         return true;
     }
-
-    public float GetSolidHeight(Vector3 p) => Heightmap.GetHeight(p);
 
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
@@ -118,7 +113,6 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public ZoneLocation GetLocation(int hash) => m_locations.Find(l => l != null && l.m_hash == hash);
-    public ZoneLocation GetLocation(string name) => GetLocation(name.GetStableHashCode());
 
     /// <summary>
     /// Gives every enabled location its places: a centre-first one at the origin, the others
