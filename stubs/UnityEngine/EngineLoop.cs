@@ -21,7 +21,7 @@
 //   TypeText(text)    raises Keyboard.onTextInput for each character during the next frame.
 //   PlugGamepad()/UnplugGamepad()  Gamepad.current appears / goes back to null.
 //   PressButton(name)/HoldButton/ReleaseButton  gamepad buttons by control name ("buttonSouth", "leftShoulder",
-//                     "rightTrigger", "start", "select", "leftStickPress", "dpad/up", ...); SetStick(name, v).
+//                     "rightTrigger", "start", "select", "leftStickPress", "dpad/up", ...).
 //   Also for the host: SpriteAtlas.Add(sprite) fills an atlas; Physics.GroundCollider is what ground hits
 //   report (a "Ground" TerrainCollider on the terrain layer unless set); RuntimeAnimatorController.m_parameters
 //   lists what Animator.parameters returns.
@@ -125,9 +125,6 @@ namespace UnityEngine
             if (once) InputState.s_autoRelease.Add(b);
             return true;
         }
-        /// <summary>Sets a gamepad stick ("leftStick"/"rightStick") until changed.</summary>
-        public static void SetStick(string name, Vector2 value)
-            => (Gamepad.current?.TryGetChildControl(name) as Vector2Control)?.Set(value);
 
         static readonly Queue<Key> s_guiKeys = new Queue<Key>();
         static KeyCode ToKeyCode(Key k)

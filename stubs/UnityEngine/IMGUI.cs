@@ -175,12 +175,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The visible part of the current clip area in GUI space (read by reflection, as in the engine).</summary>
-    internal static class GUIClip
-    {
-        internal static Rect visibleRect => GUI.s_clip;
-    }
-
     /// <summary>Immediate-mode controls; texts are recorded, buttons answer the host's pending click.</summary>
     public static class GUI
     {

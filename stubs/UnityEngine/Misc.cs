@@ -88,8 +88,6 @@ namespace UnityEngine
                 return h;
             }
         }
-        public void SetFloat(string name, float value) => m_floats[StringToHash(name)] = value;
-        public void SetInteger(string name, int value) => m_ints[StringToHash(name)] = value;
         public void SetBool(string name, bool value) => m_bools[StringToHash(name)] = value;
         public void SetTrigger(string name) => m_triggers.Add(StringToHash(name));
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.m_parameters.ToArray() ?? new AnimatorControllerParameter[0];

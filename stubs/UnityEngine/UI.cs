@@ -48,8 +48,6 @@ namespace UnityEngine.U2D
     {
         readonly List<Sprite> m_sprites = new List<Sprite>();
         public int spriteCount => m_sprites.Count;
-        /// <summary>Host: adds a sprite to the atlas.</summary>
-        public void Add(Sprite sprite) => m_sprites.Add(sprite);
         public Sprite GetSprite(string name)
         {
             var s = m_sprites.FirstOrDefault(x => x != null && x.name == name);
