@@ -75,8 +75,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public EffectList m_hitEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-
-            internal object MemberwiseCopy() => MemberwiseClone();
         }
 
         public int m_stack = 1;
@@ -94,28 +92,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [NonSerialized]
         public GameObject m_dropPrefab;
 
-        /// <summary>The ItemDrop whose serialized copy this is (see <see cref="ItemDrop.m_itemData"/>).</summary>
-        [NonSerialized]
-        internal ItemDrop m_holder;
-
         /// <summary>A copy of the stack (the shared definition stays shared).</summary>
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
             copy.m_customData = new Dictionary<string, string>(m_customData);
-            copy.m_holder = null;
-            return copy;
-        }
-
-        /// <summary>A copy with its own shared definition and attacks, as the engine's copy of a serialized object makes.</summary>
-        internal ItemData DeepClone()
-        {
-            ItemData copy = Clone();
-            SharedData shared = (SharedData)m_shared.MemberwiseCopy();
-            shared.m_icons = (Sprite[])m_shared.m_icons?.Clone();
-            shared.m_attack = m_shared.m_attack?.Clone();
-            shared.m_secondaryAttack = m_shared.m_secondaryAttack?.Clone();
-            copy.m_shared = shared;
             return copy;
         }
 
@@ -185,35 +166,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     }
 
-    ItemData m_itemDataField = new ItemData();
-
-    /// <summary>
-    /// The item's data. A copied ItemDrop (a cloned prefab) gets its own copy on first use, shared
-    /// definition included, as the engine's copy of serialized fields gives it.
-    /// </summary>
-    public ItemData m_itemData
-    {
-        get
-        {
-            if (m_itemDataField != null && m_itemDataField.m_holder != this)
-            {
-                if (m_itemDataField.m_holder != null)
-                {
-                    m_itemDataField = m_itemDataField.DeepClone();
-                }
-                m_itemDataField.m_holder = this;
-            }
-            return m_itemDataField;
-        }
-        set
-        {
-            m_itemDataField = value;
-            if (value != null)
-            {
-                value.m_holder = this;
-            }
-        }
-    }
+    public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
     public float m_spawnTime;
 

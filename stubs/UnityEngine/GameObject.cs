@@ -292,6 +292,33 @@ namespace UnityEngine
             return s_fields[t] = list.ToArray();
         }
 
+        static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        // A serialized plain class (not an engine object): the engine gives the copy its own.
+        static bool IsPlain(Type t) => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(Object).IsAssignableFrom(t)
+            && !typeof(Delegate).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false);
+
+        static object CopyPlain(object v, Dictionary<Object, Object> map)
+        {
+            object copy = s_memberwiseClone.Invoke(v, null);
+            foreach (var f in Fields(v.GetType()))
+            {
+                object x = f.GetValue(copy);
+                if (f.IsNotSerialized) f.SetValue(copy, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+                else if (x is Object o && map.TryGetValue(o, out var n)) f.SetValue(copy, n);
+                else if (x != null && IsPlain(x.GetType())) f.SetValue(copy, CopyPlain(x, map));
+                else if (x is IList list && !(x is Array) && x.GetType().IsGenericType)
+                {
+                    var items = (IList)Activator.CreateInstance(x.GetType());
+                    foreach (var e in list) items.Add(e is Object eo && map.TryGetValue(eo, out var m) ? m : e != null && IsPlain(e.GetType()) ? CopyPlain(e, map) : e);
+                    f.SetValue(copy, items);
+                }
+                else if (x is Array arr && arr.Rank == 1) f.SetValue(copy, arr.Clone());
+                else if (x is IDictionary) f.SetValue(copy, Activator.CreateInstance(x.GetType(), x));
+            }
+            return copy;
+        }
+
         internal static void Remap(Object c, Dictionary<Object, Object> map)
         {
             foreach (var f in Fields(c.GetType()))
@@ -306,6 +333,10 @@ namespace UnityEngine
                 else if (v is Object o)
                 {
                     if (map.TryGetValue(o, out var n)) f.SetValue(c, n);
+                }
+                else if (IsPlain(v.GetType()))
+                {
+                    f.SetValue(c, CopyPlain(v, map));
                 }
                 else if (v is Array arr && arr.Rank == 1 && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
                 {
@@ -322,7 +353,7 @@ namespace UnityEngine
                     if (g == typeof(List<>))
                     {
                         var copy = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (var e in (IList)v) copy.Add(e is Object eo && map.TryGetValue(eo, out var n) ? n : e);
+                        foreach (var e in (IList)v) copy.Add(e is Object eo && map.TryGetValue(eo, out var n) ? n : e != null && IsPlain(e.GetType()) ? CopyPlain(e, map) : e);
                         f.SetValue(c, copy);
                     }
                     else if (g == typeof(Dictionary<,>) || g == typeof(HashSet<>))
