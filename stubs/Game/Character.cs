@@ -85,6 +85,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             {
                 m_tamed = true;
             }
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         }
         SetupMaxHealth();
         if (!HasHealthSet())
@@ -314,6 +315,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
         if (m_nview != null && !m_nview.IsValid())
         {
+            return;
+        }
+        if (m_nview != null && !m_nview.IsOwner())
+        {
+            // Someone else's character: the hit goes to its owner's game.
+            m_nview.InvokeRPC("RPC_Damage", hit);
             return;
         }
         RPC_Damage(0L, hit);

@@ -270,6 +270,58 @@ public class HitData
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 
+    /// <summary>Writes the hit as it travels to the owner of the character it lands on.</summary>
+    public void Serialize(ZPackage pkg)
+    {
+        DamageTypes d = m_damage;
+        foreach (float f in new[] { d.m_damage, d.m_blunt, d.m_slash, d.m_pierce, d.m_chop, d.m_pickaxe, d.m_fire, d.m_frost, d.m_lightning, d.m_poison, d.m_spirit })
+        {
+            pkg.Write(f);
+        }
+        pkg.Write(m_dodgeable);
+        pkg.Write(m_blockable);
+        pkg.Write(m_ranged);
+        pkg.Write(m_toolTier);
+        pkg.Write(m_pushForce);
+        pkg.Write(m_backstabBonus);
+        pkg.Write(m_staggerMultiplier);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write(m_statusEffectHash);
+        pkg.Write(m_attacker);
+        pkg.Write((int)m_skill);
+        pkg.Write(m_skillLevel);
+        pkg.Write(m_itemLevel);
+        pkg.Write(m_itemWorldLevel);
+        pkg.Write((int)m_hitType);
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        m_damage = new DamageTypes
+        {
+            m_damage = pkg.ReadSingle(), m_blunt = pkg.ReadSingle(), m_slash = pkg.ReadSingle(), m_pierce = pkg.ReadSingle(),
+            m_chop = pkg.ReadSingle(), m_pickaxe = pkg.ReadSingle(), m_fire = pkg.ReadSingle(), m_frost = pkg.ReadSingle(),
+            m_lightning = pkg.ReadSingle(), m_poison = pkg.ReadSingle(), m_spirit = pkg.ReadSingle(),
+        };
+        m_dodgeable = pkg.ReadBool();
+        m_blockable = pkg.ReadBool();
+        m_ranged = pkg.ReadBool();
+        m_toolTier = pkg.ReadShort();
+        m_pushForce = pkg.ReadSingle();
+        m_backstabBonus = pkg.ReadSingle();
+        m_staggerMultiplier = pkg.ReadSingle();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_statusEffectHash = pkg.ReadInt();
+        m_attacker = pkg.ReadZDOID();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_skillLevel = pkg.ReadSingle();
+        m_itemLevel = pkg.ReadShort();
+        m_itemWorldLevel = pkg.ReadByte();
+        m_hitType = (HitType)pkg.ReadInt();
+    }
+
     public void ApplyArmor(float ac) => m_damage.ApplyArmor(ac);
 
     public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)

@@ -64,7 +64,9 @@ public class SpawnSystem : MonoBehaviour
     /// <summary>One turn of every spawn list.</summary>
     public void UpdateSpawning()
     {
-        if (Player.m_localPlayer == null) return;
+        // Only the peer that owns this spawn system spawns from it.
+        ZNetView nview = GetComponent<ZNetView>();
+        if (Player.m_localPlayer == null || (nview != null && nview.IsValid() && !nview.IsOwner())) return;
         DateTime now = ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.MinValue;
         foreach (SpawnSystemList list in m_spawnLists)
             if (list != null) UpdateSpawnList(list.m_spawners, now, false);

@@ -4,7 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// One networked object's data: typed values by key hash (or by key string, hashed), its owner
-/// peer, prefab, position and whether it is saved with the world.
+/// peer, prefab, position and whether it is saved with the world. Every change counts up
+/// m_dataRevision (a change of owner also m_ownerRevision), so the network sends what changed.
 /// </summary>
 public class ZDO
 {
@@ -15,6 +16,8 @@ public class ZDO
     public long m_owner;
     public bool Persistent;
     public bool m_destroyed;
+    public uint m_dataRevision;
+    public uint m_ownerRevision;
 
     public readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     public readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
@@ -36,21 +39,45 @@ public class ZDO
     // ---- owner ----
     public long GetOwner() => m_owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) => m_owner = uid;
+    public void SetOwner(long uid)
+    {
+        if (m_owner == uid) return;
+        m_owner = uid;
+        m_ownerRevision++;
+        m_dataRevision++;
+    }
 
     // ---- prefab and placement ----
     public int GetPrefab() => m_prefab;
-    public void SetPosition(Vector3 pos) => m_position = pos;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
+    public void SetPosition(Vector3 pos)
+    {
+        if (m_position.Equals(pos)) return;
+        m_position = pos;
+        m_dataRevision++;
+    }
+
+    public void SetRotation(Quaternion rot)
+    {
+        if (m_rotation.Equals(rot)) return;
+        m_rotation = rot;
+        m_dataRevision++;
+    }
 
     // ---- setters by hash ----
-    public void Set(int hash, int value, bool okForNotOwner = false) => m_ints[hash] = value;
-    public void Set(int hash, long value) => m_longs[hash] = value;
-    public void Set(int hash, float value) => m_floats[hash] = value;
-    public void Set(int hash, bool value) => m_ints[hash] = value ? 1 : 0;
-    public void Set(int hash, string value) => m_strings[hash] = value ?? "";
-    public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-    public void Set(int hash, ZDOID value) => m_ids[hash] = value;
+    public void Set(int hash, int value, bool okForNotOwner = false) => Put(m_ints, hash, value);
+    public void Set(int hash, long value) => Put(m_longs, hash, value);
+    public void Set(int hash, float value) => Put(m_floats, hash, value);
+    public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0);
+    public void Set(int hash, string value) => Put(m_strings, hash, value ?? "");
+    public void Set(int hash, Vector3 value) => Put(m_vec3, hash, value);
+    public void Set(int hash, ZDOID value) => Put(m_ids, hash, value);
+
+    void Put<T>(Dictionary<int, T> values, int hash, T value)
+    {
+        if (values.TryGetValue(hash, out T old) && EqualityComparer<T>.Default.Equals(old, value)) return;
+        values[hash] = value;
+        m_dataRevision++;
+    }
 
     // ---- setters by name ----
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
@@ -76,6 +103,63 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
+
+    // ---- on the network: the whole object, read back in place ----
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(m_uid);
+        pkg.Write(m_prefab);
+        pkg.Write(m_owner);
+        pkg.Write(m_ownerRevision);
+        pkg.Write(m_dataRevision);
+        pkg.Write(Persistent);
+        pkg.Write(m_position);
+        pkg.Write(m_rotation);
+        Write(pkg, m_ints, pkg.Write);
+        Write(pkg, m_longs, pkg.Write);
+        Write(pkg, m_floats, pkg.Write);
+        Write(pkg, m_strings, pkg.Write);
+        Write(pkg, m_vec3, pkg.Write);
+        Write(pkg, m_ids, pkg.Write);
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        m_uid = pkg.ReadZDOID();
+        m_prefab = pkg.ReadInt();
+        m_owner = pkg.ReadLong();
+        m_ownerRevision = pkg.ReadUInt();
+        m_dataRevision = pkg.ReadUInt();
+        Persistent = pkg.ReadBool();
+        m_position = pkg.ReadVector3();
+        m_rotation = pkg.ReadQuaternion();
+        Read(pkg, m_ints, pkg.ReadInt);
+        Read(pkg, m_longs, pkg.ReadLong);
+        Read(pkg, m_floats, pkg.ReadSingle);
+        Read(pkg, m_strings, pkg.ReadString);
+        Read(pkg, m_vec3, pkg.ReadVector3);
+        Read(pkg, m_ids, pkg.ReadZDOID);
+    }
+
+    static void Write<T>(ZPackage pkg, Dictionary<int, T> values, System.Action<T> write)
+    {
+        pkg.Write(values.Count);
+        foreach (KeyValuePair<int, T> kv in values)
+        {
+            pkg.Write(kv.Key);
+            write(kv.Value);
+        }
+    }
+
+    static void Read<T>(ZPackage pkg, Dictionary<int, T> values, System.Func<T> read)
+    {
+        values.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            int key = pkg.ReadInt();
+            values[key] = read();
+        }
+    }
 
     public override string ToString() => "ZDO " + m_uid;
 }

@@ -2,7 +2,10 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Every prefab by name hash, and the live instance of each ZDO.</summary>
+/// <summary>
+/// Every prefab by name hash, and the live instance of each ZDO: an owned one writes its place into
+/// its ZDO, any other one is put where its ZDO says. Received ZDOs get their instance here.
+/// </summary>
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
@@ -22,6 +25,49 @@ public class ZNetScene : MonoBehaviour
     void OnDestroy()
     {
         if (instance == this) instance = null;
+    }
+
+    void LateUpdate()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> kv in m_instances)
+        {
+            if (kv.Value == null || !kv.Key.IsValid()) continue;
+            Transform t = kv.Value.transform;
+            if (kv.Key.IsOwner())
+            {
+                kv.Key.SetPosition(t.position);
+                kv.Key.SetRotation(t.rotation);
+            }
+            else
+            {
+                t.position = kv.Key.m_position;
+                t.rotation = kv.Key.m_rotation;
+            }
+        }
+    }
+
+    /// <summary>Makes the instance of a ZDO that came from a linked peer: its prefab, where the ZDO says, holding that ZDO.</summary>
+    public GameObject CreateObject(ZDO zdo)
+    {
+        GameObject prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        ZNetView.m_initZDO = zdo;
+        try
+        {
+            return Instantiate(prefab, zdo.m_position, zdo.m_rotation);
+        }
+        finally
+        {
+            ZNetView.m_initZDO = null;
+        }
+    }
+
+    /// <summary>A ZDO that is gone elsewhere: its instance goes here, then the ZDO.</summary>
+    public void DestroyRemote(ZDO zdo)
+    {
+        ZNetView view = FindInstance(zdo);
+        ZDOMan.instance?.DestroyZDO(zdo);
+        if (view != null) Destroy(view.gameObject);
     }
 
     /// <summary>Adds a prefab to the scene (the host's world building does this).</summary>
@@ -51,7 +97,7 @@ public class ZNetScene : MonoBehaviour
         return v != null ? v.gameObject : null;
     }
 
-    /// <summary>Removes the object; its ZDO goes too when this peer owns it.</summary>
+    /// <summary>Removes the object and its ZDO (taken over first when another peer owns it, so it goes there too).</summary>
     public void Destroy(GameObject go)
     {
         if (go == null) return;
@@ -61,7 +107,8 @@ public class ZNetScene : MonoBehaviour
             ZDO zdo = nview.GetZDO();
             nview.ResetZDO();
             m_instances.Remove(zdo);
-            if (zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+            if (zdo.IsValid()) zdo.SetOwner(ZDOMan.GetSessionID());
+            ZDOMan.instance?.DestroyZDO(zdo);
         }
         Object.Destroy(go);
     }

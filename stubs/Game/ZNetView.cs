@@ -13,6 +13,8 @@ public class ZNetView : MonoBehaviour
 
     /// <summary>While set, views wake without a ZDO (local copies, previews).</summary>
     public static bool m_forceDisableInit;
+    /// <summary>The ZDO that the next view to wake takes (ZNetScene sets it for a received object).</summary>
+    public static ZDO m_initZDO;
 
     public bool m_persistent;
 
@@ -38,9 +40,17 @@ public class ZNetView : MonoBehaviour
     {
         m_zdo = null;
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-        m_zdo.Persistent = m_persistent;
-        m_zdo.SetRotation(transform.rotation);
+        if (m_initZDO != null)
+        {
+            m_zdo = m_initZDO;
+            m_initZDO = null;
+        }
+        else
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+            m_zdo.Persistent = m_persistent;
+            m_zdo.SetRotation(transform.rotation);
+        }
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 

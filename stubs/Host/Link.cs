@@ -1,6 +1,7 @@
 // The host's part: a stand-in for the game's network link between two players' games, written from this project's callers.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -11,23 +12,27 @@ using Object = UnityEngine.Object;
 namespace VccHost
 {
     /// <summary>
-    /// Links this process with one other host process over a TCP socket on loopback only: each side
-    /// sends its player (peer id, player id, name, position) whenever it changes and sees the other
-    /// as a Player in its world and in ZNet's player list; routed RPCs cross through
-    /// ZRoutedRpc.m_send and HandlePacket. A dropped link removes the other player; the listening
-    /// side takes the next join.
+    /// Links this process with one other host process over a TCP socket on loopback only, as the
+    /// game's network does: each side sends the ZDOs it owns whenever their data changed (all of them
+    /// to a new link) and their destruction, and makes the other side's ZDOs and their instances
+    /// here under the same ids (its player among them); it sends its player's name and place for the
+    /// player list; routed RPCs cross through ZRoutedRpc.m_send and HandlePacket. A dropped link
+    /// removes the other side's objects (the persistent ones pass to this side); the listening side
+    /// takes the next join.
     /// </summary>
     public class Link : MonoBehaviour
     {
         const byte KindState = 1;
         const byte KindRpc = 2;
+        const byte KindZdos = 3;
+        const byte KindDestroyed = 4;
 
         readonly ConcurrentQueue<(TcpClient From, byte[] Frame)> m_inbox = new ConcurrentQueue<(TcpClient, byte[])>();
         readonly object m_gate = new object();
         TcpClient m_client;
         bool m_greeted;
         long m_peer;
-        Player m_other;
+        string m_otherName;
         Vector3 m_sentAt = new Vector3(float.NaN, 0f, 0f);
         int m_sentFrames;
 
@@ -72,7 +77,14 @@ namespace VccHost
         {
             var go = new GameObject("_Link");
             Object.DontDestroyOnLoad(go);
-            return go.AddComponent<Link>();
+            Link link = go.AddComponent<Link>();
+            ZDOMan.instance.m_onDestroyed = id =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(id);
+                link.Send(KindDestroyed, pkg.GetArray());
+            };
+            return link;
         }
 
         static void Background(Action run) => new Thread(() => { try { run(); } catch (Exception) { } }) { IsBackground = true }.Start();
@@ -138,14 +150,42 @@ namespace VccHost
                         m_client = null;
                     }
                     Dropped();
+                    continue;
                 }
-                else if (item.Frame.Length > 0 && item.Frame[0] == KindState) OnState(new ZPackage(item.Frame[1..]));
-                else if (item.Frame.Length > 0 && item.Frame[0] == KindRpc && m_peer != 0L) ZRoutedRpc.instance?.HandlePacket(item.Frame[1..]);
+                if (item.Frame.Length == 0) continue;
+                var pkg = new ZPackage(item.Frame[1..]);
+                switch (item.Frame[0])
+                {
+                    case KindState:
+                        OnState(pkg);
+                        break;
+                    case KindRpc:
+                        if (m_peer != 0L) ZRoutedRpc.instance?.HandlePacket(item.Frame[1..]);
+                        break;
+                    case KindZdos:
+                        // The other side's objects, new here: made from their prefabs, as the game's scene does.
+                        foreach (ZDO zdo in ZDOMan.instance.ReadChanges(pkg)) ZNetScene.instance.CreateObject(zdo);
+                        break;
+                    case KindDestroyed:
+                        ZDO gone = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
+                        if (gone != null) ZNetScene.instance.DestroyRemote(gone);
+                        break;
+                }
             }
+            SendZdos();
             SendState();
         }
 
-        // This side's player, when it moved or the link is new (and every 20 frames besides).
+        // The ZDOs this side owns that changed since the other side had them (all of them to a new link).
+        void SendZdos()
+        {
+            if (m_client == null || ZDOMan.instance == null) return;
+            if (!m_greeted) ZDOMan.instance.m_peerRevisions.Clear();
+            var pkg = new ZPackage();
+            if (ZDOMan.instance.WriteChanges(pkg) > 0) Send(KindZdos, pkg.GetArray());
+        }
+
+        // This side's player for the player list, when it moved or the link is new (and every 20 frames besides).
         void SendState()
         {
             Player me = Player.m_localPlayer;
@@ -157,17 +197,17 @@ namespace VccHost
             m_sentFrames = 0;
             var pkg = new ZPackage();
             pkg.Write(ZRoutedRpc.instance.m_id);
-            pkg.Write(me.GetPlayerID());
+            pkg.Write(me.GetZDOID());
             pkg.Write(me.GetPlayerName());
             pkg.Write(at);
             Send(KindState, pkg.GetArray());
         }
 
-        // The other side's player: a Player in this world (owned by its peer), and an entry in the player list.
+        // The other side's player: its character came as a ZDO; here it joins the player list.
         void OnState(ZPackage pkg)
         {
             long peer = pkg.ReadLong();
-            long playerID = pkg.ReadLong();
+            ZDOID character = pkg.ReadZDOID();
             string name = pkg.ReadString();
             Vector3 at = pkg.ReadVector3();
             ZRoutedRpc rpc = ZRoutedRpc.instance;
@@ -176,49 +216,41 @@ namespace VccHost
             {
                 Dropped();
                 m_peer = peer;
+                m_otherName = name;
                 rpc.m_peers.Add(peer);
                 rpc.m_send = (to, bytes) =>
                 {
                     if (to == m_peer) Send(KindRpc, bytes);
                 };
-            }
-            if (m_other == null)
-            {
-                GameObject prefab = ZNetScene.instance.GetPrefab("Player");
-                m_other = Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Player>();
-                m_other.m_nview.GetZDO().SetOwner(peer);
                 System.Console.WriteLine("[Link] " + name + " joined the world");
             }
-            m_other.SetPlayerID(playerID, name);
-            m_other.transform.position = at;
             ZNet.instance.m_remotePlayers.Clear();
             ZNet.instance.m_remotePlayers.Add(new ZNet.PlayerInfo
             {
                 m_name = name,
                 m_host = "127.0.0.1",
-                m_characterID = m_other.GetZDOID(),
+                m_characterID = character,
                 m_publicPosition = true,
                 m_position = at,
             });
             ZNet.instance.UpdatePlayerList();
         }
 
-        // The other side is gone: its player leaves this world and the player list.
+        // The other side is gone: its player leaves the player list, and its objects this world (the persistent ones stay, now this side's).
         void Dropped()
         {
-            if (m_peer != 0L)
-            {
-                ZRoutedRpc.instance?.m_peers.Remove(m_peer);
-                m_peer = 0L;
-            }
+            if (m_peer == 0L) return;
+            ZRoutedRpc.instance?.m_peers.Remove(m_peer);
             ZNet.instance?.m_remotePlayers.Clear();
             ZNet.instance?.UpdatePlayerList();
-            if (m_other != null)
+            foreach (ZDO zdo in new List<ZDO>(ZDOMan.instance.m_objectsByID.Values))
             {
-                System.Console.WriteLine("[Link] " + m_other.GetPlayerName() + " left the world");
-                ZNetScene.instance.Destroy(m_other.gameObject);
-                m_other = null;
+                if (zdo.GetOwner() != m_peer) continue;
+                if (zdo.Persistent) zdo.SetOwner(ZDOMan.GetSessionID());
+                else ZNetScene.instance.DestroyRemote(zdo);
             }
+            System.Console.WriteLine("[Link] " + m_otherName + " left the world");
+            m_peer = 0L;
         }
     }
 }

@@ -167,6 +167,32 @@ namespace VCC.Tests.Jobs
             Play.Run("/wait 8");
         }
 
+        /// <summary>Two players: an orb thrown at the creature in the other one's battle is refused in that game, which owns it.</summary>
+        [Fact]
+        public void AnOrbAtACreatureInSomeoneElsesBattleComesBack()
+        {
+            using var two = new TradingTests.Linked("Battler", "Thrower");
+            TradingTests.Game a = two.A, b = two.B;
+            // A Boar caught; then both away from the world's first spawns, side by side.
+            a.Run("vcc spawn Boar 3", "vcc catch", "/wait 5", "/goto -90 -70", "/wait 2.1");
+            b.Run("/wait 5", "/goto -85 -65", "/wait 2.1");
+            string started = a.Run("vcc summon", "/wait 1", "vcc spawn Neck 1");
+            // Aimed again if the companion stepped into the line.
+            for (int i = 0; i < 4 && !started.Contains("You challenge the wild Neck Lv 1!"); i++) started += a.Run("/look Neck", "/key N", "/wait 2", "vcc battle log");
+            Assert.True(started.Contains("You challenge the wild Neck Lv 1!"), started);
+
+            // The other player throws its one orb at that Neck: the hit goes to the Neck's owner, who refuses it.
+            string thrown = b.Run("vcc give orb 1 1", "/equip VCC_OrbBasic", "/look Neck", "/attack", "/wait 1");
+            Assert.Contains("[Host] looking at Neck", thrown);
+            a.Run("/wait 0.5");
+            b.Until("That one is in someone else's battle. The orb comes back to you.");
+            Assert.Contains("[Host] equipped Capture Orb", b.Run("/equip VCC_OrbBasic"));
+            // Still the first player's battle, the Neck whole and in no orb.
+            string battle = a.Run("vcc battle log", "vcc near");
+            Assert.Contains("result Continue", battle);
+            Assert.Matches(@"Neck \d+m Lv 1 \(floor 1\) stars 0 hp 5/5", battle);
+        }
+
         [Fact]
         public void ABossCaughtWithItsRuneDiesWithoutARagdoll()
         {

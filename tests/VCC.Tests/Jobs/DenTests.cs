@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using VCC.Breeding;
 using VCC.Data;
@@ -260,6 +261,47 @@ namespace VCC.Tests.Jobs
             Assert.Contains("The den was abandoned: its creatures had gone home.", shown);
             Assert.False(pair[1].AtDen);
             Assert.Equal(BreedingDen.State.Empty, den.Current);
+        }
+
+        /// <summary>
+        /// Two players start a breeding on one empty den at once, each game before it has the other's write: one
+        /// claim wins on both sides, and the other player's pair comes home with its food (TakenOver).
+        /// </summary>
+        [Fact]
+        public void TwoPlayersBreedingOnOneDenAtOnceEndWithOneBreeding()
+        {
+            using var two = new TradingTests.Linked("Alpha", "Beta");
+            TradingTests.Game[] both = { two.A, two.B };
+            foreach (TradingTests.Game g in both)
+            {
+                g.Run("spawn Raspberry 5", "/wait 1", "/look Raspberry", "/use", "vcc spawn Boar 2", "vcc catch", "/wait 5", "vcc spawn Boar 3 1", "vcc catch", "/wait 5");
+            }
+            Assert.Contains("[Host] built VCC_BreedingDen", two.A.Run("spawn Wood 10", "spawn LeatherScraps 4", "/wait 1", "/look Wood", "/use",
+                "/look LeatherScraps", "/use", "/build piece_workbench", "/build VCC_BreedingDen", "/wait 1.1"));
+            foreach (TradingTests.Game g in both)
+            {
+                Assert.Contains("Food: 5 Raspberry  (you have 5)", g.Run("/wait 0.2", "/look Breeding Den", "/use", "/click Uncommon", "/click Common", "/screen"));
+            }
+
+            // Both click Breed at once; then each game runs frames with the other's write.
+            foreach (TradingTests.Game g in both) g.Send("/click Breed");
+            string[] said = both.Select(g => g.Run("/wait 1.1")).ToArray();
+            said = both.Select((g, i) => said[i] + g.Run("/wait 1.1")).ToArray();
+            const string TakenOver = "Someone else settled into that den first: your pair came home, with their food.";
+            Assert.All(said, s => Assert.Contains("Boar and Boar settle into the den.", s));
+            int loser = said[0].Contains(TakenOver) ? 0 : 1, winner = 1 - loser;
+            Assert.True(said[loser].Contains(TakenOver) && !said[winner].Contains(TakenOver), said[0] + said[1]);
+
+            // One breeding, the same on both sides: the winner's.
+            string[] info = both.Select(g => g.Run("/click Close", "vcc den info")).ToArray();
+            Assert.All(info, s => Assert.Contains(": Breeding, owner " + both[winner].Name + ", Boar (", s));
+            Assert.Equal(Regex.Match(info[0], @"den (\w+) at").Value, Regex.Match(info[1], @"den (\w+) at").Value);
+            Assert.Contains("[Hover] " + both[winner].Name + "'s Breeding Den", both[loser].Run("/look Breeding Den"));
+            // The winner's pair at the den and its food taken; the loser's pair at home and its food back.
+            Assert.Contains("At a den", both[winner].Run("vcc ui party 1", "/screen", "vcc ui close"));
+            Assert.DoesNotContain("At a den", both[loser].Run("vcc ui party 1", "/screen", "vcc ui close"));
+            Assert.Contains("[Host] no 'Raspberry' in the inventory", both[winner].Run("/consume Raspberry"));
+            Assert.DoesNotContain("[Host] no 'Raspberry' in the inventory", both[loser].Run("/consume Raspberry"));
         }
 
         [Fact]

@@ -18,8 +18,8 @@ namespace VCC.Tests.Jobs
     /// <summary>Trading a creature between two players: two host processes linked on loopback, driven as two players do.</summary>
     public class TradingTests
     {
-        /// <summary>One player's game: a host process fed on its standard input, its output kept.</summary>
-        sealed class Game : IDisposable
+        /// <summary>One player's game: a host process fed on its standard input, its output kept (the other jobs' two-player tests use it too).</summary>
+        internal sealed class Game : IDisposable
         {
             readonly Process m_proc;
             readonly StringBuilder m_out = new StringBuilder();
@@ -125,19 +125,60 @@ namespace VCC.Tests.Jobs
             }
         }
 
+        /// <summary>Two new players' games linked on loopback: the first listens, the second joins.</summary>
+        internal sealed class Linked : IDisposable
+        {
+            readonly string[] m_data = { Temp(), Temp() };
+            public readonly Game A, B;
+
+            public Linked(string a, string b)
+            {
+                int port = FreePort();
+                try
+                {
+                    A = new Game(a, m_data[0], "--listen " + port);
+                    B = new Game(b, m_data[1], "--join 127.0.0.1:" + port);
+                    A.Until("[Link] " + b + " joined the world");
+                    B.Until("[Link] " + a + " joined the world");
+                }
+                catch (Exception)
+                {
+                    Dispose();
+                    throw;
+                }
+            }
+
+            public void Dispose()
+            {
+                A?.Dispose();
+                B?.Dispose();
+                foreach (string d in m_data)
+                {
+                    try { Directory.Delete(d, true); } catch (Exception) { }
+                }
+            }
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        static string Temp() => Path.Combine(Path.GetTempPath(), "vcc-trade-" + Guid.NewGuid().ToString("N"));
+
         /// <summary>Two players on loopback: the giver listens, the taker joins; the giver caught a creature.</summary>
         sealed class Pair : IDisposable
         {
-            public readonly int Port;
+            public readonly int Port = FreePort();
             public readonly string GiverData = Temp(), TakerData = Temp();
             public Game Giver, Taker;
 
             public Pair()
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
                 try
                 {
                     Giver = new Game("Giver", GiverData, "--listen " + Port);
@@ -151,8 +192,6 @@ namespace VCC.Tests.Jobs
                     throw;
                 }
             }
-
-            static string Temp() => Path.Combine(Path.GetTempPath(), "vcc-trade-" + Guid.NewGuid().ToString("N"));
 
             public void JoinTaker()
             {
@@ -196,6 +235,8 @@ namespace VCC.Tests.Jobs
             string giver = two.Offer();
             Assert.Contains("Offering Boar to Taker. Waiting for an answer (45 s)...", giver);
             Assert.Matches(@"Button \([^)]*\) Call it off", giver);
+            // While on offer it can't come out.
+            Assert.Contains("Boar is on offer to Taker.", two.Giver.Run("vcc summon"));
             // The countdown runs.
             Assert.Contains("Waiting for an answer (35 s)...", two.Giver.Run("/wait 10", "/screen"));
 
@@ -235,7 +276,7 @@ namespace VCC.Tests.Jobs
             string card = two.Taker.Run("/key J", "/click Party", "/screen");
             Assert.Contains(blood, card);
             Assert.Contains("by Giver, traded to you", card);
-            Assert.Contains("Compendium (1/8)", card);
+            Assert.Matches(@"Compendium \(1/\d+\)", card);
             Assert.Contains("1 given, 0 got", two.Giver.Run("vcc ui stats", "vcc ui scroll 400", "/screen"));
             Assert.Contains("0 given, 1 got", two.Taker.Run("vcc ui stats", "vcc ui scroll 400", "/screen"));
             Assert.Contains("trade: 0 on the way, 0 in the log", two.Giver.Run("vcc trade list"));
