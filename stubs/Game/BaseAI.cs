@@ -24,6 +24,9 @@ public class BaseAI : MonoBehaviour
     public Vector3 m_spawnPoint = Vector3.zero;
     public Character m_lastAttacker;
     public float m_timeSinceHurt = 99999f;
+    // The step the AI orders while it runs: the body moves once it is done, so the last order wins and the AI reads where it stands.
+    Vector3 m_step;
+    bool m_thinking;
 
     public virtual void Awake()
     {
@@ -60,7 +63,11 @@ public class BaseAI : MonoBehaviour
         }
         float dt = Time.deltaTime;
         m_timeSinceHurt += dt;
+        m_step = Vector3.zero;
+        m_thinking = true;
         UpdateAI(dt);
+        m_thinking = false;
+        transform.position += m_step;
     }
 
     /// <summary>One step of the AI.</summary>
@@ -101,7 +108,11 @@ public class BaseAI : MonoBehaviour
         m_character.m_moveDir = dir;
         m_character.m_run = run;
         m_character.SetLookDir(dir);
-        if (step > 0f)
+        if (step > 0f && m_thinking)
+        {
+            m_step = dir * step;
+        }
+        else if (step > 0f)
         {
             transform.position += dir * step;
         }
@@ -110,6 +121,7 @@ public class BaseAI : MonoBehaviour
 
     public void StopMoving()
     {
+        m_step = Vector3.zero;
         if (m_character != null)
         {
             m_character.m_moveDir = Vector3.zero;

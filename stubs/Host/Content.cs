@@ -17,14 +17,15 @@ namespace VccHost
         static Transform s_prefabs;
         static Sprite s_icon;
 
-        // Wild creatures: prefab, the band they spawn in (by order in bands.json), base health, faction, attack items.
-        static readonly (string prefab, int band, float hp, Character.Faction faction, string[] items)[] Wild =
+        // Wild creatures: prefab, the band they spawn in (by order in bands.json), base health, faction, attack items, an animal's AI.
+        static readonly (string prefab, int band, float hp, Character.Faction faction, string[] items, bool animal)[] Wild =
         {
-            ("Boar", 0, 10f, Character.Faction.AnimalsVeg, new[] { "boar_base_attack" }),
-            ("Neck", 0, 5f, Character.Faction.AnimalsVeg, new string[0]),
-            ("Greydwarf", 1, 40f, Character.Faction.ForestMonsters, new[] { "Greydwarf_throw" }),
-            ("Greyling", 1, 20f, Character.Faction.ForestMonsters, new string[0]),
-            ("Lox", 2, 1000f, Character.Faction.PlainsMonsters, new string[0]),
+            ("Boar", 0, 10f, Character.Faction.AnimalsVeg, new[] { "boar_base_attack" }, false),
+            ("Neck", 0, 5f, Character.Faction.AnimalsVeg, new string[0], false),
+            ("Deer", 0, 10f, Character.Faction.AnimalsVeg, new string[0], true),
+            ("Greydwarf", 1, 40f, Character.Faction.ForestMonsters, new[] { "Greydwarf_throw" }, false),
+            ("Greyling", 1, 20f, Character.Faction.ForestMonsters, new string[0], false),
+            ("Lox", 2, 1000f, Character.Faction.PlainsMonsters, new string[0], false),
         };
 
         static readonly string[] Materials =
@@ -62,7 +63,7 @@ namespace VccHost
             var spawns = new List<SpawnSystem.SpawnData>();
             foreach (var w in Wild)
             {
-                GameObject go = Creature(w.prefab, w.hp, w.faction, w.items);
+                GameObject go = Creature(w.prefab, w.hp, w.faction, w.items, w.animal);
                 Biome biome = biomes[Math.Min(w.band, biomes.Length - 1)];
                 spawns.Add(new SpawnSystem.SpawnData { m_name = w.prefab, m_prefab = go, m_biome = biome, m_maxSpawned = 2, m_spawnInterval = 30f, m_spawnChance = 50f, m_maxLevel = 3 });
             }
@@ -211,7 +212,7 @@ namespace VccHost
             return Register(go);
         }
 
-        static GameObject Creature(string name, float hp, Character.Faction faction, params string[] items)
+        static GameObject Creature(string name, float hp, Character.Faction faction, string[] items = null, bool animal = false)
         {
             GameObject go = Prefab(name);
             go.layer = LayerMask.NameToLayer("character");
@@ -225,8 +226,9 @@ namespace VccHost
             h.m_health = hp;
             h.m_faction = faction;
             h.m_visual = visual;
-            h.m_defaultItems = items.Select(i => ObjectDB.instance.GetItemPrefab(i)).ToArray();
-            go.AddComponent<MonsterAI>();
+            h.m_defaultItems = (items ?? new string[0]).Select(i => ObjectDB.instance.GetItemPrefab(i)).ToArray();
+            if (animal) go.AddComponent<AnimalAI>();
+            else go.AddComponent<MonsterAI>();
             return Register(go);
         }
 

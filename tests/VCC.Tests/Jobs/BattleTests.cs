@@ -371,6 +371,44 @@ namespace VCC.Tests.Jobs
             Assert.True(Until(() => !BattleManager.Active, 5f));
             Assert.Contains("The wild Neck is gone.", s.Log);
             Assert.Equal(Outcome.Draw, s.Result);
+
+            // A death that comes without a blow ends the battle, and the companion goes home.
+            RosterEntry boar = Fresh("Boar")[0];
+            Challenge("Neck");
+            me.SetHealth(0f);
+            Play.Run("/wait 0.5");
+            Assert.False(BattleManager.Active);
+            Assert.False(CompanionManager.IsOut(boar.id));
+            Play.Run("/wait 3");
+        }
+
+        [Fact]
+        public void AWildAnimalSometimesRunsAwayAndTheBattleIsADrawWithoutATruce()
+        {
+            Fresh("Boar");
+            int fled = PlayerStats.Now.battlesFled;
+            TurnFromCompanions();
+            Play.Run("vcc spawn Deer 1", "/look Deer", "/key N");
+            Assert.True(Until(() => BattleManager.Current?.WaitingForPlayer == true, 10f));
+            BattleSession s = BattleManager.Current;
+            Character deer = s.Wild.C;
+            // Each turn it runs with 30% and gets away with 35%: 200 turns all fail about once in 4e9.
+            // Both kept whole, so nobody faints first.
+            var screens = new StringBuilder();
+            for (int turn = 1; turn <= 200 && !s.Finished; turn++)
+            {
+                screens.Clear();
+                Play.Run("vcc battle hp 100", "vcc hurt 0", "/key 1", "/key 1");
+                Assert.True(Until(() => !BattleManager.Active || s.Turn > turn && s.WaitingForPlayer, 15f, screens));
+            }
+            Assert.True(Until(() => !BattleManager.Active, 10f, screens));
+            Assert.Equal(Outcome.Draw, s.Result);
+            Assert.True(s.WildFled);
+            Assert.Contains("The wild Deer tries to run...", s.Log);
+            Assert.Contains("The wild Deer ran away!", s.Log);
+            Assert.Contains("It ran away", screens.ToString());
+            Assert.False(BattleRegistry.UnderTruce(deer));
+            Assert.Equal(fled, PlayerStats.Now.battlesFled);
         }
 
         [Fact]

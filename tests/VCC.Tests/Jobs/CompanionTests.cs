@@ -405,6 +405,56 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void ADeerRamsWhatItsOwnerHitsHoldsItsPostOnStayAndFollowsOtherwise()
+        {
+            Fresh();
+            RosterEntry e = Caught("Deer", 1);
+            Play.Run("/key H", "/wait 0.5");
+            Character deer = Out(e);
+            Assert.NotNull(deer.GetComponent<AnimalFighter>());
+            // A big foe without a weapon: it doesn't hit back.
+            Character lox = Spawned("Lox");
+            float hp = lox.GetHealth();
+            // Up to it and a punch: the deer comes to help.
+            Vector3 near = Vector3.MoveTowards(lox.transform.position, Me.transform.position, 1.5f);
+            Play.Run(FormattableString.Invariant($"/goto {near.x} {near.z}"), "/look Lox", "/attack");
+            Assert.True(Play.Until(() => lox.m_lastHit?.GetAttacker() == deer, 4f));
+            Assert.True(lox.m_lastHit.m_damage.m_blunt > 0f);
+            Assert.True(lox.GetHealth() < hp);
+            Assert.True(Vector3.Distance(deer.transform.position, lox.transform.position) < 2.5f);
+            // Hurt, it would run off as an animal does, but it fights on.
+            lox.m_lastHit = null;
+            Hit(deer, lox, 1f);
+            Assert.True(Play.Until(() => lox.m_lastHit?.GetAttacker() == deer, 4f));
+            ZNetScene.instance.Destroy(lox.gameObject);
+
+            CompanionManager.SetMode(CompanionMode.Stay);
+            Play.Until(() => !Me.IsTeleporting(), 5f);
+            Play.Run(GoBy(20f), "/wait 2");
+            var brain = deer.GetComponent<CompanionBrain>();
+            Assert.True(Vector3.Distance(deer.transform.position, brain.Post) <= 2f);
+            Assert.True(Vector3.Distance(deer.transform.position, Me.transform.position) > 15f);
+            CompanionManager.SetMode(CompanionMode.Defend);
+            Assert.True(Play.Until(() => Vector3.Distance(deer.transform.position, Me.transform.position) < 4f, 10f));
+        }
+
+        [Fact]
+        public void InAttackACompanionLeavesAWildDeerAloneUnlessItHuntsAnimals()
+        {
+            Fresh();
+            Caught("Boar");
+            Play.Run("/key H", "/wait 0.5");
+            CompanionManager.SetMode(CompanionMode.Attack);
+            var ai = CompanionManager.Instance(Roster.Selected.id).GetComponent<MonsterAI>();
+            Character deer = Spawned("Deer");
+            Play.Run("/wait 2.5");
+            Assert.Null(ai.m_targetCreature);
+            VccConfig.CompanionsHuntAnimals.Value = true;
+            Play.Run("/wait 2.5");
+            Assert.Same(deer, ai.m_targetCreature);
+        }
+
+        [Fact]
         public void SailingAwayRecallsTheOneLeftAshoreAndLandingBringsItBack()
         {
             Fresh();

@@ -160,6 +160,7 @@ namespace VCC.Tests.Jobs
             Play.Run("vcc roster clear", "vcc dex reset");
             Vector3 here = Me.transform.position;
             Catch("Neck");
+            Catch("Deer");
             Assert.Equal(1f, ShinyBoost.MultiplierFor("Boar", here), 3);
             Catch("Boar");
             Assert.Contains("Catch combo: 2 Boar in a row. 3 more and shiny Boar turn up more often.", Catch("Boar"));
