@@ -189,7 +189,7 @@ public class Projectile : MonoBehaviour
         SpawnAbility ability = spawned.GetComponent<SpawnAbility>();
         if (ability != null)
         {
-            ability.SetupAoe(m_owner, pos);
+            ability.Setup(m_owner, pos);
         }
         Character spawnedCharacter = spawned.GetComponent<Character>();
         if (spawnedCharacter != null && m_owner != null && m_owner.IsTamed())
@@ -304,9 +304,8 @@ public class SpawnAbility : MonoBehaviour
     public Character m_owner;
     public List<GameObject> m_spawned = new List<GameObject>();
 
-    /// <summary>Sets the owner and spawns the creatures around <paramref name="spawnPoint"/>.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupAoe(Character owner, Vector3 spawnPoint)
+    /// <summary>Set up by the attack or projectile that made it: spawns the creatures around <paramref name="spawnPoint"/> for <paramref name="owner"/>.</summary>
+    public void Setup(Character owner, Vector3 spawnPoint)
     {
         m_owner = owner;
         int n = Random.Range(m_minToSpawn, m_maxToSpawn + 1);
@@ -327,15 +326,25 @@ public class SpawnAbility : MonoBehaviour
             m_spawned.Add(go);
             m_spawnEffects?.Create(pos, Quaternion.identity);
             Character c = go.GetComponent<Character>();
-            if (c != null && owner != null && owner.IsTamed())
+            if (c != null)
             {
-                c.SetTamed(true);
+                SetupAoe(c, pos);
             }
-            BaseAI ai = go.GetComponent<BaseAI>();
-            if (ai != null && m_alertSpawnedCreature)
-            {
-                ai.SetAlerted(true);
-            }
+        }
+    }
+
+    /// <summary>Sets up one summoned creature (<paramref name="owner"/>, as the callers name it): tamed when the summoner is, and alerted.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupAoe(Character owner, Vector3 spawnPoint)
+    {
+        if (m_owner != null && m_owner.IsTamed())
+        {
+            owner.SetTamed(true);
+        }
+        BaseAI ai = owner.GetBaseAI();
+        if (ai != null && m_alertSpawnedCreature)
+        {
+            ai.SetAlerted(true);
         }
     }
 }

@@ -76,6 +76,17 @@ namespace VccHost
                 new EffectList.EffectData { m_prefab = Register(Prefab("vfx_eikthyr_death", false)) },
                 new EffectList.EffectData { m_prefab = Register(ragdoll) },
             };
+            // The forest's boss: its attack raises roots around it, creatures of their own.
+            GameObject roots = Register(Prefab("gd_king_root_spawn"));
+            SpawnAbility raise = roots.AddComponent<SpawnAbility>();
+            raise.m_spawnPrefab = new[] { Creature("TentaRoot", 20f, Character.Faction.ForestMonsters) };
+            raise.m_minToSpawn = 2;
+            raise.m_maxToSpawn = 3;
+            ItemDrop.ItemData.SharedData rootSpawn = Item("gd_king_rootspawn", ItemType.OneHandedWeapon);
+            rootSpawn.m_attack.m_attackAnimation = "spawn";
+            rootSpawn.m_attack.m_spawnOnTrigger = roots;
+            Creature("GDKing", 2500f, Character.Faction.Boss, new[] { "gd_king_rootspawn" }).GetComponent<Character>().m_boss = true;
+            Word("$enemy_gdking", "The Elder");
             Grows(Creature("Boar_piggy", 5f, Character.Faction.AnimalsVeg), "Boar");
             Grows(Creature("Lox_Calf", 200f, Character.Faction.PlainsMonsters), "Lox");
             Creature("Dverger", 100f, Character.Faction.Dverger).AddComponent<VisEquipment>();

@@ -455,6 +455,29 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void CreaturesACompanionRaisesAreItsOwnForAMinute()
+        {
+            Fresh();
+            VccConfig.BossCatchNeedsRune.Value = false;
+            Caught("GDKing", 1);
+            Play.Run("/key H", "/wait 0.5");
+            List<Character> Roots() => Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "TentaRoot").ToList();
+            foreach (Character wild in Roots()) ZNetScene.instance.Destroy(wild.gameObject);
+            Hit(Spawned("Greyling"), Me, 1f);
+            Play.Run("/wait 4");
+            Assert.NotEmpty(Roots());
+            foreach (Character root in Roots())
+            {
+                ZDO z = Stats.ZdoOf(root);
+                Assert.Equal(Roles.Summon, z.GetInt(ZdoKeys.Role));
+                Assert.Equal(Me.GetPlayerID(), z.GetLong(ZdoKeys.Owner));
+                Assert.True(root.IsTamed());
+            }
+            Play.Run("vcc recall", "/wait 61");
+            Assert.Empty(Roots());
+        }
+
+        [Fact]
         public void SailingAwayRecallsTheOneLeftAshoreAndLandingBringsItBack()
         {
             Fresh();
