@@ -261,6 +261,8 @@ namespace VCC.Tests.Jobs
             Assert.Contains(") Boar fainted\n", said);
             Assert.False(CompanionManager.IsOut(e.id));
             Assert.True(c == null);
+            // Nothing dropped where it fell.
+            Assert.Empty(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
             Assert.Equal(0f, e.hp);
             Assert.True(e.IsFainted(Codec.Now()));
             Assert.Contains("Boar has fainted.", Play.Run("/key H"));
