@@ -190,7 +190,8 @@ namespace VCC.Tests.Jobs
             // Still the first player's battle, the Neck whole and in no orb.
             string battle = a.Run("vcc battle log", "vcc near");
             Assert.Contains("result Continue", battle);
-            Assert.Matches(@"Neck \d+m Lv 1 \(floor 1\) stars 0 hp 5/5", battle);
+            // Its health, which its bloodline varies, still full.
+            Assert.Matches(@"Neck \d+m Lv 1 \(floor 1\) stars 0 hp (\d+)/\1 ", battle);
         }
 
         [Fact]
