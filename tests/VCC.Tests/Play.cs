@@ -50,6 +50,16 @@ namespace VCC.Tests
             return all.ToString();
         }
 
+        /// <summary>A creature spawned in front of the player and caught with the console's catch: its new Party entry.</summary>
+        public static RosterEntry Catch(string prefab, int level)
+        {
+            var before = Roster.Entries.Select(e => e.id).ToHashSet();
+            Run($"vcc spawn {prefab} {level}", "vcc catch", "/wait 6");
+            RosterEntry got = Roster.Entries.FirstOrDefault(e => !before.Contains(e.id));
+            Xunit.Assert.Equal(prefab, got?.prefab);
+            return got;
+        }
+
         /// <summary>Runs frames (a quarter second at a time) until the condition holds or the time is up.</summary>
         public static bool Until(Func<bool> done, float seconds)
         {

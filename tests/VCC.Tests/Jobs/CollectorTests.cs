@@ -40,14 +40,6 @@ namespace VCC.Tests.Jobs
         }
 
         /// <summary>Spawns and catches one, as `vcc catch` forces a three-shake throw.</summary>
-        internal static RosterEntry Catch(string prefab, int level)
-        {
-            int before = Roster.Count;
-            Play.Run("vcc spawn " + prefab + " " + level, "vcc catch", "/wait 6");
-            Assert.Equal(before + 1, Roster.Count);
-            return Roster.Entries.Last();
-        }
-
         static string Screen() => Play.Run("/screen");
 
         static bool Open => Screen().Contains("Creature Collector");
@@ -67,7 +59,7 @@ namespace VCC.Tests.Jobs
         public void CollectorOpensOnItsKeysAndEscapeBacksOutOneLayerAtATime()
         {
             Fresh();
-            Catch("Boar", 2);
+            Play.Catch("Boar", 2);
             Play.Run("/key J");
             string s = Screen();
             foreach (string tab in new[] { "Party (1)", "Compendium (", "Champions (", "Stats", "Guide", "Options", "Close", "J: this window" })
@@ -101,7 +93,7 @@ namespace VCC.Tests.Jobs
         public void KeysAreRefusedDuringABattle()
         {
             Fresh();
-            Catch("Boar", 2);
+            Play.Catch("Boar", 2);
             Play.Run("vcc summon", "/wait 1", "vcc battle Boar 2", "/wait 1");
             Assert.True(BattleManager.Active);
             Assert.Contains("Not during a battle.", Play.Run("/key J"));
@@ -157,8 +149,8 @@ namespace VCC.Tests.Jobs
         public void PartyTabShowsTheDetailAndRenamesByTyping()
         {
             Fresh();
-            Catch("Boar", 2);
-            RosterEntry neck = Catch("Neck", 3);
+            Play.Catch("Boar", 2);
+            RosterEntry neck = Play.Catch("Neck", 3);
             int essence = CareTests.Have("VCC_Essence1");
             Play.Run("/key J", "/click Neck");
             string s = Screen();
@@ -187,8 +179,8 @@ namespace VCC.Tests.Jobs
         public void SearchWordsAndSortOrdersPickTheRows()
         {
             Fresh();
-            Catch("Boar", 2);
-            Catch("Neck", 4);
+            Play.Catch("Boar", 2);
+            Play.Catch("Neck", 4);
             Play.Run("/key J");
             SortBy("Level");
             Assert.True(Drawn("Neck").Rect.y < Drawn("Boar").Rect.y);
@@ -216,9 +208,9 @@ namespace VCC.Tests.Jobs
         public void ALockedOneStaysAndPickReleasesTheRestTogether()
         {
             Fresh();
-            RosterEntry boar = Catch("Boar", 2);
-            Catch("Neck", 3);
-            Catch("Greyling", 3);
+            RosterEntry boar = Play.Catch("Boar", 2);
+            Play.Catch("Neck", 3);
+            Play.Catch("Greyling", 3);
             int faint = CareTests.Have("VCC_Essence1");
             Play.Run("/key J", "/click Boar");
 
@@ -270,7 +262,7 @@ namespace VCC.Tests.Jobs
         public void YoungOnesCanStayYoungOrGrowUp()
         {
             Fresh();
-            RosterEntry pig = Catch("Boar_piggy", 2);
+            RosterEntry pig = Play.Catch("Boar_piggy", 2);
             Play.Run("/key J", "/click Piglet");
             Assert.Contains("Grows up into a Boar at level 11.", Screen());
             Play.Run("/click Stay young");
@@ -287,7 +279,7 @@ namespace VCC.Tests.Jobs
         public void SummonModeButtonsAndStatusesFromTheParty()
         {
             Fresh();
-            RosterEntry boar = Catch("Boar", 2);
+            RosterEntry boar = Play.Catch("Boar", 2);
             Play.Run("/key J", "/click Boar", "/click Summon", "/wait 1");
             Assert.True(CompanionManager.IsOut(boar.id));
             Assert.Contains(EngineLoop.Screen, d => d.Text == "Out");
@@ -308,7 +300,7 @@ namespace VCC.Tests.Jobs
         {
             Fresh();
             Play.Run("vcc dex reset");
-            Catch("Boar", 2);
+            Play.Catch("Boar", 2);
             Play.Run("/key L");
             string s = Screen();
             Assert.Contains("Seen 1/10   ·   Caught 1/10   ·   Shiny 0   ·   6 more for the Shiny Charm", s);
@@ -377,8 +369,8 @@ namespace VCC.Tests.Jobs
         {
             Fresh();
             Play.Run("vcc stats reset");
-            Catch("Boar", 2);
-            Catch("Neck", 3);
+            Play.Catch("Boar", 2);
+            Play.Catch("Neck", 3);
             Play.Run("vcc ui stats");
             string s = Screen();
             Assert.Contains("Caught", s);
@@ -401,7 +393,7 @@ namespace VCC.Tests.Jobs
         public void CompanionStripXpChipAndKeyHintsFollowTheCompanion()
         {
             Fresh();
-            RosterEntry boar = Catch("Boar", 2);
+            RosterEntry boar = Play.Catch("Boar", 2);
             string s = Screen();
             Assert.Contains("Summon", s);
             Assert.Contains("Boar Lv 2", s);
@@ -436,8 +428,8 @@ namespace VCC.Tests.Jobs
             for (int i = 0; i < 60 && Screen().Contains("  Label (820,126"); i++) Play.Run("/wait 1");
             // Queued while the window is open, shown one at a time once it closes.
             Play.Run("/key J");
-            Catch("Boar", 2);
-            Catch("Neck", 3);
+            Play.Catch("Boar", 2);
+            Play.Catch("Neck", 3);
             Play.Run("/key J");
             var seen = new System.Collections.Generic.List<string>();
             for (int i = 0; i < 40; i++)
@@ -468,7 +460,7 @@ namespace VCC.Tests.Jobs
         {
             Fresh();
             Play.Run("vcc dex reset");
-            Catch("Boar", 2);
+            Play.Catch("Boar", 2);
             Play.Run("vcc spawn Boar 3", "/look Boar");
             string s = Screen();
             Assert.Contains("/Name) Boar Lv 3", s);

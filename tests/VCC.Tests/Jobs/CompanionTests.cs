@@ -40,10 +40,7 @@ namespace VCC.Tests.Jobs
         // A creature spawned in front of the player and caught with the console's catch.
         static RosterEntry Caught(string prefab, int level = 2)
         {
-            var before = new HashSet<string>(Roster.Entries.Select(e => e.id));
-            Play.Run($"vcc spawn {prefab} {level}", "vcc catch", "/wait 5");
-            RosterEntry got = Roster.Entries.FirstOrDefault(e => !before.Contains(e.id));
-            Assert.Equal(prefab, got?.prefab);
+            RosterEntry got = Play.Catch(prefab, level);
             // The catch's loot on the ground would take the crosshair.
             foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(d.gameObject);
             Play.Run("/wait 0.1");
