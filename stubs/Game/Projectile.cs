@@ -296,23 +296,14 @@ public class SpawnAbility : MonoBehaviour
     public int m_minToSpawn = 1;
     public int m_maxToSpawn = 1;
     public float m_spawnRadius = 3f;
-    public bool m_setMaxInstances;
-    public int m_maxSpawned = 3;
-    public bool m_alertSpawnedCreature = true;
-    public EffectList m_spawnEffects = new EffectList();
 
     public Character m_owner;
-    public List<GameObject> m_spawned = new List<GameObject>();
 
     /// <summary>Set up by the attack or projectile that made it: spawns the creatures around <paramref name="spawnPoint"/> for <paramref name="owner"/>.</summary>
     public void Setup(Character owner, Vector3 spawnPoint)
     {
         m_owner = owner;
         int n = Random.Range(m_minToSpawn, m_maxToSpawn + 1);
-        if (m_setMaxInstances)
-        {
-            n = Mathf.Min(n, m_maxSpawned);
-        }
         for (int i = 0; i < n && m_spawnPrefab != null && m_spawnPrefab.Length > 0; i++)
         {
             GameObject prefab = m_spawnPrefab[Random.Range(0, m_spawnPrefab.Length)];
@@ -322,10 +313,7 @@ public class SpawnAbility : MonoBehaviour
             }
             Vector2 off = Random.insideUnitCircle * m_spawnRadius;
             Vector3 pos = spawnPoint + new Vector3(off.x, 0f, off.y);
-            GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);
-            m_spawned.Add(go);
-            m_spawnEffects?.Create(pos, Quaternion.identity);
-            Character c = go.GetComponent<Character>();
+            Character c = Object.Instantiate(prefab, pos, Quaternion.identity).GetComponent<Character>();
             if (c != null)
             {
                 SetupAoe(c, pos);
@@ -342,7 +330,7 @@ public class SpawnAbility : MonoBehaviour
             owner.SetTamed(true);
         }
         BaseAI ai = owner.GetBaseAI();
-        if (ai != null && m_alertSpawnedCreature)
+        if (ai != null)
         {
             ai.SetAlerted(true);
         }
