@@ -126,7 +126,12 @@ namespace VCC.Tests.Jobs
 
             Play.Run("vcc battle hp 10", "/key 1");
             var screens = new StringBuilder();
-            Assert.True(Until(() => !BattleManager.Active, 15f, screens));
+            // A low roll can leave the Neck a sliver of health: the Boar then picks its move again.
+            Assert.True(Until(() =>
+            {
+                if (BattleManager.Current?.WaitingForPlayer == true) Play.Run("/key 1");
+                return !BattleManager.Active;
+            }, 15f, screens));
             Assert.Contains("Victory!", screens.ToString());
             Assert.True(wild == null);
             Assert.Equal(won + 1, PlayerStats.Now.battlesWon);
