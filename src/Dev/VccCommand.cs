@@ -725,9 +725,13 @@ namespace VCC.Dev
             {
                 if (s == null) { VccLog.Reply("battle: none"); return; }
                 Character who = sub == "win" ? s.Wild.C : s.Mine.C;
-                // The battle decides the result itself from a side dropping to zero, so `win`
-                // downs the wild creature and `lose` your own.
+                // `win` downs the wild creature, as your own's kill, and `lose` your own. A downed
+                // creature is gone before the battle sees it drop, so the result is given here; a
+                // champion's downed creature waits for the next turn to be judged.
+                if (sub == "win" && who != null) { who.m_lastHit = new HitData(); who.m_lastHit.SetAttacker(s.Mine.C); }
                 if (who != null) who.SetHealth(0f);
+                if (sub == "lose" || s.Foe.Kind == FoeKind.Wild)
+                    s.Finish(sub == "win" ? Outcome.Won : Outcome.Lost, sub == "win" ? $"The wild {s.Wild.Name} was defeated!" : $"{s.Mine.Name} fainted!");
                 VccLog.Reply($"battle: {sub}");
                 return;
             }

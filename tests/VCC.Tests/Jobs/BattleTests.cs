@@ -137,6 +137,25 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void TheConsolesWinAndLoseEndAWildBattleSo()
+        {
+            RosterEntry boar = Fresh("Boar")[0];
+            int won = PlayerStats.Now.battlesWon, lost = PlayerStats.Now.battlesLost;
+            Challenge("Greyling", 2);
+            Play.Run("vcc battle win", "/wait 0.5");
+            Assert.Contains("The wild Greyling was defeated!", Log());
+            Assert.True(Until(() => !BattleManager.Active, 10f));
+            Assert.Equal(won + 1, PlayerStats.Now.battlesWon);
+            Assert.True(boar.xp > 0);
+
+            Challenge("Greyling", 2);
+            Play.Run("vcc battle lose", "/wait 0.5");
+            Assert.Equal(Outcome.Lost, BattleManager.Current.Result);
+            Assert.True(Until(() => !BattleManager.Active, 10f));
+            Assert.Equal(lost + 1, PlayerStats.Now.battlesLost);
+        }
+
+        [Fact]
         public void ChallengesAreRefusedWithTheReason()
         {
             RosterEntry boar = Fresh("Boar")[0];
