@@ -78,7 +78,7 @@ namespace VCC.Breeding
             get
             {
                 var z = Zdo;
-                if (z == null) return 0;
+                if (z == null || Current == State.Empty) return 0;
                 long left = z.GetLong(KEnd, 0L) - NowTicks;
                 // Clamped to 0 once the end has passed.
                 return Math.Max(0, left / (double)TimeSpan.TicksPerSecond);

@@ -1152,7 +1152,7 @@ namespace VCC.Dev
             if (near == null) { VccLog.Reply("den: no Breeding Den loaded nearby"); return; }
 
             string sub = rest.Length > 0 ? rest[0].ToLowerInvariant() : "info";
-            if (sub == "finish") { near.FinishNow(); VccLog.Reply("den: the egg is ready"); return; }
+            if (sub == "finish") { near.FinishNow(); VccLog.Reply(near.Current == BreedingDen.State.Ready ? "den: the egg is ready" : "den: the den is empty"); return; }
             if (sub == "open") { DenPanel.Show(near); VccLog.Reply("den: open"); return; }
             VccLog.Reply($"den {near.Id} at {near.transform.position}: {near.Current}, owner {near.OwnerName}, {near.SpeciesKey} ({near.RidA} + {near.RidB}), {near.SecondsLeft:0}s left");
         }

@@ -310,16 +310,20 @@ namespace VCC.Tests.Jobs
             Assert.Contains("den: no Breeding Den loaded nearby", Play.Run("vcc den info"));
             BreedingDen den = Built();
             Assert.Contains("Empty", Play.Run("vcc den info"));
+            Assert.Contains("den: the den is empty", Play.Run("vcc den finish"));
             string shown = Play.Run("vcc den open", "/screen");
             Assert.Contains("den: open", shown);
             Assert.True(DenPanel.Open);
 
             Pair();
-            Give("Raspberry", 5);
+            Give("Raspberry", 10);
             Play.Run("/click Uncommon", "/click Common", "/click Breed", "/wait 1.1");
             shown = Play.Run("vcc den info");
             Assert.Contains(": Breeding, owner " + Me.GetPlayerName() + ", Boar (", shown);
             Assert.Matches(@"\), 11\d\ds left", shown);
+            Play.Run("/click Take them home", "/wait 1.1");
+            Assert.Contains(": Empty, owner ,  ( + ), 0s left", Play.Run("vcc den info"));
+            Bred();
             shown = Play.Run("vcc den finish", "/wait 1.1", "vcc den info");
             Assert.Contains("den: the egg is ready", shown);
             Assert.Contains(": Ready, owner ", shown);
