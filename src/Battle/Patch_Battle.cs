@@ -26,8 +26,8 @@ namespace VCC.Battle
             if (!Refuses(__instance)) return true;
             // Someone else's capture shot. Say so instead of looking broken.
             if (hit != null && hit.m_statusEffectHash != 0 && hit.GetAttacker() is Player shooter
-                && shooter != Player.m_localPlayer && ObjectDB.instance != null && ObjectDB.instance.GetStatusEffect(hit.m_statusEffectHash) is SE_Capture orb)
-                VccRpc.Tell(shooter.GetPlayerID(), "That one is in someone else's battle." + (VccRpc.Refund(shooter.GetPlayerID(), orb.m_vccTier) ? " The orb comes back to you." : ""));
+                && shooter != Player.m_localPlayer && ObjectDB.instance != null && ObjectDB.instance.GetStatusEffect(hit.m_statusEffectHash) is SE_Capture)
+                VccRpc.Tell(shooter.GetPlayerID(), "That one is in someone else's battle.");
             // Returning false skips RPC_Damage entirely, so the hit does nothing.
             return false;
         }

@@ -32,8 +32,8 @@ namespace VCC.Patches
             if (hit != null && hit.m_statusEffectHash != 0)
             {
                 if (hit.GetAttacker() is Player p && ObjectDB.instance != null
-                    && ObjectDB.instance.GetStatusEffect(hit.m_statusEffectHash) is SE_Capture cap)
-                    VccRpc.Tell(p.GetPlayerID(), "That one is already in an orb!" + (VccRpc.Refund(p.GetPlayerID(), cap.m_vccTier) ? " The orb comes back to you." : ""));
+                    && ObjectDB.instance.GetStatusEffect(hit.m_statusEffectHash) is SE_Capture)
+                    VccRpc.Tell(p.GetPlayerID(), "That one is already in an orb!");
             }
             // The original damage handling is skipped, so the hit has no effect.
             return false;

@@ -162,14 +162,15 @@ namespace VCC.Tests.Jobs
             Play.Run("vcc give orb 1 3", "vcc spawn Neck 1");
             Throw("Neck", BrokeFree, wait: 1f);
             string again = Play.Run("/attack", "/wait 1");
-            Assert.Contains("That one is already in an orb! The orb comes back to you.", again);
-            Assert.Equal(2, Have("VCC_OrbBasic"));
+            Assert.Contains("That one is already in an orb!", again);
+            Assert.DoesNotContain("The orb comes back to you.", again);
+            Assert.Equal(1, Have("VCC_OrbBasic"));
             Play.Run("/wait 8");
         }
 
         /// <summary>Two players: an orb thrown at the creature in the other one's battle is refused in that game, which owns it.</summary>
         [Fact]
-        public void AnOrbAtACreatureInSomeoneElsesBattleComesBack()
+        public void AnOrbAtACreatureInSomeoneElsesBattleIsRefused()
         {
             using var two = new TradingTests.Linked("Battler", "Thrower");
             TradingTests.Game a = two.A, b = two.B;
@@ -185,8 +186,8 @@ namespace VCC.Tests.Jobs
             string thrown = b.Run("vcc give orb 1 1", "/equip VCC_OrbBasic", "/look Neck", "/attack", "/wait 1");
             Assert.Contains("[Host] looking at Neck", thrown);
             a.Run("/wait 0.5");
-            b.Until("That one is in someone else's battle. The orb comes back to you.");
-            Assert.Contains("[Host] equipped Capture Orb", b.Run("/equip VCC_OrbBasic"));
+            b.Until("That one is in someone else's battle.");
+            Assert.Contains("[Host] no 'VCC_OrbBasic' in the inventory", b.Run("/wait 1", "/equip VCC_OrbBasic"));
             // Still the first player's battle, the Neck whole and in no orb.
             string battle = a.Run("vcc battle log", "vcc near");
             Assert.Contains("result Continue", battle);
