@@ -93,6 +93,8 @@ namespace VccHost
             ZNetScene.instance.GetPrefab("Boar").AddComponent<Tameable>();
             ZNetScene.instance.GetPrefab("Boar").AddComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("LeatherScraps"), m_amountMax = 2 });
             Saddle(ZNetScene.instance.GetPrefab("Lox"));
+            // The lox's hide: blows barely tell on it.
+            ZNetScene.instance.GetPrefab("Lox").GetComponent<Character>().m_damageModifiers.m_blunt = HitData.DamageModifier.VeryResistant;
             // The neck's spine bone, which a seat built on it hangs from.
             Child(ZNetScene.instance.GetPrefab("Neck").transform.Find("Visual").gameObject, "Spine1", new Vector3(0f, 0.8f, 0f));
 

@@ -38,7 +38,7 @@ namespace VCC.Tests.Data
             Assert.Contains("Lox", Tables.Mounts.mounts.Keys);
             Assert.NotEmpty(Tables.Mounts.saddles);
             Assert.Equal(Tables.Bands.biomes.Count, Tables.Champions.champions.Count);
-            Assert.All(Tables.Champions.champions, c => Assert.Equal(2, c.team.Count));
+            Assert.All(Tables.Champions.champions, c => Assert.Equal(3, c.team.Count));
         }
 
         [Fact]

@@ -255,6 +255,8 @@ namespace VCC.Tests.Jobs
             Has("Bristle fainted!", Log);
             Assert.True(bristle == null);
             Assert.True(Roster.Get(mine.id).xp > xp);
+            Has("Hild sends out Ripple", Log);
+            Down();
             Has("Hild sends out their best, Snapjaw Lv 5!", Log);
 
             shown = Down() + Until(() => !BattleManager.Active);
@@ -263,7 +265,7 @@ namespace VCC.Tests.Jobs
             Has("[Say VCC champion meadows] " + hild.lines.lose, shown);
             // The rune's toast, once those before it have had their turn.
             Until(() => Play.Run("/screen").Contains("Rune earned!"), 30f);
-            Has("meadows: Hild, Keeper of the Meadows (Meadows, 2 creatures) rune yes won 1 lost 0 rematches won 0", Play.Run("vcc champion list"));
+            Has("meadows: Hild, Keeper of the Meadows (Meadows, 3 creatures) rune yes won 1 lost 0 rematches won 0", Play.Run("vcc champion list"));
             Assert.DoesNotContain(Character.GetAllCharacters(), c => Stats.IsChampion(Stats.ZdoOf(c)));
 
             // The rune mask reaches the player's ZDO, where the boss-catch gate reads it.
@@ -280,7 +282,7 @@ namespace VCC.Tests.Jobs
                 Override(data => ((JObject)data["champions"][0]).Remove("lines"));
                 Play.Run("vcc champion reset meadows");
                 Companion();
-                string shown = Challenge("meadows") + Down() + Down() + Until(() => !BattleManager.Active);
+                string shown = Challenge("meadows") + Down() + Down() + Down() + Until(() => !BattleManager.Active);
                 Has("[Say VCC champion meadows] Well met, traveller.\n", shown);
                 Has("[Say VCC champion meadows] Show me what your creatures can do!", shown);
                 Has("[Say VCC champion meadows] Well fought. You've earned this.", shown);
@@ -374,6 +376,19 @@ namespace VCC.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void HerCalfIsCalledBackFromALoxItCannotHurt()
+        {
+            Fresh();
+            Play.Run("vcc champion reset all");
+            Companion("Lox 3");
+            Challenge("plains");
+            Play.Run("vcc battle do move 1");
+            Until(() => MyTurn);
+            Has("Ragna calls back Little Hoof!", Log);
+            Has("Ragna sends out Gorehorn", Log);
+        }
+
         // ---- wares and rematches ----
 
         static int Have(string id) => Player.m_localPlayer.GetInventory().GetAllItems()
@@ -464,6 +479,7 @@ namespace VCC.Tests.Jobs
             Challenge("meadows");
             Down();
             Down();
+            Down();
             Until(() => !BattleManager.Active);
             Has("Hild wants a rest first: come back in 1 h.", Play.Run("vcc champion battle meadows rematch"));
 
@@ -475,7 +491,7 @@ namespace VCC.Tests.Jobs
             Assert.True(BattleManager.Current.Foe.Rematch);
             // No rematch won yet: his team as before.
             Has("Hild sends out Bristle Lv 4!", Log);
-            shown = Down() + Down() + Until(() => !BattleManager.Active);
+            shown = Down() + Down() + Down() + Until(() => !BattleManager.Active);
             Has("[Message TopLeft] Hild gives you 3 Faint Spirit Essence.", shown);
             Assert.Equal(3, Have("VCC_Essence1"));
             Has("rune yes won 2 lost 0 rematches won 1", Play.Run("vcc champion list"));
