@@ -1,33 +1,11 @@
-// Stand-in for the game's building pieces and placed things (Piece, PieceTable, WearNTear, PrivateArea, Fireplace, OfferingBowl, Pickable, Container, CraftingStation, IDestructible), written from this project's callers.
+// Stand-in for the game's building pieces and placed things (Piece, PieceTable, WearNTear, PrivateArea, Fireplace, OfferingBowl, CraftingStation), written from this project's callers.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum DestructibleType
-{
-    None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7
-}
-
-/// <summary>Something that takes hits.</summary>
-public interface IDestructible
-{
-    void Damage(HitData hit);
-}
-
 /// <summary>A buildable piece: its name, category and the resources it takes.</summary>
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory
-    {
-        Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6,
-        Meads = 7, Max = 8, All = 100
-    }
-
-    public enum ComfortGroup
-    {
-        None, Fire, Bed, Banner, Chair, Table, Carpet
-    }
-
     /// <summary>One resource a piece or recipe takes.</summary>
     [Serializable]
     public class Requirement
@@ -79,7 +57,7 @@ public class PieceTable : MonoBehaviour
 }
 
 /// <summary>The health of a built piece; broken at zero.</summary>
-public class WearNTear : MonoBehaviour, IDestructible
+public class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
     public HitData.DamageModifiers m_damages;
@@ -93,8 +71,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     }
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     public void Damage(HitData hit)
     {
@@ -192,7 +168,6 @@ public class PrivateArea : MonoBehaviour
 public class Fireplace : MonoBehaviour
 {
     public float m_startFuel = 3f;
-    public bool m_infiniteFuel;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
@@ -205,61 +180,11 @@ public class Fireplace : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
     }
-
-    public float GetFuel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("fuel", m_startFuel) : m_startFuel;
-
 }
 
 /// <summary>An altar where an offering summons a boss.</summary>
 public class OfferingBowl : MonoBehaviour
 {
-}
-
-/// <summary>Something growing that a player picks into their inventory.</summary>
-public class Pickable : MonoBehaviour, Interactable, Hoverable
-{
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-    public string m_overrideName = "";
-    public EffectList m_pickEffector = new EffectList();
-    public bool m_picked;
-
-    public bool Interact(Humanoid character, bool repeat, bool alt)
-    {
-        if (repeat || m_picked || character == null || m_itemPrefab == null)
-        {
-            return false;
-        }
-        if (!character.GetInventory().AddItem(m_itemPrefab, m_amount))
-        {
-            return false;
-        }
-        m_picked = true;
-        m_pickEffector?.Create(transform.position, Quaternion.identity);
-        return true;
-    }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
-    public string GetHoverText() => GetHoverName();
-
-    public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName
-        : m_itemPrefab != null && m_itemPrefab.GetComponent<ItemDrop>() != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "";
-}
-
-/// <summary>A chest: an inventory placed in the world.</summary>
-public class Container : MonoBehaviour
-{
-    public string m_name = "Container";
-    public int m_width = 3;
-    public int m_height = 2;
-    public Inventory m_inventory;
-
-    public void Awake()
-    {
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
-    }
-
 }
 
 /// <summary>A crafting station (workbench, forge...): recipes and pieces that need it work within its range.</summary>

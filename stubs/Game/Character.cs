@@ -7,7 +7,7 @@ using UnityEngine;
 /// A living thing. A hit goes <see cref="Damage"/> -> <see cref="RPC_Damage"/> -> <see cref="ApplyDamage"/>
 /// -> health -> <see cref="CheckDeath"/> -> <see cref="OnDeath"/>; health, level and tamed state live in the ZDO.
 /// </summary>
-public class Character : MonoBehaviour, IDestructible, Hoverable
+public class Character : MonoBehaviour, Hoverable
 {
     public enum Faction
     {
@@ -557,6 +557,4 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     /// <summary>The ship this character stands on, set by the ship it boards.</summary>
     public Ship GetStandingOnShip() => m_standingOnShip;
-
-    public DestructibleType GetDestructibleType() => DestructibleType.Character;
 }

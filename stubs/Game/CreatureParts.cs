@@ -7,7 +7,6 @@ using UnityEngine;
 /// <summary>Makes a creature tameable: fed and calm long enough, it becomes tamed.</summary>
 public class Tameable : MonoBehaviour
 {
-    public EffectList m_tamedEffect = new EffectList();
     public Sadle m_saddle;
     public Character m_character;
     public ZNetView m_nview;

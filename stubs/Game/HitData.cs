@@ -50,8 +50,6 @@ public class HitData
         public float GetTotalDamage()
             => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
         public DamageTypes Clone() => this;
 
         /// <summary>Scales every type by <paramref name="multiplier"/>.</summary>

@@ -88,7 +88,6 @@ public class Hud : MonoBehaviour
 public class GuiBar : MonoBehaviour
 {
     public float m_value = 1f;
-    public Color m_color = Color.white;
 
     public void SetValue(float value) => m_value = Mathf.Clamp01(value);
 }

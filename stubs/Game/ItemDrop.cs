@@ -39,7 +39,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_value;
             public bool m_teleportable = true;
             public bool m_useDurability;
-            public float m_maxDurability = 100f;
             public float m_armor;
             public float m_armorPerLevel;
             public string m_setName = "";
@@ -150,8 +149,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public float GetArmor() => m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel;
-
-        public float GetWeight() => m_shared.m_weight * m_stack;
 
         /// <summary>The weapon's damage at its quality.</summary>
         public HitData.DamageTypes GetDamage()

@@ -219,9 +219,5 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         }
     }
 
-    public Component GetControlledComponent() => m_character;
-
-    public Vector3 GetPosition() => transform.position;
-
     public bool IsValid() => this != null && m_character != null && !m_character.IsDead();
 }

@@ -9,8 +9,6 @@ using UnityEngine;
 /// </summary>
 public class ZNetView : MonoBehaviour
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
-
     /// <summary>While set, views wake without a ZDO (local copies, previews).</summary>
     public static bool m_forceDisableInit;
     /// <summary>The ZDO that the next view to wake takes (ZNetScene sets it for a received object).</summary>

@@ -29,8 +29,6 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public long GetServerPeerID() => ZNet.instance != null && !ZNet.instance.IsServer() && m_peers.Count > 0 ? m_peers[0] : m_id;
-
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
 

@@ -109,11 +109,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && !Alive(o));
-        }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
 
         internal IEnumerable<Component> InChildren(Type type, bool includeInactive)

@@ -138,6 +138,5 @@ namespace UnityEngine
             var list = s_live.OfType<T>().Where(o => Reachable(o, findObjectsInactive == FindObjectsInactive.Include));
             return list.OrderBy(o => o.m_id).ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
     }
 }
