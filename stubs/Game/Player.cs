@@ -41,7 +41,6 @@ public class Player : Humanoid
     public Character m_hoveringCreature;
     public GameObject m_hovering;
     public IDoodadController m_doodadController;
-    public Heightmap.Biome m_currentBiome = Heightmap.Biome.Meadows;
     long m_playerID;
     string m_playerName = "";
 
@@ -300,7 +299,7 @@ public class Player : Humanoid
 
     public bool InPlaceMode() => m_placeMode;
 
-    public Heightmap.Biome GetCurrentBiome() => m_currentBiome;
+    public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
 
     public Ship GetControlledShip() => null;
 
