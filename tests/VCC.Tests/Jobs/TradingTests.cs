@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,7 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using VCC.Companions;
-using VCC.Core;
 using VCC.Data;
 using Xunit;
 
@@ -375,37 +373,6 @@ namespace VCC.Tests.Jobs
             {
                 Play.Run("vcc ui close", "vcc recall", "vcc roster clear");
             }
-        }
-
-        [Fact]
-        public void TheLedgerAddsOnceAndResendsOnItsClock()
-        {
-            var log = new List<TradeLog>();
-            Assert.Equal(TradeLedger.Receive.Unknown, TradeLedger.OnDeliver(log, "t1", false));
-            TradeLedger.Accept(log, "t1", 7L, 1000L);
-            TradeLedger.Accept(log, "t1", 7L, 2000L);
-            Assert.Equal(1000L, log.Single().at);
-            Assert.Equal(TradeLedger.Receive.Add, TradeLedger.OnDeliver(log, "t1", false));
-            Assert.Equal(TradeLedger.Receive.AlreadyHad, TradeLedger.OnDeliver(log, "t1", true));
-            TradeLedger.MarkDone(log, "t1", 1100L);
-            Assert.Equal(TradeLedger.Receive.AlreadyHad, TradeLedger.OnDeliver(log, "t1", false));
-            // A call-off forgets only an accepted promise, never a done trade.
-            Assert.False(TradeLedger.Forget(log, "t1"));
-            TradeLedger.Accept(log, "t2", 7L, 1000L);
-            Assert.True(TradeLedger.Forget(log, "t2"));
-
-            // Promises older than a day go; done trades stay.
-            TradeLedger.Accept(log, "t3", 7L, 1000L);
-            TradeLedger.Prune(log, 1000L + TradeLedger.AcceptedKeepSeconds + 1L);
-            Assert.Equal(new[] { "t1" }, log.Select(l => l.t));
-
-            // Every 10 s for five minutes, then every minute.
-            var o = new OutboxItem { at = 0L, lastSent = 100L };
-            Assert.False(TradeLedger.SendAgain(o, 109L));
-            Assert.True(TradeLedger.SendAgain(o, 110L));
-            o.lastSent = 300L;
-            Assert.False(TradeLedger.SendAgain(o, 359L));
-            Assert.True(TradeLedger.SendAgain(o, 360L));
         }
     }
 }

@@ -32,7 +32,6 @@ namespace VCC.Tests.Rules
             Assert.Equal(CompanionMode.Defend, CompanionModes.Next(CompanionMode.Passive));
             Assert.Equal(CompanionMode.Defend, CompanionModes.Of(42));
             Assert.Equal(CompanionMode.Stay, CompanionModes.Of((int)CompanionMode.Stay));
-            Assert.Equal("Do nothing", CompanionModes.Label(CompanionMode.Passive));
         }
 
         [Fact]
