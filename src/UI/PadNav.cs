@@ -246,6 +246,7 @@ namespace VCC.UI
             // KeepInView corrections gathered this frame are applied next frame, since the lists
             // have already taken their scroll.
             _scrollRequest = _scrollNext;
+            _focus.y -= _scrollNext * _pixelsPerUnit;   // the focus moves with the list it scrolls into view
             _scrollNext = 0f;
 
             var swap = _last;
@@ -329,9 +330,10 @@ namespace VCC.UI
             && Mathf.Abs(a.width - b.width) < 2f && Mathf.Abs(a.height - b.height) < 2f;
 
         /// <summary>
-        /// When the clip rect cannot be read, every control counts as visible.
+        /// When the clip rect cannot be read, every control counts as visible. Controls a scroll
+        /// step (140) above or below the view count too, so a move reaches them and scrolls them in.
         /// </summary>
-        static bool Visible(Rect r) => !TryVisible(out var view) || view.Overlaps(r);
+        static bool Visible(Rect r) => !TryVisible(out var view) || new Rect(view.x, view.y - 140f, view.width, view.height + 280f).Overlaps(r);
 
         // GUIClip.visibleRect is internal, so it is read through reflection.
         static bool TryVisible(out Rect visible)

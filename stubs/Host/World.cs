@@ -118,30 +118,36 @@ namespace VccHost
                     EngineLoop.Run(float.Parse(arg.Length > 0 ? arg : "1", CultureInfo.InvariantCulture));
                     break;
                 case "/key":
+                case "/hold":
+                case "/release":
+                    // One press, or the key kept down from /hold until /release.
                     if (arg.Length == 1 && char.IsDigit(arg[0])) arg = "Digit" + arg;
                     if (!Enum.TryParse(arg, true, out Key key))
                     {
                         System.Console.WriteLine("[Host] no key named '" + arg + "'");
                         break;
                     }
-                    EngineLoop.Press(key);
+                    if (w[0] == "/hold") EngineLoop.Hold(key);
+                    else if (w[0] == "/release") EngineLoop.Release(key);
+                    else EngineLoop.Press(key);
                     Frames(2);
                     break;
                 case "/click":
+                case "/rclick":
                     // "@X,Y": a click at that screen point (a picture with no text, such as a lock).
                     string[] point = arg.StartsWith("@") ? arg.Substring(1).Split(',') : null;
                     if (point != null && point.Length == 2 && float.TryParse(point[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float cx)
                         && float.TryParse(point[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float cy))
                     {
                         EngineLoop.MousePosition = new Vector2(cx, cy);
-                        EngineLoop.Click("");
+                        EngineLoop.Click("", w[0] == "/rclick" ? 1 : 0);
                         Frames(2);
                         break;
                     }
                     // The exact text, else the first drawn text that starts with it ("Party" for "Party (0)").
                     DrawnText hit = EngineLoop.Screen.FirstOrDefault(d => d.Text == arg) ?? EngineLoop.Screen.FirstOrDefault(d => d.Text.StartsWith(arg));
                     if (hit == null) System.Console.WriteLine("[Host] nothing drawn reads '" + arg + "'");
-                    EngineLoop.Click(hit?.Text ?? arg);
+                    EngineLoop.Click(hit?.Text ?? arg, w[0] == "/rclick" ? 1 : 0);
                     Frames(2);
                     break;
                 case "/scroll":

@@ -8,8 +8,9 @@
 //                     pending, then the Repaint pass whose texts become Screen.
 //   Run(seconds)      runs frames until that much unscaled time has passed.
 //   Screen            texts drawn during the last frame's Repaint pass (DrawnText: Text without rich-text tags,
-//                     screen Rect, Kind = Label/Button/Toggle:on/Toggle:off/Box/Style).
-//   Click(text)       pending click for the next frame: the mouse moves to that text's rect on the last Screen;
+//                     screen Rect, Kind = Label/Button/Toggle:on/Toggle:off/Box/Style, or Texture: a picture
+//                     as its name and size).
+//   Click(text, button)  pending click (0 left, 1 right) for the next frame: the mouse moves to that text's rect on the last Screen;
 //                     the first Button/Toggle drawn with that text answers true, or when none has it, the first
 //                     one whose rect holds the mouse (invisible buttons over labels). ClickAnswered tells.
 //                     Click("") clicks where MousePosition is.
@@ -54,9 +55,10 @@ namespace UnityEngine
         static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> s_destroys = new List<(Object, float)>();
 
-        public static void Click(string text)
+        public static void Click(string text, int button = 0)
         {
             s_pendingClick = text;
+            s_clickButton = button;
             ClickAnswered = false;
         }
         /// <summary>Turns the mouse wheel over the scroll view under the mouse next frame (positive scrolls down).</summary>
@@ -65,7 +67,8 @@ namespace UnityEngine
 
         /// <summary>True when a control answered the last click.</summary>
         public static bool ClickAnswered { get; internal set; }
-        internal static bool s_clickNamed, s_clickPlaced;
+        internal static bool s_clickNamed, s_clickPlaced, s_clickDown;
+        static int s_clickButton;
 
         static EngineLoop()
         {
@@ -219,9 +222,9 @@ namespace UnityEngine
                     var target = Screen.FirstOrDefault(d => d.Text.Trim() == want);
                     if (target != null) MousePosition = target.Rect.center;
                     s_clickPlaced = target != null || want.Length == 0;
-                    s_clickNamed = false;
-                    Pass(top, new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = MousePosition });
-                    Pass(top, new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = MousePosition });
+                    s_clickNamed = s_clickDown = false;
+                    Pass(top, new Event { type = EventType.MouseDown, button = s_clickButton, clickCount = 1, mousePosition = MousePosition });
+                    Pass(top, new Event { type = EventType.MouseUp, button = s_clickButton, clickCount = 1, mousePosition = MousePosition });
                 }
                 if (s_scroll != 0f)
                 {

@@ -1,4 +1,4 @@
-// Stand-in for the engine's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUISkin, GUIUtility, Event), written from this project's callers.
+// Stand-in for the engine's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUISkin, GUIUtility, GUIClip, Event), written from this project's callers.
 // Drawn texts go into EngineLoop.Screen with their screen rects; clicks come from EngineLoop.Click.
 using System;
 using System.Collections.Generic;
@@ -175,6 +175,13 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The engine's internal clip stack, read by PadNav through reflection.</summary>
+    internal static class GUIClip
+    {
+        /// <summary>The visible part of the innermost clip (scroll view) in the current GUI coordinates.</summary>
+        internal static Rect visibleRect => GUI.s_clip;
+    }
+
     /// <summary>Immediate-mode controls; texts are recorded, buttons answer the host's pending click.</summary>
     public static class GUI
     {
@@ -249,9 +256,11 @@ namespace UnityEngine
             if (e.type == EventType.MouseDown)
             {
                 if (named) EngineLoop.s_clickNamed = true;
+                // A control takes the click (becomes hot) only when the press reaches it unused.
+                EngineLoop.s_clickDown |= named || EngineLoop.s_clickPlaced && position.Contains(e.mousePosition);
                 return false;
             }
-            if (e.type != EventType.MouseUp) return false;
+            if (e.type != EventType.MouseUp || !EngineLoop.s_clickDown) return false;
             if (EngineLoop.s_clickNamed ? !named : !EngineLoop.s_clickPlaced || !position.Contains(e.mousePosition)) return false;
             EngineLoop.s_pendingClick = null;
             EngineLoop.ClickAnswered = true;
@@ -294,11 +303,12 @@ namespace UnityEngine
             return value;
         }
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        /// <summary>A drawn picture goes into the frame's list as its name and size.</summary>
+        public static void DrawTexture(Rect position, Texture image) { if (image != null) Record(position, (image.name + " " + image.width + "x" + image.height).Trim(), "Texture"); }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => DrawTexture(position, image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(position, image);
 
         static readonly Stack<Rect> s_clips = new Stack<Rect>();
         internal static Rect s_clip = new Rect(-1e6f, -1e6f, 2e6f, 2e6f);

@@ -55,7 +55,7 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public static Texture2D whiteTexture => s_white ??= Texture2D.Solid(Color.white);
+        public static Texture2D whiteTexture => s_white ??= Texture2D.Solid(Color.white, "UnityWhite");
         static Texture2D s_white;
     }
 
@@ -78,9 +78,9 @@ namespace UnityEngine
             m_pixels = new Color32[Math.Max(0, width * height)];
         }
 
-        internal static Texture2D Solid(Color c)
+        internal static Texture2D Solid(Color c, string name)
         {
-            var t = new Texture2D(4, 4);
+            var t = new Texture2D(4, 4) { name = name };
             t.SetPixels(Enumerable.Repeat(c, 16).ToArray());
             return t;
         }

@@ -380,7 +380,7 @@ namespace VCC.Tests.Jobs
             s = Screen();
             Assert.Contains("Catches by orb", s);
             Assert.Contains("Capture Orb", s);
-            Assert.Contains("2", EngineLoop.Screen.SkipWhile(d => !d.Text.StartsWith("Capture Orb")).Skip(1).First().Text);
+            Assert.Contains("2", EngineLoop.Screen.SkipWhile(d => !d.Text.StartsWith("Capture Orb")).Skip(1).First(d => d.Kind != "Texture").Text);
             Assert.Contains("\"catches\":2", Play.Run("vcc stats"));
             Play.Run("vcc stats reset");
             Assert.Contains("\"catches\":0", Play.Run("vcc stats"));

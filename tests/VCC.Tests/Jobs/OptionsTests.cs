@@ -145,7 +145,6 @@ namespace VCC.Tests.Jobs
             string s = Screen();
             Assert.Contains(EngineLoop.Screen, d => d.Text == "Credits" && d.Kind == "Toggle:on");
             Assert.Contains("Created by Fernhollow.", s);
-            // The placeholder picture doesn't decode here, so the chapter ends at its link.
             Assert.Equal("Button", Drawn("coffee.example/fernhollow").Kind);
             Assert.Contains("[OpenURL] https://coffee.example/fernhollow", Play.Run("/click coffee.example/fernhollow"));
 
@@ -154,6 +153,16 @@ namespace VCC.Tests.Jobs
             float top = Top("Throw a capture orb");
             Play.Run("vcc ui guide 1 200");
             Assert.True(Top("Throw a capture orb") < top);
+            Play.Run("vcc ui close");
+        }
+
+        [Fact]
+        public void TheCreditsChapterDrawsItsPictureUnderTheLink()
+        {
+            Fresh();
+            Play.Run("vcc ui guide 99");
+            DrawnText qr = EngineLoop.Screen.Single(d => d.Kind == "Texture" && d.Text == "64x64");
+            Assert.Equal(new Rect(660f, Drawn("coffee.example/fernhollow").Rect.yMax + 12f, 160f, 160f), qr.Rect);
             Play.Run("vcc ui close");
         }
 
@@ -477,6 +486,61 @@ namespace VCC.Tests.Jobs
                 Assert.False(Open);
                 Play.Run("/button leftShoulder");
                 Assert.True(Open);
+            }
+            finally
+            {
+                Fresh();
+            }
+        }
+
+        /// <summary>The focus highlight's rect: the fill drawn just before its 2 px top border.</summary>
+        static Rect Focus()
+        {
+            var s = EngineLoop.Screen;
+            return s.Zip(s.Skip(1), (a, b) => (a, b)).First(p => p.a.Kind == "Texture" && p.b.Rect.height == 2f
+                && Mathf.Abs(p.b.Rect.x + 2f - p.a.Rect.x) < 0.1f && Mathf.Abs(p.b.Rect.width - 4f - p.a.Rect.width) < 0.1f).a.Rect;
+        }
+
+        [Fact]
+        public void PadFocusScrollsTheOptionsListDownAndBackUpRowByRow()
+        {
+            Fresh();
+            try
+            {
+                Play.Run("/pad", "/button leftTrigger+buttonNorth", "vcc ui options all");
+                string Step(string dir)
+                {
+                    Play.Run("/button dpad/" + dir, "/wait 0.3");
+                    Rect f = Focus();
+                    // The focused control is whole: above the hint bar, and in the list under its heading row.
+                    Assert.True(f.yMax <= Drawn("dpad").Rect.y && (f.x < Drawn("Search...").Rect.xMax || f.y >= Drawn("Reset all to defaults").Rect.yMax), f.ToString());
+                    return EngineLoop.Screen.First(d => d.Kind != "Texture" && f.Contains(d.Rect.center)).Text;
+                }
+                // Down the categories into the list, then down its rows past the window's foot.
+                var down = Enumerable.Range(0, 30).Select(_ => Step("down")).SkipWhile(t => t != "Bloodline growth").ToList();
+                Assert.Equal(17, down.Distinct().Count());
+                Assert.DoesNotContain(EngineLoop.Screen, d => d.Text == "Shiny odds");
+                // Back up, every row in turn, to the list's first.
+                var up = Enumerable.Range(0, 21).Select(_ => Step("up")).ToList();
+                Assert.Equal(Enumerable.Reverse(down).Skip(1), up.Take(16));
+                Assert.Equal(new[] { "Stat variation", "Players can trade creatures", "Starred spawns", "Wild spawn rate", "Shiny odds" }, up.Skip(16));
+            }
+            finally
+            {
+                Fresh();
+            }
+        }
+
+        [Fact]
+        public void ARightClickOrShiftStepsAPadButtonBack()
+        {
+            Fresh();
+            try
+            {
+                Play.Run("vcc ui options controller", "/rclick Y");
+                Assert.Equal(PadButton.X, VccConfig.PadMenu.Value);
+                Play.Run("/hold LeftShift", "/click X", "/release LeftShift");
+                Assert.Equal(PadButton.B, VccConfig.PadMenu.Value);
             }
             finally
             {
