@@ -340,7 +340,14 @@ public class MonsterAI : BaseAI
     static float AttackRange(Humanoid humanoid)
     {
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
-        return weapon != null ? weapon.m_shared.m_aiAttackRange : 2f;
+        if (weapon == null)
+        {
+            return 2f;
+        }
+        // A melee blow reaches no further than its attack: the AI closes to within that.
+        Attack attack = weapon.m_shared.m_attack;
+        bool melee = attack.m_attackType == Attack.AttackType.Horizontal || attack.m_attackType == Attack.AttackType.Vertical;
+        return melee ? Mathf.Min(weapon.m_shared.m_aiAttackRange, attack.m_attackRange) : weapon.m_shared.m_aiAttackRange;
     }
 
     void UpdateSleep(float dt)

@@ -272,12 +272,8 @@ public class Humanoid : Character
             return false;
         }
         m_currentAttack = attack;
-        CharacterAnimEvent animEvent = GetComponentInChildren<CharacterAnimEvent>();
-        if (animEvent != null)
-        {
-            animEvent.OnAttackTrigger();
-        }
-        else
+        // The blow lands with the attack animation's event; a body with no such animation lands it at once.
+        if (m_animator == null || !Array.Exists(m_animator.parameters, p => p.type == AnimatorControllerParameterType.Trigger && p.name == attack.m_attackAnimation))
         {
             OnAttackTrigger();
         }

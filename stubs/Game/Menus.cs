@@ -1,4 +1,4 @@
-// Stand-in for the game's menus and text input (Menu, TextInput, InventoryGui, StoreGui), written from this project's callers.
+// Stand-in for the game's menus and text input (Menu, TextInput, InventoryGui and its crafting panel, StoreGui), written from this project's callers.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -116,6 +116,35 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+    }
+
+    /// <summary>
+    /// The crafting panel's craft button: the recipe's station must be in range and its requirements in the
+    /// inventory; they leave it and the recipe's amount of the item arrives. Otherwise the panel's answer is shown.
+    /// </summary>
+    public bool DoCrafting(Player player, Recipe recipe)
+    {
+        if (recipe.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, player.transform.position) == null)
+        {
+            player.Message(MessageHud.MessageType.Center, "Requires " + Localization.instance.Localize(recipe.m_craftingStation.m_name));
+            return false;
+        }
+        if (!player.HaveRequirements(recipe))
+        {
+            player.Message(MessageHud.MessageType.Center, "Missing requirements");
+            return false;
+        }
+        Inventory inventory = player.GetInventory();
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req.m_resItem != null)
+            {
+                inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            }
+        }
+        inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
+        player.Message(MessageHud.MessageType.TopLeft, "Crafted " + Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name), recipe.m_amount);
+        return true;
     }
 }
 

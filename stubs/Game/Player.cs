@@ -451,6 +451,19 @@ public class Player : Humanoid
         return false;
     }
 
+    /// <summary>Whether the inventory holds everything the recipe takes.</summary>
+    public bool HaveRequirements(Recipe recipe)
+    {
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
     /// <summary>Builds a piece: needs its station in range, access and the resources, which it takes.</summary>
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
     {

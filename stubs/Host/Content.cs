@@ -26,6 +26,7 @@ namespace VccHost
             ("Greydwarf", 1, 40f, Character.Faction.ForestMonsters, new[] { "Greydwarf_throw" }, false),
             ("Greyling", 1, 20f, Character.Faction.ForestMonsters, new string[0], false),
             ("Lox", 2, 1000f, Character.Faction.PlainsMonsters, new string[0], false),
+            ("Goblin", 2, 150f, Character.Faction.PlainsMonsters, new[] { "GoblinTorch" }, false),
         };
 
         static readonly string[] Materials =
@@ -87,6 +88,11 @@ namespace VccHost
             rootSpawn.m_attack.m_spawnOnTrigger = roots;
             Creature("GDKing", 2500f, Character.Faction.Boss, new[] { "gd_king_rootspawn" }).GetComponent<Character>().m_boss = true;
             Word("$enemy_gdking", "The Elder");
+            // The wood folk burn: fire does them half again. The plains' fuling sleeps where it spawns until woken.
+            HitData.DamageModifiers wood = new HitData.DamageModifiers { m_fire = HitData.DamageModifier.Weak };
+            ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<Character>().m_damageModifiers = wood;
+            Word("$enemy_goblin", "Fuling");
+            ZNetScene.instance.GetPrefab("Goblin").GetComponent<MonsterAI>().m_sleeping = true;
             Grows(Creature("Boar_piggy", 5f, Character.Faction.AnimalsVeg), "Boar");
             Grows(Creature("Lox_Calf", 200f, Character.Faction.PlainsMonsters), "Lox");
             Creature("Dverger", 100f, Character.Faction.Dverger).AddComponent<VisEquipment>();
@@ -113,6 +119,11 @@ namespace VccHost
             list.m_spawners = spawns;
             spawner.m_spawnLists.Add(list);
             ZoneSystem.instance.m_zoneCtrlPrefab = ctrl;
+
+            // A greydwarf nest: a spawn area that keeps a few greydwarfs about it, placed in the forest.
+            GameObject nest = Register(Prefab("Spawner_GreydwarfNest"));
+            nest.AddComponent<SpawnArea>().m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_maxLevel = 3 });
+            ZoneSystem.instance.RegisterLocation(nest, biomes[Math.Min(1, biomes.Length - 1)]);
 
             // Locations: the start at the origin, each champion's altar in its biome.
             ZoneSystem.instance.RegisterLocation(Prefab("StartTemple", false), biomes[0], true, 1, true);
@@ -175,6 +186,11 @@ namespace VccHost
             throwing.m_attack.m_attackAnimation = "throw";
             throwing.m_attack.m_attackProjectile = Projectile("Greydwarf_throw_projectile");
             throwing.m_damages.m_blunt = 10f;
+            ItemDrop.ItemData.SharedData torch = Item("GoblinTorch", ItemType.OneHandedWeapon);
+            torch.m_attack.m_attackType = Attack.AttackType.Horizontal;
+            torch.m_attack.m_attackAnimation = "attack";
+            torch.m_damages.m_blunt = 5f;
+            torch.m_damages.m_fire = 25f;
         }
 
         static void Pieces()
@@ -182,7 +198,7 @@ namespace VccHost
             Piece("rug_straw", "Straw rug");
             GameObject fire = Piece("fire_pit", "Campfire");
             Child(fire, "fire", Vector3.zero).AddComponent<Fireplace>();
-            Piece("piece_workbench", "Workbench").AddComponent<CraftingStation>().m_name = "$piece_workbench";
+            Piece("piece_workbench", "Workbench").AddComponent<CraftingStation>().m_name = Word("$piece_workbench", "Workbench");
             GameObject table = Prefab("_HammerPieceTable", false);
             table.AddComponent<PieceTable>().m_pieces = new List<GameObject> { ZNetScene.instance.GetPrefab("rug_straw"), fire, ZNetScene.instance.GetPrefab("piece_workbench") };
             Register(table);
@@ -229,8 +245,20 @@ namespace VccHost
             go.layer = LayerMask.NameToLayer("character");
             go.AddComponent<Rigidbody>().mass = 50f;
             go.AddComponent<CapsuleCollider>();
+            go.AddComponent<ZSyncAnimation>();
             GameObject visual = Child(go, "Visual", Vector3.zero);
-            visual.AddComponent<Animator>();
+            // Its animations: a trigger per attack, whose clip raises the body's attack event.
+            var controller = new RuntimeAnimatorController { name = name, m_event = "OnAttackTrigger" };
+            foreach (string item in items ?? new string[0])
+            {
+                ItemDrop.ItemData.SharedData sh = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared;
+                foreach (Attack a in new[] { sh.m_attack, sh.m_secondaryAttack })
+                {
+                    if (!string.IsNullOrEmpty(a.m_attackAnimation)) controller.m_parameters.Add(new AnimatorControllerParameter { name = a.m_attackAnimation, type = AnimatorControllerParameterType.Trigger });
+                }
+            }
+            visual.AddComponent<Animator>().runtimeAnimatorController = controller;
+            visual.AddComponent<CharacterAnimEvent>();
             Child(visual, "body", Vector3.zero).AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
             Humanoid h = go.AddComponent<Humanoid>();
             h.m_name = Word("$enemy_" + name.ToLowerInvariant(), Shown(name));

@@ -209,6 +209,18 @@ namespace VccHost
                     Frames(1);
                     break;
                 }
+                case "/craft":
+                {
+                    // The crafting panel: it lists the item's recipes from ObjectDB while they are enabled (the one whose
+                    // requirements are at hand first), and its craft button makes the one picked.
+                    Player me = Player.m_localPlayer;
+                    Recipe recipe = ObjectDB.instance.m_recipes.Where(r => r.m_enabled && r.m_item != null && r.m_item.gameObject.name == arg)
+                        .OrderBy(r => me.HaveRequirements(r) ? 0 : 1).FirstOrDefault();
+                    if (recipe == null) System.Console.WriteLine("[Host] the crafting panel lists no recipe for '" + arg + "'");
+                    else InventoryGui.instance.DoCrafting(me, recipe);
+                    Frames(1);
+                    break;
+                }
                 case "/look":
                     Look(arg);
                     break;

@@ -24,7 +24,8 @@
 //                     "rightTrigger", "start", "select", "leftStickPress", "dpad/up", ...).
 //   Also for the host: SpriteAtlas.Add(sprite) fills an atlas; Physics.GroundCollider is what ground hits
 //   report (a "Ground" TerrainCollider on the terrain layer unless set); RuntimeAnimatorController.m_parameters
-//   lists what Animator.parameters returns.
+//   lists what Animator.parameters returns, and m_event names the function that a trigger's clip calls on the
+//   animator's object AnimationEventDelay seconds after Animator.SetTrigger (run after Update, before LateUpdate).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -187,6 +188,7 @@ namespace UnityEngine
                 RunCoroutines(c => c.m_waitFixed);
                 steps++;
             }
+            RunAnimationEvents();
             Send(Behaviours(), "LateUpdate");
             RunGui();
             RunDestroys();
@@ -293,6 +295,27 @@ namespace UnityEngine
             foreach (var d in due)
             {
                 if (Object.Alive(d.obj)) d.obj.DestroyNow();
+            }
+        }
+
+        // ---- animation events ----
+        /// <summary>Seconds from a trigger to its clip's animation event.</summary>
+        public const float AnimationEventDelay = 0.5f;
+        static readonly List<(Animator animator, string function, float at)> s_animationEvents = new List<(Animator, string, float)>();
+
+        internal static void QueueAnimationEvent(Animator animator, string function) => s_animationEvents.Add((animator, function, s_time + AnimationEventDelay));
+
+        static void RunAnimationEvents()
+        {
+            var due = s_animationEvents.Where(e => e.at <= s_time + 1e-6f).ToList();
+            s_animationEvents.RemoveAll(e => e.at <= s_time + 1e-6f);
+            foreach (var e in due)
+            {
+                if (!Object.Alive(e.animator) || !e.animator.isActiveAndEnabled) continue;
+                foreach (MonoBehaviour mb in e.animator.gameObject.GetComponents<MonoBehaviour>())
+                {
+                    if (mb.isActiveAndEnabled) Messages.Call(mb, e.function);
+                }
             }
         }
 

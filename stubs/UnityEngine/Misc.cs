@@ -59,10 +59,12 @@ namespace UnityEngine
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
 
-    /// <summary>An animator controller; the host lists its parameters.</summary>
+    /// <summary>An animator controller; the host lists its parameters and names the event its trigger clips raise.</summary>
     public class RuntimeAnimatorController : Object
     {
         public readonly List<AnimatorControllerParameter> m_parameters = new List<AnimatorControllerParameter>();
+        /// <summary>The function that the clip of each trigger parameter calls on the animator's object, a fixed time in (none when empty).</summary>
+        public string m_event = "";
     }
 
     /// <summary>Animator parameters kept as values; parameters lists the controller's.</summary>
@@ -89,7 +91,14 @@ namespace UnityEngine
             }
         }
         public void SetBool(string name, bool value) => m_bools[StringToHash(name)] = value;
-        public void SetTrigger(string name) => m_triggers.Add(StringToHash(name));
+        public void SetTrigger(string name)
+        {
+            m_triggers.Add(StringToHash(name));
+            // The trigger's clip plays: its animation event comes a short, fixed time later.
+            RuntimeAnimatorController c = runtimeAnimatorController;
+            if (c != null && !string.IsNullOrEmpty(c.m_event) && c.m_parameters.Exists(p => p.type == AnimatorControllerParameterType.Trigger && p.name == name))
+                EngineLoop.QueueAnimationEvent(this, c.m_event);
+        }
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController?.m_parameters.ToArray() ?? new AnimatorControllerParameter[0];
     }
 

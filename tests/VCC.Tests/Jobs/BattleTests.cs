@@ -263,6 +263,43 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void AFireMoveIsSuperEffectiveOnAGreydwarfAndSetsItBurning()
+        {
+            Fresh();
+            // From its band's first level on, a fuling has its torch.
+            Roster.Selected = Play.Catch("Goblin", 12);
+            Play.Run("vcc summon", "/wait 1");
+            Character grey = Challenge("Greydwarf");
+            Slow(grey);
+            Assert.Contains("Weak: Fire", Play.Run("/screen"));
+            Play.Run("/key 1", "/key 2");
+            Assert.True(Until(() => BattleManager.Current?.Turn == 2 && BattleManager.Current?.WaitingForPlayer == true, 10f));
+            Assert.Contains("Fuling used Torch!\nIt's super effective!\nThe wild Greydwarf is burning!", Log());
+            Assert.True(grey.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
+        }
+
+        [Fact]
+        public void AMoveWithItsOwnAnimationLandsWhenTheAnimationsEventComes()
+        {
+            Fresh("Boar");
+            Character neck = Challenge("Neck");
+            Slow(neck);
+            Character mine = BattleManager.Current.Mine.C;
+            float hp = neck.GetHealth(), lunge = 0f;
+            // Tusk Gore plays the boar's "attack": 0.55 s after its line the trigger, the event a fixed time later.
+            Play.Run("/key 1", "/key 2");
+            float start = Time.time;
+            while (neck.GetHealth() >= hp && Time.time - start < 3f)
+            {
+                Play.Run("/wait 0.05");
+                lunge = Mathf.Max(lunge, mine.m_visual.transform.localPosition.magnitude);
+            }
+            // No lunge stands in for it, and the blow lands with the event, before the 1.1 s hold runs out.
+            Assert.Equal(0f, lunge);
+            Assert.InRange(Time.time - start, 0.55f + EngineLoop.AnimationEventDelay - 0.2f, 0.55f + 1.1f - 0.1f);
+        }
+
+        [Fact]
         public void AnOrbInBattleBreaksFreeOrCatchesIt()
         {
             Fresh("Boar");

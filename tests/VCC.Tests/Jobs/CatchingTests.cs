@@ -255,11 +255,12 @@ namespace VCC.Tests.Jobs
         public void SeersLensShowsAWildCreaturesBloodline()
         {
             Fresh();
+            // Picked up first: the boar comes to within its reach, where the lens would lie.
+            PickUp(SeersLens.Def.id);
             Play.Run("vcc spawn Boar 1");
             string bloodline = Bloodlines.Get(Stats.ZdoOf(Nearest("Boar")).GetString(ZdoKeys.Bloodline, "")).name;
             Assert.DoesNotContain(bloodline, Plate("Boar"));
 
-            PickUp(SeersLens.Def.id);
             Assert.Contains("equipped Seer's Lens", Play.Run("/equip " + SeersLens.Def.id));
             Assert.Contains("Boar Lv 1 " + bloodline, Plate("Boar"));
         }
@@ -352,6 +353,48 @@ namespace VCC.Tests.Jobs
             Assert.Equal(plain * (1f + bonus), stunned, 4);
             Play.Run("/wait 2");
             Assert.Equal(boar.m_runSpeed * (1f - StunArrow.Def.slow), Speed(boar), 3);
+        }
+
+        [Fact]
+        public void AnOrbIsCraftedAtAWorkbenchFromTheBagsMaterials()
+        {
+            Fresh();
+            Play.Run("vcc dex reset");
+            Assert.Contains("[Host] the crafting panel lists no recipe for 'VCC_ShinyCharm'", Play.Run("/craft VCC_ShinyCharm"));
+            Assert.Contains("[Message Center] Requires Workbench", Play.Run("/craft VCC_OrbBasic"));
+            Play.Run("/build piece_workbench");
+            try
+            {
+                Assert.Contains("[Message Center] Missing requirements", Play.Run("/craft VCC_OrbBasic"));
+                PickUp("Wood", 3);
+                PickUp("Resin", 2);
+                Assert.Contains("[Message TopLeft] Crafted Capture Orb x5", Play.Run("/craft VCC_OrbBasic"));
+                Assert.Equal(5, Have("VCC_OrbBasic"));
+                Assert.Equal(1, Have("Wood"));
+                Assert.Equal(0, Have("Resin"));
+            }
+            finally
+            {
+                foreach (CraftingStation s in Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None)) ZNetScene.instance.Destroy(s.gameObject);
+            }
+        }
+
+        [Fact]
+        public void ASleepingFulingIsEasierToCatchThanAwake()
+        {
+            Player p = Fresh();
+            Play.Run("vcc spawn Goblin 10");
+            Character fuling = Nearest("Goblin");
+            MonsterAI ai = fuling.GetComponent<MonsterAI>();
+            p.transform.position -= p.transform.forward * 3f;
+            Play.Run("/wait 0.5");
+            Assert.True(ai.IsSleeping());
+            float asleep = CatchResolver.ChanceFor(fuling, Orbs.ForTier(3));
+            // The player comes close and it wakes.
+            p.transform.position = fuling.transform.position - p.transform.forward * 2f;
+            Play.Run("/wait 0.2");
+            Assert.False(ai.IsSleeping());
+            Assert.True(asleep > CatchResolver.ChanceFor(fuling, Orbs.ForTier(3)));
         }
 
         static float Speed(Character c)

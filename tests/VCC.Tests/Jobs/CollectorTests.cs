@@ -303,7 +303,7 @@ namespace VCC.Tests.Jobs
             Play.Catch("Boar", 2);
             Play.Run("/key L");
             string s = Screen();
-            Assert.Contains("Seen 1/10   ·   Caught 1/10   ·   Shiny 0   ·   6 more for the Shiny Charm", s);
+            Assert.Contains("Seen 1/11   ·   Caught 1/11   ·   Shiny 0   ·   7 more for the Shiny Charm", s);
             string[] groups = { "Meadows", "Black Forest", "Plains", "Legendary" };
             int[] ys = groups.Select(g => (int)Drawn(g).Rect.y).ToArray();
             Assert.Equal(ys.OrderBy(y => y), ys);
@@ -329,11 +329,11 @@ namespace VCC.Tests.Jobs
         {
             Fresh();
             Play.Run("vcc dex fill", "/key L");
-            Assert.Contains("Caught 10/10   ·   Shiny 0   ·   Shiny Charm earned", Screen());
+            Assert.Contains("Caught 11/11   ·   Shiny 0   ·   Shiny Charm earned", Screen());
             Assert.Contains("Complete: shinies +50% here", Screen());
             Play.Run("vcc dex reset");
-            Assert.Contains("Compendium (0/10)", Screen());
-            Assert.Contains("Seen 0/10", Screen());
+            Assert.Contains("Compendium (0/11)", Screen());
+            Assert.Contains("Seen 0/11", Screen());
             Play.Run("vcc ui close");
         }
 

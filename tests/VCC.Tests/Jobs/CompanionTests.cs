@@ -454,6 +454,20 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void InAttackItClosesToItsReachAndKillsATargetStandingJustOutOfIt()
+        {
+            Fresh();
+            RosterEntry e = Caught("Boar");
+            Play.Run("/key H", "/wait 0.5");
+            Character c = Out(e);
+            CompanionManager.SetMode(CompanionMode.Attack);
+            Character neck = Spawned("Neck");
+            // 2.8 m apart: within the AI's 2 m plus both radii, past the tusks' 1.5 m plus both radii.
+            neck.transform.position = c.transform.position + c.transform.forward * 2.8f;
+            Assert.True(Play.Until(() => neck == null || neck.IsDead(), 20f), Where(c, c.GetComponent<MonsterAI>()));
+        }
+
+        [Fact]
         public void CreaturesACompanionRaisesAreItsOwnForAMinute()
         {
             Fresh();

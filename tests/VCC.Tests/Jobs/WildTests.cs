@@ -220,6 +220,37 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void ANestsGreydwarfsTakeTheirStarsFromTheStarChanceSetting()
+        {
+            Fresh();
+            SpawnArea nest = Object.FindObjectsByType<SpawnArea>(FindObjectsSortMode.None).Single();
+            Goto(nest.transform.position + Vector3.right * 20f);
+            var seen = new HashSet<Character>(Character.GetAllCharacters());
+            // The next one it spawns (one each half minute while the player is near), taken away once its stars are read.
+            int NextStars()
+            {
+                Character got = null;
+                Assert.True(Play.Until(() => (got = Character.GetAllCharacters().FirstOrDefault(c => c != null && !seen.Contains(c))) != null, 35f));
+                seen.Add(got);
+                Assert.Equal("Greydwarf", Utils.GetPrefabName(got.gameObject));
+                int stars = Stats.Stars(got);
+                ZNetScene.instance.Destroy(got.gameObject);
+                return stars;
+            }
+            try
+            {
+                VccConfig.StarChanceMultiplier.Value = 10f;
+                Assert.Equal(2, NextStars());
+                VccConfig.StarChanceMultiplier.Value = 0f;
+                Assert.Equal(0, NextStars());
+            }
+            finally
+            {
+                VccConfig.StarChanceMultiplier.Value = 1f;
+            }
+        }
+
+        [Fact]
         public void NameplatesShowLevelShinyChanceBloodlineCaughtBadgeAndTheSeenToast()
         {
             Fresh();
