@@ -269,12 +269,15 @@ namespace VCC.Tests.Jobs
             // From its band's first level on, a fuling has its torch.
             Roster.Selected = Play.Catch("Goblin", 12);
             Play.Run("vcc summon", "/wait 1");
-            Character grey = Challenge("Greydwarf");
+            Character grey = Challenge("Greydwarf", 8);
             Slow(grey);
             Assert.Contains("Weak: Fire", Play.Run("/screen"));
             Play.Run("/key 1", "/key 2");
             Assert.True(Until(() => BattleManager.Current?.Turn == 2 && BattleManager.Current?.WaitingForPlayer == true, 10f));
-            Assert.Contains("Fuling used Torch!\nIt's super effective!\nThe wild Greydwarf is burning!", Log());
+            // (A critical hit may have its line in between.)
+            string log = Log();
+            Assert.Contains("Fuling used Torch!", log);
+            Assert.Contains("It's super effective!\nThe wild Greydwarf is burning!", log);
             Assert.True(grey.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectBurning));
         }
 
