@@ -24,7 +24,7 @@ public class Menu : MonoBehaviour
     void Update()
     {
         if (!ZInput.GetKeyDown(KeyCode.Escape, false)) return;
-        if (TextInput.IsVisible() || InventoryGui.IsVisible()) return;
+        if (TextInput.IsVisible() || InventoryGui.IsVisible() || (Chat.instance != null && Chat.instance.HasFocus())) return;
         if (m_visible) Hide();
         else Show();
     }

@@ -24,6 +24,7 @@ public class Player : Humanoid
     public float m_maxHoverCreatureDistance = 30f;
     public float m_baseHP = 25f;
     public float m_maxStamina = 100f;
+    public float m_maxCarryWeight = 300f;
     public float m_stamina = 100f;
     public bool m_sleeping;
     public bool m_teleporting;
@@ -130,6 +131,14 @@ public class Player : Humanoid
         => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("playerName", m_playerName) : m_playerName;
 
     public override string GetHoverName() => GetPlayerName();
+
+    /// <summary>The carry limit: the base limit run through each status effect's ModifyMaxCarryWeight.</summary>
+    public float GetMaxCarryWeight()
+    {
+        float limit = m_maxCarryWeight;
+        foreach (StatusEffect se in m_seman.GetStatusEffects()) se.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
+        return limit;
+    }
 
     // ---- messages and tutorials ----
 

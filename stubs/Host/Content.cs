@@ -194,6 +194,8 @@ namespace VccHost
             go.AddComponent<BoxCollider>();
             go.AddComponent<Piece>().m_name = Word("$piece_" + name, shown);
             go.AddComponent<WearNTear>();
+            // Built pieces are kept with the world, as the game's are.
+            go.GetComponent<ZNetView>().m_persistent = true;
             return Register(go);
         }
 

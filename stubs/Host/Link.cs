@@ -200,6 +200,7 @@ namespace VccHost
             pkg.Write(me.GetZDOID());
             pkg.Write(me.GetPlayerName());
             pkg.Write(at);
+            pkg.Write(ZNet.instance.m_netTime);
             Send(KindState, pkg.GetArray());
         }
 
@@ -210,6 +211,9 @@ namespace VccHost
             ZDOID character = pkg.ReadZDOID();
             string name = pkg.ReadString();
             Vector3 at = pkg.ReadVector3();
+            // A client takes the server's network time.
+            double time = pkg.ReadDouble();
+            if (!ZNet.instance.IsServer()) ZNet.instance.m_netTime = time;
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc == null) return;
             if (peer != m_peer)

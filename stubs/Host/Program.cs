@@ -27,13 +27,7 @@ namespace VccHost
                 return 1;
             }
             data ??= Path.Combine(Path.GetTempPath(), "vcc-host-" + System.Guid.NewGuid().ToString("N").Substring(0, 8));
-            World.Boot(data, towerDefense);
-            if (name != null)
-            {
-                // The character's name, as the game's character screen sets it.
-                Game.instance.m_playerProfile.m_playerName = name;
-                Player.m_localPlayer.SetPlayerID(Player.m_localPlayer.GetPlayerID(), name);
-            }
+            World.Boot(data, towerDefense, name, join != null);
             if (listen > 0) Link.Listen(listen);
             if (join != null)
             {

@@ -29,9 +29,10 @@ namespace VccHost
 
         /// <summary>
         /// Builds the world, loads every plug-in of VCC.dll, raises OnVanillaPrefabsAvailable, runs
-        /// Game.Start, spawns the locations and the local player (loading the saved character).
+        /// Game.Start, spawns the locations, the saved world (unless joining another's) and the local
+        /// player (loading the saved character of that name).
         /// </summary>
-        public static void Boot(string dataDir, bool towerDefense = false)
+        public static void Boot(string dataDir, bool towerDefense = false, string name = null, bool joining = false)
         {
             if (s_out != null) throw new InvalidOperationException("The world boots once per process.");
             s_out = new Tee(System.Console.Out);
@@ -42,28 +43,55 @@ namespace VccHost
 
             Assembly vcc = Assembly.Load("VCC");
             Content.Build(vcc);
-            if (towerDefense)
-            {
-                // The other plug-in, listed under the GUID that Compat looks for.
-                var td = new GameObject("TowerDefense");
-                Object.DontDestroyOnLoad(td);
-                Chainloader.PluginInfos[VCC.Core.Compat.TowerDefenseGuid] = td.AddComponent<VTD.TowerDefensePlugin>().Info;
-            }
+            if (towerDefense) LoadPlugins(typeof(VTD.TowerDefensePlugin).Assembly);
             LoadPlugins(vcc);
             Jotunn.Managers.PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
 
-            var profile = new PlayerProfile(Path.Combine(DataDir, "characters", "player.fch"));
-            profile.Load();
+            // One file per character, by its name; a new one takes the name given.
+            var profile = new PlayerProfile(Path.Combine(DataDir, "characters", (name ?? "player").ToLowerInvariant() + ".fch"));
+            if (!profile.Load() && name != null) profile.m_playerName = name;
             var game = new GameObject("_Game").AddComponent<Game>();
             game.m_playerProfile = profile;
             Frames(1);
 
             ZoneSystem.instance.PlaceLocations();
             ZoneSystem.instance.SpawnLocations();
+            if (!joining) LoadWorld();
             Vector3 at = profile.m_logoutPoint != Vector3.zero ? profile.m_logoutPoint : new Vector3(0f, 0f, 4f);
             game.SpawnPlayer(at);
             Frames(1);
             System.Console.WriteLine($"[Host] World ready; data folder {DataDir}");
+        }
+
+        static string WorldFile => Path.Combine(DataDir, "worlds", "world.db");
+
+        // The game's world save, the server's alone: the network time and every persistent ZDO, written as the link writes one.
+        static void SaveWorld()
+        {
+            if (!ZNet.instance.IsServer()) return;
+            var pkg = new ZPackage();
+            pkg.Write(ZNet.instance.m_netTime);
+            ZDO[] kept = ZDOMan.instance.m_objectsByID.Values.Where(z => z.Persistent).ToArray();
+            pkg.Write(kept.Length);
+            foreach (ZDO zdo in kept) zdo.Serialize(pkg);
+            Directory.CreateDirectory(Path.GetDirectoryName(WorldFile));
+            File.WriteAllBytes(WorldFile, pkg.GetArray());
+        }
+
+        // The saved world: its time, and its objects made from their prefabs where they were, owned by this peer.
+        static void LoadWorld()
+        {
+            if (!File.Exists(WorldFile)) return;
+            var pkg = new ZPackage(File.ReadAllBytes(WorldFile));
+            ZNet.instance.m_netTime = pkg.ReadDouble();
+            for (int n = pkg.ReadInt(); n > 0; n--)
+            {
+                var zdo = new ZDO();
+                zdo.Deserialize(pkg);
+                zdo.SetOwner(ZDOMan.GetSessionID());
+                ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
+                ZNetScene.instance.CreateObject(zdo);
+            }
         }
 
         // BepInEx: every BaseUnityPlugin type goes onto its own GameObject, recorded in Chainloader.PluginInfos.
@@ -188,6 +216,13 @@ namespace VccHost
                             : g is UnityEngine.UI.Image i && i.sprite != null ? "[" + i.sprite.name + "]" : "";
                         if (g.enabled && shown.Length > 0) System.Console.WriteLine("  Hud (" + HudPath(g.transform) + ") " + shown);
                     }
+                    // The HUD's status effects with their time left; the inventory's armor and carry limit.
+                    foreach (StatusEffect se in Player.m_localPlayer?.GetSEMan().GetStatusEffects() ?? new System.Collections.Generic.List<StatusEffect>())
+                    {
+                        System.Console.WriteLine("  Effect " + Localization.instance.Localize(se.m_name) + (se.m_ttl > 0f ? FormattableString.Invariant($" {se.m_ttl - se.m_time:0}s") : ""));
+                    }
+                    if (Player.m_localPlayer != null)
+                        System.Console.WriteLine(FormattableString.Invariant($"  Inventory armor {Player.m_localPlayer.GetBodyArmor():0.#}, carry limit {Player.m_localPlayer.GetMaxCarryWeight():0}"));
                     break;
                 case "/equip":
                     Equip(arg);
@@ -287,6 +322,23 @@ namespace VccHost
                     Frames(1);
                     break;
                 }
+                case "/td" when arg.StartsWith("arena "):
+                {
+                    // The other plug-in's arena creature, three metres ahead, its ZDO marked with its role from the start.
+                    Player me = Player.m_localPlayer;
+                    GameObject prefab = ZNetScene.instance.GetPrefab(arg.Substring(6).Trim());
+                    if (me == null || prefab?.GetComponent<Character>() == null)
+                    {
+                        System.Console.WriteLine("[Host] no creature '" + arg.Substring(6).Trim() + "'");
+                        break;
+                    }
+                    Vector3 at = me.transform.position + me.transform.forward * 3f;
+                    at.y = ZoneSystem.instance.GetGroundHeight(at);
+                    Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<ZNetView>().GetZDO().Set("vtd_role".GetStableHashCode(), 1);
+                    System.Console.WriteLine("[Host] arena " + prefab.name);
+                    Frames(1);
+                    break;
+                }
                 case "/td":
                     // The other plug-in's own switch into and out of its mode.
                     VTD.Mode.ModeController.Active = arg == "on";
@@ -295,11 +347,13 @@ namespace VccHost
                     break;
                 case "/save":
                     Game.instance.SavePlayerProfile(false);
+                    SaveWorld();
                     System.Console.WriteLine("[Host] Saved");
                     break;
                 case "/quit":
                     Game.instance.Logout();
                     Frames(1);
+                    SaveWorld();
                     Quit = true;
                     break;
                 default:

@@ -3,8 +3,8 @@ using BepInEx;
 
 namespace VTD
 {
-    /// <summary>The other plug-in; the host adds it to a GameObject only when started with it, and lists it under the GUID Compat looks for.</summary>
-    [BepInPlugin("standin.towerdefense", "TowerDefense", "1.0.0")]
+    /// <summary>The other plug-in, under the GUID Compat looks for; the host loads it only when started with it.</summary>
+    [BepInPlugin("com.noxious.valheimtowerdefense", "TowerDefense", "1.0.0")]
     public class TowerDefensePlugin : BaseUnityPlugin
     {
     }
