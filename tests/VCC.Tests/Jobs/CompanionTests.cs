@@ -384,6 +384,17 @@ namespace VCC.Tests.Jobs
         }
 
         [Fact]
+        public void ALoxOutRaisesThePlayersCarryLimit()
+        {
+            Fresh();
+            Caught("Lox", 1);
+            Assert.Contains("carry limit 300", Play.Run("/screen"));
+            string shown = Play.Run("/key H", "/wait 1", "/screen");
+            Assert.Contains("  Effect Pack Beast", shown);
+            Assert.Contains("carry limit 400", shown);
+        }
+
+        [Fact]
         public void ATeleportBringsThemAlongASaveSnapshotsThemAndDeathRecallsThem()
         {
             Fresh();

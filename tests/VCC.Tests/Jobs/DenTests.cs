@@ -304,6 +304,33 @@ namespace VCC.Tests.Jobs
             Assert.DoesNotContain("[Host] no 'Raspberry' in the inventory", both[loser].Run("/consume Raspberry"));
         }
 
+        // A new player's lines: the den built from what it picks up, two Boars caught, bred.
+        static readonly string[] BuildAndBreed = { "spawn Wood 10", "spawn LeatherScraps 4", "spawn Raspberry 5", "/wait 1", "/look Wood", "/use",
+            "/look LeatherScraps", "/use", "/look Raspberry", "/use", "/build piece_workbench", "/build VCC_BreedingDen", "/wait 1.1", "vcc spawn Boar 2",
+            "vcc catch", "/wait 5", "vcc spawn Boar 3 1", "vcc catch", "/wait 5", "/look Breeding Den", "/use", "/click Uncommon", "/click Common",
+            "/click Breed", "/wait 1.1", "/click Close", "/wait 20" };
+
+        static int Left(string shown) => int.Parse(Regex.Match(shown, @"(\d+)s left").Groups[1].Value);
+
+        [Fact]
+        public void TheDenItsPairAndItsTimerAreThereAfterARestart()
+        {
+            string data = SaveAndConsoleTests.NewData();
+            int left = Left(SaveAndConsoleTests.Host(data, "", BuildAndBreed.Prepend("devcommands").Append("vcc den info").ToArray()));
+            string shown = SaveAndConsoleTests.Host(data, "", "devcommands", "vcc den info", "vcc ui party 1", "/screen");
+            Assert.Contains(": Breeding, owner Player, Boar (", shown);
+            Assert.InRange(Left(shown), left - 2, left);
+            Assert.Contains("At a den", shown);
+        }
+
+        [Fact]
+        public void TwoLinkedPlayersReadOneDenTimer()
+        {
+            using var two = new TradingTests.Linked("Alpha", "Beta");
+            int left = Left(two.A.Run(BuildAndBreed.Append("vcc den info").ToArray()));
+            Assert.InRange(Left(two.B.Run("/wait 0.5", "vcc den info")), left - 2, left);
+        }
+
         [Fact]
         public void DenConsoleCommandsWorkOnTheNearestDen()
         {

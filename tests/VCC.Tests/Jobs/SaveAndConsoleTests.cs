@@ -17,7 +17,7 @@ namespace VCC.Tests.Jobs
         static Player Me => Player.m_localPlayer;
 
         // A host process of its own on this data folder, fed these lines (then /quit); returns all it printed.
-        static string Host(string data, string flags, params string[] lines) => Host(data, flags, null, lines);
+        internal static string Host(string data, string flags, params string[] lines) => Host(data, flags, null, lines);
 
         // The same, with something done once its world is ready (before the lines).
         static string Host(string data, string flags, Action ready, params string[] lines)
@@ -58,7 +58,7 @@ namespace VCC.Tests.Jobs
             lock (shown) return shown.ToString();
         }
 
-        static string NewData() => Path.Combine(Path.GetTempPath(), "vcc-save-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        internal static string NewData() => Path.Combine(Path.GetTempPath(), "vcc-save-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
         // The plug-in's own folder and config file inside a data folder.
         static string Own(string data) => Path.Combine(data, Plugin.PluginName);
@@ -79,6 +79,16 @@ namespace VCC.Tests.Jobs
             Assert.Matches(@"dex: seen (\d+)/\1, caught \1/\1", second);
             Assert.Contains("\"catches\":1,", second);
             Assert.Matches("meadows: .* rune yes", second);
+        }
+
+        [Fact]
+        public void EachCharacterNameHasItsOwnSave()
+        {
+            string data = NewData();
+            Host(data, "--name Alice", "devcommands", "vcc spawn Boar 1", "vcc catch", "/wait 6");
+            Assert.Contains("roster (0):", Host(data, "--name Bob", "devcommands", "vcc roster list", "vcc spawn Neck 1", "vcc catch", "/wait 6"));
+            string alice = Host(data, "--name Alice", "devcommands", "vcc roster list");
+            Assert.Matches(@"roster \(1\):\n\w{12} Boar '' Lv 1", alice);
         }
 
         [Fact]
@@ -287,15 +297,15 @@ namespace VCC.Tests.Jobs
                 Play.Run("/key J");
                 Assert.False(CollectorPanel.Open);
                 TextInput.instance.Hide();
-                // The map's pin name and the chat line, as the game sets them while typing.
+                // The map's pin name, as the game sets it while typing.
                 Minimap.instance.m_inTextInput = true;
                 Play.Run("/key J");
                 Assert.False(CollectorPanel.Open);
                 Minimap.instance.m_inTextInput = false;
-                Chat.instance.m_focused = true;
-                Play.Run("/key J");
+                // The chat: Enter opens its input, Enter sends the typed line.
+                Play.Run("/key Enter", "/type hi", "/key J");
                 Assert.False(CollectorPanel.Open);
-                Chat.instance.m_focused = false;
+                Assert.Contains("[Chat] " + Me.GetPlayerName() + ": hi", Play.Run("/key Enter"));
 
                 Play.Run("/key J");
                 Assert.True(CollectorPanel.Open);
@@ -330,23 +340,14 @@ namespace VCC.Tests.Jobs
         [Fact]
         public void ArenaCreaturesAreLeftAlone()
         {
-            Play.Run("vcc recall");
-            for (int i = 0; i < 60 && Play.Run("vcc despawn").Contains("removed"); i++) { }
-            // The other plug-in's arena creature: its ZDO carries vtd_role from the start.
-            GameObject boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Me.transform.position + Me.transform.forward * 3f, Quaternion.identity);
-            ZDO zdo = boar.GetComponent<ZNetView>().GetZDO();
-            zdo.Set("vtd_role".GetStableHashCode(), 1);
-            try
-            {
-                string shown = Play.Run("/wait 1", "/look Boar", "vcc catch");
-                Assert.Contains("arena creatures can't be caught", shown);
-                Assert.Equal(0, zdo.GetInt(Core.ZdoKeys.Level, 0));
-            }
-            finally
-            {
-                ZNetScene.instance.Destroy(boar);
-                Play.Run("/wait 0.1");
-            }
+            Play.Fresh();
+            Roster.Selected = Play.Catch("Greydwarf", 1);
+            Play.Run("/key H", "/wait 0.5");
+            Companions.CompanionManager.SetMode(Core.CompanionMode.Attack);
+            string shown = Play.Run("/td arena Boar", "vcc give orb 1 1", "/equip VCC_OrbBasic", "/look Boar", "/attack", "/wait 2");
+            Assert.Contains("arena creatures can't be caught. The orb comes back to you.", shown);
+            Assert.Null(Companions.CompanionManager.Instance(Roster.Selected.id).GetComponent<MonsterAI>().m_targetCreature);
+            Play.Fresh();
         }
     }
 }
