@@ -347,6 +347,7 @@ namespace VCC.Tests.Jobs
             string shown = Play.Run("/td arena Boar", "vcc give orb 1 1", "/equip VCC_OrbBasic", "/look Boar", "/attack", "/wait 2");
             Assert.Contains("arena creatures can't be caught. The orb comes back to you.", shown);
             Assert.Null(Companions.CompanionManager.Instance(Roster.Selected.id).GetComponent<MonsterAI>().m_targetCreature);
+            Companions.CompanionManager.SetMode(Core.CompanionMode.Defend);
             Play.Fresh();
         }
     }
