@@ -167,7 +167,6 @@ public class PrivateArea : MonoBehaviour
 /// <summary>A fire: fuel and the burning look.</summary>
 public class Fireplace : MonoBehaviour
 {
-    public float m_startFuel = 3f;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
     public GameObject m_enabledObjectHigh;
@@ -194,7 +193,6 @@ public class CraftingStation : MonoBehaviour
 
     public string m_name = "";
     public float m_rangeBuild = 10f;
-    public float m_useDistance = 2f;
 
     public void Awake()
     {

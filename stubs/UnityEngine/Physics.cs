@@ -75,14 +75,6 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(WorldCenter, Vector3.one * WorldRadius * 2f);
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public override Vector3 WorldCenter => transform.TransformPoint(center);
-        public override float WorldRadius => radius * MaxScale;
-    }
-
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
