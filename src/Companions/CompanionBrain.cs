@@ -209,8 +209,8 @@ namespace VCC.Companions
             else
             {
                 // Drop stale assist and threat targets, then pick what to fight.
-                if (_assist != null && (_assist.IsDead() || Time.time >= _assistUntil)) _assist = null;
-                if (_threat != null && (_threat.IsDead() || Time.time >= _threatUntil)) _threat = null;
+                if (_assist != null && (!Valid(_assist) || Time.time >= _assistUntil)) _assist = null;
+                if (_threat != null && (!Valid(_threat) || Time.time >= _threatUntil)) _threat = null;
                 Character cur = Ai.m_targetCreature;
                 // A target the mode no longer allows is dropped before choosing again.
                 if (cur != null && !Allows(cur)) { Ai.m_targetCreature = null; cur = null; }
@@ -247,8 +247,8 @@ namespace VCC.Companions
             if (mode == CompanionMode.Passive) { _animalTarget = null; }
             else
             {
-                if (_assist != null && (_assist.IsDead() || Time.time >= _assistUntil)) _assist = null;
-                if (_threat != null && (_threat.IsDead() || Time.time >= _threatUntil)) _threat = null;
+                if (_assist != null && (!Valid(_assist) || Time.time >= _assistUntil)) _assist = null;
+                if (_threat != null && (!Valid(_threat) || Time.time >= _threatUntil)) _threat = null;
                 // Same target rules as Update, but the pick goes to _animalTarget for
                 // AnimalFighter to chase.
                 if (_animalTarget != null && (_animalTarget.IsDead() || !Allows(_animalTarget))) _animalTarget = null;

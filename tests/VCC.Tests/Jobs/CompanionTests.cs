@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using VCC.Catching;
 using VCC.Companions;
 using VCC.Core;
 using VCC.Data;
@@ -436,6 +437,11 @@ namespace VCC.Tests.Jobs
             lox.m_lastHit = null;
             Hit(deer, lox, 1f);
             Assert.True(Play.Until(() => lox.m_lastHit?.GetAttacker() == deer, 4f));
+            // Folded into an orb, it is let go and not taken up again.
+            CaptureHide.Begin(lox, lox.GetCenterPoint(), 5f);
+            Play.Run("/wait 1");
+            Assert.True(CaptureHide.IsHidden(lox));
+            Assert.Null(deer.GetComponent<CompanionBrain>().Target);
             ZNetScene.instance.Destroy(lox.gameObject);
 
             CompanionManager.SetMode(CompanionMode.Stay);
