@@ -158,6 +158,13 @@ namespace VCC.Tests.Jobs
             Assert.Contains("Nobody else is ready to come out.", Play.Run("/wait 0.7", "/key U"));
             neck.den = null;
 
+            // With two allowed and both out, it skips the other one out rather than losing the first.
+            VccConfig.MaxActiveCompanions.Value = 2;
+            Assert.Null(CompanionManager.Summon(neck));
+            Assert.Contains("Nobody else is ready to come out.", Play.Run("/wait 0.7", "/key U"));
+            Assert.Equal(2, CompanionManager.OutCount);
+            CompanionManager.Recall(neck.id, quiet: true);
+
             Play.Run("vcc battle Greydwarf 1", "/wait 0.7");
             Assert.Contains("Not during a battle.", Play.Run("/key U", "/key H"));
             Assert.True(CompanionManager.IsOut(boar.id));
