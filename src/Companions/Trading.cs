@@ -390,7 +390,7 @@ namespace VCC.Companions
                 TradeLedger.MarkDone(_file.log, t, now);
                 // Before the ack: a trade that arrived has arrived for good,
                 // because the other side now stops re-sending it.
-                Commit(toDisk: false);
+                Commit(toDisk: true);
 
                 p.Message(MessageHud.MessageType.Center, fromName + " traded you " + Describe(e) + "!");
                 Toasts.Traded(e, fromName, newSpecies);

@@ -92,6 +92,13 @@ namespace VCC.Tests.Jobs
                 return Until("[Host] unknown line: /done", 30, null);
             }
 
+            /// <summary>The game is gone at once, as in a crash: nothing more is saved.</summary>
+            public void Kill()
+            {
+                m_proc.Kill(true);
+                m_proc.WaitForExit();
+            }
+
             public void Quit()
             {
                 try
@@ -278,6 +285,11 @@ namespace VCC.Tests.Jobs
             Assert.Contains("1 given, 0 got", two.Giver.Run("vcc ui stats", "vcc ui scroll 400", "/screen"));
             Assert.Contains("0 given, 1 got", two.Taker.Run("vcc ui stats", "vcc ui scroll 400", "/screen"));
             Assert.Contains("trade: 0 on the way, 0 in the log", two.Giver.Run("vcc trade list"));
+
+            // The taker's game is gone before its next save: the creature is in its file all the same.
+            two.Taker.Kill();
+            two.JoinTaker();
+            Assert.Contains(before, two.Taker.Run("vcc roster list"));
         }
 
         [Fact]
