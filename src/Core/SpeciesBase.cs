@@ -157,7 +157,7 @@ namespace VCC.Core
             Shiny = e != null && e.shiny,
             Bloodline = Wild.Bloodlines.Get(e?.bloodline),
             Var = BloodlineMath.Unpack(e != null ? e.vars : 0),
-            Species = e?.prefab,
+            Species = SpeciesKey(e?.prefab),
         };
 
         /// <summary>
