@@ -631,6 +631,9 @@ namespace VCC.Patches
         // rebuilt every frame.
         static readonly Dictionary<EnemyHud.HudData, string> _written = new Dictionary<EnemyHud.HudData, string>();
 
+        // The game's label each hud was built from, and whether it was built for the hovered one.
+        static readonly Dictionary<EnemyHud.HudData, (string Base, bool Hovered)> _source = new Dictionary<EnemyHud.HudData, (string Base, bool Hovered)>();
+
         /// <summary>Opens the level suffix on a nameplate.</summary>
         static readonly string Marker = " <color=#ffd966>Lv ";
 
@@ -654,9 +657,9 @@ namespace VCC.Patches
         {
             var huds = __instance.m_huds;
             // No creature has a hud this frame: nothing cached still applies.
-            if (huds == null || huds.Count == 0) { _written.Clear(); CaughtBadge.Hide(); return; }
+            if (huds == null || huds.Count == 0) { _written.Clear(); _source.Clear(); CaughtBadge.Hide(); return; }
             // Let the cache refill rather than carry stale huds forever.
-            if (_written.Count > huds.Count + 32) _written.Clear();
+            if (_written.Count > huds.Count + 32) { _written.Clear(); _source.Clear(); }
             var orb = VccConfig.ShowCatchChance.Value ? Orbs.Held(player) : null;
             // With no player the owner id is 0, and every owned creature's owner compares against
             // that.
@@ -683,11 +686,17 @@ namespace VCC.Patches
                 // rebuilding it would only add the same suffixes again.
                 if (_written.TryGetValue(hud, out var written) && string.Equals(written, baseLabel))
                 {
-                    // Already written; the hovered one keeps its badge.
-                    if (c == hover) hoveredCaught = true;
-                    // The hovered creature is counted here too, so the badge stays up on a label
-                    // that is not rebuilt.
-                    continue;
+                    _source.TryGetValue(hud, out var src);
+                    if (src.Base == null || src.Hovered == (c == hover))
+                    {
+                        // Already written; the hovered one keeps its badge.
+                        if (c == hover) hoveredCaught = true;
+                        // The hovered creature is counted here too, so the badge stays up on a label
+                        // that is not rebuilt.
+                        continue;
+                    }
+                    // The cursor moved onto or off this one: rebuild from the game's own label.
+                    baseLabel = src.Base;
                 }
                 var zdo = Stats.ZdoOf(c);
                 // Creatures that Compat marks as foreign keep the game's label.
@@ -761,6 +770,7 @@ namespace VCC.Patches
                     // comparison matches exactly what the label holds and a rebuild happens only
                     // after the game rewrites it.
                     _written[hud] = hud.m_name.text;
+                    _source[hud] = (baseLabel, c == hover);
                     // Seen — for wild ones only. A companion is nobody's catch.
                     if (!owned && sd != null && !c.IsTamed())
                     {
