@@ -130,7 +130,7 @@ namespace VCC.UI
             {
                 if (npc != null)
                 {
-                    Object.Destroy(npc.gameObject);
+                    Object.DestroyImmediate(npc.gameObject);
                 }
             }
             _loaded.RemoveAll(l => l.Instance == null);

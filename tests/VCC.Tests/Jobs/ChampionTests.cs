@@ -179,6 +179,10 @@ namespace VCC.Tests.Jobs
                 Assert.Equal("GDKing", vali.transform.parent.name);
                 Assert.True(Flat(vali.transform.parent.TransformPoint(new Vector3(0f, 0f, -12f)), vali.transform.position) < 0.1f);
                 Has("champion meadows: no location 'NoSuchAltar' in this game (they stand at the start)", Play.Run("vcc validate"));
+                // All to the start: the one already there is made again with the others.
+                VccConfig.ChampionPlacement.Value = ChampionPlace.StartTemple;
+                Play.Run("/wait 1");
+                Assert.Equal(3, ChampionNpc.All.Count(n => n.transform.parent.name == "StartTemple"));
             }
             finally
             {
