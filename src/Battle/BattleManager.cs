@@ -159,12 +159,11 @@ namespace VCC.Battle
             }
 
             // The champion's creature stands on the player's side of the stand, facing the player.
-            Vector3 out2 = Vector3.ProjectOnPlane(p.transform.position - at, Vector3.up);
+            Vector3 outward = Vector3.ProjectOnPlane(p.transform.position - at, Vector3.up);
             // A player within 0.1 of the stand horizontally (sqrMagnitude 0.01) would give a
             // near-zero vector, so world forward is used instead.
-            out2 = out2.sqrMagnitude > 0.01f ? out2.normalized : Vector3.forward;
-            Vector3 spot = SpotNear(at, out2, p);
-            foe.Spot = spot;
+            outward = outward.sqrMagnitude > 0.01f ? outward.normalized : Vector3.forward;
+            foe.Spot = SpotNear(at, outward, p);
             foe.Face = p.transform.position;
             // The first non-ace member opens. If every member is an ace, the first one opens
             // anyway.
@@ -189,7 +188,7 @@ namespace VCC.Battle
             // The coroutine needs a MonoBehaviour to run on. Ended destroys this object.
             _runner = go.AddComponent<BattleRunner>();
             _runner.StartCoroutine(Run(Current));
-            _nextHeartbeat = Time.time + 2f;
+            _nextHeartbeat = Time.time + BattleRegistry.Heartbeat;
             VccLog.Debug($"Champion battle: {me.prefab} Lv {me.lvl} vs {d.id} ({foe.Team.Count} creatures{(rematch ? ", rematch" : "")})");
             return true;
         }
@@ -281,7 +280,7 @@ namespace VCC.Battle
             GameObject go = new GameObject("VCC battle");
             _runner = go.AddComponent<BattleRunner>();
             _runner.StartCoroutine(Run(Current));
-            _nextHeartbeat = Time.time + 2f;
+            _nextHeartbeat = Time.time + BattleRegistry.Heartbeat;
             VccLog.Debug($"Battle: {me.prefab} Lv {me.lvl} vs {Utils.GetPrefabName(wild.gameObject)} ({(auto ? "auto" : "challenge")})");
             return true;
         }
@@ -350,7 +349,7 @@ namespace VCC.Battle
             if (s.Now == BattleSession.Phase.Choose && (s.Mine.C == null || s.Mine.C.IsDead()))
             { s.Abort("Your companion is gone.", false); return; }
 
-            if (Time.time >= _nextHeartbeat) { _nextHeartbeat = Time.time + 2f; s.Heartbeat(); }
+            if (Time.time >= _nextHeartbeat) { _nextHeartbeat = Time.time + BattleRegistry.Heartbeat; s.Heartbeat(); }
         }
 
         // Onto the menu or out of the world: none of this survives a scene change.

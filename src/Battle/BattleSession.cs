@@ -125,7 +125,7 @@ namespace VCC.Battle
         }
 
         /// <summary>True if this character is anyone's in this battle.</summary>
-        public bool Involves(Character c) => c != null && (c == Wild?.C || c == Mine?.C || c == (Character)Player);
+        public bool Involves(Character c) => c != null && (c == Wild?.C || c == Mine?.C || c == Player);
 
         /// <summary>True while the coroutine is waiting for the player to choose.</summary>
         public bool WaitingForPlayer => !Finished && (Now == Phase.Choose || Now == Phase.ForcedSwitch);
@@ -233,7 +233,7 @@ namespace VCC.Battle
             // another player holds it, the battle is a draw.
             if (!nv.IsOwner()) nv.ClaimOwnership();
             Heartbeat();
-            yield return Wait(0.6f, ignoreSpeed: false);
+            yield return Wait(BattleTimeline.Claim, ignoreSpeed: false);
             if (Finished) yield break;
             if (Wild.C == null || !nv.IsValid() || !nv.IsOwner() || BattleRegistry.ClaimedBy(Wild.C) != PlayerId)
                 Finish(Outcome.Draw, "Someone else is already battling it.");
@@ -448,7 +448,7 @@ namespace VCC.Battle
             FoeSwitching = true;
             PutAway(Wild);
             ChampionSpawn.Despawn(Wild.C);
-            yield return Wait(0.6f);
+            yield return Wait(BattleTimeline.SwitchOut);
             FoeMember next = Foe.Team[index];
             yield return BringOutFoe(index, $"{Foe.Owner} sends out {next.Name} <color=#ffd966>Lv {next.Level}</color>!");
         }
@@ -475,16 +475,16 @@ namespace VCC.Battle
             try
             {
                 Foe.Index = index;
-                Character spat = ChampionSpawn.Spawn(Foe, Foe.Out, Player);
-                if (spat == null) { Finish(Outcome.Draw, Foe.Owner + "'s creature couldn't come out."); yield break; }
-                Wild = FoeBattler(spat);
-                BattleHold.Begin(spat, Mine.C);
+                Character spawned = ChampionSpawn.Spawn(Foe, Foe.Out, Player);
+                if (spawned == null) { Finish(Outcome.Draw, Foe.Owner + "'s creature couldn't come out."); yield break; }
+                Wild = FoeBattler(spawned);
+                BattleHold.Begin(spawned, Mine.C);
                 // Your creature's hold now points at the new foe, as the new foe's hold points at
                 // yours.
                 var hold = Mine.C != null ? Mine.C.GetComponent<BattleHold>() : null;
-                if (hold != null) hold.SetFoe(spat);
-                BattleClock.Pause(spat);
-                BattleRegistry.Claim(spat, PlayerId);
+                if (hold != null) hold.SetFoe(spawned);
+                BattleClock.Pause(spawned);
+                BattleRegistry.Claim(spawned, PlayerId);
                 // OnWildGone judges the new creature, not the one before.
                 _wildHp = Wild.HpFrac;
                 FoeSwitchAt = Time.time;
@@ -561,14 +561,14 @@ namespace VCC.Battle
 
             // The move's own hit delay if it has one, otherwise 1.3 s for ranged moves and 1.1 s
             // for melee moves.
-            float hold = move.HitDelay > 0 ? move.HitDelay : (move.Ranged ? 1.3f : 1.1f);
+            float hold = move.HitDelay > 0 ? move.HitDelay : (move.Ranged ? BattleTimeline.RangedHit : BattleTimeline.MeleeHit);
             if (!animated) hold = 0.3f;       // the lunge is the whole of the hit
             // OnImpact only accepts an impact from this creature, and only until the hold below
             // ends.
             _impactFrom = user.C; _impact = false;
             // Both the longest hold and the shortest one are scaled by the battle speed. The hold
             // is capped at 2.5 s before scaling.
-            float t0 = Time.time, limit = BattleTimeline.Scaled(Mathf.Min(hold, 2.5f), Speed), floor = BattleTimeline.Scaled(0.25f, Speed);
+            float t0 = Time.time, limit = BattleTimeline.Scaled(Mathf.Min(hold, BattleTimeline.MaxHit), Speed), floor = BattleTimeline.Scaled(BattleTimeline.MinHit, Speed);
             while (!Finished && Time.time - t0 < limit && !(_impact && Time.time - t0 >= floor )) yield return null;
             _impactFrom = null;
             if (Finished) yield break;
@@ -656,7 +656,7 @@ namespace VCC.Battle
             yield return Wait(0.55f);
             PutAway(Mine);
             if (Mine.Entry != null) CompanionManager.Recall(Mine.Entry.id, quiet: true);
-            yield return Wait(0.6f);
+            yield return Wait(BattleTimeline.SwitchOut);
             PlayerStats.Add(s => s.battleSwitches++);
             yield return SendOut(next);
         }
@@ -687,7 +687,7 @@ namespace VCC.Battle
             _fought.Add(e.id);
             SwitchAt = Time.time;
             Say($"Go, {Mine.Name}!");
-            yield return Wait(0.9f);
+            yield return Wait(BattleTimeline.SwitchIn);
         }
 
         private IEnumerator DoCare(BattleAction a)
@@ -784,7 +784,7 @@ namespace VCC.Battle
         private IEnumerator CheckFaints()
         {
             // Unscaled, so the death has the same time to register at any battle speed.
-            yield return Wait(0.35f, ignoreSpeed: true);   // let the death take, before judging
+            yield return Wait(BattleTimeline.FaintCheck, ignoreSpeed: true);   // let the death take, before judging
             if (Finished) yield break;
 
             // The creature out for the foe. A wild one is won the moment it goes, and an
@@ -924,7 +924,7 @@ namespace VCC.Battle
         private IEnumerator Outro()
         {
             Now = Phase.Outro;
-            float until = Time.time + BattleTimeline.Scaled(2f, Speed);
+            float until = Time.time + BattleTimeline.Scaled(BattleTimeline.Outro, Speed);
             while (Time.time < until && !_cleaned) yield return null;
         }
 
@@ -1136,20 +1136,20 @@ namespace VCC.Battle
         private static void WakeUp(Character c)
         {
             if (c == null) return;
-            BaseAI ai0 = c.GetBaseAI();
-            if (ai0 is MonsterAI ai && ai.IsSleeping())
+            BaseAI baseAi = c.GetBaseAI();
+            if (baseAi is MonsterAI ai && ai.IsSleeping())
             {
                 ai.m_sleeping = false;
                 if (ai.m_animator != null) ai.m_animator.SetBool("sleeping", false);
                 // Sleep is cleared in the AI, the animator and the saved state together.
                 Stats.ZdoOf(c)?.Set(ZDOVars.s_sleeping, false);
             }
-            if (c is Humanoid h0 && h0.m_currentAttack != null)
+            if (c is Humanoid humanoid && humanoid.m_currentAttack != null)
             {
                 // An attack left running would overlap the first move of the battle.
-                h0.m_currentAttack = null;
+                humanoid.m_currentAttack = null;
             }
-            if (ai0 != null) ai0.SetAlerted(true);
+            if (baseAi != null) baseAi.SetAlerted(true);
         }
 
         public enum Phase { Claim, Intro, Choose, Resolve, ForcedSwitch, Outro, Done }

@@ -96,7 +96,7 @@ namespace VCC.Battle
         public int[] Mods()
         {
             // Ten zeros, in the same order as the list above.
-            if (C == null) return new int[10];
+            if (C == null) return new int[BattleMath.Types];
             HitData.DamageModifiers m = C.GetDamageModifiers();
             return new[] { (int)m.m_blunt, (int)m.m_slash, (int)m.m_pierce, (int)m.m_chop, (int)m.m_pickaxe,
                 (int)m.m_fire, (int)m.m_frost, (int)m.m_lightning, (int)m.m_poison, (int)m.m_spirit };
@@ -109,7 +109,7 @@ namespace VCC.Battle
             float run = C.m_flying ? Mathf.Max(C.m_flyFastSpeed, C.m_runSpeed) : C.m_runSpeed;
             float mul = 1f;
             // If the status effects fail, the multiplier stays at 1.
-            try { float m2 = 1f; C.GetSEMan().ApplyStatusEffectSpeedMods(ref m2, Vector3.zero); mul = m2; } catch { }
+            try { float seMul = 1f; C.GetSEMan().ApplyStatusEffectSpeedMods(ref seMul, Vector3.zero); mul = seMul; } catch { }
             return BattleMath.Speed(run, mul);
         }
 

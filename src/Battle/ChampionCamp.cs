@@ -80,10 +80,10 @@ namespace VCC.Battle
         {
             // Spots are tried in this order: as given, x mirrored, z mirrored, both mirrored. A
             // zero offset makes all four the centre.
-            foreach (var sign in new[] { new Vector3(o.x, 0f, o.z), new Vector3(-o.x, 0f, o.z),
+            foreach (var mirrored in new[] { new Vector3(o.x, 0f, o.z), new Vector3(-o.x, 0f, o.z),
                 new Vector3(o.x, 0f, -o.z), new Vector3(-o.x, 0f, -o.z) })
             {
-                world = camp.TransformPoint(sign);
+                world = camp.TransformPoint(mirrored);
                 normal = Vector3.up;
                 // Without a zone system, the spot keeps the camp's height and an upward normal.
                 if (ZoneSystem.instance != null) ZoneSystem.instance.GetGroundData(ref world, out normal, out _, out _, out _);

@@ -28,7 +28,7 @@ namespace VCC.Battle
             GameObject go = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
             // An unknown prefab gets ten zero modifiers, which is the engine's Normal for every
             // damage type.
-            int[] theirs = go != null && go.GetComponent<Character>() is Character ch ? ModsOf(ch.m_damageModifiers) : new int[10];
+            int[] theirs = go != null && go.GetComponent<Character>() is Character ch ? ModsOf(ch.m_damageModifiers) : new int[BattleMath.Types];
             float their = BestEffect(against.Moves, theirs);
             // Their side is floored at 0.25 to bound the ratio: mine 1.5 against theirs 0.1 gives
             // 1.5 / 0.25 = 6.

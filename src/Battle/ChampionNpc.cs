@@ -160,7 +160,7 @@ namespace VCC.Battle
                     // The 6.2 m horizontal gap is a little over two camp radii (5.2 m).
                     if (taken.Exists(o => new Vector2(o.x - p.x, o.z - p.z).magnitude < 6.2f)) continue;
                     float rough = Unevenness(p);
-                    if (rough > 1.4f) continue;                 // too steep for the camp
+                    if (rough > ChampionRules.MaxUnevenness) continue;                 // too steep for the camp
                     if (Problem(p, altars) != null) continue;
 
                     float cost = ChampionRules.SpotScore(r, rough, Clutter(p));
@@ -187,7 +187,7 @@ namespace VCC.Battle
             foreach (var a in altars ?? Altars(p, 40f))
             {
                 float ad = new Vector2(a.x - p.x, a.z - p.z).magnitude;
-                if (ad < 6f) return $"{ad:0.0} m from the altar";
+                if (ad < AltarClearance) return $"{ad:0.0} m from the altar";
             }
             if (Blocked(p + Vector3.up * 0.15f, p + Vector3.up * 2f, 0.6f) > 0) return "in a tree, rock or wall";
             if (Physics.Raycast(p + Vector3.up * 0.5f, Vector3.up, out var up, 12f, zs.m_blockRayMask) && !Ours(up.collider))
@@ -199,9 +199,9 @@ namespace VCC.Battle
             for (int i = 0; i < 12; i++)
             {
                 var o = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.forward;
-                if (Physics.Raycast(p + Vector3.up * 1.5f, o, out var miss, 6f, zs.m_blockRayMask) && !Ours(miss.collider)) round++;
+                if (Physics.Raycast(p + Vector3.up * 1.5f, o, out var wall, 6f, zs.m_blockRayMask) && !Ours(wall.collider)) round++;
             }
-            if (round > 6) return $"walled in ({round} of 12 ways blocked)";
+            if (round > ChampionRules.MaxBlockedDirections) return $"walled in ({round} of 12 ways blocked)";
             return null;
         }
 
@@ -280,12 +280,12 @@ namespace VCC.Battle
             var toPlayer = player.transform.position - transform.position;
             float d = toPlayer.magnitude;
 
-            var hit = BattleManager.Current;
+            var battle = BattleManager.Current;
             Vector3 face;
             // He watches a creature only in a battle against his own definition that has a
             // creature in it.
-            if (hit != null && hit.Foe.Champion == Def && hit.Wild?.C != null)
-                face = hit.Wild.C.transform.position - transform.position;
+            if (battle != null && battle.Foe.Champion == Def && battle.Wild?.C != null)
+                face = battle.Wild.C.transform.position - transform.position;
             else
                 face = toPlayer;
             // Flattened so he turns only about the vertical.
@@ -294,7 +294,7 @@ namespace VCC.Battle
                 transform.rotation = Quaternion.RotateTowards(transform.rotation,
                     Quaternion.LookRotation(face.normalized), 160f * Time.deltaTime);
 
-            if (d < 8f && Time.time - _greeted > 300f && hit == null)
+            if (d < 8f && Time.time - _greeted > 300f && battle == null)
             {
                 _greeted = Time.time;
                 // An owner of his rune hears the wares line, anyone else the greeting. A missing
@@ -318,9 +318,9 @@ namespace VCC.Battle
                 ? Localization.instance.Localize("$KEY_AltPlace") : "Shift";
             // How big his team is, up front.
             int team = Def.team?.Count ?? 0;
-            var warded = team > 0 ? $"  <color=#bbbbbb>(team of {team})</color>" : "";
+            var teamNote = team > 0 ? $"  <color=#bbbbbb>(team of {team})</color>" : "";
             if (!Champions.HasRune(Def))
-                return head + "\n[<color=yellow><b>" + use + "</b></color>] Battle" + warded;
+                return head + "\n[<color=yellow><b>" + use + "</b></color>] Battle" + teamNote;
             // Owned: interact opens his wares; the rematch is on the alt-interact.
             var text = $"{head}  <color=#9fe08f>({Champions.RuneName(Def)})</color>"
                 + "\n[<color=yellow><b>" + use + "</b></color>] Wares";
@@ -329,7 +329,7 @@ namespace VCC.Battle
             // While the rematch wait runs, the time left replaces the rematch prompt.
             return text + (wait > 0
                 ? $"\n<color=#bbbbbb>Rematch in {Text.Brief(wait)}</color>"
-                : "\n[<color=yellow><b>" + shift + " + " + use + "</b></color>] Rematch" + warded);
+                : "\n[<color=yellow><b>" + shift + " + " + use + "</b></color>] Rematch" + teamNote);
         }
         public bool Interact(Humanoid user, bool hold, bool alt)
         {

@@ -45,7 +45,7 @@ namespace VCC.Battle
             ZDO z = nview.GetZDO();
             // Not persisted, so the champion is never saved with the world.
             z.Persistent = false;
-            z.Set(ZdoKeys.Role, 3);
+            z.Set(ZdoKeys.Role, Roles.Champion);
             // The challenger's id is what Sweep matches to find leftovers.
             z.Set(ZdoKeys.Owner, challenger.GetPlayerID());
             z.Set(ZdoKeys.OwnerName, foe.Owner);

@@ -16,7 +16,7 @@ namespace VCC.Battle
         /// <summary>
         /// Ten entries, in the order of ChampionMind.ModsOf.
         /// </summary>
-        public float[] Damages = new float[10];
+        public float[] Damages = new float[BattleMath.Types];
         public bool Ranged;
         public bool Heal;
         public float HealFrac = 0.3f;
@@ -66,11 +66,11 @@ namespace VCC.Battle
                 }
                 switch (Type)
                 {
-                    case 5:
+                    case BattleMath.Fire:
                         return "Burns";
-                    case 8:
+                    case BattleMath.Poison:
                         return "Poisons";
-                    case 9:
+                    case BattleMath.Spirit:
                         return "Haunts";
                     default:
                         return null;

@@ -80,9 +80,8 @@ namespace VCC.Battle
             MovesFile data = Tables.Moves;
             // spec stays null for species with no entry.
             data.species.TryGetValue(prefab, out SpeciesMoveDef spec);
-            List<string> hide = spec?.hide ?? new List<string>();
             // Hidden item names match case-insensitively.
-            var hidden = new HashSet<string>(hide, StringComparer.OrdinalIgnoreCase);
+            var hidden = new HashSet<string>(spec?.hide ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
 
             var found = new List<Move>();
             if (owner is Humanoid h)
@@ -198,15 +197,15 @@ namespace VCC.Battle
 
             string weapon = Localization.instance != null
                 ? Localization.instance.Localize(shared.m_name) : shared.m_name;
-            string owns = owner != null ? Utils.GetPrefabName(owner.gameObject) : null;
+            string speciesPrefab = owner != null ? Utils.GetPrefabName(owner.gameObject) : null;
             // Removes ":2" wherever it appears in the key.
-            string mine = key.Replace(":2", ""); // strip suffix
+            string itemPrefab = key.Replace(":2", ""); // strip suffix
             HashSet<string> words = CreatureWords();
             // An override name wins. Heals then try the prefab, then the game name, then "Mend".
             string name = ov?.name ?? (heal
-                ? (MoveNames.FromPrefab(mine, owns, words)
-                    ?? MoveNames.FromGame(weapon, owns, words) ?? "Mend")
-                : MoveNames.Generate(weapon, mine, owns, type, ranged, words));
+                ? (MoveNames.FromPrefab(itemPrefab, speciesPrefab, words)
+                    ?? MoveNames.FromGame(weapon, speciesPrefab, words) ?? "Mend")
+                : MoveNames.Generate(weapon, itemPrefab, speciesPrefab, type, ranged, words));
 
             return new Move
             {
@@ -267,7 +266,7 @@ namespace VCC.Battle
             {
                 Key = "tackle",
                 Name = ov?.name ?? "Tackle",
-                Type = 0,
+                Type = BattleMath.Blunt,
                 Damages = new[] { flat, 0, 0, 0, 0, 0, 0, 0, 0, 0 },
                 Fallback = true,
                 Trigger = ov?.trigger,
@@ -312,7 +311,7 @@ namespace VCC.Battle
             }
             var a = attack.m_spawnOnTrigger != null
                 ? attack.m_spawnOnTrigger.GetComponent<Aoe>() : null;
-            return a != null ? Vector(a.m_damage) : new float[10];
+            return a != null ? Vector(a.m_damage) : new float[BattleMath.Types];
         }
     }
 }

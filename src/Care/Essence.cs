@@ -133,7 +133,7 @@ namespace VCC.Care
             var d = Def; int n;
             // A boss gives a flat amount, ignoring stars and levels; shiny still multiplies it.
             if (sp != null && sp.Boss) n = d.boss;
-            else { int d_ = Mathf.Max(0, e.lvl - Mathf.Max(1, e.floor)); n = d.releaseBase + d.perStar * Mathf.Max(0, e.stars) + (d.perLevels > 0 ? d_ / d.perLevels : 0); }
+            else { int levelsAboveFloor = Mathf.Max(0, e.lvl - Mathf.Max(1, e.floor)); n = d.releaseBase + d.perStar * Mathf.Max(0, e.stars) + (d.perLevels > 0 ? levelsAboveFloor / d.perLevels : 0); }
             // A shiny doubles that 5 to 10 when shinyMultiplier is 2.
             if (e.shiny) n *= Mathf.Max(1, d.shinyMultiplier);
             return Mathf.Max(0, n);
