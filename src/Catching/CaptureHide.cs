@@ -163,7 +163,7 @@ namespace VCC.Catching
 
             // Shrink and slide together, so the creature contracts INTO the
             // orb, and it is only out of view once it is there.
-            float t = Mathf.Clamp01((now - _start) / 0.35f);
+            float t = Mathf.Clamp01((now - _start) / CaptureTimeline.Absorb);
             float k = t * t;                        // ease-in: slow leaving, quick arrival
             Pose(k);
             if (t >= 1f && !_vanished) Vanish();

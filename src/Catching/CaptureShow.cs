@@ -49,7 +49,7 @@ namespace VCC.Catching
             _hit = hit;
             _ground = ground;
             // Only up to three shakes are animated, and a negative count becomes zero.
-            _shakes = Mathf.Clamp(shakes, 0, 3);
+            _shakes = Mathf.Clamp(shakes, 0, Core.CaptureTimeline.MaxShakes);
             _success = success;
             _t0 = Time.time;
 
@@ -103,7 +103,7 @@ namespace VCC.Catching
             float tilt = 0f;
             Quaternion rot;
 
-            if (age < 0.35f)
+            if (age < Core.CaptureTimeline.Absorb)
             {
                 // Up and away, near the hand: quick, spinning as it goes.
                 _yaw += 540f * Time.deltaTime;
@@ -115,7 +115,7 @@ namespace VCC.Catching
                 _yaw += 360f * Time.deltaTime;
                 // The fall phase spans 0.45 s. The first 75% (about 0.34 s) eases in with s², and
                 // the rest is one bounce that peaks at BounceHeight when d is 0.875.
-                float d = (age - 0.35f) / 0.45f;
+                float d = (age - Core.CaptureTimeline.Absorb) / Core.CaptureTimeline.Drop;
                 if (d < 0.75f)
                 {
                     float s = d / 0.75f;
@@ -137,8 +137,8 @@ namespace VCC.Catching
                     float t = age - Core.CaptureTimeline.ShakeStart(i);
                     // Each shake lasts 0.45 s from its own start. Outside that window it adds no
                     // tilt.
-                    if (t < 0f || t >= 0.45f) continue;
-                    float d = t / 0.45f;
+                    if (t < 0f || t >= Core.CaptureTimeline.ShakeLength) continue;
+                    float d = t / Core.CaptureTimeline.ShakeLength;
                     // Each shake is one full rock, damped to half by its end: at d = 0.25 the tilt
                     // is 30 × 1 × 0.875 = 26.25°.
                     tilt = MaxTilt * Mathf.Sin(d * Mathf.PI * 2f) * (1f - 0.5f * d);
@@ -158,7 +158,7 @@ namespace VCC.Catching
             float shakeSpan = Core.CaptureTimeline.Outcome(_shakes, _success);
             // The light ramps from 0 to 2.5 during the throw. After that it sits at 0.8 and rises
             // to 2.2 at full tilt.
-            if (age < 0.35f) _light.intensity = 2.5f * (age / 0.35f);
+            if (age < Core.CaptureTimeline.Absorb) _light.intensity = 2.5f * (age / Core.CaptureTimeline.Absorb);
             else if (age < shakeSpan) _light.intensity = 0.8f + 1.4f * Mathf.Abs(tilt) / MaxTilt;
 
             // The decision, to everyone: the sound, the flash, the orb's way.
@@ -191,7 +191,7 @@ namespace VCC.Catching
                     _light.intensity = Mathf.Lerp(4f, 0.6f, Mathf.Clamp01(after / 0.6f));
                     // The orb stays full size until 0.75 s after the decision and shrinks to
                     // nothing at 1.1 s. At 0.9 s the scale is 0.2 / 0.35 ≈ 0.57.
-                    float backIn = Mathf.Clamp01((1.1f - after) / 0.35f);
+                    float backIn = Mathf.Clamp01((Core.CaptureTimeline.AfterSuccess - after) / 0.35f);
                     if (_orb != null) _orb.localScale = _orbScale * backIn;
                     _light.intensity *= backIn;
                 }

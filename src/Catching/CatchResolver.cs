@@ -141,9 +141,9 @@ namespace VCC.Catching
             };
             // A forced roll replaces the random one. passed is rebuilt only for the log line: 4 on
             // success, otherwise the shake count.
-            if (NextForced.HasValue) { roll = NextForced.Value; passed = roll.Success ? 4 : roll.Shakes; NextForced = null; }
+            if (NextForced.HasValue) { roll = NextForced.Value; passed = roll.Success ? CaptureTimeline.Checks : roll.Shakes; NextForced = null; }
             VccLog.Debug($"Catch {Utils.GetPrefabName(c.gameObject)} Lv {Stats.Level(zd)} hp {c.GetHealthPercentage():0%} with tier {tier}: " +
-                         $"chance {chance:0.#%}, {passed}/{4} checks -> {(roll.Success ? "caught" : "broke free")}");
+                         $"chance {chance:0.#%}, {passed}/{CaptureTimeline.Checks} checks -> {(roll.Success ? "caught" : "broke free")}");
             Vector3 hit = c.GetCenterPoint();
             Vector3 ground = GroundBelow(hit);
             // These are captured now as values, so the package sent next frame describes where the

@@ -149,8 +149,8 @@ namespace VCC.Catching
             // decides instead of the attacker's.
             if (BattleHit.Applying && session != null && target == session.Wild.C)
             {
-                var precheck = session.Player.m_nview != null && session.Player.m_nview.IsValid() ? session.Player.m_nview.GetZDO() : null;
-                return (VccConfig.MercyHits.Value || (precheck != null && precheck.GetBool(ZdoKeys.Mercy, false)))
+                var playerZdo = session.Player.m_nview != null && session.Player.m_nview.IsValid() ? session.Player.m_nview.GetZDO() : null;
+                return (VccConfig.MercyHits.Value || (playerZdo != null && playerZdo.GetBool(ZdoKeys.Mercy, false)))
                        && CatchResolver.Refusal(target) == null;
             }
 

@@ -59,8 +59,8 @@ namespace VCC.Catching
                 // Already holding a creature: give the orb back to the thrower and tell them.
                 if (attacker is Player again)
                 {
-                    bool grounded = VccRpc.Refund(again.GetPlayerID(), m_vccTier);
-                    VccRpc.Tell(again.GetPlayerID(), "That one is already in an orb!" + (grounded ? " The orb comes back to you." : ""));
+                    bool refunded = VccRpc.Refund(again.GetPlayerID(), m_vccTier);
+                    VccRpc.Tell(again.GetPlayerID(), "That one is already in an orb!" + (refunded ? " The orb comes back to you." : ""));
                 }
                 return;
             }

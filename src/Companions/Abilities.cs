@@ -437,7 +437,7 @@ namespace VCC.Companions
 
         static List<Character> Enemies(Character c, Player p, float radius)
         {
-            var outl = new List<Character>();
+            var enemies = new List<Character>();
             var here = c.transform.position;
 
             foreach (var t in Character.GetAllCharacters())
@@ -449,9 +449,9 @@ namespace VCC.Companions
                 if (CaptureHide.IsHidden(t) || BattleRegistry.IsBattling(t) || Compat.Foreign(t)) continue;
 
                 // Hostile to either the companion or the player is enough.
-                if (BaseAI.IsEnemy(c, t) || BaseAI.IsEnemy(p, t)) outl.Add(t);
+                if (BaseAI.IsEnemy(c, t) || BaseAI.IsEnemy(p, t)) enemies.Add(t);
             }
-            return outl;
+            return enemies;
         }
 
         /// <summary>Who the skill is aimed at: the companion's own

@@ -174,10 +174,10 @@ namespace VCC.Companions
             var hpFrac = Mathf.Max(0.05f, e.HealthNow(Codec.Now(), VccConfig.RosterHealSeconds.Value));
             ch.SetHealth(ch.GetMaxHealth() * hpFrac);
 
-            var wv = go.GetComponent<VccCreature>();
+            var vc = go.GetComponent<VccCreature>();
             // Must run before MakeTame below, which reads the tame state this sets up.
-            if (wv != null) CompanionPrep.Apply(wv);    // faction + threat, before AI init reads .tame
-            wv?.ApplySpeed();                           // pace it to the species
+            if (vc != null) CompanionPrep.Apply(vc);    // faction + threat, before AI init reads .tame
+            vc?.ApplySpeed();                           // pace it to the species
 
             var ai = go.GetComponent<MonsterAI>();
             if (ai != null)
@@ -365,12 +365,12 @@ namespace VCC.Companions
 
             var now = Codec.Now();
             int woke = 0, healed = 0;
-            var maxed = VccConfig.RosterHealSeconds.Value;
+            var healSeconds = VccConfig.RosterHealSeconds.Value;
             foreach (var e in Roster.Entries)
             {
                 if (e.AtDen) continue;                                 // resting at a den instead
                 if (e.IsFainted(now)) { e.faintUntil = 0; woke++; }
-                if (e.HealthNow(now, maxed) < 1f) healed++;
+                if (e.HealthNow(now, healSeconds) < 1f) healed++;
                 // Every entry not at a den ends at full health with its rest clock restarted,
                 // fainted or not.
                 e.hp = 1f;                                              // full, and the clock restarts
@@ -391,8 +391,8 @@ namespace VCC.Companions
             Roster.Save();
             if (woke + healed == 0) return;
 
-            var woke_s = woke > 0 ? $"{woke} fainted woke up" + (healed > 0 ? ", and everyone is healed." : ".") : "Your companions are fully healed.";
-            p.Message(MessageHud.MessageType.TopLeft, "A good night's rest: " + woke_s);
+            var summary = woke > 0 ? $"{woke} fainted woke up" + (healed > 0 ? ", and everyone is healed." : ".") : "Your companions are fully healed.";
+            p.Message(MessageHud.MessageType.TopLeft, "A good night's rest: " + summary);
         }
 
         // ---------------------------------------------------------------- end of a companion's time

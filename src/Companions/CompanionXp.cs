@@ -127,10 +127,10 @@ namespace VCC.Companions
             {
                 // A move is announced only if it is usable at the new level but not at the old
                 // one.
-                var before2 = new System.Collections.Generic.HashSet<string>();
-                foreach (var m in MoveBook.Usable(e.prefab, before, e.floor)) before2.Add(m.Key);
+                var movesBefore = new System.Collections.Generic.HashSet<string>();
+                foreach (var m in MoveBook.Usable(e.prefab, before, e.floor)) movesBefore.Add(m.Key);
                 foreach (var m in MoveBook.Usable(e.prefab, e.lvl, e.floor))
-                    if (!before2.Contains(m.Key))
+                    if (!movesBefore.Contains(m.Key))
                         Player.m_localPlayer?.Message(MessageHud.MessageType.TopLeft,
                             $"{nick} learned <b>{m.Name}</b>!", 0);
                 // In battle: refresh the selected creature's move buttons.

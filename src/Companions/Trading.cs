@@ -74,7 +74,7 @@ namespace VCC.Companions
         // scan that missed it would put it back as "met".
         public static IEnumerable<OutboxItem> OnTheirWay
         {
-            get { return Ensure() ? (IEnumerable<OutboxItem>)_file.outbox : Enumerable.Empty<OutboxItem>(); }
+            get { return Ensure() ? _file.outbox : Enumerable.Empty<OutboxItem>(); }
         }
 
         private static bool Ensure()

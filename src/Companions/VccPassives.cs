@@ -67,7 +67,7 @@ namespace VCC.Companions
             var m = c.m_damageModifiers;
             // Checked in the order Fire, Frost, Poison, Lightning, Spirit. The first at Resistant
             // or better wins, whatever its level.
-            var worst = new[]
+            var resisted = new[]
             {
                 ("Fire", m.m_fire), ("Frost", m.m_frost), ("Poison", m.m_poison),
                 ("Lightning", m.m_lightning), ("Spirit", m.m_spirit),
@@ -76,8 +76,8 @@ namespace VCC.Companions
 
             // With no match the tuple is default and its name is null, so the creature gives 5%
             // stamina regen instead.
-            return _fallbacks[species] = worst.Item1 != null
-                ? new PassiveDef { name = worst.Item1 + "-blooded", resist = new Dictionary<string, string> { { worst.Item1, "Resistant" } } }
+            return _fallbacks[species] = resisted.Item1 != null
+                ? new PassiveDef { name = resisted.Item1 + "-blooded", resist = new Dictionary<string, string> { { resisted.Item1, "Resistant" } } }
                 : new PassiveDef { name = "Good company", staminaRegen = 0.05f };
         }
 

@@ -63,9 +63,9 @@ namespace VCC.Wild
             // named.
             Data.StatsFile before = PlayerStats.Now;
             if (before == null) return;
-            string kept = before.comboSpecies;
-            int broke = before.combo;
-            int next = ShinyMath.NextCombo(kept, broke, speciesKey);
+            string oldSpecies = before.comboSpecies;
+            int oldCombo = before.combo;
+            int next = ShinyMath.NextCombo(oldSpecies, oldCombo, speciesKey);
 
             PlayerStats.Add(st =>
             {
@@ -80,8 +80,8 @@ namespace VCC.Wild
 
             // Only a combo of 2 or more is announced as broken; a first catch with no earlier
             // species says nothing.
-            if (next == 1 && broke >= 2 && !string.IsNullOrEmpty(kept))
-                p.Message(MessageHud.MessageType.TopLeft, $"Your {CreatureNames.Name(kept)} combo ({broke}) is broken.");
+            if (next == 1 && oldCombo >= 2 && !string.IsNullOrEmpty(oldSpecies))
+                p.Message(MessageHud.MessageType.TopLeft, $"Your {CreatureNames.Name(oldSpecies)} combo ({oldCombo}) is broken.");
 
             // A length of 0 or a bonus of 0 turns the combo messages off; a single catch is never
             // announced.

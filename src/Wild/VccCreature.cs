@@ -69,12 +69,12 @@ public class VccCreature : MonoBehaviour
 
         // Prep for role 1 or strip for role 3 runs once per component, and other roles get
         // neither.
-        if (!_prepared && zdo.GetInt(ZdoKeys.Role) == 1)
+        if (!_prepared && zdo.GetInt(ZdoKeys.Role) == Roles.Companion)
         {
             Companions.CompanionPrep.Apply(this);
             _prepared = true;
         }
-        else if (!_prepared && zdo.GetInt(ZdoKeys.Role) == 3)
+        else if (!_prepared && zdo.GetInt(ZdoKeys.Role) == Roles.Champion)
         {
             Companions.CompanionPrep.Strip(this);
             _prepared = true;
