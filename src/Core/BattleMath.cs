@@ -647,22 +647,22 @@ namespace VCC.Core
         {
             inherit = System.Math.Min(1f, System.Math.Max(0f, inherit));
             int stA = Clamp(starsA), stB = Clamp(starsB);
-            var pILanded = new float[3];
+            var landed = new float[3];
             for (int a = 0; a < 2; a++) for (int b = 0; b < 2; b++)
             {
                 float p = (a == 1 ? inherit : 1 - inherit) * (b == 1 ? inherit : 1 - inherit);
                 // Example: parents of 2 and 0 stars with inherit 0.5 land on 2 with probability
                 // 0.5 and on 0 with 0.5. After mutation this gives 0.475 / 0.025 / 0.5.
-                pILanded[System.Math.Max(a == 1 ? stA : 0, b == 1 ? stB : 0)] += p;
+                landed[System.Math.Max(a == 1 ? stA : 0, b == 1 ? stB : 0)] += p;
             }
-            var p2 = new float[3];
-            for (int og = 0; og <= MaxStars; og++)
+            var odds = new float[3];
+            for (int stars = 0; stars <= MaxStars; stars++)
             {
-                if (og == MaxStars) { p2[og] += pILanded[og]; continue; } // nowhere left to mutate up
-                p2[og] += pILanded[og] * (1 - MutationChance);
-                p2[og + 1] += pILanded[og] * MutationChance;
+                if (stars == MaxStars) { odds[stars] += landed[stars]; continue; } // nowhere left to mutate up
+                odds[stars] += landed[stars] * (1 - MutationChance);
+                odds[stars + 1] += landed[stars] * MutationChance;
             }
-            return p2;
+            return odds;
         }
 
         /// <summary>StarOdds as a single draw from three independent unit rolls:
@@ -670,11 +670,11 @@ namespace VCC.Core
         /// mutate = roll3 &lt; MutationChance.</summary>
         public static int RollStars(int starsA, int starsB, float inherit, double roll1, double roll2, double roll3)
         {
-            int br = System.Math.Max(roll1 < inherit ? Clamp(starsA) : 0,
+            int stars = System.Math.Max(roll1 < inherit ? Clamp(starsA) : 0,
                                      roll2 < inherit ? Clamp(starsB) : 0);
             // Mutation can only add a star, and the ceiling is applied after it.
-            if (roll3 < MutationChance) br++;
-            return System.Math.Min(MaxStars, br);
+            if (roll3 < MutationChance) stars++;
+            return System.Math.Min(MaxStars, stars);
         }
 
         /// <summary>Shiny odds (1 in N): the wild odds is the base; each shiny

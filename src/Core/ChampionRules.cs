@@ -79,7 +79,7 @@ namespace VCC.Core
         {
             // Rounds half away from zero, so n 3 at multiplier 1.5 gives 4.5 and then 5. The price
             // is never below 1, even when n is 0.
-            return Math.Max(1, (int)Math.Round((double)(Math.Max(0, n) * Math.Max(0f, multiplier)), MidpointRounding.AwayFromZero));
+            return Math.Max(1, (int)Math.Round(Math.Max(0, n) * Math.Max(0f, multiplier), MidpointRounding.AwayFromZero));
         }
 
         public static bool CanBuy(int have, int price)

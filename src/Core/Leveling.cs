@@ -31,7 +31,7 @@ namespace VCC.Core {
             // Already capped: banked XP is cleared and the gain is discarded.
             if (level >= maxLevel) { xpIntoLevel = 0; return 0; }
             // Holds the starting level, for the count returned.
-            int levels = level;
+            int startLevel = level;
             xpIntoLevel += Math.Max(0L, gained);
             while (level < maxLevel) {
                 long need = XpToNext(level);
@@ -40,7 +40,7 @@ namespace VCC.Core {
                 level += 1;
             }
             if (level >= maxLevel) xpIntoLevel = 0; // capped: nothing left to climb, nothing banked
-            return level - levels;
+            return level - startLevel;
         }
     }
 }

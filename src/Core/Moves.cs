@@ -169,16 +169,16 @@ namespace VCC.Core {
         // A plain name for a move of the given type, melee or ranged.
         public static string FromType(int type, bool ranged) {
             switch (type) {
-                case 0: return ranged ? "Hurl"        : "Slam";
-                case 1: return ranged ? "Razor Throw" : "Claw";
-                case 2: return ranged ? "Shot"        : "Bite";
-                case 3: return "Chop";
-                case 4: return "Smash";
-                case 5: return ranged ? "Fire Bolt"   : "Ember";
-                case 6: return ranged ? "Frost Breath": "Frost Bite";
-                case 7: return ranged ? "Bolt"        : "Shock";
-                case 8: return ranged ? "Spit"        : "Venom";
-                case 9: return ranged ? "Wisp"        : "Haunt";
+                case BattleMath.Blunt: return ranged ? "Hurl"        : "Slam";
+                case BattleMath.Slash: return ranged ? "Razor Throw" : "Claw";
+                case BattleMath.Pierce: return ranged ? "Shot"        : "Bite";
+                case BattleMath.Chop: return "Chop";
+                case BattleMath.Pickaxe: return "Smash";
+                case BattleMath.Fire: return ranged ? "Fire Bolt"   : "Ember";
+                case BattleMath.Frost: return ranged ? "Frost Breath": "Frost Bite";
+                case BattleMath.Lightning: return ranged ? "Bolt"        : "Shock";
+                case BattleMath.Poison: return ranged ? "Spit"        : "Venom";
+                case BattleMath.Spirit: return ranged ? "Wisp"        : "Haunt";
                 default: return ranged ? "Throw"      : "Tackle";
             }
         }
@@ -218,16 +218,16 @@ namespace VCC.Core {
         public static string TypeColor(int type) {
             // Any type not listed gets the grey #cccccc.
             switch (type) {
-                case 0: return "#d0a868";
-                case 1: return "#e6e6e6";
-                case 2: return "#b9d98a";
-                case 3: return "#b08458";
-                case 4: return "#a3aab0";
-                case 5: return "#ff7a3c";
-                case 6: return "#8fd8ff";
-                case 7: return "#ffe24a";
-                case 8: return "#8ed04a";
-                case 9: return "#c9a0ff";
+                case BattleMath.Blunt: return "#d0a868";
+                case BattleMath.Slash: return "#e6e6e6";
+                case BattleMath.Pierce: return "#b9d98a";
+                case BattleMath.Chop: return "#b08458";
+                case BattleMath.Pickaxe: return "#a3aab0";
+                case BattleMath.Fire: return "#ff7a3c";
+                case BattleMath.Frost: return "#8fd8ff";
+                case BattleMath.Lightning: return "#ffe24a";
+                case BattleMath.Poison: return "#8ed04a";
+                case BattleMath.Spirit: return "#c9a0ff";
                 default: return "#cccccc";
             }
         }

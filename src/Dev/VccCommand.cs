@@ -495,8 +495,8 @@ namespace VCC.Dev
                     // their camp's front.
                     for (int turn = 0; turn < 12; turn++)
                     {
-                        Vector3 out2 = Quaternion.Euler(0, npc.CampYaw + (turn * 30), 0) * Vector3.forward;
-                        Vector3 spot = npc.transform.position + out2 * 7f;
+                        Vector3 outward = Quaternion.Euler(0, npc.CampYaw + (turn * 30), 0) * Vector3.forward;
+                        Vector3 spot = npc.transform.position + outward * 7f;
                         if (!ChampionNpc.Ground(spot, out float gy)) continue;
                         spot.y = gy;
                         // A spot more than 0.3 m below the water level is skipped.
@@ -511,12 +511,12 @@ namespace VCC.Dev
                         // The second check starts 3 m further out and 0.4 m higher than the eye,
                         // so a view that only works with the camera pulled in is also rejected.
                         Vector3 behind = eye + away.normalized * 3f + Vector3.up * 0.4f;
-                        if (Physics.Linecast(eye, target, out RaycastHit floor, solid) && floor.collider.GetComponentInParent<ChampionNpc>() == null) continue;
-                        if (Physics.Linecast(behind, target, out RaycastHit ch, solid) && ch.collider.GetComponentInParent<ChampionNpc>() == null) continue;
+                        if (Physics.Linecast(eye, target, out RaycastHit eyeHit, solid) && eyeHit.collider.GetComponentInParent<ChampionNpc>() == null) continue;
+                        if (Physics.Linecast(behind, target, out RaycastHit behindHit, solid) && behindHit.collider.GetComponentInParent<ChampionNpc>() == null) continue;
                         // The player lands 0.3 m above the ground, facing back along the ray
                         // toward the champion. A return rather than a break keeps the no-view
                         // reply below from also printing.
-                        me.TeleportTo(spot + Vector3.up * 0.3f, Quaternion.LookRotation(-out2), distantTeleport: false);
+                        me.TeleportTo(spot + Vector3.up * 0.3f, Quaternion.LookRotation(-outward), distantTeleport: false);
                         VccLog.Reply($"champion view: {who.name} from {turn * 30} deg round from their camp's front");
                         return;
                     }
@@ -656,8 +656,8 @@ namespace VCC.Dev
             // The last number given wins and is clamped to 0..3, but a catch that isn't `fail` is
             // always forced back to 3 shakes below. So `vcc catch fail 1` breaks free after one
             // shake, `vcc catch fail` after two, and `vcc catch 1` still catches with three.
-            foreach (string a in rest) if (int.TryParse(a, out int v)) shakes = Mathf.Clamp(v, 0, 3);
-            if (!fail) shakes = 3;
+            foreach (string a in rest) if (int.TryParse(a, out int v)) shakes = Mathf.Clamp(v, 0, CaptureTimeline.MaxShakes);
+            if (!fail) shakes = CaptureTimeline.MaxShakes;
 
             int tier = Orbs.Held(p)?.tier ?? 1;
             // The forced roll is set before the capture effect goes on. If the effect doesn't
@@ -771,15 +771,15 @@ namespace VCC.Dev
             int level = rest.Length > 1 && int.TryParse(rest[1], out int l) ? l : 0;
             Vector3 at = p.transform.position + p.transform.forward * 7f + Vector3.up * 0.5f;
             GameObject made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.LookRotation(-p.transform.forward));
-            Character made2 = made.GetComponent<Character>();
+            Character creature = made.GetComponent<Character>();
             // The level is only forced when one was given above 0. Otherwise the prefab spawns as
             // it normally would.
-            if (made2 != null && level > 0) WildInit.Force(made2, level);
+            if (creature != null && level > 0) WildInit.Force(creature, level);
             // One frame later, so the new creature has woken and Stats reads it.
             Defer.Next(() =>
             {
-                if (made2 == null) return;
-                VccLog.Reply(BattleManager.Challenge(made2) ? "battle: started against " + rest[0] : "battle: " + BattleManager.CantChallenge(Player.m_localPlayer, made2));
+                if (creature == null) return;
+                VccLog.Reply(BattleManager.Challenge(creature) ? "battle: started against " + rest[0] : "battle: " + BattleManager.CantChallenge(Player.m_localPlayer, creature));
             });
         }
 
@@ -1055,11 +1055,11 @@ namespace VCC.Dev
                 case "scroll":
                     switch (CollectorPanel.Tab)
                     {
-                        case 0: PartyTab.SetScroll(Num(1, 0f), rest.Length > 2 && rest[2] == "detail"); break;
-                        case 1: CompendiumTab.SetScroll(Num(1, 0f)); break;
-                        case 3: StatsTab.SetScroll(Num(1, 0f)); break;
-                        case 2: ChampionsTab.SetScroll(Num(1, 0f)); break;
-                        case 4: GuideTab.SetScroll(Num(1, 0f)); break;
+                        case CollectorPanel.PartyTabIndex: PartyTab.SetScroll(Num(1, 0f), rest.Length > 2 && rest[2] == "detail"); break;
+                        case CollectorPanel.CompendiumTabIndex: CompendiumTab.SetScroll(Num(1, 0f)); break;
+                        case CollectorPanel.StatsTabIndex: StatsTab.SetScroll(Num(1, 0f)); break;
+                        case CollectorPanel.ChampionsTabIndex: ChampionsTab.SetScroll(Num(1, 0f)); break;
+                        case CollectorPanel.GuideTabIndex: GuideTab.SetScroll(Num(1, 0f)); break;
                         // Options, and any tab number not listed.
                         default: OptionsTab.SetScroll(Num(1, 0f)); break;
                     }
@@ -1078,8 +1078,8 @@ namespace VCC.Dev
                 // Fills the open page's search box the way typing in it would: the
                 // Guide's, the Options', or else the Party's.
                 case "search":
-                    if (CollectorPanel.Tab == 4) GuideTab.DevSearch(string.Join(" ", rest.Skip(1)));
-                    else if (CollectorPanel.Tab == 5) OptionsTab.DevSearch(string.Join(" ", rest.Skip(1)));
+                    if (CollectorPanel.Tab == CollectorPanel.GuideTabIndex) GuideTab.DevSearch(string.Join(" ", rest.Skip(1)));
+                    else if (CollectorPanel.Tab == CollectorPanel.OptionsTabIndex) OptionsTab.DevSearch(string.Join(" ", rest.Skip(1)));
                     else PartyTab.DevSearch(string.Join(" ", rest.Skip(1)));
                     break;
 
@@ -1092,7 +1092,7 @@ namespace VCC.Dev
                     break;
 
                 case "compendium":
-                    CollectorPanel.Show(1);
+                    CollectorPanel.Show(CollectorPanel.CompendiumTabIndex);
                     if (rest.Length > 1)
                     {
                         string want = string.Join(" ", rest.Skip(1));
@@ -1105,26 +1105,26 @@ namespace VCC.Dev
                     break;
 
                 case "stats":
-                    CollectorPanel.Show(3);
+                    CollectorPanel.Show(CollectorPanel.StatsTabIndex);
                     break;
 
                 case "champions":
-                    CollectorPanel.Show(2);
+                    CollectorPanel.Show(CollectorPanel.ChampionsTabIndex);
                     break;
 
                 case "guide":
-                    CollectorPanel.Show(4);
+                    CollectorPanel.Show(CollectorPanel.GuideTabIndex);
                     // The page number is cut to a whole number. The second number is the scroll.
                     if (rest.Length > 1) GuideTab.Open((int)Num(1, 0f), Num(2, 0f));
                     break;
 
                 case "options":
-                    CollectorPanel.Show(5);
+                    CollectorPanel.Show(CollectorPanel.OptionsTabIndex);
                     if (rest.Length > 1) VccLog.Reply("ui: " + OptionsTab.DevShow(string.Join(" ", rest.Skip(1))));
                     break;
 
                 default:
-                    CollectorPanel.Show(0);
+                    CollectorPanel.Show(CollectorPanel.PartyTabIndex);
                     if (rest.Length > 1)
                     {
                         RosterEntry picked = PartyTab.SelectIndex((int)Num(1, 0f));

@@ -78,7 +78,7 @@ namespace VCC.Patches
             if (__instance != Player.m_localPlayer || !Mounts.Riding)
                 return;
 
-            __state = FightFlag | (attack ? D0 : 0) | (attackHold ? D1 : 0) | (secondaryAttack ? D2 : 0) | (secondaryAttackHold ? D3 : 0);
+            __state = FightFlag | (attack ? AttackBit : 0) | (attackHold ? AttackHoldBit : 0) | (secondaryAttack ? SecondaryAttackBit : 0) | (secondaryAttackHold ? SecondaryAttackHoldBit : 0);
             attack = attackHold = secondaryAttack = secondaryAttackHold = false;
         }
 
@@ -88,17 +88,17 @@ namespace VCC.Patches
         {
             if ((__state & FightFlag) == 0)
                 return;
-            __instance.m_attack = (__state & D0) != 0;
-            __instance.m_attackHold = (__state & D1) != 0;
-            __instance.m_secondaryAttack = (__state & D2) != 0;
-            __instance.m_secondaryAttackHold = (__state & D3) != 0;
+            __instance.m_attack = (__state & AttackBit) != 0;
+            __instance.m_attackHold = (__state & AttackHoldBit) != 0;
+            __instance.m_secondaryAttack = (__state & SecondaryAttackBit) != 0;
+            __instance.m_secondaryAttackHold = (__state & SecondaryAttackHoldBit) != 0;
         }
 
         private const int FightFlag = 16;
-        private const int D0 = 1;
-        private const int D1 = 2;
-        private const int D2 = 4;
-        private const int D3 = 8;
+        private const int AttackBit = 1;
+        private const int AttackHoldBit = 2;
+        private const int SecondaryAttackBit = 4;
+        private const int SecondaryAttackHoldBit = 8;
 
         [HarmonyPatch(typeof(Player), nameof(Player.CanMove))]
         [HarmonyPostfix]

@@ -218,7 +218,7 @@ namespace VCC.Patches
                 return;
             var attacker = hit?.GetAttacker();
             // Hits from players and a creature hitting itself start no defense.
-            if (attacker == null || attacker.IsPlayer() || attacker == (Character)__instance) return;
+            if (attacker == null || attacker.IsPlayer() || attacker == __instance) return;
 
             // Each client reacts only for its own local player; any other hit character must be a
             // tamed creature.
@@ -246,8 +246,8 @@ namespace VCC.Patches
         {
             if (hit == null) return;
             var player = Player.m_localPlayer;
-            if (player == null || hit.GetAttacker() != (Character)player) return;
-            if (__instance == (Character)player) return;
+            if (player == null || hit.GetAttacker() != player) return;
+            if (__instance == player) return;
             // The truce ends before the companion and capture checks, so it ends even with no
             // companion out and even on a capture hit.
             BattleRegistry.EndTruce(__instance);
