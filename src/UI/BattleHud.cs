@@ -12,13 +12,13 @@ public static class BattleHud
     // drawn along the bottom of the screen, with the wild creature's card at the top right
     public static void Draw(BattleSession s)
     {
-        var groundX = Hud.W * 0.5f;
+        var centreX = Hud.W * 0.5f;
         // The 220 px panel ends 21 px above the bottom, leaving the strip the keyboard hint uses.
         var baseY = Hud.H - 220f - 21f;
         // The width is capped at 1000 with a 20 px margin each side: a screen 800 wide gives 760
         // at x 20.
         var w = Mathf.Min(1000f, Hud.W - 40f);
-        var x = groundX - w / 2f;
+        var x = centreX - w / 2f;
         // The log line is 48 high and sits 54 above the panel, leaving a 6 px gap.
         BattleUi.LogLine(new Rect(x, baseY - 54f, w, 48f), s);
 

@@ -220,22 +220,20 @@ public static class BattleUi
     static string Resistances(Battler b)
     {
         int[] mods = b.Mods();
-        List<string> strong = new(), weak = new(), immune = new();
+        List<string> weakTo = new(), resists = new(), immune = new();
         for (int i = 0; i < mods.Length; i++)
         {
-            if (i == 3 || i == 4) continue;
+            if (i == BattleMath.Chop || i == BattleMath.Pickaxe) continue;
             float m = BattleMath.ModMult(mods[i]);
             string chip = "<color=" + MoveNames.TypeColor(i) + ">" + MoveNames.TypeLabel(i) + "</color>";
-            // Small tolerances keep float rounding of 0 and 1 from producing chips. "Strong" holds
-            // multipliers above 1, meaning the creature takes more damage, so it is listed under
-            // "Weak".
+            // Small tolerances keep float rounding of 0 and 1 from producing chips.
             if (m <= 0.001f) immune.Add(chip);
-            else if (m > 1.001f) strong.Add(chip);
-            else if (m < 0.999f) weak.Add(chip);
+            else if (m > 1.001f) weakTo.Add(chip);
+            else if (m < 0.999f) resists.Add(chip);
         }
         List<string> parts = new();
-        if (strong.Count > 0) parts.Add("Weak: " + string.Join(", ", strong));
-        if (weak.Count > 0) parts.Add("Resists: " + string.Join(", ", weak));
+        if (weakTo.Count > 0) parts.Add("Weak: " + string.Join(", ", weakTo));
+        if (resists.Count > 0) parts.Add("Resists: " + string.Join(", ", resists));
         if (immune.Count > 0) parts.Add("Immune: " + string.Join(", ", immune));
         return string.Join(" · ", parts);
     }
@@ -310,22 +308,22 @@ public static class BattleUi
         if (Tip.Button(new Rect(r.x, r.y, w, h), "Fight" + Num(1),
             "Pick one of " + s.Mine.Name + "'s moves.", big))
             _menu = Menu.Fight;
-        string form = s.Foe.CanCatch
+        string bagTip = s.Foe.CanCatch
             ? "Capture orbs, Mending Salves and Revival Draughts."
             : $"Mending Salves and Revival Draughts ({s.Foe.Owner}'s creatures can't be caught).";
-        if (Tip.Button(new Rect(r.x + w + 10, r.y, w, h), "Bag" + Num(2), form, big)) _menu = Menu.Bag;
+        if (Tip.Button(new Rect(r.x + w + 10, r.y, w, h), "Bag" + Num(2), bagTip, big)) _menu = Menu.Bag;
         int teamChoices = s.Sendable();
         if (Tip.Button(new Rect(r.x, r.y + h + 10, w, h), "Team" + Num(3),
             teamChoices > 0 ? "Send out another of your battle team (takes your turn)."
                             : "Nobody else on your battle team can fight (Party tab: Battle team).", big,
             teamChoices > 0)) _menu = Menu.Team;
-        Rect runTip = new Rect(r.x + w + 10, r.y + h + 10, w, h);
+        Rect runRect = new Rect(r.x + w + 10, r.y + h + 10, w, h);
         if (s.Foe.CanRun)
         {
-            if (Tip.Button(runTip, "Run" + Num(4), "Try to get away (faster creatures get away more easily).", big))
+            if (Tip.Button(runRect, "Run" + Num(4), "Try to get away (faster creatures get away more easily).", big))
                 Do(s, BattleAction.Of(ActionKind.Run));
         }
-        else if (Tip.Button(runTip, "Give up" + Num(4),
+        else if (Tip.Button(runRect, "Give up" + Num(4),
             $"End the battle: {s.Foe.Owner} wins this one (you're asked first).", big))
             _menu = Menu.GiveUp;
     }
@@ -355,8 +353,8 @@ public static class BattleUi
         float w = (slots.width - 10) / 2, h = (slots.height - 10) / 2;
         // Pad focus starts on the first move that is ready. The rectangle is worked out the same
         // way as in the slot loop below.
-        int rest = moves.FindIndex(m => s.Mine.Ready(m));
-        if (rest >= 0) PadNav.Prefer(new Rect(slots.x + (rest % 2) * (w + 10), slots.y + (rest / 2) * (h + 10), w, h));
+        int firstReady = moves.FindIndex(m => s.Mine.Ready(m));
+        if (firstReady >= 0) PadNav.Prefer(new Rect(slots.x + (firstReady % 2) * (w + 10), slots.y + (firstReady / 2) * (h + 10), w, h));
         // There are always four slots. Those with no move are drawn as empty cards.
         for (int i = 0; i < 4; i++)
         {
@@ -450,9 +448,9 @@ public static class BattleUi
         parts.Add($"About {deal:0%} of {s.Foe.Title(s.Wild.Name)}'s health{resist}");
         if (m.DotLabel != null) parts.Add($"{m.DotLabel} over the next turns.");
 
-        int ready = s.Mine.CooldownOf(m);
+        int cooldown = s.Mine.CooldownOf(m);
         if (!s.Mine.Ready(m)) parts.Add($"Resting: ready in {s.Mine.RestOf(m)} turn(s).");
-        else if (ready > 0) parts.Add($"Rests {ready} turn(s) after use.");
+        else if (cooldown > 0) parts.Add($"Rests {cooldown} turn(s) after use.");
         else if (s.Mine.NeverRests(m)) parts.Add($"{s.Mine.Name}'s quickest move: it never needs rest.");
         return string.Join("\n", parts);
     }

@@ -95,7 +95,7 @@ namespace VCC.UI
                 // Spreads the start champions evenly along the arc, with a single champion in the
                 // middle. With three, arc 90 and yaw 0, t is 0, 0.5, 1, giving yaws -45, 0 and 45
                 // at the given radius. Adding 180 turns each toward the centre.
-                float t = here.Count == 1 ? 0.5f : (float)i / (float)(here.Count - 1);
+                float t = here.Count == 1 ? 0.5f : (float)i / (here.Count - 1);
                 float yaw = start.yaw + start.arc * (t - 0.5f);
                 Vector3 local = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * start.radius;
                 Make(here[i], instance.transform, local, yaw + 180f);
@@ -239,7 +239,7 @@ namespace VCC.UI
             // gives (618 - 18 - 12) / 2 = 294.
             float cardWidth = Mathf.Floor((view.width - 18f - 12f * (columns - 1)) / columns);
             // Each row is 162, a card of 150 plus a 12 gap. Five champions make 3 rows, so 486.
-            _contentH = Mathf.CeilToInt((float)all.Count / (float)columns) * 162f;
+            _contentH = Mathf.CeilToInt((float)all.Count / columns) * 162f;
             // Content is at least as tall as the view, and the scrollbar appears only when it is
             // taller.
             Rect content = new Rect(0f, 0f, view.width - 18f, Mathf.Max(_contentH, view.height - 4f));

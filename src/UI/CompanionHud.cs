@@ -105,10 +105,10 @@ namespace VCC.UI
             float x = r.x + 64f, w = r.width - 70f;
             _name.normal.textColor = e.shiny ? Glyphs.ShinyPink : Theme.Orange;
             // 12 px per star is taken from the name's width.
-            float stars = e.stars * 12f;
-            Styles.Fit(new Rect(x, r.y + 3f, w - 46f - stars, 20f), CompanionManager.DisplayName(e),
+            float starsW = e.stars * 12f;
+            Styles.Fit(new Rect(x, r.y + 3f, w - 46f - starsW, 20f), CompanionManager.DisplayName(e),
                 _name, 10);
-            Glyphs.Stars(x + w - 46f - stars, r.y + 7f, 11f, e.stars);
+            Glyphs.Stars(x + w - 46f - starsW, r.y + 7f, 11f, e.stars);
             GUI.Label(new Rect(x + w - 46f, r.y + 3f, 46f, 20f), $"Lv {e.lvl}", _lv);
 
             float hp = c.GetHealthPercentage();
@@ -117,9 +117,9 @@ namespace VCC.UI
             // At the level cap the XP bar is drawn full.
             Glyphs.Bar(new Rect(x, r.y + 38f, w, 5f), e.lvl >= VccConfig.MaxCompanionLevel.Value ? 1f : (float)e.xp / need, Glyphs.XpBlue);
 
-            string roaming = CompanionModes.Label(
+            string mode = CompanionModes.Label(
                 CompanionModes.Of(Stats.ZdoOf(c)?.GetInt(ZdoKeys.Mode, 0) ?? 0));
-            GUI.Label(new Rect(x, r.y + 44f, w, 18f), $"{c.GetHealth():0}/{c.GetMaxHealth():0} HP · {roaming}", _small);
+            GUI.Label(new Rect(x, r.y + 44f, w, 18f), $"{c.GetHealth():0}/{c.GetMaxHealth():0} HP · {mode}", _small);
 
             /* Passive + ability line, only when there's room and something to say. */
             if (r.height >= 80f)

@@ -519,10 +519,10 @@ namespace VCC.UI
             {
                 // Anchor the custom frame at the mouse, flipping up when it would run off the bottom edge.
                 var mp = Event.current.mousePosition;
-                float cw = Mathf.Clamp(mp.x + 18, 8, Hud.W - _customSize.x - 8);
-                float ch = mp.y + 22;
-                if (ch + _customSize.y > Hud.H - 8) ch = mp.y - _customSize.y - 12;
-                var cr = new Rect(cw, Mathf.Clamp(ch, 8, Hud.H - _customSize.y - 8), _customSize.x, _customSize.y);
+                float cx = Mathf.Clamp(mp.x + 18, 8, Hud.W - _customSize.x - 8);
+                float cy = mp.y + 22;
+                if (cy + _customSize.y > Hud.H - 8) cy = mp.y - _customSize.y - 12;
+                var cr = new Rect(cx, Mathf.Clamp(cy, 8, Hud.H - _customSize.y - 8), _customSize.x, _customSize.y);
                 // Lower GUI.depth draws on top, so -1000 puts the frame above other controls.
                 int cPrev = GUI.depth; GUI.depth = -1000;
                 GUI.Box(cr, GUIContent.none, Styles.Tooltip ?? GUI.skin.box);

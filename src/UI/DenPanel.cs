@@ -177,10 +177,10 @@ public static class DenPanel
         hint.normal.textColor = Theme.Beige;
         GUI.Label(new Rect(right.x + 10f, right.y + 6f, right.width - 20f, 20f), "Pick two parents:", hint);
 
-        Rect rev = new Rect(right.x + 4f, right.y + 30f, right.width - 8f, right.height - 34f);
-        Rect view = new Rect(0f, 0f, rev.width - 18f, ofKind.Count * 48f);
-        _scrollPick.y += PadNav.TakeScroll(rev);
-        _scrollPick = GUI.BeginScrollView(rev, _scrollPick, view, false, view.height > rev.height);
+        Rect pickOuter = new Rect(right.x + 4f, right.y + 30f, right.width - 8f, right.height - 34f);
+        Rect view = new Rect(0f, 0f, pickOuter.width - 18f, ofKind.Count * 48f);
+        _scrollPick.y += PadNav.TakeScroll(pickOuter);
+        _scrollPick = GUI.BeginScrollView(pickOuter, _scrollPick, view, false, view.height > pickOuter.height);
         foreach (var (ent, i) in ofKind.Select((e, n) => (e, n)))
         {
             Rect row = new Rect(0f, i * 48f, view.width, 44f);

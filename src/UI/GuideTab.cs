@@ -14,7 +14,6 @@ using VCC.Companions;
 using VCC.Core;
 using VCC.Data;
 using VCC.Wild;
-using CareText = VCC.Care.Essence;
 
 namespace VCC.UI
 {
@@ -724,16 +723,16 @@ namespace VCC.UI
             c.Append("Their recipes are in Crafting.\n");
             if (VccConfig.InfiniteCareItems.Value) c.Append("<color=#9fe08f>Infinite salves and draughts is on: using one doesn't use it up.</color>\n");
             // With no essence tiers, the essence and mass-release sections are both left out.
-            if (CareText.Def.tiers.Count > 0)
+            if (Essence.Def.tiers.Count > 0)
             {
                 c.Append(H("Spirit essence"));
                 c.Append("Release a creature you don't need and it leaves <b>spirit essence</b> of its biome. It trains your companions, and crafts orbs and salves (see Crafting).\n");
-                c.Append($"• <b>How much</b>: {CareText.Def.releaseBase} for any creature, +{CareText.Def.perStar} for each star, +1 for every {CareText.Def.perLevels} levels you raised it, and {CareText.Def.shinyMultiplier} times as much for a shiny. A boss leaves {CareText.Def.boss}.\n");
+                c.Append($"• <b>How much</b>: {Essence.Def.releaseBase} for any creature, +{Essence.Def.perStar} for each star, +1 for every {Essence.Def.perLevels} levels you raised it, and {Essence.Def.shinyMultiplier} times as much for a shiny. A boss leaves {Essence.Def.boss}.\n");
                 c.Append("• <b>Training</b>: use essence from your hotbar on the companion that's out, or press a Train button on any creature's page in the Party tab:\n");
                 // XP is shown after this world's XP multiplier and rounded. For example, 100 XP at
                 // x1.5 shows as 150.
-                foreach (var tier in CareText.Tiers)
-                    c.Append($"      {tier.name}: {Mathf.RoundToInt(CareText.XpOf(tier) * VccConfig.XpMultiplier.Value)} XP\n");
+                foreach (var tier in Essence.Tiers)
+                    c.Append($"      {tier.name}: {Mathf.RoundToInt(Essence.XpOf(tier) * VccConfig.XpMultiplier.Value)} XP\n");
                 c.Append(H("Releasing several"));
                 c.Append("1. In the Party tab, turn on <b>Pick</b> (beside the search).\n");
                 c.Append("2. Pick the creatures to let go. <b>All shown</b> picks everything the list shows, so search first to narrow it (for example \"common boar\").\n");
@@ -883,17 +882,17 @@ namespace VCC.UI
             c.Append(H("Capture orbs"));
             foreach (var orb in items.orbs.OrderBy(o => o.tier))
                 c.Append($"• <b>{orb.name}</b> ({BiomesOf(orb.tier)}): {Station(orb.station)}, {Recipe(orb.requirements)} (makes {orb.amount})\n");
-            if (CareText.Def.tiers.Count > 0)
+            if (Essence.Def.tiers.Count > 0)
             {
-                string extra = CareText.Def.orbExtra.Count > 0 ? $" and {Recipe(CareText.Def.orbExtra)}" : "";
-                c.Append($"Or from spirit essence: {CareText.Def.orbEssence} essence of the orb's biome{extra}.\n");
+                string extra = Essence.Def.orbExtra.Count > 0 ? $" and {Recipe(Essence.Def.orbExtra)}" : "";
+                c.Append($"Or from spirit essence: {Essence.Def.orbEssence} essence of the orb's biome{extra}.\n");
             }
 
             c.Append(H("Mending Salves and Revival Draughts"));
             foreach (var s in CareItems.Salves)
                 c.Append($"• <b>{s.name}</b>: {At(s.station, s.stationLevel)}, {Recipe(s.requirements)}\n");
-            if (CareText.Def.tiers.Count > 0)
-                c.Append($"Or a salve from {CareText.Def.salveEssence} essence of its tier.\n");
+            if (Essence.Def.tiers.Count > 0)
+                c.Append($"Or a salve from {Essence.Def.salveEssence} essence of its tier.\n");
             foreach (var d in CareItems.Revives)
                 c.Append($"• <b>{d.name}</b>: {At(d.station, d.stationLevel)}, {Recipe(d.requirements)}\n");
 

@@ -70,8 +70,8 @@ namespace VCC.UI
             // Each CloseOverlay reports whether it closed something; only false moves on to the
             // next layer.
             if (PartyTab.CloseOverlay()) return;
-            if (CollectorPanel.Open && CollectorPanel.Tab == 4 && GuideTab.CloseOverlay()) return;
-            if (CollectorPanel.Open && CollectorPanel.Tab == 5 && OptionsTab.CloseOverlay()) return;
+            if (CollectorPanel.Open && CollectorPanel.Tab == CollectorPanel.GuideTabIndex && GuideTab.CloseOverlay()) return;
+            if (CollectorPanel.Open && CollectorPanel.Tab == CollectorPanel.OptionsTabIndex && OptionsTab.CloseOverlay()) return;
             // Reached only when no other layer closed, so this press shuts the Collector itself.
             CollectorPanel.Close();
         }

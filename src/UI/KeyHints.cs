@@ -7,7 +7,6 @@ using VCC.Companions;
 using VCC.Core;
 using VCC.Data;
 using VCC.Wild;
-using Text = System.Text;
 
 namespace VCC.UI
 {
@@ -123,7 +122,7 @@ namespace VCC.UI
       _hints.Clear();
       long now = Codec.Now();
 
-      string sum = Keybinds.Shown(VccConfig.SummonKey, VccConfig.PadSummon);
+      string summon = Keybinds.Shown(VccConfig.SummonKey, VccConfig.PadSummon);
       string next = Keybinds.Shown(VccConfig.NextMemberKey, VccConfig.PadNextMember);
       // Previous has no pad bind, so a pad player only sees next.
       string prev = PadBinds.Using ? null : Keybinds.Shown(VccConfig.PrevMemberKey, null);
@@ -136,13 +135,13 @@ namespace VCC.UI
       {
         // Your selected companion, so the hint matches what summon actually
         // recalls - and so the line still shows while that one is resting.
-        RosterEntry keep = Roster.Selected;
-        if (keep != null)
+        RosterEntry selected = Roster.Selected;
+        if (selected != null)
         {
-          string name = CompanionManager.DisplayName(keep);
-          if (keep.IsFainted(now)) Add(sum, VccConfig.PadSummon, "Summon", name + ": resting " + Core.Text.Duration(keep.faintUntil - now), warn: true);
-          else if (keep.AtDen) Add(sum, VccConfig.PadSummon, "Summon", name + ": at the den", warn: true);
-          else Add(sum, VccConfig.PadSummon, "Summon", $"{name} Lv {keep.lvl}");
+          string name = CompanionManager.DisplayName(selected);
+          if (selected.IsFainted(now)) Add(summon, VccConfig.PadSummon, "Summon", name + ": resting " + Core.Text.Duration(selected.faintUntil - now), warn: true);
+          else if (selected.AtDen) Add(summon, VccConfig.PadSummon, "Summon", name + ": at the den", warn: true);
+          else Add(summon, VccConfig.PadSummon, "Summon", $"{name} Lv {selected.lvl}");
         }
       }
       else
@@ -150,7 +149,7 @@ namespace VCC.UI
         string one = FirstOut();
         RosterEntry shown = Roster.Get(one);
         // With several out, a count replaces the name.
-        Add(sum, VccConfig.PadSummon, "Recall", CompanionManager.OutCount > 1 ? $"{CompanionManager.OutCount} out" : (shown != null ? CompanionManager.DisplayName(shown) : null));
+        Add(summon, VccConfig.PadSummon, "Recall", CompanionManager.OutCount > 1 ? $"{CompanionManager.OutCount} out" : (shown != null ? CompanionManager.DisplayName(shown) : null));
         var inst = CompanionManager.Instance(one);
         // With no instance or ZDO, the mode falls back to 0.
         var mode = CompanionModes.Of(Stats.ZdoOf(inst)?.GetInt(ZdoKeys.Mode) ?? 0);
@@ -159,10 +158,10 @@ namespace VCC.UI
         if (VccConfig.AbilitiesOn.Value && !BattleManager.Active)
         {
           string abKey = Keybinds.Shown(VccConfig.AbilityKey, VccConfig.PadAbility);
-          string now2 = Abilities.NextReady();
-          if (now2 != null)
+          string readyId = Abilities.NextReady();
+          if (readyId != null)
           {
-            ActiveDef a = Abilities.ForEntry(Roster.Get(now2));
+            ActiveDef a = Abilities.ForEntry(Roster.Get(readyId));
             Add(abKey, VccConfig.PadAbility, "Ability", a?.name);
           }
           else
@@ -271,7 +270,7 @@ namespace VCC.UI
 
     /// <summary>One line of plain text naming the configured binds, used by
     /// the menu's footer.</summary>
-    static readonly Text.StringBuilder _sb = new Text.StringBuilder();
+    static readonly System.Text.StringBuilder _sb = new System.Text.StringBuilder();
 
     public static string Footer()
     {

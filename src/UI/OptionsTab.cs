@@ -696,8 +696,8 @@ namespace VCC.UI
             if (icons.Count > 0)
             {
                 float h = r.height - 4;
-                float w2 = PadIcons.Width(icons, h);
-                PadIcons.Draw(new Rect(r.x + (r.width - w2) / 2, r.y + (r.height - h) / 2, w2, h), icons, Styles.Button);
+                float iconsW = PadIcons.Width(icons, h);
+                PadIcons.Draw(new Rect(r.x + (r.width - iconsW) / 2, r.y + (r.height - h) / 2, iconsW, h), icons, Styles.Button);
             }
             int dir = backward ? -1 : (stepped || PadNav.Item(r)) ? 1 : 0;
             if (dir == 0) return;

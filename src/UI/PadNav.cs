@@ -92,9 +92,9 @@ namespace VCC.UI
             if (CollectorPanel.Open && !Hud.WorldPanelOpen)
             {
                 if (gp.leftShoulder.wasPressedThisFrame)
-                    CollectorPanel.Show((CollectorPanel.Tab + 6 - 1) % 6);
+                    CollectorPanel.Show((CollectorPanel.Tab + CollectorPanel.TabCount - 1) % CollectorPanel.TabCount);
                 if (gp.rightShoulder.wasPressedThisFrame)
-                    CollectorPanel.Show((CollectorPanel.Tab + 1) % 6);
+                    CollectorPanel.Show((CollectorPanel.Tab + 1) % CollectorPanel.TabCount);
             }
 
             // The right stick scrolls whatever list is focused.

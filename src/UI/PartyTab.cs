@@ -566,8 +566,8 @@ namespace VCC.UI
             y += 22f;
 
             // Bloodline, passive and ability
-            var line = s.Bloodline;
-            y = Line(x, y, w, "<b>Bloodline</b> " + (line != null ? "<color=#ffcf7a>" + line.name + "</color> <size=12><color=#bbbbbb>(" + Bloodlines.Describe(line) + ")</color></size>" : "-"),
+            var bloodline = s.Bloodline;
+            y = Line(x, y, w, "<b>Bloodline</b> " + (bloodline != null ? "<color=#ffcf7a>" + bloodline.name + "</color> <size=12><color=#bbbbbb>(" + Bloodlines.Describe(bloodline) + ")</color></size>" : "-"),
                 $"Its bloodline makes a <color=#9fe08f>▲</color> stat grow {VccConfig.BloodlineGrowth.Value:0%} faster each level, and a <color=#ff8a7a>▼</color> stat {VccConfig.BloodlineGrowth.Value:0%} slower. "
                 + "Guide > Stats and bloodlines lists them all. Bred young usually take a parent's.", wrap);
             // Passive and ability: both are yours while it's out.
@@ -637,10 +637,10 @@ namespace VCC.UI
 
             // Four buttons with three 8 px gaps.
             float bw = (w - 24f) / 4f;
-            bool out_ = CompanionManager.IsOut(e.id);
+            bool isOut = CompanionManager.IsOut(e.id);
             // Only asked when it isn't out; null means it can be summoned.
-            string cantSummon = out_ ? null : CompanionManager.CantSummon(e);
-            if (out_)
+            string cantSummon = isOut ? null : CompanionManager.CantSummon(e);
+            if (isOut)
             {
                 if (Tip.Button(new Rect(x, y, bw, 36f), "Recall", "Bring it back into your party (it keeps its health).", Styles.Button))
                     CompanionManager.Recall(e.id);
@@ -666,12 +666,12 @@ namespace VCC.UI
                     Breeding.BreedRules.BringHome(e);
             }
             else if (Tip.Button(new Rect(x + 3f * (bw + 8f), y, bw, 36f), "Release",
-                e.locked ? "Locked: unlock it first (the lock at the top)." : out_ ? "Recall it first." : "Let it go for good (your Compendium keeps the record).",
-                Styles.Button, !out_ && !e.locked)) _confirmRelease = e.id;
+                e.locked ? "Locked: unlock it first (the lock at the top)." : isOut ? "Recall it first." : "Let it go for good (your Compendium keeps the record).",
+                Styles.Button, !isOut && !e.locked)) _confirmRelease = e.id;
             y += 46f;
 
             // Behaviour while out (the same cycle as the command key)
-            if (out_)
+            if (isOut)
             {
                 // The mode comes from the loaded creature's ZDO; 0 when the instance or ZDO is
                 // missing.
@@ -700,21 +700,21 @@ namespace VCC.UI
                 var teamStyle = new GUIStyle(Styles.Body) { fontSize = 13, alignment = TextAnchor.MiddleLeft, richText = true };
                 float left = w * 0.42f;
                 GUI.Label(new Rect(x, y, left, 30f),
-                    slot >= 0 ? $"Battle team <color=#ffd966>#{slot + 1}</color>" : $"Battle team: {team.Count}/{6}", teamStyle);
-                float bw2 = (w - left - 12f) / 3f, bx = x + left;
+                    slot >= 0 ? $"Battle team <color=#ffd966>#{slot + 1}</color>" : $"Battle team: {team.Count}/{TeamFile.Max}", teamStyle);
+                float teamBw = (w - left - 12f) / 3f, bx = x + left;
                 if (slot >= 0)
                 {
-                    if (Tip.Button(new Rect(bx, y, bw2, 30f), "Remove", "Take it off your battle team.", Styles.Small))
+                    if (Tip.Button(new Rect(bx, y, teamBw, 30f), "Remove", "Take it off your battle team.", Styles.Small))
                         BattleTeam.Remove(e.id);
                     // "Earlier" is disabled in the first slot and "Later" in the last.
-                    if (Tip.Button(new Rect(bx + bw2 + 6f, y, bw2, 30f), "Earlier", "Sent out sooner.", Styles.Small, slot > 0))
+                    if (Tip.Button(new Rect(bx + teamBw + 6f, y, teamBw, 30f), "Earlier", "Sent out sooner.", Styles.Small, slot > 0))
                         BattleTeam.Move(e.id, -1);
-                    if (Tip.Button(new Rect(bx + 2f * (bw2 + 6f), y, bw2, 30f), "Later", "Sent out later.", Styles.Small, slot < team.Count - 1))
+                    if (Tip.Button(new Rect(bx + 2f * (teamBw + 6f), y, teamBw, 30f), "Later", "Sent out later.", Styles.Small, slot < team.Count - 1))
                         BattleTeam.Move(e.id, 1);
                 }
-                else if (Tip.Button(new Rect(bx, y, bw2 * 2f + 6f, 30f), "Add to battle team",
-                    team.Count < 6 ? "In a turn-based battle, the team follows whoever is out: switch to them, and send the next out when one faints."
-                    : $"Your battle team is full ({6}).", Styles.Small, team.Count < 6))
+                else if (Tip.Button(new Rect(bx, y, teamBw * 2f + 6f, 30f), "Add to battle team",
+                    team.Count < TeamFile.Max ? "In a turn-based battle, the team follows whoever is out: switch to them, and send the next out when one faints."
+                    : $"Your battle team is full ({TeamFile.Max}).", Styles.Small, team.Count < TeamFile.Max))
                     BattleTeam.Add(e.id);
                 y += 40f;
             }
@@ -787,9 +787,9 @@ namespace VCC.UI
             var usable = owned.Where(d => CareItems.CanUse(p, d)).ToList();
             if (usable.Count == 0)
             {
-                var none_ = new GUIStyle(Styles.Body) { fontSize = 13, alignment = TextAnchor.MiddleLeft };
-                none_.normal.textColor = new Color(0.75f, 0.7f, 0.6f);
-                GUI.Label(r, none, none_);
+                var noneStyle = new GUIStyle(Styles.Body) { fontSize = 13, alignment = TextAnchor.MiddleLeft };
+                noneStyle.normal.textColor = new Color(0.75f, 0.7f, 0.6f);
+                GUI.Label(r, none, noneStyle);
                 return;
             }
             float w = Mathf.Min(150f, (r.width - (owned.Count - 1) * 6f) / owned.Count);
@@ -950,7 +950,7 @@ namespace VCC.UI
                 // The distance reads 0 when there's no local player.
                 float dist = Player.m_localPlayer != null ? Vector3.Distance(p.transform.position, Player.m_localPlayer.transform.position) : 0f;
                 if (Styles.FitButton(cell, p.GetPlayerName(),
-                    $"Offer {name} to {p.GetPlayerName()} ({dist:0} m away). They have {45f:0} seconds to accept.", Styles.Button))
+                    $"Offer {name} to {p.GetPlayerName()} ({dist:0} m away). They have {Trading.OfferSeconds:0} seconds to accept.", Styles.Button))
                 {
                     string why = Trading.OfferTo(e, p);
                     // On failure the message flashes and the view closes. On success it stays open

@@ -124,11 +124,11 @@ public static class Widgets
         Styles.Fit(new(control.xMax - 104f, control.y, 104f, 30f), valueText, new GUIStyle(_label) { alignment = TextAnchor.MiddleRight }, 11);
         // The slider leaves 114 px on the right: 104 for the value text and a 10 px gap.
         var dragged = GUI.HorizontalSlider(new(control.x, control.y + 8f, control.width - 114f, 16f), value, min, max);
-        var nudged = PadNav.Slider(row, out var padding);
+        var nudged = PadNav.Slider(row, out var focused);
         // A pad nudge moves by the step or by 1% of the range, whichever is bigger. For 0–2 with
         // step 0.01, that is 0.02.
         if (nudged != 0 && GUI.enabled) dragged = Mathf.Clamp(value + nudged * Mathf.Max(step, (max - min) / 100f), min, max);
-        if (padding) Tip.Focused(tip);
+        if (focused) Tip.Focused(tip);
         // Snaps to a whole multiple of step, so step must be above zero. For example, 0.37 with
         // step 0.05 becomes 0.35.
         return Mathf.Round(dragged / step) * step;

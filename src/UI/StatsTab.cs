@@ -14,12 +14,11 @@ namespace VCC.UI {
       var s = Data.PlayerStats.Now;
       var comp = Data.Compendium.Count();
       var roster = Data.Roster.Entries;
-      var inner = r;
       // 20 px are left for the vertical scrollbar.
-      var view = new Rect(0, 0, inner.width - 20, _contentH);
-      _scroll.y += PadNav.TakeScroll(inner);
+      var view = new Rect(0, 0, r.width - 20, _contentH);
+      _scroll.y += PadNav.TakeScroll(r);
       // The scrollbar shows only when the content is taller than the area.
-      _scroll = GUI.BeginScrollView(inner, _scroll, view, false, view.height > inner.height);
+      _scroll = GUI.BeginScrollView(r, _scroll, view, false, view.height > r.height);
 
       float x = 0, w = view.width, y = 0;
       // firstPlayed is Unix seconds. A value of 0 or less shows "today".
@@ -115,7 +114,7 @@ namespace VCC.UI {
         Styles.Fit(new Rect(cr.x + 4, cr.y + 6, cr.width - 8, 18), cards[i].Item1, lbl);
         Styles.Fit(new Rect(cr.x + 4, cr.y + 26, cr.width - 8, 30), cards[i].Item2, val);
         // Only cards with a tooltip get a pad stop, so the pad skips cards without one.
-        if (cards[i].Item3 != null) { Tip.Area(cr, cards[i].Item3); bool rf; PadNav.Item(cr, true, out rf); if (rf) Tip.Focused(cards[i].Item3); }
+        if (cards[i].Item3 != null) { Tip.Area(cr, cards[i].Item3); bool focused; PadNav.Item(cr, true, out focused); if (focused) Tip.Focused(cards[i].Item3); }
       }
       // Each row is a 62 px card plus an 8 px gap.
       y += 70;

@@ -130,9 +130,9 @@ public static class WaresPanel
         var label = new UnityEngine.GUIStyle(Styles.Body) { fontSize = 15, alignment = UnityEngine.TextAnchor.MiddleLeft };
         Styles.Fit(new(icon.xMax + 10f, row.y, row.width - icon.width - 290f, row.height), name + (ware.amount > 1 ? $" ×{ware.amount}" : ""), label, 11);
 
-        var price_ = new UnityEngine.GUIStyle(Styles.Body) { fontSize = 13, alignment = UnityEngine.TextAnchor.MiddleRight };
-        price_.normal.textColor = ChampionRules.CanBuy(have, cost) ? Theme.Beige : new UnityEngine.Color(1f, 0.55f, 0.5f);
-        UnityEngine.GUI.Label(new(row.xMax - 270f, row.y, 160f, row.height), $"{cost} {tierDef?.name ?? "essence"}", price_);
+        var priceStyle = new UnityEngine.GUIStyle(Styles.Body) { fontSize = 13, alignment = UnityEngine.TextAnchor.MiddleRight };
+        priceStyle.normal.textColor = ChampionRules.CanBuy(have, cost) ? Theme.Beige : new UnityEngine.Color(1f, 0.55f, 0.5f);
+        UnityEngine.GUI.Label(new(row.xMax - 270f, row.y, 160f, row.height), $"{cost} {tierDef?.name ?? "essence"}", priceStyle);
 
         // Trading needs a known item, a known essence tier and enough essence.
         var can = drop != null && tierDef != null && ChampionRules.CanBuy(have, cost);
