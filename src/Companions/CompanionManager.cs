@@ -282,7 +282,7 @@ namespace VCC.Companions
                 var next = lineup[j];
                 // With one name in the lineup, that name is the current one, so the loop finds
                 // nothing new and returns null.
-                if (next.id == current || IsOut(next.id)) continue;     // a one-name lineup is already on it
+                if (next.id == current || IsOut(next.id)) continue;     // already on it, or out beside it
                 if (next.IsFainted(now) || next.AtDen) continue;        // resting
                 var sp = CreatureCatalog.Get(next.prefab);
                 if (sp != null && (!sp.Summonable || (sp.Boss && !VccConfig.AllowBossCompanions.Value))) continue;
