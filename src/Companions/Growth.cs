@@ -90,10 +90,11 @@ namespace VCC.Companions
             var at = CompanionManager.Instance(e.id) is { } l2 ? (Vector3?)(l2.transform.position + l2.transform.forward) : null;
             if (CompanionManager.Instance(e.id) != null) CompanionManager.Recall(e.id, true);
 
-            // The young prefab is kept on the entry. The saddle tier is reset before saving, so
-            // the adult comes back unsaddled.
+            // The young prefab is kept on the entry. The saddle goes back to the player and the
+            // tier is reset before saving, so the adult comes back unsaddled.
             e.young = young;
             e.prefab = adult;
+            if (e.saddle > 0 && player != null) Mounts.GiveBack(player, e.saddle);
             e.saddle = 0;
             Roster.Save();
 

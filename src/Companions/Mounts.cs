@@ -199,7 +199,7 @@ namespace VCC.Companions
             live?.GetComponent<VccMount>()?.Refresh();
         }
 
-        static void GiveBack(Player p, int tier)
+        public static void GiveBack(Player p, int tier)
         {
             var s = SaddleForTier(tier);
             if (s == null) return;

@@ -317,9 +317,14 @@ namespace VCC.Tests.Jobs
 
             Fresh();
             RosterEntry young = Caught("Boar_piggy", 1);
+            young.saddle = 1;
+            int saddles = CareTests.Have("VCC_SaddleLight");
             Play.Run("/key H", "/wait 0.5");
             Assert.Contains("Your Piglet grew up into a Boar!", Play.Run("vcc xp 5000", "/wait 0.5"));
             Assert.Equal("Boar", Utils.GetPrefabName(Out(young).gameObject));
+            // The saddle it wore comes back to the player.
+            Assert.Equal(0, young.saddle);
+            Assert.Equal(saddles + 1, CareTests.Have("VCC_SaddleLight"));
         }
 
         [Theory]
