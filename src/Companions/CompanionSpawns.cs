@@ -57,15 +57,23 @@ namespace VCC.Companions
                 + " from " + Utils.GetPrefabName(parent.gameObject));
         }
 
-        // Creatures summoned through a SpawnAbility are adopted when the ability sets up.
+        // Creatures summoned through a SpawnAbility are adopted when the ability sets up: every
+        // character added while it does. Its owner argument is the summoner, not a summoned one.
         [HarmonyPatch(typeof(SpawnAbility), nameof(SpawnAbility.SetupAoe))]
         public static class Patch_SpawnAbility
         {
-            static void Postfix(SpawnAbility __instance, Character owner)
+            static void Prefix(out int __state) => __state = Character.GetAllCharacters().Count;
+
+            static void Postfix(SpawnAbility __instance, int __state)
             {
                 // Adopt checks both sides itself, so this only acts when the ability's m_owner is
                 // a companion.
-                try { Adopt(owner, __instance.m_owner); }
+                try
+                {
+                    var all = Character.GetAllCharacters();
+                    for (int i = __state; i < all.Count; i++)
+                        Adopt(all[i], __instance.m_owner);
+                }
                 catch (System.Exception e) { Safe.Report("Companion spawn (ability)", e); }
             }
         }

@@ -302,6 +302,13 @@ public class SpawnAbility : MonoBehaviour
     /// <summary>Set up by the attack or projectile that made it: spawns the creatures around <paramref name="spawnPoint"/> for <paramref name="owner"/>.</summary>
     public void Setup(Character owner, Vector3 spawnPoint)
     {
+        SetupAoe(owner, spawnPoint);
+    }
+
+    /// <summary>Spawns the creatures for <paramref name="owner"/>, the summoner: each tamed when the summoner is, and alerted.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupAoe(Character owner, Vector3 spawnPoint)
+    {
         m_owner = owner;
         int n = Random.Range(m_minToSpawn, m_maxToSpawn + 1);
         for (int i = 0; i < n && m_spawnPrefab != null && m_spawnPrefab.Length > 0; i++)
@@ -314,25 +321,19 @@ public class SpawnAbility : MonoBehaviour
             Vector2 off = Random.insideUnitCircle * m_spawnRadius;
             Vector3 pos = spawnPoint + new Vector3(off.x, 0f, off.y);
             Character c = Object.Instantiate(prefab, pos, Quaternion.identity).GetComponent<Character>();
-            if (c != null)
+            if (c == null)
             {
-                SetupAoe(c, pos);
+                continue;
             }
-        }
-    }
-
-    /// <summary>Sets up one summoned creature (<paramref name="owner"/>, as the callers name it): tamed when the summoner is, and alerted.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupAoe(Character owner, Vector3 spawnPoint)
-    {
-        if (m_owner != null && m_owner.IsTamed())
-        {
-            owner.SetTamed(true);
-        }
-        BaseAI ai = owner.GetBaseAI();
-        if (ai != null)
-        {
-            ai.SetAlerted(true);
+            if (owner != null && owner.IsTamed())
+            {
+                c.SetTamed(true);
+            }
+            BaseAI ai = c.GetBaseAI();
+            if (ai != null)
+            {
+                ai.SetAlerted(true);
+            }
         }
     }
 }
