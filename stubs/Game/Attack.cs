@@ -87,7 +87,7 @@ public class Attack
             SpawnAbility ability = spawned.GetComponent<SpawnAbility>();
             if (ability != null)
             {
-                ability.Setup(m_character, m_character.transform.position);
+                ability.SetupAoe(m_character, m_character.transform.position);
             }
             Aoe aoe = spawned.GetComponent<Aoe>();
             if (aoe != null)

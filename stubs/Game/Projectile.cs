@@ -189,7 +189,7 @@ public class Projectile : MonoBehaviour
         SpawnAbility ability = spawned.GetComponent<SpawnAbility>();
         if (ability != null)
         {
-            ability.Setup(m_owner, pos);
+            ability.SetupAoe(m_owner, pos);
         }
         Character spawnedCharacter = spawned.GetComponent<Character>();
         if (spawnedCharacter != null && m_owner != null && m_owner.IsTamed())
@@ -299,13 +299,7 @@ public class SpawnAbility : MonoBehaviour
 
     public Character m_owner;
 
-    /// <summary>Set up by the attack or projectile that made it: spawns the creatures around <paramref name="spawnPoint"/> for <paramref name="owner"/>.</summary>
-    public void Setup(Character owner, Vector3 spawnPoint)
-    {
-        SetupAoe(owner, spawnPoint);
-    }
-
-    /// <summary>Spawns the creatures for <paramref name="owner"/>, the summoner: each tamed when the summoner is, and alerted.</summary>
+    /// <summary>Set up by the attack or projectile that made it: spawns the creatures around <paramref name="spawnPoint"/> for <paramref name="owner"/>, the summoner, each tamed when the summoner is, and alerted.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupAoe(Character owner, Vector3 spawnPoint)
     {
